@@ -1,0 +1,13 @@
+namespace SwAssistant.Host.Licensing;
+
+/// <summary>
+/// Why the installation is or is not authenticated against the license server.
+/// </summary>
+public sealed record LicenseState(
+    bool Valid,
+    string Reason,
+    string? Email = null,
+    string? Company = null,
+    string? Group = null,
+    DateTime? PaidUntil = null,
+    DateTime? Expires = null);

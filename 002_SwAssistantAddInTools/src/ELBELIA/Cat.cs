@@ -1,0 +1,13 @@
+namespace ELBELIA
+{
+    /// <summary>
+    /// Each member has an explicit number, so reordering the members keeps their values.
+    /// </summary>
+    public enum Cat
+    {
+        Housing = 0,
+        Thermal = 1,
+        Screw = 2,
+        Ignore = 3,
+    }
+}
