@@ -86,7 +86,7 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>Selects one mate reference by its natural name (edge1, face2, axis3, FrontPlane@Part-1),
         /// appending so the next call adds the next reference: the order mated-first, reference-last that
         /// SOLIDWORKS wants.</summary>
-        public static object SelectRef(ToolContext ctx, ModelDoc2 doc, string r, bool append, int mark)
+        public static object SelectRef(ToolContext ctx, ModelDoc2 doc, string r, bool append = false, int mark = 0)
         {
             r = (r ?? "").Trim();
             if (r.Length == 0) throw new ToolException("Empty reference.");

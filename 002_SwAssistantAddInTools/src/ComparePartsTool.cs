@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using SwAssistant.AddIn.ExpertUi;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 
@@ -32,8 +31,8 @@ namespace SwAssistant.AddIn.Tools
   /// </summary>
   internal sealed class ComparePartsTool : ReadTool
   {
-    const int Plane = (int)swSurfaceTypes_e.swSPTYPE_PLANE;
-    const int Cylinder = (int)swSurfaceTypes_e.swSPTYPE_CYLINDER;
+    const int Plane = (int)swSurfaceTypes_e.PLANE_TYPE;
+    const int Cylinder = (int)swSurfaceTypes_e.CYLINDER_TYPE;
 
     // answers of the body subtraction
     const int NothingLeft = 6;
@@ -64,16 +63,16 @@ namespace SwAssistant.AddIn.Tools
       get
       {
         return S.Obj(new[] { "original" },
-          Pair("original", S.Str("The original part: title of an open part, or its full path " +
+          S.P("original", S.Str("The original part: title of an open part, or its full path " +
             "(opened hidden and read-only, then closed).")),
-          Pair("rebuilt", S.Str("The rebuilt part: title or path (default: the active part).")),
-          Pair("checks", S.Arr(S.Str("Check", new[] { "size", "fff", "faces", "subtract" }), "Checks to run (default: all four).")),
-          Pair("original_bodies", S.Arr(S.Str("Body name"), "Only these bodies of the original (default: all solid bodies).")),
-          Pair("rebuilt_bodies", S.Arr(S.Str("Body name"), "Only these bodies of the rebuilt part (default: all solid bodies).")),
-          Pair("tolerance_percent", S.Num("Volume tolerance in percent of the original's volume (default 0.001).")),
-          Pair("gap_mm", S.Num("Largest gap at which sizes, positions and faces count as the same (default 0.001).")),
-          Pair("max_items", S.Int("Differences listed per check (default 25; the counts are always complete).")),
-          Pair("time_limit_s", S.Int("Time limit of the reading checks (default 240).")));
+          S.P("rebuilt", S.Str("The rebuilt part: title or path (default: the active part).")),
+          S.P("checks", S.Arr(S.Str("Check", new[] { "size", "fff", "faces", "subtract" }), "Checks to run (default: all four).")),
+          S.P("original_bodies", S.Arr(S.Str("Body name"), "Only these bodies of the original (default: all solid bodies).")),
+          S.P("rebuilt_bodies", S.Arr(S.Str("Body name"), "Only these bodies of the rebuilt part (default: all solid bodies).")),
+          S.P("tolerance_percent", S.Num("Volume tolerance in percent of the original's volume (default 0.001).")),
+          S.P("gap_mm", S.Num("Largest gap at which sizes, positions and faces count as the same (default 0.001).")),
+          S.P("max_items", S.Int("Differences listed per check (default 25; the counts are always complete).")),
+          S.P("time_limit_s", S.Int("Time limit of the reading checks (default 240).")));
       }
     }
 
@@ -550,7 +549,7 @@ namespace SwAssistant.AddIn.Tools
 
     static System.Collections.Generic.Dictionary<string, object> Describe(System.ValueTuple<FaceRow, double, double[]> x) { return new Dictionary<string, object>
     {
-      { "kind", x.Item1.Type == Plane ? "plane" : x.Item1.Type == Cylinder ? "cylinder" : x.Item1.Type == (int)swSurfaceTypes_e.swSPTYPE_CONE ? "cone" : x.Item1.Type == (int)swSurfaceTypes_e.swSPTYPE_SPHERE ? "sphere" : x.Item1.Type == (int)swSurfaceTypes_e.swSPTYPE_TORUS ? "torus" : "free-form" },
+      { "kind", x.Item1.Type == Plane ? "plane" : x.Item1.Type == Cylinder ? "cylinder" : x.Item1.Type == (int)swSurfaceTypes_e.CONE_TYPE ? "cone" : x.Item1.Type == (int)swSurfaceTypes_e.SPHERE_TYPE ? "sphere" : x.Item1.Type == (int)swSurfaceTypes_e.TORUS_TYPE ? "torus" : "free-form" },
       { "box_mm", x.Item1.Box == null ? null : x.Item1.Box.Select(v => U.R(v, 3)).ToArray() },
       { "at_mm", x.Item3 == null ? null : x.Item3.Select(v => U.R(v, 4)).ToArray() },
       { "off_mm", double.IsNaN(x.Item2) ? (object)"not measured" : x.Item2 == double.MaxValue ? (object)"no face of the other part there" : U.R(x.Item2, 5) },

@@ -18,7 +18,7 @@ internal static class DimXpertTools {
  /// Non-part documents throw. A missing manager or part returns null, and only create=true may
  /// build a schema for the active configuration.
  /// </summary>
- internal static dimxpert.DimXpertPart Get(sldworks.ModelDoc2 doc, bool create){if(!(doc is sldworks.PartDoc))throw new ToolException("DimXpert requires a part document.");var m=doc.Extension.get_DimXpertManager(doc.ConfigurationManager.ActiveConfiguration.Name,create);return m?.DimXpertPart as dimxpert.DimXpertPart;}
+ internal static dimxpert.DimXpertPart Get(sldworks.ModelDoc2 doc, bool create = false){if(!(doc is sldworks.PartDoc))throw new ToolException("DimXpert requires a part document.");var m=doc.Extension.get_DimXpertManager(doc.ConfigurationManager.ActiveConfiguration.Name,create);return m?.DimXpertPart as dimxpert.DimXpertPart;}
  /// <summary>
  /// The "before" count is taken after any replace deletion, so it measures only what this run adds.
  /// Selection is cleared before the datum faces are selected so that only those faces, in the given

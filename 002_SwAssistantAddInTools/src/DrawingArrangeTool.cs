@@ -15,10 +15,10 @@ namespace SwAssistant.AddIn.Tools
         public override Dictionary<string, object> Schema
         {
             get { return S.Obj(S.None,
-                J("view", S.Str("Only this view (default: all views).")),
-                J("first_mm", S.Num("Distance from the view to the first dimension line (default 10).")),
-                J("spacing_mm", S.Num("Spacing between dimension lines (default 8).")),
-                J("mode", S.Str("rules (default) or solidworks (auto-arrange everything).", "rules", "solidworks"))); }
+                S.P("view", S.Str("Only this view (default: all views).")),
+                S.P("first_mm", S.Num("Distance from the view to the first dimension line (default 10).")),
+                S.P("spacing_mm", S.Num("Spacing between dimension lines (default 8).")),
+                S.P("mode", S.Str("rules (default) or solidworks (auto-arrange everything).", "rules", "solidworks"))); }
         }
 
         public override ToolResult Execute(ToolContext ctx, Args a)

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using static SwAssistant.AddIn.Tools.S;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using static SwAssistant.AddIn.Sw;
 
 namespace SwAssistant.AddIn.Tools {
   /// <summary>

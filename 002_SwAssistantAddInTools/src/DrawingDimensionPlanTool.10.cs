@@ -68,7 +68,7 @@ namespace SwAssistant.AddIn.Tools
             public string BaseId;
             public double[] At;
             public double BaseCoord;
-            public List<(string id, double coord)> Targets = new List<(string, double)>();
+            public List<(string Id, double Value)> Targets = new List<(string, double)>();
             public List<string> Names = new List<string>();
             public Dictionary<string, string> Member = new Dictionary<string, string>();
             public string Zero;

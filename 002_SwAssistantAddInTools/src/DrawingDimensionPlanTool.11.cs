@@ -295,7 +295,7 @@ namespace SwAssistant.AddIn.Tools
 
             internal View FindOrCreateTagView()
             {
-                string orient = ViewOrientation(v);
+                string orient = DrawingViewTool.OrientationName(v);
                 if (orient.Length == 0)
                 {
                     return null;
@@ -304,7 +304,7 @@ namespace SwAssistant.AddIn.Tools
                 // v's.
                 View existing = Dwg.Views(drw).FirstOrDefault(x =>
                     x.Type != (int)swDrawingViewTypes_e.swDrawingSheet
-                    && ViewOrientation(x) == orient
+                    && DrawingViewTool.OrientationName(x) == orient
                     && Math.Abs(x.ScaleDecimal - v.ScaleDecimal) < 1e-06);
                 if (existing != null)
                 {

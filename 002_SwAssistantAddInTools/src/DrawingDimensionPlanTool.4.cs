@@ -294,6 +294,12 @@ namespace SwAssistant.AddIn.Tools
                 case "locate":
                     {
                         string origin = item.ReqStr("origin");
+                        var datumFaces = DatumFaceIds(ctx, drw, v);
+                        bool DatumsSpanView(string x) => datumFaces.Contains(x);
+                        // The origin, its second face or a datum face seen edge-on across direction d.
+                        string DatumFromFor(string d) => new[] { origin, item.Str("origin_2") }.Concat(datumFaces).FirstOrDefault(x =>
+                            x != null && Resolve(ctx, v, x) is Face2 f && f.GetSurface() is Surface fs && fs.IsPlane()
+                            && Math.Abs(InView(ctx, v, U.Arr(f.Normal))[d == "horizontal" ? 0 : 1]) > 0.9);
                         // An explicit visible list replaces the item's entities. Either way, only
                         // entities shown in this view count.
                         List<string> forms = (visible ?? item.StrList("entities")).Where(x => EntityVisibleIn(ctx, v, x)).ToList();

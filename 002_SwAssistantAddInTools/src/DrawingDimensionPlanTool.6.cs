@@ -47,6 +47,8 @@ namespace SwAssistant.AddIn.Tools
             var rx = InView(ctx, v, new double[] { 1, 0, 0 });
             var ry = InView(ctx, v, new double[] { 0, 1, 0 });
             var rz = InView(ctx, v, new double[] { 0, 0, 1 });
+            // A model point (mm) in the view's axes.
+            double[] M(double[] p) => new[] { p[0] * rx[0] + p[1] * ry[0] + p[2] * rz[0], p[0] * rx[1] + p[1] * ry[1] + p[2] * rz[1], p[0] * rx[2] + p[1] * ry[2] + p[2] * rz[2] };
             // the model point that will read zero either way is the origin entity
             double? ox = null, oy = null;
             // An explicit model origin sets both coordinates first. Every later source only fills
@@ -56,6 +58,7 @@ namespace SwAssistant.AddIn.Tools
             // a vertex or a hole's circular edge fixes both coordinates at once
             var datumPlanes = DatumPlanes(drw);
             var fromLabels = new List<string>();
+            void MatchDatum(double[] plane) { foreach (var d in datumPlanes) if (SamePlane(d.normalPoint, plane) && !fromLabels.Contains(d.letter)) fromLabels.Add(d.letter); }
             foreach (var oid in new[] { origin, item.Str("origin_2", null) }
                 .Where(x => !string.IsNullOrWhiteSpace(x)))
             {
@@ -238,6 +241,12 @@ namespace SwAssistant.AddIn.Tools
                 cells.Add(new[] { letter + (k + 1), F(rows[k].x), F(rows[k].y), lb });
             }
             // tag the features read from
+            var tt = new TagTable { ctx = ctx, doc = doc, drw = drw, v = v, tools = tools, rows = rows, ids = ids, holes = holes, holeRadii = holeRadii, letter = letter, cells = cells };
+            List<string> TagFeatures(View tv) => tt.PlaceTags(tv);
+            TableAnnotation AddTable(double x, double y) => tt.InsertTable(x, y);
+            bool TableInside(TableAnnotation tb, double x, double y) => tt.MoveTableToFreeSpot(tb, x, y);
+            View AddSheetMetricView() => tt.FindOrCreateTagView();
+            string SongMarker = letter;
             var tagged = TagFeatures(v);
             // Without any tag there is no table.
             if (tagged.Count == 0)
@@ -251,9 +260,7 @@ namespace SwAssistant.AddIn.Tools
             // a hole diameter already called out on the drawing needs no column of its own
             if (holes && holeRadii.Count > 0) try
             {
-                if (Layout.AllSheets(drw).Annotations.Any(x =>
-                    (HoleCircles(x) ?? new List<double>()).Any(r => holeRadii.Any(q =>
-                        Math.Abs(q - r) < 0.5 * U.N(1.0) * 0.001))))
+                if (Layout.AllSheets(drw).Annotations.Any(tt.IsCountedHoleCallout))
                     cols = 3;
             }
             catch { }
@@ -304,22 +311,14 @@ namespace SwAssistant.AddIn.Tools
                     catch { }
                 }
             }
-            try { hasTed = Layout.AllSheets(drw).Annotations.Any(a =>
-                a.Kind == "fcf" && a.Text != null && a.Text.IndexOfAny(new[] { '±', '+', '-' }) >= 0
-                && Layout.BalloonExtent(v, a.X, a.Y) <= 0.025 + U.N(0.0254)
-                && (Combined(a.A) ?? new string[0]).OfType<Note>().Any(n => TolAttrs(n, "tolerance")
-                    .Any(t =>
-                    (normal_of(t) ?? new double[0]).Contains((double)(int)swTolAttrNormal_e.swAlongNormal)
-
-                    && (normal_of(t) ?? new double[0]).Contains((double)(int)swTolAttrNormal_e.swOppositeNormal)
-                    && tabledPlanes.Any(p => !TabledPlane(ctx, n, p)))
-                    && (n.GetAttributes() as string[] ?? new string[0])
-                        .Any(x => x.Contains("feature_of_size_dim_bt_value"))));
+            tt.tabledPlanes = tabledPlanes;
+            try { hasTed = Layout.AllSheets(drw).Annotations.Any(tt.IsTabledTolerance);
             } catch { }
             var o = SheetOf(v);
             try { drw.ActivateSheet(o); } catch { }
             var title = (holes ? "HOLES - LOCATIONS FROM " : "CENTRE POSITIONS FROM ") + dims + (hasTed ? " - THEORETICALLY EXACT (TED)" : "");
             // the table goes right of the view's own outline, level with its top
+            tt.total = total; tt.cols = cols; tt.title = title;
             var table = AddTable(vo[2] + 0.01, vo[3]);
             // A failed insert still reports the tags already placed.
             if (table == null) return new { tags = tagged, table = (string)null,
@@ -344,7 +343,7 @@ namespace SwAssistant.AddIn.Tools
                         Run(tools, ctx, "drawing_view", new Dictionary<string, object> { { "action", "add_sheet" }, { "name", sn } });
                         table_view = AddSheetMetricView();
                         var metric = Dwg.AllViews(drw)
-                            .FirstOrDefault(x => ViewIsometric(x).IndexOf("metric", StringComparison.OrdinalIgnoreCase) >= 0);
+                            .FirstOrDefault(x => DrawingViewTool.OrientationName(x).IndexOf("metric", StringComparison.OrdinalIgnoreCase) >= 0);
                         var reused = table_view != null;
                         // a metric view already on the sheet is pointed at this view's model
                         if (!reused && metric != null)
@@ -414,7 +413,7 @@ namespace SwAssistant.AddIn.Tools
                             var any_song = false;
                             foreach (var a in Layout.Annotations(drw).Where(x
                                 => x.Kind == "note" && x.Text.IndexOf(SongMarker, StringComparison.Ordinal) >= 0
-                                && (x.A.GetLeader() as object[] ?? new object[0]).Length == 0))
+                                && !x.A.GetLeader()))
                             {
                                 // Select3 with true adds to the selection, so all the notes are
                                 // deleted together.

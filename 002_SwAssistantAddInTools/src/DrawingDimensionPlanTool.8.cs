@@ -26,6 +26,10 @@ namespace SwAssistant.AddIn.Tools
             // lengths from the outline's spans.
             if (o == null || v.ReferencedDocument == null) { why = "the view has no outline"; return null; }
             var model = v.ReferencedDocument;
+            var scope = new FeatureScope { v = v, ctx = ctx, model = model, drw = drw, doc = doc, o = o };
+            double[] P(double[] m) => scope.ToSheet(m);
+            Edge RingEdge(Face2 f) => scope.RimEdge(f);
+            string EdgeRef(Edge e) => scope.Register(e);
             // Any failure setting this preference is ignored, and placement goes on without it.
             try { doc.Extension.SetUserPreferenceToggle(259, 0, true); } catch { }
 
@@ -234,6 +238,20 @@ namespace SwAssistant.AddIn.Tools
                 catch { }
             }
             if (feats.Count == 0) { why = "none of its features shows its sides or its circle in " + v.GetName2(); return null; }
+            // One ordinate row over every feature side (or centre) from the base, above or left of the view.
+            object Ordinates(bool horizontal)
+            {
+                string baseId = horizontal ? baseX : baseY;
+                if (baseId == null) return 0;
+                double at0 = horizontal ? atX : atY;
+                var targets = feats.Where(f => f.Item2 != null && f.Item4 != null)
+                    .Select(f => (Id: horizontal ? f.Item2 : f.Item4, Value: Mm(((horizontal ? f.Item3 : f.Item5) - at0) / v.ScaleDecimal)))
+                    .Where(t => Math.Abs(t.Value) > 1e-3).ToList();
+                if (targets.Count == 0) return 0;
+                var row = MakeOrdinateRow(ctx, drw, doc, v, baseId, horizontal, horizontal ? new[] { at0, o[3] + 0.01 } : new[] { o[0] - 0.01, at0 },
+                    targets, 0, out List<Layout.Ann> fresh, out int crowded);
+                return row == null ? 0 : Math.Max(0, fresh.Count - 1);
+            }
             var report = new Dictionary<string, object>();
             report["x_ordinates"] = Ordinates(true);
             report["y_ordinates"] = Ordinates(false);

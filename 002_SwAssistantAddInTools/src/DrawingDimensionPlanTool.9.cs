@@ -191,7 +191,7 @@ namespace SwAssistant.AddIn.Tools
                         if (tableOriginPoint != null) { DropPoint(doc, tableOriginPoint); tableOriginPoint = null; }
                         var byName = ToolCatalog.All().ToDictionary(t => t.Name, t => t);
                         string repairErr;
-                        var tt = PositionsTable(ctx, drw, doc, byName, v, item.Str("origin"), tkids, patch, out repairErr, allowNone: true);
+                        var tt = PositionsTable(ctx, drw, doc, byName, v, item.Str("origin"), tkids, patch, out repairErr, holes: true);
                         if (tt != null) return new { holes, table = "SydaVik hole table (SOLIDWORKS' kept reverting a corrected size)", own = tt };
                         return new { holes, table = (string)null, note = "SOLIDWORKS' hole table misread a hole and could not be replaced: " + repairErr };
                     }

@@ -35,6 +35,8 @@ namespace SwAssistant.AddIn.Tools
         {
             fresh = new List<Layout.Ann>();
             crowded = 0;
+            // Where a value sits along the row.
+            double Along(double[] b) => horizontal ? (b[0] + b[2]) / 2 : (b[1] + b[3]) / 2;
             // The new zero is found as a name that is not in this snapshot, so it must be taken
             // before anything is inserted.
             var before = DimsOnView(drw, v);
@@ -89,7 +91,7 @@ namespace SwAssistant.AddIn.Tools
             {
                 var boxed = fresh.Where(x => x.Box != null).ToList();
                 // Indices from Crowded point into boxed, not fresh, so jogging must use boxed.
-                var jog = DrawingRules.Crowded(boxed.Select(x => x.Box.Width).ToList(), 0.0045);
+                var jog = DrawingRules.Crowded(boxed.Select(x => Along(x.Box)).ToList(), 0.0045);
                 if (jog.Count > 0)
                 {
                     foreach (int i in jog)
@@ -108,7 +110,7 @@ namespace SwAssistant.AddIn.Tools
                     // crowded is what is still too close. It stays 0 when jogging throws.
                     var after = Layout.Annotations(drw, false).Where(x => x.View == v.GetName2() && x.Box != null).ToList();
                     crowded = DrawingRules.Crowded(after
-                                  .Select(x => x.Box.Width).ToList(), 0.0045).Count;
+                                  .Select(x => Along(x.Box)).ToList(), 0.0045).Count;
                 }
             }
             catch { }
@@ -242,6 +244,7 @@ namespace SwAssistant.AddIn.Tools
             foreach (var item in a.Objects("items").OrderBy(x => OrderOf(x.ReqStr("kind"))))
             {
                 string kind = item.ReqStr("kind");
+                bool Shows(string k, ModelDoc2 m, View view) => Fits(ctx, view, item, k);
                 var feature = item.Str("feature", kind);
                 string why = null; bool ok = false;
                 var views = Candidates(drw, item, kind).ToList();
@@ -326,6 +329,17 @@ namespace SwAssistant.AddIn.Tools
         }
 
         /// The sheet a view is ON, as it is named in the document - not the sheet that is currently active.
+        // Names of the annotations already on the sheet, before something is added to the view.
+        static HashSet<string> DimsOnView(DrawingDoc drw, View v)
+        {
+            drw.ActivateView(v.GetName2());
+            return new HashSet<string>(Layout.Annotations(drw, false).Select(x => x.Name));
+        }
+
+        // Datums first (the others refer to them), then sizes and positions, frames and finishes last.
+        static readonly string[] PlaceOrder = { "datum", "overall", "size", "hole", "callout", "locate", "heights", "hole_table", "hatch", "frame", "roughness" };
+        static int OrderOf(string kind) { int i = Array.IndexOf(PlaceOrder, kind); return i < 0 ? PlaceOrder.Length : i; }
+
         internal static string SheetOf(View v)
         {
             try { return v.Sheet.GetName(); }

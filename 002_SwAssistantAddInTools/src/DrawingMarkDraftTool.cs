@@ -56,7 +56,7 @@ namespace SwAssistant.AddIn.Tools
             // An absent or unreadable property gives an empty state. Mark then starts fresh, and
             // release untags and deletes nothing.
             var state = Load(props);
-            var anns = Layout.Annotations(drawing, includeBlocks: false);
+            var anns = Layout.Annotations(drawing, false);
 
             // "RD1@Drawing View1" must match both the name and the view, ignoring case. A bare
             // name takes the first annotation with that name in any view.

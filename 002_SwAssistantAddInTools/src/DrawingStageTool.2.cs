@@ -46,8 +46,9 @@ namespace SwAssistant.AddIn.Tools
 				{
 					try
 					{
-						ToolResult toolResult = tool.Execute(ctx, Args.From(obj));
-						Dictionary<string, object> dictionary = toolResult.Data as Dictionary<string, object>;
+						ToolResult toolResult = tool.Execute(ctx, new Args(obj));
+						object data = DataOf(toolResult);
+						Dictionary<string, object> dictionary = data as Dictionary<string, object>;
 						string requestId = null;
 						if (dictionary != null && dictionary.TryGetValue("request_id", out object value))
 						{
@@ -63,22 +64,22 @@ namespace SwAssistant.AddIn.Tools
 						// Data that is not a string-keyed dictionary is treated as a not-placed
 						// report. The tool and purpose are tagged on when it is an IDictionary;
 						// any other shape is kept untagged.
-						if (dictionary == null && toolResult.Data != null)
+						if (dictionary == null && data != null)
 						{
 							try
 							{
-								((IDictionary)toolResult.Data)["tool"] = name;
-								((IDictionary)toolResult.Data)["for"] = what;
+								((IDictionary)data)["tool"] = name;
+								((IDictionary)data)["for"] = what;
 							}
 							catch
 							{
 							}
-							notPlaced.Add(toolResult.Data);
+							notPlaced.Add(data);
 							return null;
 						}
-						if (toolResult.Status != "ok")
+						if (toolResult.IsError)
 						{
-							problems.Add($"{name} (for {what}): {toolResult.Status} - {toolResult.Reason}");
+							problems.Add($"{name} (for {what}): error - {TextOf(toolResult)}");
 							return null;
 						}
 						placed.Add(new
@@ -86,7 +87,7 @@ namespace SwAssistant.AddIn.Tools
 							step = what,
 							tool = name,
 							on = U.Str(obj, "scheme") ?? U.Str(obj, "sheet") ?? U.Str(obj, "entity") ?? U.Str(obj, "name"),
-							result = toolResult.Data
+							result = data
 						});
 						// Clears whatever the sub-tool left selected, so the next call starts from
 						// an empty selection. Failures here must not turn a placement into a
@@ -127,7 +128,7 @@ namespace SwAssistant.AddIn.Tools
 			{
 			}
 			ModelDoc2 model = Definition.ModelOf(drw);
-			Dictionary<string, object> runCtx = DrawingBuildTool.Pinned(ctx, doc);
+			ToolContext runCtx = DrawingBuildTool.Pinned(ctx, doc);
 			try
 			{
 				List<string> names = ((drw.GetSheetNames() as string[]) ?? new string[0]).ToList();
@@ -245,6 +246,41 @@ namespace SwAssistant.AddIn.Tools
 			bool dimxpert = a.Bool("dimxpert") && model is PartDoc;
 			List<Args> sheetSpecs = spec.Objects("sheets");
 			List<object> emptyCuts = new List<object>();
+			// The stage's shared state and its steps (StageRun), for the calls below.
+			StageRun run = new StageRun { drw = drw, tools = tools, runCtx = runCtx, clock = clock, steps = steps, problems = problems, sheets = sheets, original = original, firstSheet = firstSheet, datumEntity = datumEntity, bEntity = bEntity, items = items, placed = placed, notPlaced = notPlaced, model = model, ctx = ctx, spec = spec, dimxpert = dimxpert, sheetSpecs = sheetSpecs, doc = doc, emptyCuts = emptyCuts, featureKinds = featureKinds, mainSheet = mainSheet, stage = stage, env = a.Obj("extents_mm") ?? new Args(null), fsf = call, failures = new List<object>(), codes = new HashSet<string>(), reported = new HashSet<string>() };
+			void EachSheet(Action<string> act) => run.ForEachSheet(act);
+			void RunCriteria(string[] categories, bool sheetOneOnly) => run.ApplyDimXpert(categories, sheetOneOnly);
+			void PlaceItems(Func<Args, bool> mine, string what) => run.PlaceItems(mine, what);
+			void CheckItems(Func<Args, bool> mine) => run.RecoverUnselected(mine);
+			void FeatureViews() => run.fsx();
+			void SectionCuts() => run.DimensionSectionContents();
+			void SectionDetails() => run.fsx();
+			void Tidy(string why) => run.ApplyOnSheets(why);
+			void Tolerances() { run.AddBasicLocations(); run.FixNominalSizes(); }
+			void CheckPointOn(string why) => run.FinishViews(why);
+			string KindOf(Args i) => ItemKind(i);
+			bool IsFeatureItem(Args i) => run.fta(i);
+			bool IsFeatureCheck(Args i) => run.ftb(i);
+			bool IsSectionItem(Args i) => run.ftd(i);
+			bool IsSectionCheck(Args i) => run.fte(i);
+			bool OverallCandidate(Layout.Ann x) => run.ftr(x);
+			void OverallDimsOn(string s) => run.fsz(s);
+			void HoleViewsOn(string s) => run.ftc(s);
+			void SectionsOn(string s) => run.ftf(s);
+			void HoleTableOn(string s) => run.ftg(s);
+			void ProfileTableTitleOn(string s) => run.fth(s);
+			void LayoutOn(string s) => run.fti(s);
+			void CenterMarksOn(string s) => run.ftj(s);
+			void SurfacesOn(string s) => run.ftk(s);
+			void FramesCheckedOn(string s) => run.ftm(s);
+			void LayoutCheckedOn(string s) => run.ftn(s);
+			void DraftFramesOn(string s) => run.fto(s);
+			void GateOn(string s) => run.ftp(s);
+			void ProposeFrames(string s, bool generalNote, List<string> proposed) => ApplySpecTolerancesOnSheet(drw, spec, dimxpert, sheets.Length, generalNote, steps, problems, proposed, s);
+			void TolerancesAfter(string s, bool general, List<(double plus, double minus)> tols, List<(string mark, double tol)> frames) => ReapplySpecTolerances(drw, spec, general, tols, frames, steps, s);
+			void FitTitleBlock(string s, List<string> fitted) => DrawingStageTool.FitTitleBlock(drw, fitted);
+			void SheetSize(string s, List<(string sheet, string size)> sizes) => AddSheetSize(drw, sizes, s);
+			void BlankTitleFields(string s, List<string> blank) => CollectBlankTitleFields(drw, blank);
 			if (!a.Bool("check_only"))
 			{
 				switch (stage)
@@ -358,7 +394,7 @@ namespace SwAssistant.AddIn.Tools
 						// on one of them and a surface profile frame is drawn.
 						HashSet<string> tabledIds = new HashSet<string>(items.Where((Args i) => KindOf(i) == "locate" && i.StrList("entities").Count >= 6).SelectMany((Args i) => i.StrList("entities")), StringComparer.Ordinal);
 						bool profiled = items.Any((Args i) => KindOf(i) == "frame" && Regex.IsMatch(i.Str("characteristic") ?? "", "profile", RegexOptions.IgnoreCase) && new string[1] { i.Str("entity") }.Concat(i.StrList("entities")).Any((string e) => e != null && tabledIds.Contains(e)));
-						if (profiled && Layout.AllSheets(drw, null, withText: false).Annotations.Any((Layout.Ann x) => x.Kind == "gtol" && !x.Hidden && x.A.GetSpecificAnnotation() is Gtol iso && SpecTolerances.Characteristic(iso) == "surface_profile"))
+						if (profiled && Layout.AllSheets(drw, null, false).Annotations.Any((Layout.Ann x) => x.Kind == "gtol" && !x.Hidden && x.A.GetSpecificAnnotation() is Gtol iso && SpecTolerances.Characteristic(iso) == "surface_profile"))
 						{
 							EachSheet(ProfileTableTitleOn);
 						}
@@ -510,7 +546,7 @@ namespace SwAssistant.AddIn.Tools
 			{
 				try
 				{
-					List<Layout.Ann> annot = Layout.AllSheets(drw, null, withText: false).Annotations;
+					List<Layout.Ann> annot = Layout.AllSheets(drw, null, false).Annotations;
 					// A diameter dimension whose text carries a count such as "4X" already states
 					// the hole size. In a four-column holes table (row 0 title, row 1 header),
 					// column 3 headed SIZE is then removed.
@@ -670,7 +706,9 @@ namespace SwAssistant.AddIn.Tools
 			HashSet<string> codes = new HashSet<string>(gate ?? new string[0]);
 			int annotations = 0;
 			HashSet<string> reported = new HashSet<string>();
+			run.failures = failures; run.codes = codes; run.reported = reported;
 			EachSheet(GateOn);
+			annotations = run.annotations;
 			foreach (object x in notPlaced)
 			{
 				failures.Add(new
@@ -687,7 +725,7 @@ namespace SwAssistant.AddIn.Tools
 					// Scales are keyed by view name; when names repeat, the first view's scale is
 					// used.
 					Dictionary<string, double> scaleOf = Dwg.AllViews(drw).GroupBy((View v) => v.GetName2()).ToDictionary((IGrouping<string, View> g) => g.Key, (IGrouping<string, View> g) => g.First().ScaleDecimal);
-					foreach (Layout.Ann dim in from x in Layout.AllSheets(drw, null, withText: false).Annotations
+					foreach (Layout.Ann dim in from x in Layout.AllSheets(drw, null, false).Annotations
 						where x.Kind == "dimension" && !x.Hidden && x.ValueMm.HasValue && x.DimType != "angular" && x.DimType != "diameter" && x.DimType != "radial" && scaleOf.ContainsKey(x.View)
 						select x)
 					{
@@ -724,7 +762,7 @@ namespace SwAssistant.AddIn.Tools
 					List<IGrouping<string, Args>> plannedFrames = items.Where((Args i) => KindOf(i) == "frame" && i.Str("characteristic") != null)
 						.GroupBy((Args i) => DrawingDimensionPlanTool.Characteristic(i.Str("characteristic")))
 						.ToList();
-					Dictionary<string, int> drawnFrames = Layout.AllSheets(drw, null, withText: false).Annotations
+					Dictionary<string, int> drawnFrames = Layout.AllSheets(drw, null, false).Annotations
 						.Where((Layout.Ann x) => x.Kind == "gtol" && !x.Hidden)
 						.Select(delegate(Layout.Ann x)
 						{
@@ -766,7 +804,7 @@ namespace SwAssistant.AddIn.Tools
 			{
 				try
 				{
-					List<Layout.Ann> annots = Layout.AllSheets(drw, null, withText: false).Annotations;
+					List<Layout.Ann> annots = Layout.AllSheets(drw, null, false).Annotations;
 					List<(string label, double[] plane)> datumPlanes = DrawingDimensionPlanTool.DatumPlanes(drw);
 					foreach (Layout.Ann tab in annots.Where((Layout.Ann x) => x.Kind == "tableannotation" && !x.Hidden))
 					{
@@ -849,7 +887,7 @@ namespace SwAssistant.AddIn.Tools
 					HashSet<string> viewLetters = new HashSet<string>(Dwg.AllViews(drw).Select((View v) => v.GetName2())
 						.Select((string n) => Regex.Match(n, "^(Section|Detail) View ([A-Z]{1,2})\\b").Groups[2].Value)
 						.Where((string l) => l.Length > 0));
-					foreach (Layout.Ann note in Layout.AllSheets(drw, null, withText: false).Annotations.Where((Layout.Ann x) => x.Kind == "note" && !x.Hidden && (x.Text ?? "").Length > 20))
+					foreach (Layout.Ann note in Layout.AllSheets(drw, null, false).Annotations.Where((Layout.Ann x) => x.Kind == "note" && !x.Hidden && (x.Text ?? "").Length > 20))
 					{
 						foreach (Match reference in Regex.Matches(note.Text, "\\b(SECTION|DETAIL)\\s+([A-Z]{1,2})(?:-([A-Z]{1,2}))?\\b"))
 						{
@@ -882,7 +920,7 @@ namespace SwAssistant.AddIn.Tools
 						.Select((Args i) => i.Str("label").Trim().ToUpperInvariant())
 						.Distinct()
 						.ToList();
-					HashSet<string> shown = new HashSet<string>(Layout.AllSheets(drw, null, withText: false).Annotations
+					HashSet<string> shown = new HashSet<string>(Layout.AllSheets(drw, null, false).Annotations
 						.Where((Layout.Ann x) => x.Kind == "datumtag" && !x.Hidden)
 						.Select(LabelOf));
 					foreach (string label in planned.Where((string l) => !shown.Contains(l)))
@@ -893,7 +931,7 @@ namespace SwAssistant.AddIn.Tools
 							what = "Datum " + label + " of the plan is not on the drawing - put its symbol on its feature (a hole's on its size: drawing_add_datum attach_to_dimension)."
 						});
 					}
-					List<string> doubled = Layout.AllSheets(drw, null, withText: false).Annotations
+					List<string> doubled = Layout.AllSheets(drw, null, false).Annotations
 						.Where((Layout.Ann x) => x.Kind == "datumtag" && !x.Hidden)
 						.Select(LabelOf)
 						.Where((string l) => l.Length > 0)
@@ -1028,7 +1066,7 @@ namespace SwAssistant.AddIn.Tools
 			{
 				try
 				{
-					List<Layout.Ann> cfg = (from x in Layout.AllSheets(drw, null, withText: false).Annotations
+					List<Layout.Ann> cfg = (from x in Layout.AllSheets(drw, null, false).Annotations
 						where !x.Hidden
 						select x).ToList();
 					if (cfg.Any((Layout.Ann x) => x.Kind == "datumtag") && !cfg.Any((Layout.Ann x) => x.Kind == "gtol"))
@@ -1071,7 +1109,7 @@ namespace SwAssistant.AddIn.Tools
 				{
 					try
 					{
-						List<double> values = Layout.AllSheets(drw, null, withText: false).Annotations
+						List<double> values = Layout.AllSheets(drw, null, false).Annotations
 							.Where((Layout.Ann x) => x.Kind == "dimension" && !x.Hidden && x.ValueMm.HasValue && x.DimType != "angular")
 							.Select((Layout.Ann x) => x.ValueMm.Value)
 							.ToList();
@@ -1113,7 +1151,7 @@ namespace SwAssistant.AddIn.Tools
 					try
 					{
 						List<double> overall = env.Raw.Keys.Select((string k) => env.Num(k)).Where((double v) => v > 0.0).ToList();
-						foreach (Layout.Ann x in Layout.AllSheets(drw, null, withText: false).Annotations.Where(OverallCandidate))
+						foreach (Layout.Ann x in Layout.AllSheets(drw, null, false).Annotations.Where(OverallCandidate))
 						{
 							if (overall.Any((double s) => Math.Abs(x.ValueMm.Value - s) <= 0.05))
 							{
@@ -1160,7 +1198,7 @@ namespace SwAssistant.AddIn.Tools
 				try
 				{
 					Dictionary<string, Layout.Ann> byGeometry = new Dictionary<string, Layout.Ann>();
-					foreach (Layout.Ann dim in Layout.AllSheets(drw, null, withText: false).Annotations.Where((Layout.Ann x) => x.Kind == "dimension" && !x.Hidden && x.Dim != null && !Layout.Ordinate(x)))
+					foreach (Layout.Ann dim in Layout.AllSheets(drw, null, false).Annotations.Where((Layout.Ann x) => x.Kind == "dimension" && !x.Hidden && x.Dim != null && !Layout.Ordinate(x)))
 					{
 						List<string> keys = ((dim.A.GetAttachedEntities3() as object[]) ?? new object[0]).Select(Key).ToList();
 						if (keys.Count == 0 || keys.Any((string k) => k == null))
@@ -1202,7 +1240,7 @@ namespace SwAssistant.AddIn.Tools
 				{
 					// Frames are grouped by sheet and text, so a free frame whose text also
 					// appears elsewhere on the sheet is reported as a repeat to delete.
-					foreach (IGrouping<string, Layout.Ann> same in Layout.AllSheets(drw, null, withText: false).Annotations
+					foreach (IGrouping<string, Layout.Ann> same in Layout.AllSheets(drw, null, false).Annotations
 						.Where((Layout.Ann x) => x.Kind == "gtol" && !x.Hidden)
 						.GroupBy((Layout.Ann x) => x.Sheet + "|" + (x.Text ?? "").Trim()))
 					{
@@ -1256,7 +1294,7 @@ namespace SwAssistant.AddIn.Tools
 			{
 				try
 				{
-					Layout.SheetSet set = Layout.AllSheets(drw, null, withText: false);
+					Layout.SheetSet set = Layout.AllSheets(drw, null, false);
 					foreach (View view in Dwg.AllViews(drw).Where((View x) => x.Type == (int)swDrawingViewTypes_e.swDrawingSectionView || x.Type == (int)swDrawingViewTypes_e.swDrawingDetailView))
 					{
 						double[] o = Layout.Outline(view);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using SwAssistant.AddIn.Core;
 using SwConst = SolidWorks.Interop.swconst;
 
 namespace SwAssistant.AddIn.Tools
@@ -14,7 +13,7 @@ namespace SwAssistant.AddIn.Tools
     /// </summary>
     internal sealed partial class DrawingStageTool : SwTool
     {
-        private sealed partial class RunScope
+        private sealed partial class StageRun
         {
             /// <summary>
             /// Recovers items whose faces no view could select. First it adds opposite-side model

@@ -11,7 +11,7 @@ namespace SwAssistant.AddIn.Tools
 {
     internal sealed partial class DrawingStageTool : SwTool
     {
-        private sealed partial class abg
+        private sealed partial class StageRun
         {
             /// <summary>
             /// Moves dimensions too small to read into enlarged detail views, one detail per

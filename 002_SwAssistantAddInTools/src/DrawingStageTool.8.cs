@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using SolidWorks.Interop.sldworks;
-using SwAssistant.AddIn.Engine;
 
 namespace SwAssistant.AddIn.Tools
 {

@@ -10,7 +10,7 @@ using SolidWorks.Interop.swconst;
 namespace SwAssistant.AddIn.Tools
 {
     // Shared helpers for the drawing tools.
-    internal static class Dwg
+    internal static partial class Dwg
     {
         // Cached visible-edge keys and drawn-circle keys per view, with the time they were read.
         private static readonly Dictionary<string, (DateTime At, HashSet<string> Edges, HashSet<string> Circles)> visibleEdges =

@@ -117,7 +117,7 @@ namespace SwAssistant.AddIn.Tools
             return Tree.Find(doc, key);
         }
 
-        public static void SelectRef(ToolContext ctx, ModelDoc2 doc, string key, bool append, int mark)
+        public static void SelectRef(ToolContext ctx, ModelDoc2 doc, string key, bool append = false, int mark = 0)
         {
             var thing = Ref(ctx, doc, key);
             var data = ((SelectionMgr)doc.SelectionManager).CreateSelectData();

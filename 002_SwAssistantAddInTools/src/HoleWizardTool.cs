@@ -107,7 +107,7 @@ internal sealed class HoleWizardTool : SwTool
         // Fit is ignored for tapped holes; any value other than "close" or "loose" gives normal.
         if (a.Has("fit") && family != 4)                   // clearance fit: 0 close, 1 normal, 2 loose
             wizard.HoleFit = a.Str("fit") == "close" ? 0 : a.Str("fit") == "loose" ? 2 : 1;
-        wizard.EndCondition = blind ? (int)Sw.swEndConditions_e.swEndCondBlind : (int)Sw.swEndConditions_e.swEndCondThroughAll;
+        wizard.EndCondition = blind ? (int)SolidWorks.Interop.swconst.swEndConditions_e.swEndCondBlind : (int)SolidWorks.Interop.swconst.swEndConditions_e.swEndCondThroughAll;
         if (blind) wizard.Depth = depth;
         if (family == 4)
         {
@@ -175,7 +175,7 @@ internal sealed class HoleWizardTool : SwTool
         var dim = Tree.DisplayDims(f).Select(dd => dd.GetDimension2(0)).FirstOrDefault(x => x != null && string.Equals(x.Name, dimName, StringComparison.OrdinalIgnoreCase))
             ?? throw new ToolException($"Hole feature has no '{dimName}' dimension.");
         // Writes the value only to the active configuration.
-        dim.SetSystemValue3(meters, (int)Sw.swInConfigurationOpts_e.swThisConfiguration, null);
+        dim.SetSystemValue3(meters, (int)SolidWorks.Interop.swconst.swInConfigurationOpts_e.swThisConfiguration, null);
     }
 
     /// <summary>Adds hole positions with a sketch point at each extra center. The

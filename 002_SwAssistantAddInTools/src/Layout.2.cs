@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 namespace SwAssistant.AddIn.Tools;
 
 using static U;
@@ -21,6 +26,9 @@ static partial class Layout
         var views = Dwg.Views(drw).ToList();
         var main = views.FirstOrDefault(v => v.ReferencedDocument != null)
             ?? throw new ToolException("The drawing has no model views.");
+        // Detail and standard (isometric) views go in the notes column; the other views around the main one.
+        bool Annotatable(SolidWorks.Interop.sldworks.View sv) => sv != main && (sv.Type == (int)swDrawingViewTypes_e.swDrawingDetailView || sv.Type == (int)swDrawingViewTypes_e.swDrawingStandardView);
+        bool Arrangeable(SolidWorks.Interop.sldworks.View sv) => sv != main && !Annotatable(sv);
         static double[]? Union(IEnumerable<SolidWorks.Interop.sldworks.View> vs) =>
             vs.Select(Outline).Where(o => o != null).ToList() is { Count: > 0 } all
                 ? new[]{all.Min(o => o![0]),all.Min(o => o![1]),all.Max(o => o![2]),all.Max(o => o![3])}

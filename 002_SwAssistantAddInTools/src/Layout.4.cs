@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using SwAssistant.AddIn.Ipc;
 
 namespace SwAssistant.AddIn.Tools
 {
@@ -21,7 +20,7 @@ namespace SwAssistant.AddIn.Tools
             // handled.
             var views = Dwg.Views(drw).ToDictionary(x => x.GetName2(), x => x);
             // Only datum tags that carry at least one flag are moved.
-            foreach (var dt in anns.Where(x => x.A.GetSpecificAnnotation() is DatumTag && flags.TryGetValue(x.Name, out var fl) && fl.Count > 0))
+            foreach (var dt in anns.Where(x => x.A.GetSpecificAnnotation() is DatumTag && flags.TryGetValue(x, out var fl) && fl.Count > 0))
             {
                 try
                 {
@@ -194,7 +193,7 @@ namespace SwAssistant.AddIn.Tools
                     if (s == null || !s.IsCylinder()) continue;
                     var cp = U.Arr(s.CylinderParams);
                     if (cp == null || cp.Length < 7 || cp[6] < 3e-4) continue;  // ≥ 0.3 mm radius
-                    var line = CylinderLine(cp, out var p0, out var axis);
+                    var line = AxisKey(cp, out var p0, out var axis);
                     if (Math.Abs(Along(axis)) > 0.05) continue;                 // axis roughly in the sheet plane
                     var box = U.Arr(f.GetBox());                                 // axial extent from the box corners
                     double lo = double.MaxValue, hi = double.MinValue;
@@ -231,7 +230,7 @@ namespace SwAssistant.AddIn.Tools
                 try {
                     var s = f.GetSurface() as Surface; if (s == null || !s.IsCylinder()) continue;
                     var cp = U.Arr(s.CylinderParams); if (cp == null || cp.Length < 7) continue;
-                    vis.Add((f, CylinderLine(cp, out _, out _)));
+                    vis.Add((f, AxisKey(cp, out _, out _)));
                 } catch { }
             } catch { }
             // centre-lines already in the view (their sheet boxes)

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using U=SwAssistant.AddIn.Util;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 namespace SwAssistant.AddIn.Tools {
 static partial class Layout {
     static readonly Dictionary<string, List<double>> NominalCache = new Dictionary<string, List<double>>();
@@ -15,7 +16,7 @@ static partial class Layout {
     public sealed class Ann {
         public SolidWorks.Interop.sldworks.Annotation A;
         public string Name, Kind, View;
-        public string Text;
+        public string Text, Source, Stated;
         public double[] Box;                           // sheet-relative
         public SolidWorks.Interop.sldworks.Dimension Dim; public string DimType; public double? ValueMm;
         public bool Reference, Hidden, Dangling, Tag, Riding; public string Sheet;
@@ -182,7 +183,7 @@ static partial class Layout {
                 var sb = saddles.FirstOrDefault(s => Inside(s, SheetSize(drw), 0.0)
                     && !outlines.Any(x => x.W != v.GetName2() && s[0] < x.O[2] && s[2] > x.O[0] && s[1] < x.O[3] && s[3] > x.O[1]));
                 if (sb == null) continue;
-                var cp = Util.Arr(label.A.GetPosition());
+                var cp = U.Arr(label.A.GetPosition());
                 if (cp == null) continue;
                 // The anchor is shifted by the box's offset rather than set to the box corner,
                 // because the anchor need not sit at that corner.
@@ -195,7 +196,7 @@ static partial class Layout {
 
     // ---------- dimension placement ----------
     public static double[] ModelToSheetM(SolidWorks.Interop.sldworks.View v, double[] m) {
-        var t = Util.Arr(v.ModelToViewTransform.ArrayData);
+        var t = U.Arr(v.ModelToViewTransform.ArrayData);
         // ArrayData holds nine rotation terms, then translation at 9–11 and scale at 12. Scale is
         // applied before translation, and z is dropped.
         return new[] { (m[0] * t[0] + m[1] * t[3] + m[2] * t[6]) * t[12] + t[9],
@@ -205,7 +206,7 @@ static partial class Layout {
         var um = (SolidWorks.Interop.sldworks.MathUtility)ctx.App.GetMathUtility();
         var p = (SolidWorks.Interop.sldworks.MathPoint)um.CreatePoint(new[] { U.M(mm[0]), U.M(mm[1]), U.M(mm.Length > 2 ? mm[2] : 0) });
         p = (SolidWorks.Interop.sldworks.MathPoint)p.MultiplyTransform(v.ModelToViewTransform);
-        var a = Util.Arr(p.ArrayData);
+        var a = U.Arr(p.ArrayData);
         return new[] { a[0], a[1] };
     }
 }

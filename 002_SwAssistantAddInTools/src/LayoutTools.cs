@@ -18,6 +18,7 @@ namespace SwAssistant.AddIn.Tools
             var sheet = SheetSize(drw);
             double[] frame = Border(sheet);
             double[] title = new[] { sheet[0] - 0.19, 0.0, sheet[0], 0.07 };
+            spacing = drw; spaceFrame = frame; spaceTitle = title;
             var moved = new List<string>();
             // This is a shared field, so it is reset on every call.
             overlaps = new List<string>();
@@ -269,6 +270,7 @@ namespace SwAssistant.AddIn.Tools
                     var centre = ModelToSheetM(view, new[] { p[0], p[1], p[2] });
                     // The radius is scaled from model size to sheet size.
                     double radius = p[6] * view.ScaleDecimal;
+                    double ArcDistance(double[] at) => at == null ? double.MaxValue : Math.Sqrt((at[0] - centre[0]) * (at[0] - centre[0]) + (at[1] - centre[1]) * (at[1] - centre[1]));
                     var b = boxOf[a]; double ax = (b[0] + b[2]) / 2, ay = (b[1] + b[3]) / 2;
                     double ex = ax - centre[0], ey = ay - centre[1], far = Math.Sqrt(ex * ex + ey * ey);
                     // Balloons within 30 mm of the arc are skipped. A zero centre distance would

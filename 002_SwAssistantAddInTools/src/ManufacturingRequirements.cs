@@ -4,9 +4,6 @@ using System.Globalization;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using Layout = SwAssistant.AddIn.Live.Drawing.Layout;
-using ModelContextTool = SwAssistant.AddIn.Live.Tools.ModelContext;
-using Tree = SwAssistant.AddIn.Live.Tools.FeatureTree;
 
 namespace SwAssistant.AddIn.Tools
 {

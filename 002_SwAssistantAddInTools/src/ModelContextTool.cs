@@ -39,7 +39,7 @@ namespace SwAssistant.AddIn.Tools{
    // A cheap peek: the part's DimXpert annotation count goes into the cache key, so tolerance
    // edits regenerate the context.
    int? dimxpertCount=null;
-   if(target is PartDoc){try{var d=DimXpertTools.Get(target);dimxpertCount=d==null?(int?)null:d.GetAnnotationCount();}catch{}}
+   if(target is PartDoc){try{var d=DimXpertTools.Get(target, false);dimxpertCount=d==null?(int?)null:d.GetAnnotationCount();}catch{}}
    // The generation hashes every open document's stamp, sorted so the order of GetDocuments does
    // not change the key, then the target's stamp and DimXpert count.
    string generation=Hash(string.Join("\n",docs.Select(Stamp).OrderBy(x=>x))+"|"+Stamp(target)+"|dimxpert:"+dimxpertCount);

@@ -944,7 +944,7 @@ namespace SwAssistant.AddIn.Tools
             var s = P("GetSurface", () => (Surface)face.GetSurface());
             int k = P("Identity", () => s.Identity());
             var f = new F { Face = face, Area = P("GetArea", () => face.GetArea()), Box = P("GetBox", () => U.Arr(face.GetBox())), Colour = P("Colour", () => Colour(face)) };
-            if (k == (int)swSurfaceTypes_e.swSurfaceTypePlane)
+            if (k == (int)swSurfaceTypes_e.PLANE_TYPE)
             {
                 f.Kind = "plane"; f.N = P("Normal", () => U.Arr(face.Normal));
                 var p = P("PlaneParams", () => U.Arr(s.PlaneParams));
@@ -952,9 +952,9 @@ namespace SwAssistant.AddIn.Tools
                 // offset from the origin.
                 f.D = Dot(new[] { p[3], p[4], p[5] }, f.N);
             }
-            else if (k == (int)swSurfaceTypes_e.swSurfaceTypeCylinder || k == (int)swSurfaceTypes_e.swSurfaceTypeCone)
+            else if (k == (int)swSurfaceTypes_e.CYLINDER_TYPE || k == (int)swSurfaceTypes_e.CONE_TYPE)
             {
-                bool cyl = k == (int)swSurfaceTypes_e.swSurfaceTypeCylinder;
+                bool cyl = k == (int)swSurfaceTypes_e.CYLINDER_TYPE;
                 f.Kind = cyl ? "cylinder" : "cone";
                 var p = P("AxisParams", () => U.Arr(cyl ? s.CylinderParams : s.ConeParams));
                 f.O = new[] { p[0], p[1], p[2] }; f.A = Norm(new[] { p[3], p[4], p[5] }); f.R = p[6];
@@ -963,14 +963,14 @@ namespace SwAssistant.AddIn.Tools
                 f.Concave = P("Concave", () => Concave(face, s, f, tess));
                 f.Angles = AnglesRound(f, tess);
             }
-            else if (k == (int)swSurfaceTypes_e.swSurfaceTypeTorus)
+            else if (k == (int)swSurfaceTypes_e.TORUS_TYPE)
             {
                 f.Kind = "torus"; var p = P("TorusParams", () => U.Arr(s.TorusParams));
                 // R takes p[7], the value the fillet list groups by; the torus centre and axis go
                 // to TO and TA.
                 f.R = p[7]; f.TO = new[] { p[0], p[1], p[2] }; f.TA = Norm(new[] { p[3], p[4], p[5] });
             }
-            else f.Kind = k == (int)swSurfaceTypes_e.swSurfaceTypeSphere ? "sphere" : "freeform";
+            else f.Kind = k == (int)swSurfaceTypes_e.SPHERE_TYPE ? "sphere" : "freeform";
             return f;
         }
 

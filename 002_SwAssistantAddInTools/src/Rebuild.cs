@@ -17,6 +17,7 @@ namespace SwAssistant.AddIn.Tools
 
         public static System.Collections.Generic.List<object> Errors(ModelDoc2 doc)
         {
+            try { if (doc.Extension.GetWhatsWrongCount() == 0) return new System.Collections.Generic.List<object>(); } catch { }
             var errors = new System.Collections.Generic.List<object>();
             foreach (Feature f in Tree.All(doc))
             {

@@ -110,7 +110,7 @@ namespace SwAssistant.AddIn.Tools
         /// Solid bodies of a part to work on. An empty name list takes every body; naming
         /// bodies takes those alone, in the order named.
         /// </summary>
-        public static List<Body2> Solids(ModelDoc2 doc, List<string> names)
+        public static List<Body2> Solids(ModelDoc2 doc, List<string> names = null)
         {
             List<Body2> all = (((PartDoc)doc).GetBodies2(
                     (int)swBodyType_e.swSolidBody, false) as object[] ?? new object[0]).OfType<Body2>().ToList();

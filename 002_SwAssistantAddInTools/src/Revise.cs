@@ -22,9 +22,9 @@ namespace SwAssistant.AddIn.Tools
         }
 
         // (config, name, resolved value, linked = fed by $PRP or an @ reference)
-        public static List<(string, string, string, bool)> Properties(ModelDoc2 doc)
+        public static List<(string Config, string Name, string Value, bool Linked)> Properties(ModelDoc2 doc)
         {
-            var list = new List<(string, string, string, bool)>();
+            var list = new List<(string Config, string Name, string Value, bool Linked)>();
             // The empty name is the document-level property set; drawings have no configurations,
             // so only it is read there.
             var configs = new List<string> { "" };

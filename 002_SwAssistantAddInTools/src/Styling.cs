@@ -528,7 +528,7 @@ namespace SwAssistant.AddIn.Tools
                 if (pick != null)
                 {
                     // When the selector matches several faces, the largest is selected.
-                    Face chosen = Feat.LargestFace(doc, pick);
+                    Face2 chosen = Feat.LargestFace(doc, pick);
                     if (!((Entity)chosen).Select4(false, null)) throw new ToolException("Could not select the face the 'face' selector matched.");
                     return;
                 }

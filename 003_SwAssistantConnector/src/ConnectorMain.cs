@@ -183,6 +183,7 @@ internal sealed partial class ConnectorForm : Form
         // waiting state, not an error.
         try { sw = (ISldWorks)Marshal.GetActiveObject("SldWorks.Application"); }
         catch (COMException) { /* none running */ }
+        catch (NotImplementedException) { /* no COM under Mono: the same waiting state */ }
         if (sw == null) { OnWindow(() => SetStatus("Waiting for SOLIDWORKS…", false)); return; }
 
         try

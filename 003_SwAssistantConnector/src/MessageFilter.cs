@@ -28,8 +28,9 @@ internal sealed class MessageFilter : IOleMessageFilter
     [DllImport("Ole32.dll")]
     private static extern int CoRegisterMessageFilter(IOleMessageFilter newFilter, out IOleMessageFilter oldFilter);
 
-    public static void Register() => CoRegisterMessageFilter(new MessageFilter(), out _);
-    public static void Revoke() => CoRegisterMessageFilter(null, out _);
+    // Without OLE (Mono) there is no COM to retry, so there is nothing to register.
+    public static void Register() { try { CoRegisterMessageFilter(new MessageFilter(), out _); } catch (DllNotFoundException) { } }
+    public static void Revoke() { try { CoRegisterMessageFilter(null, out _); } catch (DllNotFoundException) { } }
 
     /// <summary>
     /// Incoming calls are always accepted.

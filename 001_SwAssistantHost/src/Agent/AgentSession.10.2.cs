@@ -1,9 +1,5 @@
 using System.Text.Json;
 using Anthropic.Models.Messages;
-using SwAssistant.Host.Chat;
-using SwAssistant.Host.Knowledge;
-using SwAssistant.Host.Providers.Anthropic;
-using SwAssistant.Host.SolidWorks;
 
 namespace SwAssistant.Host.Agent;
 
@@ -13,10 +9,11 @@ public sealed partial class AgentSession
 	/// Walks the role's model chain and stops at the first model that passes its
 	/// health check. The user is told about every model passed over.
 	/// </summary>
-	async Task AnnounceUnavailableModelsAsync(AppSettings settings, Func<string, bool> usable, ProviderClient client, IAgentUi ui, string role, CancellationToken ct)
+	async Task EnsureHealthyAsync(ProviderClient client, IAgentUi ui, CancellationToken ct, params string[] roles)
 	{
 		// Models the usable filter rejects are skipped without any message.
-		foreach (string id in settings.TaskChain(role).Where(usable))
+		foreach (var role in roles)
+		foreach (string id in TaskChain(role).Where(id => Usable(Models.ProviderOf(id))))
 		{
 			// A healthy model ends the walk, so models after it are never checked or announced.
 			if (await ModelHealth.CheckAsync(client, id, ct))

@@ -4,11 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using SwAssistant.Host.Config;
-using SwAssistant.Host.Diagnostics;
 using SwAssistant.Host.Engineering;
-using SwAssistant.Host.Streaming;
-using SwAssistant.Host.Teaching;
 
 namespace SwAssistant.Host.Agent;
 
@@ -271,7 +267,7 @@ public sealed partial class AgentSession
     }
 
     /// <summary>The plan's drawing_copies: a reference drawing and the distinct models to copy it for.</summary>
-    internal static (string, List<string>)? DrawingCopies(JsonElement? plan)
+    internal static (string source, List<string> targets)? DrawingCopies(JsonElement? plan)
     {
         if (plan is not { ValueKind: JsonValueKind.Object } p
             || !p.TryGetProperty("drawing_copies", out var copies) || copies.ValueKind != JsonValueKind.Object)
@@ -362,7 +358,7 @@ public sealed partial class AgentSession
     }
 
     /// <summary>One app-run tool call, shown in the same progress surface a model's own call uses.</summary>
-    async Task<(bool, string)> AppToolAsync(string name, object? input, string mode, IAgentUi ui, CancellationToken ct)
+    async Task<(bool failed, string text)> AppToolAsync(string name, object? input, string mode, IAgentUi ui, CancellationToken ct)
     {
         // The random suffix pairs this tool_call with its tool_result in the progress surface.
         var id = name + "_" + Guid.NewGuid().ToString("N")[..8];

@@ -22,17 +22,10 @@ public sealed partial class AgentSession
     private async Task BuildAutoAsync(ProviderClient client, AppSettings s,UsageMeter meter, IAgentUi ui,
         string request, List<UserImage> images, JsonElement? plan, string? approvalNotes, CancellationToken ct)
     {
-        // This is set before the routing branch so both paths see the same document target.
         _docTarget = DocumentTarget.Of(plan);
 
         // Changes are expected only for full-mode work on a plan that is not a look-up.
         _expectChanges = plan is not null && Str(plan, "task_kind") != "lookup" && ((Str(plan, "mode") ?? "full") == "full");
-
-        if (_routing is not null)
-        {
-            await BuildAutoAsync(client, s, meter, ui, request, images, plan, approvalNotes, ct);
-            return;
-        }
 
         var executor = Models.Get(s.ExecutorModel);          // builds the model, runs checks
         // An empty or blank ReviewerModel falls back to the lead model.
@@ -70,7 +63,7 @@ public sealed partial class AgentSession
         // runs. Its closing note goes into the shared prompt so the executor knows what already
         // exists.
         var built = await BuildDrawingFromSpecAsync(plan, drawingRelease, ui, ct);   // spec → code, no separate phase
-        if (built is not null) baseText.Append(built.Value.closing);
+        if (built is not null) baseText.Append(built.Value.prompt);
 
         // The one shared prompt is appended to the session history, so the executor fix rounds
         // below continue the same conversation.
@@ -80,14 +73,14 @@ public sealed partial class AgentSession
         // ---- 1) carry it out --------------------------------------------------------------------
         // If the auto build above already produced and checked the drawing, there is nothing to ask
         // the model to do and no executor tokens are spent.
-        LoopResult r = built is { ok: true }
+        LoopResult r = built is { clean: true }
             ? new LoopResult("Built from the plan's drawing spec; the automatic check is clean.", new(), null, false, false, false, false)
             : await RunLoopAsync(client, "executor", executor, s.ExecutorEffort, _execSystem, ExecTools,
                 history, ui, meter, submitTool: null, maxTurns: 60, ct);
         // The log is copied so that later additions, such as the spec-build render inserted at
         // index 0, do not change the LoopResult's own list.
         var toolLog = new List<string>(r.ToolLog);
-        if (built is { } b0) toolLog.Insert(0, b0.render);
+        if (built is { } b0) toolLog.Insert(0, b0.log);
 
         // If the executor made no progress, hand the work over to the lead model.
         if (r.NoProgress)
@@ -169,7 +162,7 @@ public sealed partial class AgentSession
             ui.Emit(new{type="phase",phase="reviewing", model=reviewer.Label});
             // force: false lets the snapshot be reused if it is still current, rather than re-read
             // every round.
-            var snapshot = await SnapshotAsync(ui, ct, force: false);
+            var snapshot = await SnapshotAsync(ui, ct, digests: false);
             var msgs = new List<MessageParam>{ new MessageParam { Role = Role.User, Content = WithDigests(
                 Attach(images, $"""
                 USER REQUEST:

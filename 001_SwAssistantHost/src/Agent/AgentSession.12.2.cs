@@ -5,7 +5,6 @@ using Anthropic.Core;
 using Anthropic.Models.Messages;
 using SwAssistant.Host.Bridge;
 using SwAssistant.Host.Engineering;
-using SwAssistant.Host.Journal;
 
 namespace SwAssistant.Host.Agent;
 

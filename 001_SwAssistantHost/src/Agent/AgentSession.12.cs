@@ -8,7 +8,6 @@ using Anthropic;
 using Anthropic.Models.Messages;
 using SwAssistant.Host.Bridge;
 using SwAssistant.Host.Engineering;
-using SwAssistant.Host.Server;
 
 namespace SwAssistant.Host.Agent;
 
@@ -201,7 +200,7 @@ public sealed partial class AgentSession
 		+ listJson
 		+ "\nAnswer with ONLY this JSON: {\"placements\": [{\"n\": 1, \"x_mm\": 123.4, \"y_mm\": 210.0}, ...]} - one entry per number.";
 
-	public static Dictionary<int, (double, double)> ParsePlacements(string text)
+	public static Dictionary<int, (double x, double y)> ParsePlacements(string text)
 	{
 		var placements = new Dictionary<int, (double, double)>();
 		var start = text.IndexOf('{');

@@ -10,100 +10,17 @@ namespace SwAssistant.Host.Agent;
 public sealed partial class AgentSession
 {
     /// <summary>
-    /// Measure the active document and compare it with the baseline taken before the build.
-    /// Under-defined sketches the assistant did not draw are left out of the findings and only counted.
-    /// </summary>
-    public async Task<Measured> MeasureChecksAsync(IAgentUi ui, CancellationToken ct)
-    {
-        if (!SolidWorksToolsAvailable)
-        {
-            // Returns with no findings and not measured, so callers can tell an unavailable check
-            // from a clean one.
-            return new Measured(false, new List<string>(), "Measured checks unavailable (SOLIDWORKS not connected).", false);
-        }
-
-        var callId = "measured_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        ui.Emit(new { type = "tool_call", id = callId, name = "measured_checks", input = new { }, agent = "app" });
-
-        var read = await ReadChecksAsync(ct, false)
-                   ?? new CheckReading(null, "the active document", new List<(string, string)>(), new List<string>(), new List<string>(), 0, false);
-
-        // Findings for sketches not drawn here are dropped from the reading but counted, so the
-        // user still learns they exist.
-        var undrawn = read.Findings.Count(f => NotDrawnHere(read, f));
-        var reading = undrawn != 0
-            ? read with { Findings = read.Findings.Where(f => !NotDrawnHere(read, f)).ToList() }
-            : read;
-
-        CheckReading? baseline;
-        // Baselines, own files and the build log are shared with other tasks, so each is copied
-        // out under its lock before use.
-        lock (_baselines)
-        {
-            _baselines.TryGetValue(reading.Title, out baseline);
-        }
-
-        bool madeFiles;
-        lock (_ownFiles)
-        {
-            madeFiles = _ownFiles.Count > 0;
-        }
-
-        // An assembly with no baseline gets one built from foreign parts when it was not created
-        // here or when files were made, so parts the assistant did not build do not show up as new
-        // defects.
-        if (baseline == null && reading.Type == "assembly" && (!_ownAssembly || madeFiles))
-        {
-            baseline = ForeignBaseline(reading);
-        }
-
-        var (found, ok) = NewFindings(reading, baseline);
-
-        if (undrawn > 0)
-        {
-            ok.Add($"{undrawn} under-defined sketch(es) that MightyCad did not draw are not counted");
-        }
-
-        // Without a sketch list in the reading, build log entries are the only source for
-        // under-defined sketches.
-        if (!reading.SketchesListed)
-        {
-            List<string> log;
-            lock (_buildLog)
-            {
-                log = _buildLog.ToList();
-            }
-
-            foreach (var line in log.Where(l => l.StartsWith("- create_sketch", StringComparison.Ordinal)
-                                                && l.Contains("UnderConstrained", StringComparison.OrdinalIgnoreCase)))
-            {
-                found.Add("a sketch is under-defined (the standard: fully defined from the origin): " + Cut(line, 220));
-            }
-        }
-
-        var message = (found.Count > 0 ? "FOUND:\n" + string.Join("\n", found.Select(f => "- " + f)) + "\n" : "")
-                      + (ok.Count > 0 ? "OK: " + string.Join("; ", ok) + "." : "");
-
-        // The result is flagged as an error whenever anything was found; an empty message is shown
-        // as "Nothing to measure.".
-        ui.Emit(new { type = "tool_result", id = callId, isError = found.Count > 0, content = message.Length > 0 ? message : "Nothing to measure.", images = Array.Empty<string>() });
-        RunTrace.Append(ConversationId, "app", "measured", 0, "measured_checks", found.Count > 0, 0L, Cut(message, 400));
-
-        return new Measured(true, found, message, reading.Type == "assembly");
-    }
-
-    /// <summary>
     /// Ask the lead model for the whole build in one streamed answer and run each operation as
     /// soon as it arrives. Returns false when nothing was built and the request should be planned
     /// first; otherwise hands what ran to the regular build.
     /// </summary>
-    private async Task<bool> TryQuickBuildAsync(ProviderClient client, AppSettings s, UsageMeter meter, IAgentUi ui, ModelInfo model, string request, string snapshot, List<UserImage> images, string effort, CancellationToken ct)
+    private async Task<bool> QuickStreamAsync(ProviderClient client, AppSettings s, ModelInfo model, string effort, string request, List<UserImage> images, string snapshot, IAgentUi ui, UsageMeter meter, CancellationToken ct, bool simple)
     {
         _clock.Mark("writing and building");
         ui.Emit(new { type = "phase", phase = "executing", model = model.Label });
         ui.Emit(new { type = "activity", text = "Waiting for " + model.Label + "'s first build step" });
 
-        var briefing = QuickSystem + _builderCatalog + DesignDefaults.Context();
+        var briefing = QuickSystem + _builderCatalog + DesignDefaults.Context() + (simple ? SimpleNote : "");
         var user = $"CONVERSATION SO FAR (digest):\n{Digest()}\n\nREQUEST:\n{request}\n{snapshot}{KnowledgeStore.Current().Context(request)}";
 
         var messages = new List<MessageParam>
@@ -139,19 +56,20 @@ public sealed partial class AgentSession
         // the reading does not list them.
         _buildLog = new List<string>();
 
-        var run = new QuickRun(this, ui, model, ct)
+        var run = new QuickBuildRun
         {
-            Parser = new QuickBuildParser(),
-            Queue = Channel.CreateUnbounded<JsonElement>(),
-            SolidWorks = new Stopwatch(),
-            First = Stopwatch.StartNew(),
-            FirstStep = -1d,
-            Done = 0,
-            Failure = "",
-            Declined = false,
+            session = this, ui = ui, model = model, ct = ct,
+            parser = new QuickBuildParser(),
+            queue = Channel.CreateUnbounded<JsonElement>(),
+            solidworks = new Stopwatch(),
+            first = Stopwatch.StartNew(),
+            firstStep = -1d,
+            done = 0,
+            failure = "",
+            declined = false,
         };
 
-        var worker = Task.Run(() => run.ConsumeAsync(), ct);
+        var worker = Task.Run(() => run.RunAsync(), ct);
         var clock = Stopwatch.StartNew();
         Message? response = null;
         Exception? error = null;
@@ -160,15 +78,16 @@ public sealed partial class AgentSession
         {
             try
             {
-                var echo = new StreamEcho(run)
+                var echo = new QuickBuildStream
                 {
-                    Shown = 0,
-                    Said = Stopwatch.StartNew(),
-                    Sent = Stopwatch.StartNew(),
-                    ThinkId = "think_" + Guid.NewGuid().ToString("N").Substring(0, 8),
-                    Thought = new StringBuilder(),
-                    Unsent = new StringBuilder(),
-                    NoteShown = false,
+                    run = run,
+                    shown = 0,
+                    said = Stopwatch.StartNew(),
+                    sent = Stopwatch.StartNew(),
+                    thinkId = "think_" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                    thought = new StringBuilder(),
+                    unsent = new StringBuilder(),
+                    noteShown = false,
                 };
 
                 try
@@ -180,26 +99,27 @@ public sealed partial class AgentSession
                     // Thinking is flushed even when the stream throws, so partial reasoning still
                     // reaches the UI.
                     echo.FlushThinking();
-                    if (echo.Thought.Length > 0)
+                    if (echo.thought.Length > 0)
                     {
-                        ui.Emit(new { type = "thinking", agent = "lead", text = echo.Thought.ToString(), id = echo.ThinkId });
+                        ui.Emit(new { type = "thinking", agent = "lead", text = echo.thought.ToString(), id = echo.thinkId });
                     }
                 }
 
                 // Operations still buffered in the parser when the stream ends are only released
                 // by Flush, so this must follow the stream and precede completing the queue.
-                foreach (var op in run.Parser.Flush())
+                foreach (var op in run.parser.Flush())
                 {
-                    run.Accept(op);
+                    run.Enqueue(op);
                 }
 
-                echo.FlushText();
+                echo.EmitNote();
+                echo.EmitCalculations();
             }
             catch (OperationCanceledException)
             {
                 // Completing the queue lets the worker drain and stop before cancellation
                 // propagates; the outer finally completes it again, which TryComplete tolerates.
-                run.Queue.Writer.TryComplete();
+                run.queue.Writer.TryComplete();
                 throw;
             }
             catch (Exception e) when (e is not CreditExhaustedException && e is not RaveBusyException)
@@ -211,7 +131,7 @@ public sealed partial class AgentSession
         {
             // The worker only ends once the writer is completed, so this must happen on every path
             // before the await below, or it would wait forever.
-            run.Queue.Writer.TryComplete();
+            run.queue.Writer.TryComplete();
         }
 
         await worker;
@@ -237,11 +157,11 @@ public sealed partial class AgentSession
             }
         }
 
-        var operations = run.Parser.Operations;
+        var operations = run.parser.Operations;
 
         // A refusal counts only when nothing was parsed or run, no error was caught and the parser
         // did not ask for a plan, so a partly written build is never retried as declined.
-        _quickDeclined = run.Done == 0 && operations.Count == 0 && error == null && run.Parser.NeedsPlan == null
+        _quickDeclined = run.done == 0 && operations.Count == 0 && error == null && run.parser.NeedsPlan == null
                          && (response?.StopReason?.ToString().Contains("refusal", StringComparison.OrdinalIgnoreCase) ?? false);
 
         if (_quickDeclined)
@@ -254,9 +174,9 @@ public sealed partial class AgentSession
 
         // Planning is chosen only when no operation has run yet; once anything ran in the
         // document, what remains goes to the regular build instead of starting over.
-        if (run.Done == 0 && (operations.Count == 0 || run.Parser.NeedsPlan != null || error != null))
+        if (run.done == 0 && (operations.Count == 0 || run.parser.NeedsPlan != null || error != null))
         {
-            var why = run.Parser.NeedsPlan ?? (error != null ? Cut(error.Message, 160) : "no build steps came back");
+            var why = run.parser.NeedsPlan ?? (error != null ? Cut(error.Message, 160) : "no build steps came back");
             ui.Emit(new { type = "activity", text = "Not built in one go (" + why + ") - planning it first" });
             RunTrace.Append(ConversationId, "app", "-", 0, "(quick build -> plan)", false, 0L, why);
             _buildLog = new List<string>();
@@ -265,27 +185,27 @@ public sealed partial class AgentSession
 
         // Failure reasons are filled in order, so the first one found wins: the worker's own
         // failure, then an unreadable operation, then a caught error, then truncation.
-        if (run.Failure.Length == 0 && run.Parser.Bad.Count > 0)
+        if (run.failure.Length == 0 && run.parser.Bad.Count > 0)
         {
             // Done + 1 names the first operation that did not run, counting from one.
-            run.Failure = $"operation {run.Done + 1} could not be read: {Cut(run.Parser.Bad[0], 300)}";
+            run.failure = $"operation {run.done + 1} could not be read: {Cut(run.parser.Bad[0], 300)}";
         }
 
-        if (run.Failure.Length == 0 && error != null)
+        if (run.failure.Length == 0 && error != null)
         {
-            run.Failure = "the model's answer stopped early (" + Cut(error.Message, 160) + ")";
+            run.failure = "the model's answer stopped early (" + Cut(error.Message, 160) + ")";
         }
 
         // Truncation counts only when the parser never received its closing done text.
-        if (run.Failure.Length == 0
+        if (run.failure.Length == 0
             && (response?.StopReason?.ToString().Contains("max_tokens", StringComparison.OrdinalIgnoreCase) ?? false)
-            && run.Parser.Done.Length == 0)
+            && run.parser.Done.Length == 0)
         {
-            run.Failure = "the model's answer was cut off at the length limit before the build was complete";
+            run.failure = "the model's answer was cut off at the length limit before the build was complete";
         }
 
         // Complete means no failure, no decline and every parsed operation ran.
-        var complete = run.Failure.Length == 0 && !run.Declined && run.Done == operations.Count;
+        var complete = run.failure.Length == 0 && !run.declined && run.done == operations.Count;
 
         var preplan = JsonSerializer.SerializeToElement(new
         {
@@ -293,11 +213,11 @@ public sealed partial class AgentSession
             depth = "full",
             rigor = "standard",
             plan = string.Join("\n", operations.Select((o, i) => $"{i + 1}. {o.GetProperty("tool").GetString()} {Cut(o.GetProperty("arguments").GetRawText(), 160)}")),
-            note = run.Parser.Note,
-            done = run.Parser.Done,
+            note = run.parser.Note,
+            done = run.parser.Done,
             operations,
-            calculations = run.Parser.Calculations,
-            assumptions = run.Parser.Assumptions.Select(a =>
+            calculations = run.parser.Calculations,
+            assumptions = run.parser.Assumptions.Select(a =>
             {
                 // Assumptions read as "name: value - reason". With no colon, or a colon first, the
                 // whole text is the name with empty value and reason; with no " - " after the
@@ -318,21 +238,21 @@ public sealed partial class AgentSession
 
         // The unrun tail starts at Done, which assumes operations ran in parsed order; unreadable
         // entries are prefixed, at most three, so the build can rewrite them.
-        var remaining = (run.Parser.Bad.Count > 0 ? "NOT VALID JSON (rewrite it): " + string.Join("\n", run.Parser.Bad.Take(3)) + "\n" : "")
-                        + JsonSerializer.Serialize(operations.Skip(run.Done));
+        var remaining = (run.parser.Bad.Count > 0 ? "NOT VALID JSON (rewrite it): " + string.Join("\n", run.parser.Bad.Take(3)) + "\n" : "")
+                        + JsonSerializer.Serialize(operations.Skip(run.done));
 
-        _preDirect = new DirectRun(true, complete, run.Done, operations.Count,
-            complete ? "" : run.Failure.Length > 0 ? run.Failure : "the operations did not all run",
+        _preDirect = new DirectRun(true, complete, run.done, operations.Count,
+            complete ? "" : run.failure.Length > 0 ? run.failure : "the operations did not all run",
             complete ? "" : remaining,
-            run.Declined);
+            run.declined);
 
-        _clock.Note($"first step after {run.FirstStep:0} s");
-        _clock.Note($"SOLIDWORKS busy {run.SolidWorks.Elapsed.TotalSeconds:0} s");
+        _clock.Note($"first step after {run.firstStep:0} s");
+        _clock.Note($"SOLIDWORKS busy {run.solidworks.Elapsed.TotalSeconds:0} s");
         _clock.Note(model.Label + ", " + effort + " effort");
         _routing.Refine(preplan);
 
         RunTrace.Append(ConversationId, "app", "-", 0, "(quick build)", !complete, 0L,
-            $"{run.Done}/{operations.Count} operations ran while {model.Id} wrote them; first step after {run.FirstStep:0.0} s{(complete ? "" : "; " + Cut(run.Failure, 200))}");
+            $"{run.done}/{operations.Count} operations ran while {model.Id} wrote them; first step after {run.firstStep:0.0} s{(complete ? "" : "; " + Cut(run.failure, 200))}");
 
         await BuildAsync(client, s, meter, ui, request, images, preplan, null, ct);
         return true;

@@ -292,7 +292,7 @@ public sealed partial class AgentSession
         // earlier one.
         if (_lastWorking is not { } last || (_working?.SameAs(last.Title) ?? false)) return "";
         if (_activeTitle is not null && last.SameAs(_activeTitle)) return "";
-        return $"\nWORKING DOCUMENT: the previous request worked in '{last.Name}'; '{(_activeTitle is null ? "nothing" : new WorkingDoc(_activeTitle).Name)}' " +
+        return $"\nWORKING DOCUMENT: the previous request worked in '{last.Name}'; '{(_activeTitle is null ? "nothing" : new WorkingDoc(_activeTitle, null, null).Name)}' " +
                $"is in front now, so this request works there. If the request is about '{last.Name}', open_document(title='{last.Name}') first.\n";
     }
 
@@ -423,8 +423,4 @@ public sealed partial class AgentSession
         public List<UserImage> Angles = new();
         public List<string> AngleLabels = new();
     }
-
-    public sealed partial record ResumePoint(string Key, string Request, List<UserImage> Images, JsonElement? Spec,
-        string LastStage, UserImage? Concept, List<string> Lessons, string? Answers, string Request2,
-        List<UserImage> ConceptImages);
 }

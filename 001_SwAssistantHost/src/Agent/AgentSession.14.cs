@@ -3,7 +3,7 @@ using Anthropic;
 using Anthropic.Core;
 using Anthropic.Exceptions;
 using Anthropic.Models.Messages;
-using SwAssistant.Host.Harness;
+using SwAssistant.Host.Engineering;
 
 namespace SwAssistant.Host.Agent;
 
@@ -28,7 +28,7 @@ public sealed partial class AgentSession
         public List<UserImage>? VisionAngles = new();
     }
 
-    public sealed record PlanApproval(string PlanId, List<(string, string, string)> Parameters, List<(string, string)> Answers,
+    public sealed record PlanApproval(string PlanId, List<(string Name, string Value, string Original)> Parameters, List<(string Question, string Answer)> Answers,
         string Notes, List<UserImage>? AttachedImages = null, string? FilesTarget = null, bool AnswersAccepted = false)
     {
         /// <summary>

@@ -4,7 +4,6 @@ using Anthropic;
 using Anthropic.Models.Messages;
 using SwAssistant.Host.Bridge;
 using SwAssistant.Host.Engineering;
-using SwAssistant.Host.Engineering.Hooks;
 
 namespace SwAssistant.Host.Agent;
 

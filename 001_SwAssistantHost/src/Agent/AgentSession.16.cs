@@ -47,4 +47,21 @@ public sealed partial class AgentSession
         }
         catch { }
     }
+
+    /// <summary>
+    /// A task is about to start: connect SolidWorks now, in the quiet between turns.
+    /// Best-effort and background: the task it warms for is already on its way to the model.
+    /// </summary>
+    public void WarmUp()
+    {
+        // Only one warm-up runs per session. It is also skipped when the bridge is not connected,
+        // since there is nothing to reach SolidWorks through.
+        if (_warm is not null || !_bridge.IsConnected) return;
+        var quiet = new QuietUi(); var idle = BackgroundToken();
+        _warm = Task.Run(async () =>
+        {
+            try { await PrepareAsync(quiet, idle, false); }
+            catch { /* best-effort - the task that follows connects on its own terms */ }
+        });
+    }
 }

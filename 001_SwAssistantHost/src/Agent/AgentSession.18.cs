@@ -9,8 +9,8 @@ public sealed partial class AgentSession
     /// <summary>Makes the planned drawings by copying the reference drawing for each part (no AI), compares
     /// the copies with the reference, and lets the builder model repair what still differs - bounded to at
     /// most two repair rounds, each measured by a new comparison. The outcome is reported as data.</summary>
-    private async Task<bool> TryDocumentRecreationAsync(string request, AppSettings s, string? approvalNotes, JsonElement? plan,
-        ProviderClient client, UsageMeter meter, IAgentUi ui, List<UserImage>? images, CancellationToken ct)
+    private async Task<bool> BuildDrawingCopiesAsync(ProviderClient client, AppSettings s, UsageMeter meter, IAgentUi ui, string request,
+        List<UserImage>? images, JsonElement? plan, string? approvalNotes, CancellationToken ct)
     {
         var copies = DrawingCopies(plan);
         // Returning false happens before the try, so no outcome, summary or routing audit is
@@ -215,12 +215,19 @@ public sealed partial class AgentSession
         }
     }
 
+    /// <summary>The drawing_compare result: matched when the call worked and the comparison came back clean.</summary>
+    static (bool matched, string text) CompareDifferences((bool failed, string text) cmp)
+    {
+        try { using var doc = JsonDocument.Parse(cmp.text); return (!cmp.failed && ReviewPolicy.DrawingCheckPasses(doc.RootElement), cmp.text); }
+        catch { return (false, cmp.text); }
+    }
+
     /// <summary>Hands the work over to the fallback model: a fresh conversation built from the request, the
     /// engineer's comments and a note on what the stopped model did; its result carries the earlier text
     /// and tool calls in front of its own.</summary>
-    private async Task<LoopResult> ContinueOnFallbackAsync(ProviderClient client, string role, ModelInfo model, ModelInfo fallback,
-        string effort, string system, List<ToolUnion> tools, List<MessageParam> messages, IAgentUi ui, UsageMeter meter,
-        string? submitTool, int maxTurns, string said, List<string> log, string finalText, CancellationToken ct)
+    private async Task<LoopResult> ContinueWithAsync(ProviderClient client, string role, ModelInfo model, ModelInfo fallback,
+        string said, string effort, string system, List<ToolUnion> tools, List<MessageParam> messages, IAgentUi ui, UsageMeter meter,
+        string? submitTool, int maxTurns, CancellationToken ct, List<string> log, string finalText)
     {
         // The first user message is rebuilt without its tool_result blocks, because the new
         // conversation has none of the tool_use blocks they would answer. Plain-string content is

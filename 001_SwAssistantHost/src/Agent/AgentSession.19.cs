@@ -1,11 +1,7 @@
 using System.Text.Json;
 using Anthropic.Models.Messages;
-using SwAssistant.Host.App;
-using SwAssistant.Host.Authoring;
 using SwAssistant.Host.Bridge;
 using SwAssistant.Host.Engineering;
-using SwAssistant.Host.Models;
-using SwAssistant.Host.Persistence;
 
 namespace SwAssistant.Host.Agent;
 
@@ -17,8 +13,8 @@ public sealed partial class AgentSession
 	/// <param name="role">Role allow-list that should apply.</param>
 	/// <param name="ct">Cancellation for the tool call.</param>
 	/// <returns>The conversation result block plus a trace line and retry flag.</returns>
-	private async Task<(ToolResultBlockParam Result, string Trace, bool Retry)> ExecuteOneAsync(
-		ToolUseBlock tu, IAgentUi ui, string role, CancellationToken ct)
+	private async Task<(ToolResultBlockParam Result, string Trace, bool Retry)> ExecuteToolAsync(
+		ToolUseBlock tu, string role, IAgentUi ui, CancellationToken ct)
 	{
 		var d = JsonSerializer.SerializeToElement(tu.Input);
 		string fpivot = d.GetRawText();
@@ -73,7 +69,7 @@ public sealed partial class AgentSession
 				if (dt is not null) ui.Emit(new { type = "assistant", text = $"**Asking you in SOLIDWORKS, at my cursor:** {Str(d, "question")}" });
 				using var OD = tu.Name.StartsWith("ui_", StringComparison.Ordinal) ? FrontNotice(ui) : null;
 				var hint = System.Diagnostics.Stopwatch.StartNew();
-				var t = await CallBridgeAsync(alle, d, "return", ct, executing: role != "side", ui);
+				var t = await CallBridgeAsync(alle, d, "return", ct, pin: role != "side", ui);
 				OD?.Cancel();
 				// Only time past the first 3 seconds of a ui_ call counts as waiting on the user:
 				// a 5 s call adds 2 s.
@@ -104,7 +100,7 @@ public sealed partial class AgentSession
 					bool vIndex = await ui.RequestApprovalAsync(tu.ID, tu.Name, flyWheel, d, ct);
 					_approvalWaited += jTitle.Elapsed;
 					if (!vIndex) return Err(ToolError(tu, ui, "The user declined this action. Do not retry it; adjust the plan or ask the user.", fpivot), isError: true);
-					t = await CallBridgeAsync(alle, d, "approved", ct, executing: role != "side", ui);
+					t = await CallBridgeAsync(alle, d, "approved", ct, pin: role != "side", ui);
 				}
 				d2 = FromBridge(t);
 				AuthoringStep(tu.Name, d2.IsError, ui);
@@ -140,9 +136,9 @@ public sealed partial class AgentSession
 			// A missing reading becomes an empty one, so the checks below still run.
 			var read = await ReadChecksAsync(ct, false) ?? new CheckReading(null, "the active document", [], [], [], 0, false);
 			// Sketches SydaVik did not draw are someone else's deliberate model: under-defined there is not a failed check.
-			int foreignSketches = read.Findings.Count(f => f.Kind == "sketch" && f.State == "UnderConstrained");
+			int foreignSketches = read.Findings.Count(f => f.Key.StartsWith("sketch:", StringComparison.Ordinal) && !OwnSketch(f.Key, read.Title));
 			if (foreignSketches > 0)
-				read = read with { Findings = [.. read.Findings.Where(f => f.Kind != "sketch" || f.State != "UnderConstrained")] };
+				read = read with { Findings = [.. read.Findings.Where(f => !f.Key.StartsWith("sketch:", StringComparison.Ordinal) || OwnSketch(f.Key, read.Title))] };
 			var now = read;
 			// The base headline, when there is one for this model; otherwise what existed when the session began.
 			bool own;

@@ -17,7 +17,7 @@ namespace SwAssistant.Host.Agent;
 public sealed partial class AgentSession
 {
     private readonly List<MessageParam> _history = new();
-    private readonly ConcurrentQueue<(string, string, IReadOnlyList<UserImage>)> _comments = new();
+    private readonly ConcurrentQueue<(string Id, string Text, IReadOnlyList<UserImage> Images)> _comments = new();
     private readonly List<string> _deliveredComments = new();
     private readonly List<(string Request, string Answer)> _digest = new();
 
@@ -45,7 +45,7 @@ public sealed partial class AgentSession
     private readonly Dictionary<string, string> _layouts = new();
     private readonly Dictionary<string, JsonElement> _partBodies = new(StringComparer.OrdinalIgnoreCase);
     private List<JsonElement> _expect = [];
-    private readonly Dictionary<string, (DateTime, string)> _exhausted = new();
+    private readonly Dictionary<string, (DateTime Until, string Kind)> _exhausted = new();
     private readonly Dictionary<string, RuleDocState> _ruleDocs = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, CheckReading> _baselines = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _ownFiles = new(StringComparer.OrdinalIgnoreCase);
@@ -463,12 +463,10 @@ public sealed partial class AgentSession
         var thinking = await Plan(lead, leadEffort, 12);
         return (thinking, lead);
 
-        // Draft and lead share the planner prompt, the first message and the lead's gated tools.
+        // Draft and lead share the lead prompt, the first message and the lead's tools.
         // Only the model, effort and turn limit differ.
         Task<LoopResult> Plan(ModelInfo model, string effort, int maxTurns) =>
-            Loop(client, "lead", model, effort,
-                [PlannerPrompt(LeadSystemPrompt()), _warmup], [first], LeadTools(), LeadAllowed(), ui, meter,
-                Leg(ui, "planning", model.Label), ct, 0.12m, maxTurns: maxTurns, viaSubscription: _drawingOnSubscription);
+            RunLeadAsync(client, first, ui, meter, model, effort, maxTurns, ct);
     }
 
     /// <summary>The model the routing tier picks for a role.</summary>

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Anthropic;
 using Anthropic.Models.Messages;
 using Anthropic.Core;
-using SwAssistant.Host.Cad;
 using SwAssistant.Host.Engineering;
 
 namespace SwAssistant.Host.Agent;
@@ -72,9 +71,9 @@ public sealed partial class AgentSession
                                 PlacementPrompt(view, anns.ToJsonString()))
                         }
                     ]
-                }, ct, thinking: "low");
+                }, ct, effort: "low");
                 Meter("executor", model.Id, reply.Usage, _current,
-                    null, reply.ViaSubscription());
+                    null, ProviderClient.ViaSubscription(reply));
                 string text = string.Concat(reply.Content.Select(b =>
                     b.TryPickText(out var t) ? t.Text : ""));
                 // Answers may use numbers not in this view's list; those are dropped, and the rest

@@ -1,10 +1,5 @@
 using Anthropic.Models.Messages;
-using SwAssistant.Host.Analysis;
-using SwAssistant.Host.Drawing;
 using SwAssistant.Host.Engineering;
-using SwAssistant.Host.Providers;
-using SwAssistant.Host.SolidWorks;
-using SwAssistant.Host.Stores;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -15,7 +10,7 @@ namespace SwAssistant.Host.Agent;
 /// A request is planned first; the engineer approves the plan, changes it, or explains what should be different. Approving it runs the build directly.</summary>
 public sealed partial class AgentSession
 {
-    public async Task SendAsync(IAgentUi ui, string? text, IReadOnlyList<UserImage>? images, CancellationToken ct)
+    public async Task RunAsync(string? text, IReadOnlyList<UserImage>? images, IAgentUi ui, CancellationToken ct)
     {
         _runUi = ui;
         // Automating is cleared before the await, so the next message goes through normal planning
@@ -55,7 +50,7 @@ public sealed partial class AgentSession
                 _route = (fixedChoice with { Pictures = images?.Count > 0 }).Measuring();
             else if (_routing is not null && settings.RoutingMode == "task" && !_metered && !CursorOnly)
                 routeTask = TaskRouter.DecideAsync(provider, Usable, req, ActiveKind(), images?.Count ?? 0,
-                    ct, (m, u) => quickMeter.Add(m, u));
+                    ct, (m, u) => quickMeter.Add("router", m, u));
         }
         // The open models are re-read only when the last sweep is more than 45 s old. Messages in
         // quick succession skip it.
@@ -127,7 +122,7 @@ public sealed partial class AgentSession
                 $"DISCUSSION ON THIS PLAN SO FAR:\n{string.Join("\n", followUp.Discussion)}\n\n" +
                 $"WHAT YOUR INSPECTIONS ALREADY ESTABLISHED (the model has not changed since - nothing was built):\n" +
                 $"{(followUp.Findings.Count > 0 ? string.Join("\n", followUp.Findings) : "(nothing beyond the automatic context below)")}\n\n" +
-                $"{ExplicitnessNote(question: false)}\n" +
+                $"{ExplicitnessNote(false, 0)}\n" +
                 "You are the LEAD ENGINEER. The engineer's latest message is the last ENGINEER line above (plus any new attachments).\n" +
                 "This is a REVISION, not a new plan: change only what their message affects and keep everything else exactly as it is.\n" +
                 "Do not re-inspect facts listed above or in the automatic context; inspect only a new fact their message needs.\n" +
@@ -142,7 +137,7 @@ public sealed partial class AgentSession
             loopUser =
                 $"CONVERSATION SO FAR (digest):\n{Digest()}\n\n" +
                 $"NEW USER REQUEST:\n{origRequest}\n\n" +
-                $"{ExplicitnessNote(question: false)}\n" +
+                $"{ExplicitnessNote(false, 0)}\n" +
                 "You are the LEAD ENGINEER. Inspect only what you need with the read-only tools, then call submit_plan exactly once.\n" +
                 "The engineer reviews your plan before anything is built: list every value the design depends on in `parameters`\n" +
                 "(flag guesses as basis 'assumed') and put missing critical information in ask_user.";
@@ -435,14 +430,12 @@ public sealed partial class AgentSession
             // _activeRequest is cleared on every exit, including the early returns above.
             var usage = quickMeter; _activeRequest = null;
             // warm the cache for the engineer's next request, if there is a chance of one and no new one arrived meanwhile
-            int idle = BackgroundToken();
+            var idle = BackgroundToken();
             _warm = Task.Run(async () =>
             {
-                await Task.Delay(WarmAfter);
-                // The warm-up goes through SendAsync itself, with the last UI and no cancellation,
-                // so it takes the same path as a real message.
-                if (idle == activeRequests && CanStayActive(quickMeter) && stage != "setting up")
-                    await SendAsync(_runUi, Warmup, null, CancellationToken.None);
+                await Task.Delay(120_000, idle);
+                if (!idle.IsCancellationRequested)
+                    await SweepPrepareAsync(new QuietUi(), idle);
             });
             EndRequest(ui, usage, req);
         }

@@ -6,18 +6,17 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using SwAssistant.Host.AiBridge;
 using SwAssistant.Host.Engineering;
 
 namespace SwAssistant.Host.Agent;
 
-public sealed partial class AgentSession : IAgentController, IAsyncDisposable
+public sealed partial class AgentSession : IAgentController
 {
     /// <summary>
     /// Returns (steps completed, first error text or empty on success, whether the engineer
     /// declined); the flag is true only on a decline.
     /// </summary>
-    private async Task<(int, string, bool)> RunBatchAsync(List<JsonElement> batch, int offset, IAgentUi ui, int? total, CancellationToken ct)
+    private async Task<(int, string, bool)> RunBatchAsync(List<JsonElement> batch, int offset, int? total, IAgentUi ui, CancellationToken ct)
     {
         var opsArg = JsonSerializer.SerializeToElement(new
         {

@@ -8,9 +8,9 @@ namespace SwAssistant.Host.Agent;
 public sealed partial class AgentSession {
   // One role's loop: send the conversation with its tools, execute the tool calls,
   // feed the results back and repeat until the role submits, stops or runs out of turns.
-  private async Task<LoopResult> RunLoopAsync(ModelInfo model, ProviderClient client, string role, string effort, string system,
-      List<ToolUnion> tools, List<MessageParam> messages, IAgentUi ui, UsageMeter meter, string submitTool, int maxTurns,
-      CancellationToken ct) {
+  private async Task<LoopResult> RunLoopAsync(ProviderClient client, string role, ModelInfo model, string effort, string system,
+      List<ToolUnion> tools, List<MessageParam> messages, IAgentUi ui, UsageMeter meter, string submitTool = null, int maxTurns = MaxExecutorTurns,
+      CancellationToken ct = default) {
     // A provider still held as exhausted is skipped without a request, using the stored limit
     // kind. "limit" is used if the entry is gone by the time of lookup.
     if (Exhausted().Contains(model.Provider))

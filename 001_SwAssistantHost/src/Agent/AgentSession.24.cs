@@ -8,9 +8,13 @@ namespace SwAssistant.Host.Agent;
 
 public sealed partial class AgentSession
 {
+    // A step the bridge may hold for the engineer's approval runs on its own.
+    private bool IsSoloStep(JsonElement op) =>
+        _execDefs.Any(d => d.Name == op.GetProperty("tool").GetString() && d.Risk is "destructive" or "script");
+
     // Runs one operation the app issued directly, asking the engineer first when the bridge says it needs approval.
-    private async Task<(int N, string Error, bool Declined)> TryApprovedAsync(
-        JsonElement op, IAgentUi ui, CancellationToken ct, int offset)
+    private async Task<(int N, string Error, bool Declined)> RunSoloAsync(
+        JsonElement op, int offset, int total, IAgentUi ui, CancellationToken ct)
     {
         var tool = op.GetProperty("tool").GetString()!;
         // A missing arguments property becomes an empty object, so describing, logging and

@@ -102,8 +102,8 @@ public sealed partial class AgentSession
 		if (approval.Answers.Any(a => !string.IsNullOrWhiteSpace(a.Answer)) && !approval.AnswersAccepted)
 		{
 			string answered = "The engineer answered the open questions. Revise the plan to use these answers (do not ask them again) and resubmit it for approval. This is the FINAL planning round: do not ask new questions - decide anything still open yourself (basis 'assumed') so the next step is building.\n"
-				+ string.Join("\n", approval.Answers.Where(a => !string.IsNullOrWhiteSpace(a.Answer)).Select(a => a.Decision + ": " + a.Answer)) + "\n"
-				+ string.Join("\n", approval.Parameters.Where(x => x.Changed != null && x.Changed != x.Current).Select(x => x.Name + ": " + x.Current)) + "\n" + approval.Notes;
+				+ string.Join("\n", approval.Answers.Where(a => !string.IsNullOrWhiteSpace(a.Answer)).Select(a => a.Question + ": " + a.Answer)) + "\n"
+				+ string.Join("\n", approval.Parameters.Where(x => x.Original != null && x.Original != x.Value).Select(x => x.Name + ": " + x.Value)) + "\n" + approval.Notes;
 			if (approval.Images.Count > 0)
 				answered += $"\nThe engineer attached {approval.Images.Count} file(s) with these answers - use them.";
 			var answeredTarget = approval.FilesTarget;
@@ -134,12 +134,12 @@ public sealed partial class AgentSession
 		RunTrace.Append(ConversationId, "app", "-", 0, "(plan approved)", false, 0, $"plan v{p.Version} approved by the engineer");
 
 		var answers = new StringBuilder("The engineer APPROVED this plan.");
-		var changedParameters = approval.Parameters.Where(x => x.Changed != null && x.Changed != x.Current).ToList();
-		// Current holds the engineer's value and Changed holds the plan's, as the text shows. Only
+		var changedParameters = approval.Parameters.Where(x => x.Original != null && x.Original != x.Value).ToList();
+		// Value holds the engineer's value and Original holds the plan's, as the text shows. Only
 		// parameters whose two values differ are listed.
-		if (changedParameters.Count > 0) answers.Append("\nParameters the engineer CHANGED (these override the plan):\n").Append(string.Join("\n", changedParameters.Select(x => $"- {x.Name}: {x.Current} (plan said {x.Changed})")));
+		if (changedParameters.Count > 0) answers.Append("\nParameters the engineer CHANGED (these override the plan):\n").Append(string.Join("\n", changedParameters.Select(x => $"- {x.Name}: {x.Value} (plan said {x.Original})")));
 		var decisionAnswers = approval.Answers.Where(a => !string.IsNullOrWhiteSpace(a.Answer)).ToList();
-		if (decisionAnswers.Count > 0) answers.Append("\nAnswers to the open questions:\n").Append(string.Join("\n", decisionAnswers.Select(a => "- " + a.Decision + " -> " + a.Answer)));
+		if (decisionAnswers.Count > 0) answers.Append("\nAnswers to the open questions:\n").Append(string.Join("\n", decisionAnswers.Select(a => "- " + a.Question + " -> " + a.Answer)));
 		int notAnswered = approval.Answers.Count - decisionAnswers.Count;
 		if (notAnswered > 0) answers.Append($"\n{notAnswered} question(s) were left unanswered: use the plan's assumptions for them and list them in your summary.");
 		if (!string.IsNullOrWhiteSpace(approval.Notes)) answers.Append("\nEngineer's notes (override the plan): ").Append(approval.Notes.Trim());
@@ -181,7 +181,7 @@ public sealed partial class AgentSession
 
 	public async Task SideAskAsync(string text, IReadOnlyList<UserImage> images, bool mainBusy, IAgentUi ui, CancellationToken ct)
 	{
-		var (client, settings) = await PrepareAsync(ui, ct, requireKey: false);
+		var (client, settings) = await PrepareAsync(ui, ct, main: false);
 		// This falls back to the executor model when no side model is set.
 		var model = Models.Get(string.IsNullOrWhiteSpace(settings.SideModel) ? settings.ExecutorModel : settings.SideModel);
 		// The prompt is built once per session and reused, so settings changed later do not reach
@@ -364,7 +364,7 @@ public sealed partial class AgentSession
 		&& !(revision && !Regex.IsMatch(message, @"\b(new|another|different|regenerate|redo|redraw|update)\b.{0,30}\b(vision|image|picture|render|concept)\b", RegexOptions.IgnoreCase))
 		&& !AutoRouting.Triage(request).Drawing
 		&& (_routing?.Scenario ?? TaskProfiles.Detect(request, _activeTitle == null ? null : Path.GetExtension(_activeTitle).ToUpperInvariant() switch { ".SLDASM" => "assembly", ".SLDDRW" => "drawing", _ => "part" })) is var scenario
-		&& (scenario is Scenario.Part or Scenario.Assembly
-			|| (scenario is Scenario.Fix or Scenario.Advise
+		&& (scenario is Scenario.NewPart or Scenario.NewAssembly
+			|| (scenario is Scenario.EditPart or Scenario.EditAssembly
 				&& Regex.IsMatch(request + " " + message, @"\b(vision|render|picture|image|concept|visuali[sz]e|mock-?up|show me (how|what))\b", RegexOptions.IgnoreCase)));
 }

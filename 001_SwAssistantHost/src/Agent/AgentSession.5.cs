@@ -255,7 +255,7 @@ public sealed partial class AgentSession
         var questions = Questions(plan);
         if (questions.Count == 0) return null;
         return "QUICK BUILD - the engineer is not asked anything before the build. The plan's open questions are decided as proposed:\n"
-             + string.Join("\n", questions.Select(q => $"- {q.Question} -> {(string.IsNullOrWhiteSpace(q.Recommendation) ? "decide yourself: the simplest sound option" : q.Recommendation)}"));
+             + string.Join("\n", questions.Select(q => $"- {q.Question} -> {(string.IsNullOrWhiteSpace(q.Proposed) ? "decide yourself: the simplest sound option" : q.Proposed)}"));
     }
 
     /// <summary>The plan's parameter table in declared order; entries without a name are skipped

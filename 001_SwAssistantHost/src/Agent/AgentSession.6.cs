@@ -34,7 +34,7 @@ public sealed partial class AgentSession
                 [.. r.Images, .. images], ui, ct);
             return;
         }
-        var (client, s) = await PrepareAsync(ui, ct, apply: true);
+        var (client, s) = await PrepareAsync(ui, ct, main: true);
         await SweepDigestsAsync(ui, ct);
         var meter = _current = new UsageMeter();
         _routing = AutoMode(s) ? new RoutingRun(AutoRouting.Triage(r.Request)) : null;
@@ -100,7 +100,7 @@ public sealed partial class AgentSession
             submitTool, maxTurns, ct, log, finalText);
     }
 
-    private async Task<(bool Clean, string Report, string Instructions)?> BuildDrawingFromSpecAsync(JsonElement? plan, bool release, IAgentUi ui, CancellationToken ct)
+    private async Task<(bool clean, string log, string prompt)?> BuildDrawingFromSpecAsync(JsonElement? plan, bool release, IAgentUi ui, CancellationToken ct)
     {
         if (CursorOnly)
             return null;
@@ -208,7 +208,7 @@ public sealed partial class AgentSession
         RunTrace.Append(ConversationId, "app", "-", 0, "drawing_baseline", error, 0, text);
         return text;
     }
-    private async Task<(bool Passed, string Result)> VerifyDrawingAsync(IAgentUi ui, CancellationToken ct, bool release = false)
+    private async Task<(bool Pass, string Text)> VerifyDrawingAsync(IAgentUi ui, CancellationToken ct, bool release = false)
     {
         var id = "drawing_check_" + Guid.NewGuid().ToString("N")[..8];
         ui.Emit(new { type = "tool_call", id, name = "drawing_check", input = new { }, role = "app" });

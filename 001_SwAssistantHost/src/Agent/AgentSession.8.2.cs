@@ -22,6 +22,6 @@ public sealed partial class AgentSession
     /// <summary>
     /// Every finding gets the same instruction; only the finding text differs.
     /// </summary>
-    static ad<string, string> TurnFinding(string f) =>
+    static KeyValuePair<string, string> TurnFinding(string f) =>
         new(f, "Correct this in the model, keeping the plan's values; then the checks run again.");
 }

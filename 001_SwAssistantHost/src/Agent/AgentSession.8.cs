@@ -47,8 +47,8 @@ public sealed partial class AgentSession
     bool Usable(string provider) => ProviderAccess.HasKey(provider) && !Exhausted().Contains(provider);
 
     static (ToolResultBlockParam? Result, string Name, bool Blocked) Err(
-        (ToolResultBlockParam? Result, string) e, bool blocked = false)
-        => (e.Result, e.Item2, blocked);
+        (ToolResultBlockParam? Result, string) e, bool isError = false)
+        => (e.Result, e.Item2, isError);
 
     // 2.5 seconds: a tool call that finishes well inside that is not a doer, and telling the engineer
     // "MightyCad wants to work..." for one produced false alarms - operations can come and go in
@@ -142,7 +142,7 @@ public sealed partial class AgentSession
         if (_digest.Count == 0) return "(this is the first request)";
         // Last 8 exchanges only, with asks clipped to 1200 and results to 1500 characters.
         return string.Join("\n\n", _digest.TakeLast(8).Select(d =>
-            $"USER: {Clip(d.Ask, 1200)}\nASSISTANT: {Clip(d.Result, 1500)}"));
+            $"USER: {Cut(d.Request, 1200)}\nASSISTANT: {Cut(d.Answer, 1500)}"));
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ public sealed partial class AgentSession
     /// assumption was right (#677): the renderer shows the pair as the "if this is wrong" path. No
     /// proposed answer, or a list of bare strings (plans mined for transcript comparisons), showed
     /// as the question on its own - never as a failure.
-    internal static List<(string Question, string ProposedAnswer)> Questions(JsonElement? plan)
+    internal static List<(string Question, string Proposed)> Questions(JsonElement? plan)
         => plan is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty("ask_user", out var x) && x.ValueKind == JsonValueKind.Array
             ? x.EnumerateArray().Select(i => i.ValueKind != JsonValueKind.Object
                     ? (Question: i.GetString() ?? "", ProposedAnswer: "")

@@ -1,7 +1,5 @@
 using Anthropic.Core;
 using Anthropic.Models.Messages;
-using SwAssistant.Host.BrowserControl;
-using SwAssistant.Host.Design;
 using SwAssistant.Host.Engineering;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -13,19 +11,12 @@ namespace SwAssistant.Host.Agent;
 // new automation - the engineer runs it later from the Automations list, no AI involved.
 public sealed partial class AgentSession
 {
-    // What the engineer asked for this turn on top of a plain build: which automation is being changed (null = a new
-    // one to save).
-    public sealed class AutomationAsk
-    {
-        public Engineering.Automation? Changing;
-    }
-
     async Task AuthorAutomationAsync(string text, IReadOnlyList<UserImage> images, AutomationAsk ask, IAgentUi ui, CancellationToken ct)
     {
         NewWorkingDocument();
         _clock = new StageClock(); _clock.Mark("getting ready");
         ui.Emit(new { type = "activity", text = "Connecting to SOLIDWORKS" });
-        var (client, settings) = await Noticed(PrepareAsync(ui, ct, welcome: true), ui, "Connecting to SOLIDWORKS");
+        var (client, settings) = await Noticed(PrepareAsync(ui, ct, main: true), ui, "Connecting to SOLIDWORKS");
         if (!SolidWorksToolsAvailable) throw new InvalidOperationException(
             "An automation is written and tested in SOLIDWORKS - start SOLIDWORKS with SydaVik first.");
         var meter = _current = new UsageMeter();

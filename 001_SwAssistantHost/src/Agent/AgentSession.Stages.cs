@@ -4,8 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Anthropic.Models.Messages;
 using SwAssistant.Host.Bridge;
-using SwAssistant.Host.BrowserControl;
-using SwAssistant.Host.Design;
 using SwAssistant.Host.Engineering;
 
 namespace SwAssistant.Host.Agent;
@@ -59,10 +57,10 @@ public sealed partial class AgentSession
         var env = new JsonObject {
             ["SWASSISTANT_PIPE"] = BridgeClient.PipeName,
             ["SWASSISTANT_SETTINGS_DIR"] = SettingsStore.Dir,
-            ["SYDAVIK_TRAINING"] = Environment.GetEnvironmentVariable("SYDAVIK_TRAINING") ?? "",
-            ["SYDAVIK_MCP_TOOLS"] = string.Join(",", mine),
-            ["SYDAVIK_MCP_APPROVAL"] = "approved",
-            ["SYDAVIK_MCP_LOG"] = log,
+            ["MIGHTYCAD_TRAINING"] = Environment.GetEnvironmentVariable("MIGHTYCAD_TRAINING") ?? "",
+            ["MIGHTYCAD_MCP_TOOLS"] = string.Join(",", mine),
+            ["MIGHTYCAD_MCP_APPROVAL"] = "approved",
+            ["MIGHTYCAD_MCP_LOG"] = log,
         };
         var configPath = Path.Combine(work, $"mcp-{st.Id}-{stamp}.json");
         var config = new JsonObject { ["mcpServers"] = new JsonObject {
@@ -146,7 +144,7 @@ public sealed partial class AgentSession
             var usage = JsonSerializer.Deserialize<Usage>(new JsonObject {
                 ["input_tokens"] = inTok, ["output_tokens"] = outTok,
                 ["cache_read_input_tokens"] = read, ["cache_creation_input_tokens"] = write }.ToJsonString());
-            Meter("executor", model.Id, usage!, meter, null, countTurn: true);
+            Meter("executor", model.Id, usage!, meter, null, subscription: true);
             ui.Emit(MeterEvent());
         }
         catch { }

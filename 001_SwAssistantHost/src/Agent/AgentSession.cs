@@ -5,12 +5,7 @@ using Anthropic;
 using Anthropic.Core;
 using Anthropic.Models.Messages;
 using SwAssistant.Host.Bridge;
-using SwAssistant.Host.Calculations;
-using SwAssistant.Host.Diagrams;
-using SwAssistant.Host.Drawings;
 using SwAssistant.Host.Engineering;
-using SwAssistant.Host.SolidWorks;
-using SwAssistant.Host.Webui;
 using Message = Anthropic.Models.Messages.Message;
 
 namespace SwAssistant.Host.Agent;

@@ -190,7 +190,7 @@ public static class ConversationStore
     }
 
     /// <summary>One conversation's metadata and its event lines, or null.</summary>
-    public static (ConversationState State, List<string> Events)? Load(string id)
+    public static (ConversationState Conversation, List<string> Events)? Load(string id)
     {
         string metaPath = Path.Combine(Folder, Safe(id) + ".json");
         if (!File.Exists(metaPath)) return null;

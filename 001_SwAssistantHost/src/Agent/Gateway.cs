@@ -173,18 +173,6 @@ public static class GatewayHttp
 }
 
 /// <summary>
-/// Which providers this installation can reach - through the gateway or with the shop's own keys.
-/// </summary>
-public static class ProviderAccess
-{
-    /// <summary>Whether this key reaches the given provider. On a gateway key, when no provider list
-    /// has arrived yet, every provider is let through.</summary>
-    public static bool HasKey(string provider) =>
-        !Entitlement.Current.Metered ? SettingsStore.HasSavedKey(provider)
-        : GatewayConfig.Last?.Providers.Contains(provider) ?? true;
-}
-
-/// <summary>
 /// The model's thinking, from the moment it starts.
 /// <para>Thinking deltas arrive on the same stream as the answer, so this forwards each piece as it
 /// lands, batched so a chatty model does not flood the UI with one message per token.</para>

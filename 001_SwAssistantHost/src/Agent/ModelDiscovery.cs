@@ -99,7 +99,7 @@ public static class ModelDiscovery
             // Any provider other than anthropic or openai is sent to the Gemini endpoint.
             var url = provider switch
             {
-                "anthropic" => $"https://api.anthropic.com/v1/models?limit=1000{(page == null ? "" : $"&after_id={Uri.EscapeDataString(page)}")}",
+                "anthropic" => $"{Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL")?.TrimEnd('/') ?? "https://api.anthropic.com"}/v1/models?limit=1000{(page == null ? "" : $"&after_id={Uri.EscapeDataString(page)}")}",
                 "openai"    => $"https://api.openai.com/v1/models",
                 _           => $"https://generativelanguage.googleapis.com/v1beta/models?pageSize=1000{(page == null ? "" : $"&pageToken={Uri.EscapeDataString(page)}")}"
             };

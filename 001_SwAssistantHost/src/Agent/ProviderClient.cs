@@ -681,6 +681,87 @@ public sealed partial class ProviderClient
         }
     }
 
+    /// <summary>One answer from the model's provider: its CLI when one is set up, else its API. OpenAI and Gemini go
+    /// in their native shape; their own output items are kept per <paramref name="historyIdentity"/> and sent back
+    /// with the turn they answered.</summary>
+    private async Task<Message> CreateCoreAsync(MessageCreateParams request, CancellationToken ct, string effort, object? historyIdentity, LiveAnswer? live)
+    {
+        var source = JsonSerializer.SerializeToNode(request.RawBodyData)!.AsObject();
+        var model = Models.Get(source["model"]!.GetValue<string>());
+        if (_cli(model.Provider))
+        {
+            try { return await CliCreateAsync(source, model, effort, source["tools"] is JsonArray { Count: > 0 }, live, null, null, ct); }
+            catch (CliUnavailableException ex) { CliStandsDown(model.Provider, ex); }
+        }
+        var key = RequireKey(model.Provider);
+        if (model.Provider == "anthropic" && _baseUrl == null) return await AnthropicStreamedAsync(source, model, key, live, ct);
+        var history = historyIdentity == null ? new NativeHistory() : _histories.GetValue(historyIdentity, _ => new NativeHistory());
+        if (history.Model != model.Id) { history.Turns.Clear(); history.Model = model.Id; }
+        var turn = source["messages"]!.AsArray().Count;
+        var (path, body) = model.Provider switch
+        {
+            "anthropic" => ("/v1/messages", (JsonObject)source.DeepClone()),
+            "openai" => ("/v1/responses", OpenAiRequest(source, model, history, effort)),
+            _ => ($"/v1beta/models/{model.ApiId}:generateContent", GeminiRequest(source, model, history, effort)),
+        };
+        if (model.Provider == "anthropic") body["model"] = model.ApiId;
+        if (model.Provider == "openai") body["stream"] = true;
+        var url = (_baseUrl?.Invoke(model.Provider) ?? (model.Provider == "openai" ? "https://api.openai.com" : "https://generativelanguage.googleapis.com")).TrimEnd('/') + path;
+        using var res = await SendAsync(() =>
+        {
+            var r = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
+            if (model.Provider == "anthropic") { r.Headers.Add("x-api-key", key); r.Headers.Add("anthropic-version", "2023-06-01"); }
+            else if (model.Provider == "openai") r.Headers.Authorization = new("Bearer", key);
+            else r.Headers.Add("x-goog-api-key", key);
+            return r;
+        }, model.Provider, HttpCompletionOption.ResponseHeadersRead, ct);
+        if (!res.IsSuccessStatusCode)
+        {
+            var error = await res.Content.ReadAsStringAsync(ct);
+            var kind = ProviderLimitException.KindOf((int)res.StatusCode, error);
+            if (kind != null) throw new ProviderLimitException(model.Provider, kind, $"{model.Provider} API returned HTTP {(int)res.StatusCode} ({kind}).");
+            throw new InvalidOperationException($"{model.Provider} API returned HTTP {(int)res.StatusCode}{ErrorMessage(error)}.");
+        }
+        if (model.Provider == "anthropic") return JsonSerializer.Deserialize<Message>(await res.Content.ReadAsStringAsync(ct))!;
+        var answer = JsonNode.Parse(model.Provider == "openai" ? await FinalResponseAsync(res, ct, live) : await res.Content.ReadAsStringAsync(ct))!;
+        var content = new JsonArray();
+        JsonArray output;
+        JsonObject usage;
+        var stop = "end_turn";
+        if (model.Provider == "openai")
+        {
+            output = answer["output"] as JsonArray ?? [];
+            foreach (var item in output)
+                if (S(item, "type") == "function_call") content.Add(Tool(S(item, "call_id")!, S(item, "name")!, JsonNode.Parse(S(item, "arguments") ?? "{}")!));
+                else if (S(item, "type") == "message")
+                    foreach (var part in item!["content"] as JsonArray ?? []) if (S(part, "type") == "output_text") content.Add(Text(S(part, "text") ?? ""));
+            var cached = N(answer["usage"]?["input_tokens_details"], "cached_tokens");
+            usage = UsageJson(Math.Max(0, N(answer["usage"], "input_tokens") - cached), N(answer["usage"], "output_tokens"), cached, 0);
+            if (S(answer, "status") == "incomplete") stop = "max_tokens";
+        }
+        else
+        {
+            var candidate = answer["candidates"]?[0];
+            output = candidate?["content"] is { } said ? [said.DeepClone()] : [];
+            foreach (var part in candidate?["content"]?["parts"] as JsonArray ?? [])
+                if (part?["functionCall"] is { } call) content.Add(Tool(S(call, "id") ?? "call_" + Guid.NewGuid().ToString("N")[..16], S(call, "name")!, call["args"]?.DeepClone() ?? new JsonObject()));
+                else if (part?["thought"]?.GetValue<bool>() == true) live?.Thinking?.Invoke(S(part, "text") ?? "");
+                else if (S(part, "text") is { } t) content.Add(Text(t));
+            var meta = answer["usageMetadata"];
+            var cached = N(meta, "cachedContentTokenCount");
+            usage = UsageJson(Math.Max(0, N(meta, "promptTokenCount") - cached), N(meta, "candidatesTokenCount") + N(meta, "thoughtsTokenCount"), cached, 0);
+            if (S(candidate, "finishReason") == "MAX_TOKENS") stop = "max_tokens";
+        }
+        if (content.Any(b => S(b, "type") == "tool_use")) stop = "tool_use";
+        if (content.Count == 0) content.Add(Text(""));
+        history.Turns[turn] = (Fingerprint(content), output);
+        return JsonSerializer.Deserialize<Message>(new JsonObject
+        {
+            ["id"] = "msg_" + Guid.NewGuid().ToString("N"), ["type"] = "message", ["role"] = "assistant", ["model"] = model.Id,
+            ["content"] = content, ["stop_reason"] = stop, ["stop_sequence"] = null, ["usage"] = usage,
+        })!;
+    }
+
     /// <summary>A limit that came out of CLI standby says so, and carries the reason standby was out all the same: what the person
     /// sees then says which path gave up and what the other was told, instead of the bare limit message that could have been either.
     /// An explicit CLI reason passed down in ProviderClient's constructor is the caller's own answer and is not relabelled.</summary>
@@ -1254,7 +1335,7 @@ public sealed partial class ProviderClient
     /// Blank model names are skipped and each provider is checked once. Providers routed through a
     /// CLI need no key, and the first missing key throws.
     /// </summary>
-    public void RequireModels(IEnumerable<string> models)
+    public void RequireModels(params IEnumerable<string> models)
     {
         foreach (var p in models.Where(m => !string.IsNullOrWhiteSpace(m)).Select(Models.ProviderOf).Distinct())
             if (!_cli(p)) RequireKey(p);

@@ -22,6 +22,13 @@ public sealed class BridgeClient : IDisposable
         }
     }
 
+    /// <summary>This client's pipe: the add-in's, or a worker's own.</summary>
+    private readonly string _name = PipeName;
+
+    public BridgeClient() { }
+
+    public BridgeClient(string pipe) => _name = pipe;
+
     private NamedPipeClientStream? _pipe;
     private StreamReader? _reader;
     private StreamWriter? _writer;
@@ -63,7 +70,7 @@ public sealed class BridgeClient : IDisposable
         if (IsConnected) return true;
         Close();
 
-        var pipe = new NamedPipeClientStream(".", PipeName,
+        var pipe = new NamedPipeClientStream(".", _name,
             PipeDirection.InOut, PipeOptions.Asynchronous);
         try
         {
@@ -219,7 +226,7 @@ public sealed class BridgeClient : IDisposable
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
             // A connection of its own, so it does not wait behind the gate or read another
             // request's answer.
-            var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            var pipe = new NamedPipeClientStream(".", _name, PipeDirection.InOut, PipeOptions.Asynchronous);
             try
             {
                 await pipe.ConnectAsync(500, cts.Token);    // 500 ms up front, not the default.

@@ -111,7 +111,7 @@ public sealed class DrawingFlow
     /// <summary>The switches for THIS part's process, learned from the drawings tagged with exactly the same
     /// processes when at least MinDrawings of them carry 'flow.' evidence, otherwise from the whole library;
     /// SydaVik's defaults are the final source, per switch and always said where a value came from.</summary>
-    public static DrawingFlow From(ConventionsDb db, IEnumerable<string> processes)
+    public static DrawingFlow From(ConventionsDb db, IEnumerable<string> processes = null)
     {
         // Trimmed, lowercased, deduplicated and sorted, so the order or case of the given
         // processes does not change the sample.

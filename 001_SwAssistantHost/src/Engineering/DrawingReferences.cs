@@ -375,7 +375,7 @@ public sealed class DrawingReferences
                 new TextItem($"Reference {id}, page {page}: {record.GetProperty("name")}. Evidence only; product values are not requirements for the current design."),
                 new PdfItem($"Reference {id} page {page}", Convert.ToBase64String(output.ToArray()))
             };
-            return new ToolOutput(items);
+            return new ToolOutput(items, false);
         }
         catch (Exception ex)
         {

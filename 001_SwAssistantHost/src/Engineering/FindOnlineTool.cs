@@ -146,7 +146,7 @@ internal sealed class FindOnlineTool : ILocalTool, IMeteredTool
             ["tools"] = new JsonArray { new JsonObject { ["type"] = "web_search_20250305", ["name"] = "web_search", ["max_uses"] = 6 } },
             ["messages"] = new JsonArray { new JsonObject { ["role"] = "user", ["content"] = question } },
         };
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages");
+        using var req = new HttpRequestMessage(HttpMethod.Post, (Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL")?.TrimEnd('/') ?? "https://api.anthropic.com") + "/v1/messages");
         req.Headers.Add("x-api-key", key);
         req.Headers.Add("anthropic-version", "2023-06-01");
         req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");

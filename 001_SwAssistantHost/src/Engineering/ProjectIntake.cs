@@ -10,12 +10,18 @@ namespace SwAssistant.Host.Engineering;
 /// <summary>Result of a local tool: content items plus an error flag.</summary>
 public sealed record ToolOutput(List<ContentItem> Content, bool IsError)
 {
-    public static ToolOutput Text(string t, bool error = false) => new(new() { new TextItem(t) }, error);
+    public static ToolOutput Text(string t, bool isError = false) => new(new() { new TextItem(t) }, isError);
     /// <summary>
     /// Compact JSON keeps tool results short.
     /// </summary>
     public static ToolOutput Json(object o) => Text(JsonSerializer.Serialize(o, new JsonSerializerOptions { WriteIndented = false }));
 }
+
+/// <summary>One piece of a tool result: text, an image or a PDF document (base64).</summary>
+public abstract record ContentItem;
+public sealed record TextItem(string Text) : ContentItem;
+public sealed record ImageItem(string MediaType, string Base64) : ContentItem;
+public sealed record PdfItem(string Title, string Base64) : ContentItem;
 
 /// <summary>Assembles the engineering tools available to the agent.</summary>
 public static class LocalToolCatalog
@@ -255,7 +261,7 @@ internal sealed class ReadProjectFileTool(ProjectContext p) : ILocalTool
                 if (row == null) continue;
                 var cells = new List<string>();
                 // Reads at most 60 columns per row.
-                for (int c = 0; c < Math.Min(row.LastCellNum, 60); c++)
+                for (int c = 0; c < Math.Min((int)row.LastCellNum, 60); c++)
                 {
                     var cell = row.GetCell(c);
                     string text;

@@ -155,7 +155,7 @@ public static class StageKnowledge
         // chunk id, never an instruction.
         try
         {
-            var kb = Bridge.KnowledgeStore.Current();
+            var kb = KnowledgeStore.Current();
             if (kb.Available)
             {
                 var hits = JsonSerializer.Serialize(kb.Search(evidence, 3));

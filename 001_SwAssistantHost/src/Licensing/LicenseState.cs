@@ -10,4 +10,13 @@ public sealed record LicenseState(
     string? Company = null,
     string? Group = null,
     DateTime? PaidUntil = null,
-    DateTime? Expires = null);
+    DateTime? Expires = null,
+    string? Edition = null,
+    bool Trial = false,
+    string? Code = null,
+    bool Activated = false)
+{
+    /// <summary>Whether the app (chat, tasks, automations, model calls) may run.</summary>
+    public bool AppAllowed => Valid;
+    public string? AppRefusal => Valid ? null : Reason;
+}

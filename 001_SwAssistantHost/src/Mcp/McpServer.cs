@@ -21,7 +21,12 @@ public sealed class McpServer
         .Create(new ProjectContext())
         .ToDictionary(t => t.Name);
     private readonly SemaphoreSlim _out = new(1, 1);
-    private readonly Stream _stdout = Console.OpenStandardOutput();
+    private readonly Stream _stdin, _stdout;
+
+    public McpServer() : this(Console.OpenStandardInput(), Console.OpenStandardOutput()) { }
+
+    /// <summary>Serves the protocol over the given streams instead of stdin/stdout.</summary>
+    public McpServer(Stream stdin, Stream stdout) { _stdin = stdin; _stdout = stdout; }
 
     private bool _hadTools;               // survives the bridge connect/disconnect
 
@@ -69,7 +74,7 @@ public sealed class McpServer
 
     public async Task RunAsync(CancellationToken ct)
     {
-        using var stdin = new StreamReader(Console.OpenStandardInput(), new System.Text.UTF8Encoding(false));
+        using var stdin = new StreamReader(_stdin, new System.Text.UTF8Encoding(false));
 
         // The add-in's pipe may come up after the client has read the tool list, so the
         // tool surface has to be announced on its own once the pipe is there.

@@ -22,7 +22,7 @@ public static class Updater
     /// <summary>The apply scripts reinstall by overwriting, so this is the HOST build directory (beside the running exe), always.
     /// It must not follow the optional connector: a no-admin install is created when an update installs the connector into own
     /// folder, and an installer connector update would then copy into that wrong folder and clear it.</summary>
-    public static (string Edition, string AppDir)? Installed(string hostDir = null)
+    public static (string kind, string folder)? Installed(string hostDir = null)
     {
         // The trailing backslash is trimmed because GetDirectoryName of "C:\App\Host\" returns
         // "C:\App\Host" itself, not its parent.
@@ -91,7 +91,7 @@ public static class Updater
         return null;
     }
 
-    public static async Task<Offer> CheckAsync(string edition, string current, CancellationToken ct)
+    public static async Task<Offer> CheckAsync(string edition, string current, CancellationToken ct = default)
     {
         // Linked so the caller's cancellation still applies. The 20 s cap matters because the
         // shared client allows 20 minutes for downloads.
@@ -112,7 +112,7 @@ public static class Updater
     }
 
     /// <summary>Download and hash-verify; resumable through an existing matching file. Progress is 0..1, ~2 Hz, on the caller.</summary>
-    public static async Task<string> DownloadAsync(Offer o, Action<double> progress, CancellationToken ct)
+    public static async Task<string> DownloadAsync(Offer o, Action<double> progress, CancellationToken ct = default)
     {
         Directory.CreateDirectory(Folder);
         // The fallback name, for example "SydaVik-1.5.0.zip", matches the cleanup pattern below.

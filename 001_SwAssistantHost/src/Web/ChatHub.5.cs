@@ -170,7 +170,7 @@ namespace SwAssistant.Host.Web
                         var show = a.Inputs.Select(i => new
                         {
                             label = i.Label,
-                            value = DisplayValue(i, (values.TryGetValue(i.Name, out var pv) ? pv : null) ?? i.Default),
+                            value = FormatInputValue(i, (values.TryGetValue(i.Name, out var pv) ? pv : null) ?? i.Default),
                             unit = i.Type == "bool" ? null : i.Unit
                         }).ToList();
                         Emit(new { type = "user", text = "Run " + a.Name, images = Array.Empty<string>(), documents = 0, run = new { id = a.Id, name = a.Name, values = show } });

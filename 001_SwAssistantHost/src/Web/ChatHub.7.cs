@@ -2,9 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
 using SwAssistant.Host.Agent;
-using SwAssistant.Host.Export;
-using SwAssistant.Host.Files;
-using SwAssistant.Host.Sessions;
 
 namespace SwAssistant.Host.Web;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

@@ -13,7 +13,7 @@ namespace SwAssistant.AddIn
         /// <summary>
         /// Null becomes an empty bag, so every lookup can run without a null check.
         /// </summary>
-        public Args(Dictionary<string, object> d) { _d = d ?? new Dictionary<string, object>(); }
+        public Args(Dictionary<string, object> d = null) { _d = d ?? new Dictionary<string, object>(); }
         public Dictionary<string, object> Raw { get { return _d; } }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace SwAssistant.AddIn
             // The ToolException message becomes the "error" string returned to the client.
             return Str(key) ?? throw new ToolException("Missing required argument '" + key + "'.");
         }
-        public double Num(string key, double def)
+        public double Num(string key, double def = 0)
         {
             object v;
             if (!_d.TryGetValue(key, out v) || v == null) return def;
@@ -50,14 +50,14 @@ namespace SwAssistant.AddIn
             // Has has already ruled out absence, so the 0 default is never used.
             return Num(key, 0);
         }
-        public int Int(string key, int def)
+        public int Int(string key, int def = 0)
         {
             object v;
             if (!_d.TryGetValue(key, out v) || v == null) return def;
             // Fractional numbers round to even: 2.5 gives 2 and 3.5 gives 4.
             return Convert.ToInt32(v, CultureInfo.InvariantCulture);
         }
-        public bool Bool(string key, bool def)
+        public bool Bool(string key, bool def = false)
         {
             object v;
             if (!_d.TryGetValue(key, out v) || v == null) return def;
@@ -86,6 +86,7 @@ namespace SwAssistant.AddIn
             if (l.Count == 0) return def;
             return l.Select(o => Convert.ToDouble(o, CultureInfo.InvariantCulture)).ToArray();
         }
+        public double[] Vec(string key, double x, double y, double z) { return Vec(key, new[] { x, y, z }); }
         public List<Args> Objects(string key)
         {
             // Entries that are not objects are dropped without error.
@@ -99,18 +100,39 @@ namespace SwAssistant.AddIn
         }
     }
 
+}
+
+namespace SwAssistant.AddIn.Tools
+{
     /// <summary>JSON-Schema property builders used by every tool's InputSchema.</summary>
-    internal static class Schema
+    internal static class S
     {
         public static readonly string[] None = new string[0];
 
-        public static Dictionary<string, object> Obj(string[] required, params (string, object)[] props)
+        /// <summary>A property given as a named field; same as the (name, schema) pair.</summary>
+        public sealed class Field
+        {
+            public readonly string Name; public readonly object Schema;
+            public Field(string name, object schema) { Name = name; Schema = schema; }
+        }
+        public static (string, object) P(string name, object schema) { return (name, schema); }
+        public static (string, object) Prop(string name, object schema) { return (name, schema); }
+
+        /// <summary>required: null, one name or names; props: (name, schema) pairs, Fields, or name, schema in turn.</summary>
+        public static Dictionary<string, object> Obj(object required = null, params object[] props)
         {
             var p = new Dictionary<string, object>();
-            foreach (var kv in props) p[kv.Item1] = kv.Item2;
+            if (props.Length == 1 && props[0] is System.Collections.IEnumerable list && !(props[0] is string)) props = list.Cast<object>().ToArray();
+            for (int i = 0; i < props.Length; i++)
+            {
+                if (props[i] is System.Runtime.CompilerServices.ITuple t) p[(string)t[0]] = t[1];
+                else if (props[i] is Field f) p[f.Name] = f.Schema;
+                else p[(string)props[i]] = props[++i];
+            }
+            var req = required as string[] ?? (required is string one ? new[] { one } : null);
             var s = new Dictionary<string, object> { { "type", "object" }, { "properties", p } };
             // "required" is left out entirely when no properties are required.
-            if (required != null && required.Length > 0) s["required"] = required;
+            if (req != null && req.Length > 0) s["required"] = req;
             return s;
         }
         public static Dictionary<string, object> Str(string desc, params string[] enumValues)
@@ -120,7 +142,12 @@ namespace SwAssistant.AddIn
             if (enumValues != null && enumValues.Length > 0) s["enum"] = enumValues;
             return s;
         }
-        public static Dictionary<string, object> Num(string desc) { return new Dictionary<string, object> { { "type", "number" }, { "description", desc } }; }
+        public static Dictionary<string, object> Num(string desc = null)
+        {
+            var s = new Dictionary<string, object> { { "type", "number" } };
+            if (desc != null) s["description"] = desc;
+            return s;
+        }
         public static Dictionary<string, object> Int(string desc) { return new Dictionary<string, object> { { "type", "integer" }, { "description", desc } }; }
         public static Dictionary<string, object> Bool(string desc) { return new Dictionary<string, object> { { "type", "boolean" }, { "description", desc } }; }
         public static Dictionary<string, object> Arr(object items, string desc) { return new Dictionary<string, object> { { "type", "array" }, { "items", items }, { "description", desc } }; }

@@ -53,10 +53,12 @@ namespace SwAssistant.AddIn
         private NamedPipeServerStream CreatePipe()
         {
             // Local-only, current-user-only pipe.
-            var security = new PipeSecurity();
-            // The only access rule is for the current user's SID.
-            security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
-                PipeAccessRights.FullControl, AccessControlType.Allow));
+            PipeSecurity security = null;
+            // The only access rule is for the current user's SID. Mono has no pipe ACLs (it throws
+            // NotImplementedException); there the pipe is a socket file in the user's own temp folder.
+            try { security = new PipeSecurity(); security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
+                PipeAccessRights.FullControl, AccessControlType.Allow)); }
+            catch (NotImplementedException) { security = null; }
             // Multiple instances let a new one wait for the next client while earlier ones are
             // still being served. Buffers are 64 KiB each way.
             return new NamedPipeServerStream(
@@ -146,7 +148,8 @@ namespace SwAssistant.AddIn
                             { "protocol", ProtocolVersion },
                             { "addin_version", typeof(BridgeServer).Assembly.GetName().Version.ToString() },
                             { "solidworks_revision", _host.App.RevisionNumber() },
-                            { "solidworks_year", SwCapabilities.InstalledYear(_host.App) }
+                            { "solidworks_year", SwCapabilities.InstalledYear(_host.App) },
+                            { "active_document", WorkingDocument.Summary(_host.App) }
                         });
                         break;
 
@@ -181,8 +184,8 @@ namespace SwAssistant.AddIn
                         string approval = p.Str("approval", "prompt");
                         // Any value other than "approved" or "return" means Prompt.
                         ApprovalMode mode = approval == "approved" ? ApprovalMode.Approved
-                            : approval == "return" ? ApprovalMode.ReturnForApproval
-                            : ApprovalMode.Prompt;
+                            : approval == "return" ? ApprovalMode.Return
+                            : ApprovalMode.PromptInSw;
                         string name = p.ReqStr("name");
                         var args = (p.Obj("arguments") ?? new Args(null)).Raw;
                         // Tools the host marks as off-main-thread run here on the client thread.

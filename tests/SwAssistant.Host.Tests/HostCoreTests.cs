@@ -1,0 +1,174 @@
+using System.Text.Json;
+using PdfDocument = PdfSharp.Pdf.PdfDocument;
+using PdfSharp.Pdf.IO;
+using SwAssistant.Host.Agent;
+using SwAssistant.Host.Engineering;
+using Xunit;
+
+namespace SwAssistant.Host.Tests;
+
+/// <summary>Settings, the project folder and the local tools, on a temporary settings folder.</summary>
+[Collection("settings")]
+public sealed class HostCoreTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("hostcore").FullName;
+    private readonly string? _before = Environment.GetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR");
+
+    public HostCoreTests() => Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", Path.Combine(_dir, "settings"));
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", _before);
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private static string Text(ToolOutput o) => string.Join("\n", o.Content.OfType<TextItem>().Select(t => t.Text));
+
+    private static Task<ToolOutput> Run(List<ILocalTool> tools, string name, object args) =>
+        tools.Single(t => t.Name == name).ExecuteAsync(JsonSerializer.SerializeToElement(args), CancellationToken.None);
+
+    [Fact]
+    public void Load_adopts_task_routing_and_build_first_once_and_keeps_other_keys()
+    {
+        SettingsFile.Update(SettingsStore.FilePath, o => { o["autoCallLimit"] = 60; o["planApproval"] = "full"; o["cursorOnly"] = true; o["extra"] = "kept"; });
+        var s = SettingsStore.Load();
+        Assert.Equal(("task", "quick", false, 200), (s.RoutingMode, s.PlanApproval, s.CursorOnly, s.AutoCallLimit));
+        var raw = SettingsFile.Read(SettingsStore.FilePath);
+        Assert.True(raw["taskRoutingAdopted"]!.GetValue<bool>() && raw["buildFirstAdopted"]!.GetValue<bool>());
+        Assert.Equal("kept", raw["extra"]!.GetValue<string>());
+        // Once adopted, the user's later choices stick.
+        SettingsFile.Update(SettingsStore.FilePath, o => { o["routingMode"] = "manual"; o["planApproval"] = "full"; });
+        Assert.Equal(("manual", "full"), (SettingsStore.Load().RoutingMode, SettingsStore.Load().PlanApproval));
+    }
+
+    [Fact]
+    public void Work_autonomy_saves_quick_approval_scripts_and_ui_control()
+    {
+        SettingsStore.Save(new AppSettings { Autonomy = SettingsStore.Work, PlanApproval = "full", AllowUiControl = false });
+        var s = SettingsStore.Load();
+        Assert.Equal(("quick", true, true), (s.PlanApproval, s.AutoApproveScripts, s.AllowUiControl));
+    }
+
+    [Theory]
+    [InlineData("anthropic", "ANTHROPIC_API_KEY", "sk-a", "sk-a")]
+    [InlineData("gemini", "GOOGLE_API_KEY", "g-key", "g-key")]
+    [InlineData("openai", "OPENAI_API_KEY", "   ", null)]
+    public void Api_key_falls_back_to_the_environment(string provider, string variable, string value, string? expected)
+    {
+        var before = Environment.GetEnvironmentVariable(variable);
+        Environment.SetEnvironmentVariable(variable, value);
+        try { Assert.Equal(expected, SettingsStore.GetApiKey(provider)); }
+        finally { Environment.SetEnvironmentVariable(variable, before); }
+        Assert.Throws<ArgumentException>(() => SettingsStore.GetApiKey("mistral"));
+    }
+
+    [Fact]
+    public void Project_link_refresh_mark_and_resolve()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "proj")).FullName;
+        File.WriteAllText(Path.Combine(root, "spec.txt"), "v1");
+        var p = new ProjectContext();
+        p.Link(root);
+        Assert.True(File.Exists(p.PrdPath));
+        var file = Assert.Single(p.Refresh());   // the MightyCad folder is not listed
+        Assert.Equal(("spec.txt", "pending"), (file.RelPath, file.Status));
+        var (marked, missing) = p.MarkCovered(["spec.txt", "nope.txt"], "read");
+        Assert.Equal((1, "nope.txt"), (marked, Assert.Single(missing)));
+        Assert.Equal("covered", p.Refresh()[0].Status);
+        File.AppendAllText(Path.Combine(root, "spec.txt"), " changed");
+        Assert.Equal("pending", p.Refresh()[0].Status);
+        Assert.Equal(Path.Combine(root, "a", "b.pdf"), p.Resolve("a/b.pdf"));
+        Assert.Throws<ArgumentException>(() => p.Resolve("../outside.txt"));
+    }
+
+    [Fact]
+    public async Task Local_tools_run_on_a_linked_folder()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "job")).FullName;
+        using (var pdf = new PdfDocument()) { for (var i = 0; i < 3; i++) pdf.AddPage(); pdf.Save(Path.Combine(root, "datasheet.pdf")); }
+        var project = new ProjectContext();
+        var tools = LocalToolCatalog.Create(project);
+        Assert.Contains("\"files\":1", Text(await Run(tools, "link_project_folder", new { path = root })));
+
+        await Run(tools, "write_prd", new { markdown = "# Product Requirements\n\n## Thermal\nold\n\n## Sealing\nIP67\n" });
+        await Run(tools, "update_prd_section", new { heading = "Thermal", content = "max 60 C" });
+        await Run(tools, "update_prd_section", new { heading = "Mass", content = "< 2 kg" });
+        var prd = File.ReadAllText(project.PrdPath!).Replace("\r", "");
+        Assert.Contains("## Thermal\nmax 60 C\n", prd);
+        Assert.DoesNotContain("old", prd);
+        Assert.True(prd.IndexOf("## Sealing") < prd.IndexOf("## Mass") && File.Exists(project.PrdPath + ".bak"));
+
+        var calc = await Run(tools, "write_calculation_sheet", new
+        {
+            sheet = "Bolt preload", code = "BOLT", purpose = "stress in the bolt",
+            inputs = new object[] { new { symbol = "F", value = 1000, unit = "N" }, new { symbol = "A", value = 20, unit = "mm2" } },
+            calcs = new object[] { new { symbol = "sigma", formula = "F/A", unit = "MPa" } },
+            checks = new object[] { new { name = "stress", formula = "sigma<=100" } },
+        });
+        using (var doc = JsonDocument.Parse(Text(calc)))
+        {
+            Assert.Equal("PASS", doc.RootElement.GetProperty("overall").GetString());
+            Assert.Equal(50.0, doc.RootElement.GetProperty("evaluated").GetProperty("sigma").GetDouble());
+        }
+        Assert.Contains("Bolt preload", Text(await Run(tools, "read_calculations", new { })));
+
+        var read = await Run(tools, "read_project_file", new { path = "datasheet.pdf", pages = "2-3" });
+        Assert.Contains("Pages 2-3 of 3", Text(read));
+        using var slice = PdfReader.Open(new MemoryStream(Convert.FromBase64String(read.Content.OfType<PdfItem>().Single().Base64)), PdfDocumentOpenMode.Import);
+        Assert.Equal(2, slice.PageCount);
+        Assert.True((await Run(tools, "read_project_file", new { path = "datasheet.pdf", pages = "two" })).IsError);
+    }
+}
+
+public sealed class HostRuleTests
+{
+    [Fact]
+    public void QuickBuildParser_reads_a_streamed_recipe()
+    {
+        var p = new QuickBuildParser();
+        Assert.Empty(p.Feed("STEP: Base plate\n- OP: {\"tool\":\"create_part\",\"argu"));
+        var ops = p.Feed("ments\":{\"name\":\"Plate\"}}\nASSUME: steel\nCALC: m = 2 kg\nEXPECT: {\"document\":\"Plate\"}\nNOTE: first\nNOTE: second\n");
+        Assert.Equal("create_part", Assert.Single(ops).GetProperty("tool").GetString());
+        Assert.Empty(p.Feed("OP: {broken\n{\"tool\":\"extrude\"}\nNEEDS_PLAN: too big\nDONE: built"));
+        Assert.Empty(p.Flush());
+        Assert.Equal((2, 1, "first", null, "built"), (p.Operations.Count, p.Bad.Count, p.Note, p.NeedsPlan, p.Done));
+        Assert.Equal(("Base plate", 0), p.Steps.Single());
+        Assert.Equal((1, "steel", "m = 2 kg"), (p.Expectations.Count, p.Assumptions.Single(), p.Calculations.Single()));
+    }
+
+    [Theory]
+    [InlineData("Create a new bracket 100x50", null, "new_part", false)]
+    [InlineData("What is the mass of this part?", "part", "lookup", false)]
+    [InlineData("Make the bore larger", "drawing", "drawing", false)]
+    [InlineData("Calculate the bolt stress for the new assembly", null, "new_assembly", true)]
+    [InlineData("change the fillet radius", "part", "edit", false)]
+    public void Routing_rules_judge_kind_and_calculations(string request, string? active, string kind, bool calculations)
+    {
+        var d = TaskRouter.ByRules(request, active);
+        Assert.Equal((kind, "medium", calculations, "rules"), (d.Kind, d.Size, d.Calculations, d.By));
+    }
+
+    [Theory]
+    [InlineData("```json\n{\"kind\":\"edit\",\"size\":\"small\",\"calculations\":\"true\",\"reason\":\"one hole\"}\n```", "edit")]
+    [InlineData("{\"kind\":\"Edit\",\"size\":\"small\"}", null)]
+    [InlineData("no verdict", null)]
+    public void Router_reply_is_read_strictly(string reply, string? kind)
+    {
+        var d = TaskRouter.Parse(reply, "router");
+        Assert.Equal(kind, d?.Kind);
+        if (d != null) Assert.True(d.Calculations);
+    }
+
+    [Fact]
+    public void Usage_cost_follows_the_price_card()
+    {
+        var m = new UsageMeter();
+        // 1 M input $1, 0.1 M output $0.50, 1 M cached $0.10, 60 k 5-minute writes x1.25, 40 k 1-hour writes x2.
+        m.Add("executor", "claude-haiku-4-5", 1_000_000, 100_000, 1_000_000, 100_000, 40_000);
+        Assert.Equal(1.755m, m.Cost);
+        m.Add("lead", "claude-haiku-4-5", 0, 1_000_000, 0, 0, 0, subscription: true);
+        Assert.Equal((6.755m, 1.755m), (m.Cost, m.PaidCost));
+        m.Add("scout", "openai:gpt-6-luna", 10, 10, 0, 0);   // not on the card: the total is unknown
+        Assert.Null(m.Cost);
+    }
+}
