@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SwAssistant.Tests.Tools
 {
-    // Drawing rules that run without SOLIDWORKS: GD&T frames, sheet formats, nominal values, spacing.
+    // Drawing rules that run without SOLIDWORKS: GD&T frames, sheet formats, scales, nominal values, spacing.
     public class DrawingRulesTests
     {
         static void Frame(string standard, string c, string element, double tol, bool dia, string mat, params string[] datums) =>
@@ -59,6 +59,37 @@ namespace SwAssistant.Tests.Tools
         [InlineData("A3 - Landscape.slddrt", 0.297, 0.420, true)]
         public void WrongOrientation(string format, double w, double h, bool wrong) =>
             Assert.Equal(wrong, SheetFormats.WrongOrientation(format, w, h));
+
+        [Theory]
+        [InlineData(0.5, "1:2")]
+        [InlineData(0.4, "1:5")]
+        [InlineData(3.0, "2:1")]
+        [InlineData(0.001, "1:200")]
+        public void StandardScale(double ratio, string text) => Assert.Equal(text, Layout.Text(Layout.Standard(ratio)));
+
+        [Theory]
+        [InlineData("2:1", "2:1")]
+        [InlineData("1/5", "1:5")]
+        [InlineData("1:3", "1:5")]
+        [InlineData(" ", null)]
+        public void ParseScale(string given, string text) =>
+            Assert.Equal(text, Layout.ParseScale(given) is double[] sc ? Layout.Text(sc) : null);
+
+        [Theory]
+        [InlineData("1:2:3")]
+        [InlineData("0:1")]
+        [InlineData("half")]
+        public void BadScale(string given) => Assert.Throws<ToolException>(() => Layout.ParseScale(given));
+
+        // A dimension or extension line crossing an annotation's box (sheet metres, box shrunk by inset).
+        [Theory]
+        [InlineData(0.0, 0.5, 2.0, 0.5, 0.0, true)]
+        [InlineData(0.0, 2.0, 2.0, 2.0, 0.0, false)]
+        [InlineData(0.0, 1.0, 2.0, 1.0, 0.0, false)]
+        [InlineData(0.0, 1.05, 2.0, 1.05, -0.1, true)]
+        [InlineData(0.5, 0.5, 0.6, 0.6, 0.5, false)]
+        public void SegmentHitsBox(double x1, double y1, double x2, double y2, double inset, bool hit) =>
+            Assert.Equal(hit, DimensionLayout.SegmentHitsBox(new[] { x1, y1, x2, y2 }, new[] { 0.2, 0.0, 1.2, 1.0 }, inset));
 
         [Theory]
         [InlineData(1.0, 0.4, 5.0, 20.0)]

@@ -102,7 +102,7 @@ namespace SwAssistant.AddIn.Tools
                 ctx.EnsureWorking = () => onMain(() => working.Doc = WorkingDocument.Bring(App, working.Title, working.Path).Doc);
                 var args = new Args(arguments);
                 var risk = (ToolRisk)onMain(() => tool.AssessRisk(ctx, args));
-                string refused = Approve(tool, risk, args, mode, onMain);
+                string refused = Approve(tool, risk, ctx, args, mode, onMain);
                 if (refused == "") return new Dictionary<string, object>
                 {
                     { "needsApproval", true }, { "risk", risk.ToString().ToLowerInvariant() },
@@ -126,8 +126,7 @@ namespace SwAssistant.AddIn.Tools
             {
                 var e = ex is System.Reflection.TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
                 if (!(e is ToolException)) Log.Error("Tool " + name + " failed", e);
-                string message = e is TimeoutException ? "Time limit reached: " + e.Message : e.Message;
-                result = ToolResult.Error(NextSteps.Append(message, NextSteps.For(name, arguments, message, App)));
+                result = ToolResult.Error(NextSteps.Append(e.Message, NextSteps.For(name, arguments, e.Message, App)));
             }
             finally
             {
@@ -141,11 +140,12 @@ namespace SwAssistant.AddIn.Tools
         }
 
         /// <summary>null: run; "": hand back for approval; else the refusal text.</summary>
-        private string Approve(SwTool tool, ToolRisk risk, Args args, ApprovalMode mode, Func<Func<object>, object> onMain)
+        private string Approve(SwTool tool, ToolRisk risk, ToolContext ctx, Args args, ApprovalMode mode, Func<Func<object>, object> onMain)
         {
-            if (mode == ApprovalMode.Approved || !NeedsApproval(risk, AssistantSettings.Load())) return null;
+            if (mode == ApprovalMode.Approved || !NeedsApproval(risk, ctx.Settings)) return null;
             if (mode == ApprovalMode.Return) return "";
-            string text = tool.Name + " (" + risk.ToString().ToLowerInvariant() + "): " + Json.Serialize(args.Raw) + "\n\nAllow it?";
+            string text = (tool is OperationBatchTool batch ? (string)onMain(() => batch.ApprovalSummary(ctx, args, risk))
+                : tool.Name + " (" + risk.ToString().ToLowerInvariant() + "): " + Json.Serialize(args.Raw)) + "\n\nAllow it?";
             return (bool)onMain(() => ConfirmInSw(text)) ? null : "The user declined this action in SOLIDWORKS.";
         }
 

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SwAssistant.AddIn;
+using SwAssistant.AddIn.Tools;
+using Xunit;
+
+namespace SwAssistant.AddIn.Tests
+{
+    [Collection("settings dir")]
+    public class ToolRulesTests
+    {
+        const string Emn = ".HEADER\nBOARD_FILE 3.0 \"Test ECAD\" 2024/01/01.12:00:00 1\nctrl MM\n.END_HEADER\n" +
+            ".BOARD_OUTLINE ECAD\n1.57\n0 0 0 0\n0 50 0 0\n0 50 30 0\n0 0 30 0\n0 0 0 0\n.END_BOARD_OUTLINE\n" +
+            ".DRILLED_HOLES\n3.2 5 5 NPTH BOARD MTG ECAD\n3.2 45 25 NPTH BOARD MTG ECAD\n.END_DRILLED_HOLES\n" +
+            ".PLACEMENT\nR0603 10K R1\n10 10 0 0 TOP PLACED\nR0603 10K R1\n20 10 0 90 BOTTOM PLACED\nQFN32 MCU U1\n30 15 0 0 TOP PLACED\n.END_PLACEMENT\n";
+        const string Emp = ".ELECTRICAL\nR0603 10K MM 0.5\n0 -0.8 -0.4 0\n0 0.8 -0.4 0\n0 0.8 0.4 0\n0 -0.8 0.4 0\n0 -0.8 -0.4 0\n.END_ELECTRICAL\n";
+
+        static string TempDir() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "swa-" + Guid.NewGuid().ToString("N"))).FullName; }
+
+        static string Text(ToolResult r) { return (string)r.Content[0]["text"]; }
+        static Dictionary<string, object> Data(ToolResult r) { return Json.ParseObject(Text(r)); }
+        static Args A(string key = null, string value = null, string key2 = null, string value2 = null)
+        {
+            var d = new Dictionary<string, object>();
+            if (key != null) d[key] = value;
+            if (key2 != null) d[key2] = value2;
+            return new Args(d);
+        }
+
+        [Fact]
+        public void PcbInspectReadsIdfBoardAndItsIssues()
+        {
+            string dir = TempDir(), board = Path.Combine(dir, "ctrl.emn");
+            File.WriteAllText(board, Emn);
+            File.WriteAllText(Path.Combine(dir, "ctrl.emp"), Emp);
+            var d = Data(new PcbInspectTool().Execute(null, A("board_file", board)));
+            Assert.Equal("50 x 30", d["board_size_mm"]);
+            Assert.Equal(2, d["drilled_holes"]);
+            Assert.Equal(new object[] { 3, 2, 1 }, new[] { d["components"], d["components_top"], d["components_bottom"] });
+            var codes = ((System.Collections.IEnumerable)d["issues"]).Cast<Dictionary<string, object>>().Select(i => (string)i["code"]).ToList();
+            Assert.Contains("thickness_nonstandard", codes);
+            Assert.Contains("library_entry_missing", codes);
+            Assert.Contains("refdes_duplicate", codes);
+            var questions = ((System.Collections.IEnumerable)d["questions"]).Cast<Dictionary<string, object>>().ToList();
+            Assert.Equal(new[] { "thickness_mm", "missing_library" }, questions.Select(q => (string)q["id"]));
+            Assert.StartsWith("1.6 mm (standard; the file says 1.57)", (string)questions[0]["proposed_answer"]);
+        }
+
+        [Theory]
+        [InlineData("\"A B\" 10K  R1", new[] { "A B", "10K", "R1" })]
+        [InlineData("  x \"open", new[] { "x", "open" })]
+        public void IdfFieldsKeepQuotedNames(string line, string[] fields)
+        {
+            Assert.Equal(fields, IdfBoard.Fields(line));
+        }
+
+        [Fact]
+        public void PcbInspectRefusesMissingBoard()
+        {
+            var e = Assert.Throws<ToolException>(() => new PcbInspectTool().Execute(null, A("board_file", "/nonexistent/x.emn")));
+            Assert.StartsWith("Board file not found", e.Message);
+        }
+
+        [Theory]
+        [InlineData(" m12x200 ", "M12")]
+        [InlineData("5", "M5")]
+        [InlineData("M2.0", null)]
+        public void FastenerSizeLookup(string size, string expected)
+        {
+            Assert.Equal(expected, FastenerStandards.Find(size)?.Size);
+        }
+
+        [Theory]
+        [InlineData(6.6, true, "M8", true)]
+        [InlineData(6.6, false, "M6", false)]
+        [InlineData(3.4, true, "M3", false)]
+        [InlineData(20.0, true, null, false)]
+        public void FastenerThreadFromHole(double diameter, bool preferTapped, string size, bool tapped)
+        {
+            var r = FastenerStandards.FromHole(diameter, preferTapped);
+            Assert.Equal(size, r?.size.Size);
+            if (r != null) Assert.Equal(tapped, r.Value.tapped);
+        }
+
+        [Theory]
+        [InlineData(23, 25, false)]
+        [InlineData(2, 5, false)]
+        [InlineData(40, 30, true)]
+        public void FastenerStandardLengthRoundsUp(double wanted, double length, bool noted)
+        {
+            Assert.Equal(length, FastenerStandards.StandardLength("socket_head", "M3", wanted, out var note));
+            Assert.Equal(noted, note != null);
+        }
+
+        [Theory]
+        [InlineData(23, 22)]
+        [InlineData(4, 0)]
+        public void FastenerStandardLengthDown(double limit, double length)
+        {
+            Assert.Equal(length, FastenerStandards.StandardLengthDown("socket_head", "M3", limit));
+        }
+
+        [Fact]
+        public void CompanyConventionsSaveKeepsBackupAndReadBack()
+        {
+            Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", TempDir());
+            try
+            {
+                SwTool save = new SaveConventionsTool(), get = new GetConventionsTool();
+                Assert.StartsWith("No conventions report yet", Text(get.Execute(null, A())));
+                save.Execute(null, A("markdown", "# Old"));
+                var d = Data(save.Execute(null, A("markdown", "# Conventions\nRev A first  ", "reason", "engineer asked")));
+                Assert.StartsWith("# Old\n", File.ReadAllText((string)d["backup"]));
+                var text = Text(get.Execute(null, A()));
+                Assert.Contains("# Conventions\nRev A first\n\n---\n_Last updated", text);
+                Assert.EndsWith(": engineer asked_\n", text);
+                File.WriteAllText(Knowledge.ParametersFile, "pre\n## tolerance\nA\n## notes\nB");
+                Assert.Equal("pre\n## tolerance\nA", Text(get.Execute(null, A("parameters", "tol"))));
+                Assert.Equal("No parameter group 'x'. Groups: tolerance, notes", Text(get.Execute(null, A("parameters", "x"))));
+            }
+            finally { Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", null); }
+        }
+
+        [Fact]
+        public void WorkBudgetExpiresOnYieldAndClears()
+        {
+            WorkBudget.Start(60000);
+            Assert.True(WorkBudget.Active);
+            Assert.False(WorkBudget.Expired);
+            WorkBudget.Yield();
+            Assert.True(WorkBudget.Expired);
+            WorkBudget.Clear();
+            Assert.False(WorkBudget.Active);
+            Assert.False(WorkBudget.Expired);
+        }
+    }
+}
