@@ -50,7 +50,7 @@ namespace SwAssistant.AddIn.Tools
                     picked |= doc.Extension.SelectByID2(c + "@" + v.GetName2(), "COMPONENT", 0, 0, 0, true, 0, null, 0);
                 if (!picked) continue;
                 if (components.Count == 0) doc.Extension.SelectByID2(v.GetName2(), "DRAWINGVIEW", 0, 0, 0, false, 0, null, 0);
-                imported += (drw.InsertModelAnnotations3(components.Count > 0 ? 1 : 0, types, true, true, false, false) as object[])?.Length ?? 0;
+                imported += (drw.InsertModelAnnotations3(components.Count > 0 ? 1 : 0, types, false, true, false, false) as object[])?.Length ?? 0;
                 doc.ClearSelection2(true);
             }
             var added = Layout.Annotations(drw, false).Where(x => !before.Contains(x.View + "/" + x.Name)).ToList();

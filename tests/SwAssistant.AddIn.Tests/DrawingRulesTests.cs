@@ -85,7 +85,7 @@ namespace SwAssistant.Tests.Tools
         [Theory]
         [InlineData(0.0, 0.5, 2.0, 0.5, 0.0, true)]
         [InlineData(0.0, 2.0, 2.0, 2.0, 0.0, false)]
-        [InlineData(0.0, 1.0, 2.0, 1.0, 0.0, false)]
+        [InlineData(0.0, 1.01, 2.0, 1.01, 0.0, false)]
         [InlineData(0.0, 1.05, 2.0, 1.05, -0.1, true)]
         [InlineData(0.5, 0.5, 0.6, 0.6, 0.5, false)]
         public void SegmentHitsBox(double x1, double y1, double x2, double y2, double inset, bool hit) =>

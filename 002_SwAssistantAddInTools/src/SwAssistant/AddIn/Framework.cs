@@ -4,10 +4,6 @@ using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 
-// The connector window and the background worker serve the same bridge from their own exe.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SwAssistant.Connector")]
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SwAssistant.Worker")]
-
 namespace SwAssistant.AddIn.Tools
 {
     /// <summary>A tool the assistant can call: a name, a description and a JSON schema for its input.</summary>
@@ -43,7 +39,7 @@ namespace SwAssistant.AddIn.Tools
         }
         public ISldWorks App { get; }
         public EntityRegistry Entities { get; }
-        public AssistantSettings Settings { get; set; } = new AssistantSettings();
+        public AssistantSettings Settings { get; set; } = AssistantSettings.Load();
         public Func<string, string> PickFolder { get; set; }
         public Func<Func<object>, object> OnMain { get; set; } = f => f();
         public Action<Action> PostToMain { get; set; } = a => a();

@@ -96,7 +96,7 @@ namespace SwAssistant.AddIn.Tools
                     onMain(() => { var b = WorkingDocument.Bring(App, working.Title, working.Path); working.Doc = b.Doc; restored = b.Note; return null; });
                 var ctx = new ToolContext(App, _entities, working.Doc)
                 {
-                    Settings = AssistantSettings.Load(), PickFolder = PickFolder, OnMain = OnMain, PostToMain = PostToMain,
+                    PickFolder = PickFolder, OnMain = OnMain, PostToMain = PostToMain,
                     Working = working,
                 };
                 ctx.EnsureWorking = () => onMain(() => working.Doc = WorkingDocument.Bring(App, working.Title, working.Path).Doc);
@@ -112,7 +112,7 @@ namespace SwAssistant.AddIn.Tools
 
                 onMain(() =>
                 {
-                    var doc = App.ActiveDoc as ModelDoc2;
+                    var doc = App?.ActiveDoc as ModelDoc2;
                     if (name == "undo") ModelHealth.Forget();
                     if (doc != null && ModelHealth.Watches(name)) before = ModelHealth.Before(doc);
                     if (doc != null && tool.RecordsUndo && risk != ToolRisk.Read) { doc.Extension.StartRecordingUndoObject(); undoDoc = doc; }
@@ -122,9 +122,8 @@ namespace SwAssistant.AddIn.Tools
                 if (WorkingDocument.Chooses(name)) onMain(() => { WorkingDocument.Adopt(working, App); return null; });
                 if (!result.IsError && ModelHealth.Watches(name)) onMain(() => { Health(name, before, result); return null; });
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                var e = ex is System.Reflection.TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
                 if (!(e is ToolException)) Log.Error("Tool " + name + " failed", e);
                 result = ToolResult.Error(NextSteps.Append(e.Message, NextSteps.For(name, arguments, e.Message, App)));
             }
