@@ -35,6 +35,9 @@ public sealed class AppSettings
     public string LeadEffort { get; set; } = "high";
     public string ExecutorEffort { get; set; } = "medium";
     public string ReviewerEffort { get; set; } = "high";
+    public string SideEffort { get; set; } = "low";
+    public string VisionModel { get; set; } = "auto";
+    public bool Suggestions { get; set; }
     public int MaxReviewRounds { get; set; } = 2;
     public int MaxVisionIterations { get; set; } = 3;
     public int AutoCallLimit { get; set; } = 200;

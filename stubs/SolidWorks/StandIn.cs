@@ -44,7 +44,7 @@ namespace SolidWorks.Interop
         public bool ReplaceReferencedDocument(string a, string b, string c) => false;
         public object GetExportFileData(int a) => null;
         public MathUtility GetMathUtility() => null;
-        public int IsSame(object a, object b) => (int)swObjectEquality.swObjectSame + (ReferenceEquals(a, b) ? 0 : 1);
+        public int IsSame(object a, object b) => ReferenceEquals(a, b) ? (int)swObjectEquality.swObjectSame : -1;
         public void RunCommand(int a, string b) { }
         public string RevisionNumber() => "30.0.0";
         public string GetExecutablePath() => AppDomain.CurrentDomain.BaseDirectory;

@@ -111,6 +111,10 @@ public static class AutoRouting
         });
     }
 
+    /// <summary>After a model declined: the next model as for <see cref="Fallback"/>, skipping the providers of every model that declined.</summary>
+    public static string? AfterRefusal(string refusedModel, ISet<string> refusedBy, ISet<string> exhausted, Func<string, bool> hasKey, bool doesWork = false)
+        => Fallback(refusedModel, exhausted.Concat(refusedBy.Select(Models.ProviderOf)).ToHashSet(), hasKey, doesWork);
+
     /// <summary>Recognizes a host refusal in a tool-error body, so a model that loops on one cannot burn the call budget.</summary>
     public static bool IsBlockedToolError(string text) =>
         new[] { "user declined", "cancelled by the user", "LICENSE: ",

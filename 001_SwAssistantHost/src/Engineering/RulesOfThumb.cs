@@ -317,6 +317,35 @@ public static class RulesOfThumb
         return set;
     }
     public sealed record Result(int Expanded, int Promoted, int Added, int Held, List<string> Changes);
+    /// <summary>Learns from a run's trace: a given order that did not prevent its mistake shows a further level
+    /// (or is held once all show), an order not given is promoted, and a note rule no order carries becomes a local order.</summary>
+    public static Result Apply(LessonRun run, JsonObject traced, List<LessonRun.Mistake> mistakes)
+    {
+        var store = Load();
+        var orders = All(store).ToDictionary(o => o.Id);
+        int expanded = 0, promoted = 0, added = 0, held = 0;
+        var changes = new List<string>();
+        foreach (var k in traced?["traces"] as JsonArray ?? new JsonArray())
+        {
+            if (k is not JsonObject t || !int.TryParse(t["mistake"]?.ToString(), out var n) || n < 1 || n > (mistakes?.Count ?? 0)) continue;
+            if (t["order"]?.ToString() is { } id && orders.TryGetValue(id, out var o))
+            {
+                var m = store.Orders.TryGetValue(id, out var had) ? had : store.Orders[id] = new Mark();
+                m.Hits++; m.LastHit = DateTime.UtcNow;
+                if (!run.GivenRules.Contains(id)) { if (!m.Promoted && o.Weight < 3) { m.Promoted = true; promoted++; changes.Add(id + " promoted"); } }
+                else if (m.Level < o.Levels.Length) { m.Level++; expanded++; changes.Add(id + " expanded"); }
+                else { m.Held++; held++; }
+            }
+            else if (t["note"]?.ToString() is { } note && int.TryParse(t["rule"]?.ToString(), out var rule) && t["order_text"]?.ToString() is { Length: > 0 } text)
+            {
+                var local = new LocalOrder { Id = "L" + (store.Local.Count + 1), Note = note, Rule = rule, Text = text, Because = mistakes[n - 1].Detail, Created = DateTime.UtcNow,
+                    Kinds = (t["kinds"] as JsonArray)?.Select(x => x?.ToString()).Where(x => KindNames.Contains(x)).ToList() ?? new() };
+                store.Local.Add(local); added++; changes.Add($"{local.Id} written from [[{note}]] rule {rule}");
+            }
+        }
+        if (expanded + promoted + added + held > 0) Save(store);
+        return new Result(expanded, promoted, added, held, changes);
+    }
     /// <summary>Forget everything the agent has learned about rules of thumb (the pack stays).</summary>
     public static void Forget() { lock (Gate) { try { File.Delete(StatePath); } catch { } } }
 }

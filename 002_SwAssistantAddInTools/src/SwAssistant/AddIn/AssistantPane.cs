@@ -42,7 +42,7 @@ namespace SwAssistant.AddIn
         void Open()
         {
             try { Process.Start(new ProcessStartInfo(_host.Url) { UseShellExecute = true }); }
-            catch (Exception ex) { _state.Text = "Could not open " + _host.Url + ": " + ex.Message; }
+            catch (Exception ex) { MessageBox.Show(this, "Could not open the browser (" + ex.Message + "). Open " + _host.Url + " by hand.", "Assistant"); }
         }
 
         /// <summary>Blank placeholder task pane icons shipped beside the add-in, one per size.</summary>
