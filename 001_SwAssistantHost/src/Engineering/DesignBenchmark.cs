@@ -79,7 +79,7 @@ public static class DesignBenchmark
 
     /// <summary>One test: a fixed prompt, and the file it is run on where the prompt is about the model
     /// rather than the geometry, so every run is the same file too.</summary>
-    public sealed record Test(string Id, int Group, string Title, string Asks, string Prompt, string? Document = null)
+    public sealed record Test(string Id, int Group, string Title, string Asks, string Prompt, string? Document = null, int LimitSeconds = 0, string? Expect = null)
     {
         /// <summary>What a test is called in the menu, the settings panel and the log.</summary>
         public string Name => "Test " + Id + " - " + Title;
@@ -92,7 +92,13 @@ public static class DesignBenchmark
     /// <summary>One measured run, as the settings panel shows it, at the end of a run that reached the
     /// model, and as a row of the log.</summary>
     public sealed record Result(Test Test, bool CursorOnly, DateTime Started, TimeSpan Duration,
-        decimal? Cost, decimal Billed, string? Currency, string Outcome, string Conversation);
+        decimal? Cost, decimal Billed, string? Currency, string Outcome, string Conversation, Score? Score = null);
+
+    /// <summary>How the model read back against the test's expectations (verify_spec's receipt).</summary>
+    public sealed record Score(bool Pass, string Reading);
+
+    public static Score Judge(Test t, string reading, TimeSpan took, decimal? cost) =>
+        new(reading.Replace(" ", "").Contains("\"pass\":true", StringComparison.Ordinal), reading);
 
     /// <summary>The line a run ends with in the chat: how it ended, the time, the cost, and where it was logged.</summary>
     public static string Summary(Result r)

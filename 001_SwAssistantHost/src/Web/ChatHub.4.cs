@@ -182,7 +182,7 @@ public sealed partial class ChatHub : IAgentUi
         }
     }
 
-    private async Task CheckUpdateAsync(bool force)
+    private async Task CheckUpdateAsync(bool force = false)
     {
         var installed = Update.Updater.Installed();
         if (installed == null) return;

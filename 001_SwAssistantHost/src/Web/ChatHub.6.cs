@@ -56,7 +56,7 @@ public sealed partial class ChatHub : IAgentUi
                     cursor = autoOn,
                     automation = askIt ? picked?.Name ?? "" : null,
                 });
-                RunAsync(t => SessionGuard.GuardAsync(this, "send", t, () => _session.SendAsync(text, this, t, includeSelection: true, images: images)));
+                RunAsync(t => SessionGuard.GuardAsync(this, "send", t, () => _session.RunAsync(text, images, this, t)));
                 break;
 
             case "approve_plan":
@@ -100,7 +100,7 @@ public sealed partial class ChatHub : IAgentUi
                     images = approval.Images.Where(i => i.MediaType.StartsWith("image/")).Select(i => $"data:{i.MediaType};base64,{i.Base64Data}"),
                     documents = approval.Images.Count(i => i.MediaType == "application/pdf"),
                 });
-                RunAsync(t => SessionGuard.GuardAsync(this, "plan", t, () => _session.ContinuePlanAsync(approval, this, t)));
+                RunAsync(t => SessionGuard.GuardAsync(this, "plan", t, () => _session.ApproveAsync(approval, this, t)));
                 break;
 
             case "side_ask":
@@ -167,10 +167,10 @@ public sealed partial class ChatHub : IAgentUi
                 if (_run is not null)
                 {
                     _ = Task.Run(async () =>
-                        await _session.ContinueVisionAsync(vt, vi, this, CancellationToken.None, false, vid, marked, mask));
+                        await _session.RefineVisionAsync(vt, vi, mask, marked, this, CancellationToken.None, vid));
                     break;
                 }
-                RunAsync(t => SessionGuard.GuardAsync(this, "vision", t, () => _session.ContinueVisionAsync(vt, vi, this, t, false, vid, marked, mask)));
+                RunAsync(t => SessionGuard.GuardAsync(this, "vision", t, () => _session.RefineVisionAsync(vt, vi, mask, marked, this, t, vid)));
                 break;
             }
 
@@ -183,7 +183,7 @@ public sealed partial class ChatHub : IAgentUi
                 string action = m.GetProperty("action").GetString() ?? "ok";
                 if (action == "ok")
                     Emit(new { type = "user", text = "✓ The views match the design - plan it", images = Array.Empty<string>(), documents = 0 });
-                RunAsync(t => SessionGuard.GuardAsync(this, "vision", t, () => _session.ApproveVisionAsync(vid, action == "ok", this, t)));
+                RunAsync(t => SessionGuard.GuardAsync(this, "vision", t, () => _session.ConfirmAnglesAsync(vid, action, this, t)));
                 break;
             }
             case "vision_approve":
@@ -198,12 +198,12 @@ public sealed partial class ChatHub : IAgentUi
                     if (_run is not null)
                         _session.QueueVisionApproval(vid, this);
                     else
-                        RunAsync(t => SessionGuard.BuildGuardAsync(this, t, () => _session.CorrectBuiltAsync(vid, this, t)));
+                        RunAsync(t => SessionGuard.BuildGuardAsync(this, t, () => _session.ApproveVisionAsync(vid, this, t)));
                     break;
                 }
                 if (_run is not null) { await SendAsync(ws, new { type = "error", message = "Still working on the previous request." }); break; }
                 Emit(new { type = "user", text = "✓ This is the design - draw the other angles, then plan and build it", images = Array.Empty<string>(), documents = 0 });
-                RunAsync(t => SessionGuard.GuardAsync(this, "vision", t, () => _session.StartFromVisionAsync(vid, this, t)));
+                RunAsync(t => SessionGuard.GuardAsync(this, "vision", t, () => _session.ApproveVisionAsync(vid, this, t)));
                 break;
             }
             case "vision_discard":
@@ -213,7 +213,7 @@ public sealed partial class ChatHub : IAgentUi
                 string vid = m.GetProperty("id").GetString() ?? "";
                 if (_session.IsParallelVision(vid))
                 {
-                    await _session.SkipVisionAsync(vid, false, this);
+                    await _session.SkipVisionAsync(vid, false, this, CancellationToken.None);
                     break;
                 }
                 if (_run is not null) { await SendAsync(ws, new { type = "error", message = "Still working on the previous request." }); break; }
@@ -387,7 +387,7 @@ public sealed partial class ChatHub : IAgentUi
                 // A benchmark runs without approval gates; scoped to this session only.
                 _session.FlowOverride = "quick";
                 _session.CursorOverride = cursor;
-                RunAsync(t => SessionGuard.GuardAsync(this, "benchmark", t, () => _session.RunBenchmarkAsync(test, this, t)));
+                RunAsync(t => SessionGuard.GuardAsync(this, "benchmark", t, () => RunBenchmarkAsync(test, cursor, t)));
                 break;
             }
 
@@ -439,8 +439,8 @@ public sealed partial class ChatHub : IAgentUi
                 if (Licensing.Entitlement.Current.Metered)
                 { await SendAsync(ws, new { type = "error", message = "On this plan SydaVik provides and updates the AI models." }); break; }
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
-                var (discovered, scanned, priced) = await ModelDiscovery.DiscoverAsync(http, SettingsStore.GetApiKey);
-                ModelBenchmarks.Data benchmarks = await ModelBenchmarks.FetchAsync(http, scanned);
+                var (discovered, scanned, priced) = await ModelDiscovery.DiscoverAsync(http, SettingsStore.GetApiKey, CancellationToken.None);
+                ModelBenchmarks.Data benchmarks = await ModelBenchmarks.FetchAsync(http, scanned, CancellationToken.None);
                 // Benchmark data is replaced only when the fetch returned scores, so a failed
                 // fetch keeps the previous data.
                 if (benchmarks.Scores.Count > 0) ModelBenchmarks.Set(benchmarks);
@@ -471,7 +471,7 @@ public sealed partial class ChatHub : IAgentUi
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
                 var scanned = new List<string>();
-                ModelBenchmarks.Data fetched = await ModelBenchmarks.FetchAsync(http, scanned);
+                ModelBenchmarks.Data fetched = await ModelBenchmarks.FetchAsync(http, scanned, CancellationToken.None);
                 // As in discovery, only a fetch with scores replaces the current data.
                 if (fetched.Scores.Count > 0) ModelBenchmarks.Set(fetched);
                 List<(string Id, decimal Input, decimal Output)> rows;
