@@ -159,6 +159,13 @@ public sealed class HostRuleTests
         if (d != null) Assert.True(d.Calculations);
     }
 
+    [Theory]
+    [InlineData("Bolt. | F = 1 kN | shear on one plane | tau = F/A | 50 MPa | M8 8.8 | no washer", "**Calculation 2: Bolt**\n- **Inputs:** F = 1 kN\n- **Reasoning:** shear on one plane\n- **Calculation:** tau = F/A\n- **Result:** 50 MPa\n- **Used in the design:** M8 8.8 | no washer")]
+    [InlineData("Wall | t = 3 | t >= 2.5 | ok | keep 3 mm", "**Calculation 2: Wall**\n- **Inputs:** t = 3\n- **Calculation:** t >= 2.5\n- **Result:** ok\n- **Used in the design:** keep 3 mm")]
+    [InlineData(" mass about 2 kg ", "**Calculation 2:** mass about 2 kg")]
+    public void CalculationLine_turns_bar_separated_fields_into_a_block(string line, string expected) =>
+        Assert.Equal(expected, AgentSession.CalculationLine(line, 2));
+
     [Fact]
     public void Usage_cost_follows_the_price_card()
     {

@@ -15,7 +15,7 @@ public sealed record TaskProfile(
 /// <summary>Which kind of work a prompt is, to match models to it. Detect() guesses the
 /// kind; the Plan Mode model may say it more precisely. A wrong guess costs only the
 /// best option.</summary>
-public static partial class TaskProfiles
+public static class TaskProfiles
 {
     // Connected Models' roles, strongest first (All Supplier Models, rev. 1.13): the
     // smartest available does the job, a weaker one is named as the backup.
