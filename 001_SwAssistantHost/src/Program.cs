@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using SwAssistant.Host.Bridge;
 using SwAssistant.Host.Mcp;
 using SwAssistant.Host.Web;

@@ -30,7 +30,7 @@ public sealed partial class ChatHub
         {
             var cfg = SettingsStore.Load();
             var planner = cfg.RoutingMode == "task"
-                ? TaskProfiles.Planner.First(x => SettingsStore.GetApiKey(Models.ProviderOf(x)) != null)
+                ? TaskProfiles.Thinker.First(x => SettingsStore.GetApiKey(Models.ProviderOf(x)) != null)
                 : cfg.LeadModel;
             var sheet = await DesignDefaults.DraftAsync(AgentSession.CreateClient(), planner, CancellationToken.None);
             await SendAsync(ws, new { type = "design_defaults", text = sheet, custom = DesignDefaults.IsCustom, drafted = true });
