@@ -35,6 +35,7 @@ public class HostServerTests
         while (types.LastOrDefault() != "settings") await Next();
         Assert.Contains("busy", types);
         Assert.Contains("license", types);
+        await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
         await app.StopAsync();
     }
 }
