@@ -29,14 +29,16 @@ public static class Program
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.ClearProviders();
         var app = builder.Build();
-        var hub = new ChatHub(new BridgeClient());
+        var hub = new ChatHub(new BridgeClient()) { Quit = app.Lifetime.StopApplication };
         app.UseWebSockets();
         app.MapGet("/", () => Results.File(Path.Combine(AppContext.BaseDirectory, "wwwroot", "index.html"), "text/html; charset=utf-8"));
         app.Map("/ws", async (HttpContext ctx) =>
         {
             if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-            await hub.HandleSocketAsync(ws, ctx.RequestAborted);
+            // A stopping host (an update hand-over) ends the open pages' sockets instead of waiting for them.
+            using var ended = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
+            await hub.HandleSocketAsync(ws, ended.Token);
         });
         return app;
     }

@@ -19,6 +19,8 @@ public sealed partial class ChatHub : IAgentUi
     private static DateTime _checkedAt = DateTime.MinValue;
     private static string _updateState = "none";        // none|available|downloading|ready|installing|failed|scheduled
     private static readonly SemaphoreSlim UpdateGate = new(1);
+    /// <summary>Ends the host once the swap script has started (Program points it at the web host's stop).</summary>
+    public Action? Quit { get; init; }
 
     private sealed class SideUi(ChatHub hub) : IAgentUi
     {
@@ -328,6 +330,8 @@ public sealed partial class ChatHub : IAgentUi
             var inst = Update.Updater.Installed().Value;
             Update.Updater.Start(inst.kind, inst.folder, _updatePackage, _offer.Version);
             _updateState = "installing";
+            // The caller sends this reply first; then the host ends, so the script can replace its files.
+            _ = Task.Delay(TimeSpan.FromSeconds(1)).ContinueWith(_ => Quit?.Invoke());
             return inst.kind == "installer"
                 ? "Installing: SOLIDWORKS closes (save your documents when it asks) and opens again with the new version."
                 : "Installing: MightyCad closes, the new version replaces the old one and opens in a few seconds.";
