@@ -158,9 +158,9 @@ public sealed class WorkerEngine : IDisposable
         {
             if (!p.HasExited)
             {
-                // If the worker has not created the event, nothing is signalled and only the wait
-                // and kill apply.
-                if (EventWaitHandle.TryOpenExisting("Local\\MightyCad.Worker.Stop." + _pipe, out var stop))
+                // If the worker has not created the event, or named events are Windows-only (as in
+                // .NET elsewhere), nothing is signalled and only the wait and kill apply.
+                if (OperatingSystem.IsWindows() && EventWaitHandle.TryOpenExisting("Local\\MightyCad.Worker.Stop." + _pipe, out var stop))
                     using (stop) stop.Set();
                 // Waits up to 45 seconds after the signal, then kills the whole process tree.
                 if (!p.WaitForExit(45000)) p.Kill(true);
