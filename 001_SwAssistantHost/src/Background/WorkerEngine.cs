@@ -114,7 +114,7 @@ public sealed class WorkerEngine : IDisposable
         finally { _gate.Release(); }
     }
 
-    /// <summary>Copies the user's settings minus every key, token and secret, with <c>allowUiControl</c> and <c>cursorOnly</c> turned off.</summary>
+    /// <summary>Copies the user's settings minus every key, token and secret but the licence token (the worker's tool gate reads it), with <c>allowUiControl</c> and <c>cursorOnly</c> turned off.</summary>
     public static void WriteSettings(string? saveFolder)
     {
         Directory.CreateDirectory(SettingsDir);
@@ -124,11 +124,11 @@ public sealed class WorkerEngine : IDisposable
         try { source = SettingsFile.Read(SettingsStore.FilePath); }
         catch { source = new JsonObject(); }
         // Keys are collected first because removing while enumerating throws. Matching is by
-        // substring, ignoring case, so "apiKey" and "TOKENS" both go.
-        foreach (string dead in source.Select(kv => kv.Key).Where(k =>
+        // substring, ignoring case, so "apiKey" and "TOKENS" both go; the two licence entries stay.
+        foreach (string dead in source.Select(kv => kv.Key).Where(k => k is not ("licenseToken" or "licenseTokenProtected") && (
             k.Contains("key", StringComparison.OrdinalIgnoreCase) ||
             k.Contains("token", StringComparison.OrdinalIgnoreCase) ||
-            k.Contains("secret", StringComparison.OrdinalIgnoreCase)).ToList())
+            k.Contains("secret", StringComparison.OrdinalIgnoreCase))).ToList())
             source.Remove(dead);
         source["projectFolder"] = saveFolder;
         source["autonomy"] = "work";
