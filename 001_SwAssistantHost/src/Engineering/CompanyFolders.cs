@@ -131,7 +131,7 @@ public static class CompanyFolders
     {
         string full;
         try { full = Path.GetFullPath(path.Trim().Trim('"')); } catch { return null; }
-        return All().Any(f => full.StartsWith(Path.GetFullPath(f.Path).TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase)) ? full : null;
+        return All().Any(f => full.StartsWith(Path.GetFullPath(f.Path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) ? full : null;
     }
 
     /// <summary>The standing line - the folder roots only, never a catalogue.</summary>
