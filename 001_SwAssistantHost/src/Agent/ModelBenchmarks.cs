@@ -47,6 +47,9 @@ public static class ModelBenchmarks
     public const string EpochUrl = "https://epoch.ai/data/benchmark_data.zip";
     public const string LmArenaRows =
         "https://datasets-server.huggingface.co/rows?dataset=lmarena-ai/leaderboard-dataset&split=latest&length=100";
+    // Each address can be replaced through its variable, eg by a localhost copy while testing.
+    static string Epoch => Environment.GetEnvironmentVariable("SWASSISTANT_EPOCH_URL") is { Length: > 0 } v ? v : EpochUrl;
+    static string LmArena => Environment.GetEnvironmentVariable("SWASSISTANT_LMARENA_URL") is { Length: > 0 } v ? v : LmArenaRows;
 
     private static readonly Regex Effort = new(@"-(max|high|low|medium|xhigh|minimal|unknown|none|default|thinking|no-?think(ing)?|\d+k)$",
         RegexOptions.Compiled);
@@ -160,7 +163,7 @@ public static class ModelBenchmarks
         try
         {
             // Epoch AI Benchmarking Hub zip (ECI, and GPQA / ARC-AGI-2 / DeepSWE / SciCode available there)
-            var bytes = await http.GetByteArrayAsync(EpochUrl, ct);
+            var bytes = await http.GetByteArrayAsync(Epoch, ct);
             using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(bytes));
             static List<Dictionary<string, string>> Csv(System.IO.Compression.ZipArchive z, string file)
             {
@@ -205,7 +208,7 @@ public static class ModelBenchmarks
                 // At most 10 pages of 100 rows are read per leaderboard.
                 for (var offset = 0; offset < 1000; offset += 100)
                 {
-                    var json = await http.GetStringAsync($"{LmArenaRows}&config={config}&offset={offset}", ct);
+                    var json = await http.GetStringAsync($"{LmArena}&config={config}&offset={offset}", ct);
                     var rows = System.Text.Json.Nodes.JsonNode.Parse(json)?["rows"]?.AsArray() ?? new();
                     // A page shorter than 100 rows is the last one.
                     var more = rows.Count == 100;

@@ -9,9 +9,12 @@ public static class PriceLookup
     // LiteLLM's price list: per-token USD for models of many providers. Asked first.
     public const string LiteLlmUrl =
         "https://raw.githubusercontent.com/BerriAI/litellm/main/model_prices_and_context_window.json";
+    // Each address can be replaced through its variable, eg by a localhost copy while testing.
+    static string LiteLlm => Environment.GetEnvironmentVariable("SWASSISTANT_LITELLM_URL") is { Length: > 0 } v ? v : LiteLlmUrl;
 
     // OpenRouter's model list with its own prices. The fallback for ids LiteLLM has no price for.
     public const string OpenRouterUrl = "https://openrouter.ai/api/v1/models";
+    static string OpenRouter => Environment.GetEnvironmentVariable("SWASSISTANT_OPENROUTER_URL") is { Length: > 0 } v ? v : OpenRouterUrl;
 
     // $/MTok for each id that either list prices; ids found in neither are left out.
     public static async Task<Dictionary<string, Price>> LookupAsync(
@@ -24,7 +27,7 @@ public static class PriceLookup
         {
             // The whole list is fetched once per call. A network or parse failure is recorded in
             // errors and the lookup moves on to OpenRouter, but cancellation still propagates.
-            var doc = JsonNode.Parse(await http.GetStringAsync(LiteLlmUrl, ct));
+            var doc = JsonNode.Parse(await http.GetStringAsync(LiteLlm, ct));
             foreach (var id in ids)
                 if (FromLiteLlm(doc, id) is { } p) result[id] = p;
         }
@@ -36,7 +39,7 @@ public static class PriceLookup
         if (missing.Count == 0) return result;
         try
         {
-            var doc = JsonNode.Parse(await http.GetStringAsync(OpenRouterUrl, ct));
+            var doc = JsonNode.Parse(await http.GetStringAsync(OpenRouter, ct));
             foreach (var id in missing)
                 if (FromOpenRouter(doc, id) is { } p) result[id] = p;
         }
