@@ -5,6 +5,7 @@ using Anthropic.Core;
 using Anthropic.Models.Messages;
 using SwAssistant.Host.Bridge;
 using SwAssistant.Host.Engineering;
+using SwAssistant.Host.Journal;
 
 namespace SwAssistant.Host.Agent;
 

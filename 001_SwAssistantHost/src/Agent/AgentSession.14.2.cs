@@ -2,7 +2,9 @@ using System.Text.Json;
 using Anthropic;
 using Anthropic.Models.Messages;
 using SwAssistant.Host;
+using SwAssistant.Host.Claude;
 using SwAssistant.Host.Engineering;
+using SwAssistant.Host.Solidworks;
 
 namespace SwAssistant.Host.Agent;
 

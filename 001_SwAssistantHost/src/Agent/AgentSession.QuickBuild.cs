@@ -8,6 +8,8 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Anthropic.Models.Messages;
+using SwAssistant.Host.Tools;
+using SwAssistant.Host.Native;
 using SwAssistant.Host.Engineering;
 
 namespace SwAssistant.Host.Agent;
