@@ -53,7 +53,7 @@ namespace SwAssistant.AddIn.Tools
         {
             // Destructive only when overwrite is set and the file is there. If the model or target
             // cannot be resolved, Modify is returned so the call is shown before it runs.
-            try { return a.Bool("overwrite", false) && System.IO.File.Exists(Target(ctx, a, ModelPath(ctx, a.ReqStr("model_path")))) ? ToolRisk.Destructive : ToolRisk.Modify; }
+            try { return a.Bool("overwrite", false) && System.IO.File.Exists(Target(ctx, a, ModelPath(ctx, a.ReqStr("model_path")))) ? ToolRisk.Destructive : ToolRisk.Create; }
             catch { return ToolRisk.Modify; }   // unknown target: show it before opening
         }
 
