@@ -78,6 +78,7 @@ namespace SwAssistant.AddIn.Tools
     /// The picture an agent needs to place annotations the way a draftsman would: a view,
     /// zoomed enough to read, with what is already there and where it sits in sheet coordinates.
     /// </summary>
+    [Tool]
     internal sealed class DrawingPlacementViewTool : ReadTool
     {
         public override string Name => "drawing_placement_view";

@@ -23,6 +23,10 @@ namespace SwAssistant.AddIn.Tools
         public abstract ToolResult Execute(ToolContext ctx, Args args);
     }
 
+    /// <summary>Marks a tool class; the catalog finds every tool class whether marked or not.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ToolAttribute : Attribute { }
+
     /// <summary>A failure the caller can act on: its message goes back as the tool's error.</summary>
     public sealed class ToolException : Exception
     {
@@ -119,7 +123,6 @@ namespace SwAssistant.AddIn.Tools
         public static double Rad(double deg) { return deg * Math.PI / 180.0; }
         public static double Deg(double rad) { return rad * 180.0 / Math.PI; }
         public static double R(double v, int digits = 3) { return Math.Round(v, digits); }
-        public static double N(double v) { return v; }
         /// <summary>The unit vector of (x, y, z).</summary>
         public static double[] N(double x, double y, double z)
         {
