@@ -161,7 +161,7 @@ namespace SwAssistant.AddIn.Tools
                         // Only an inactive or minimized window also starts the ten-minute
                         // cooldown.
                         ScreenControl.WaitForEngineerIdle();
-                        ScreenControl.RequireSwInFront();
+                        ScreenControl.RequireSwInFront(TimeSpan.FromSeconds(5));
                         var from = toScreen(cx0, cy0); var to = toScreen(tx, ty);
                         ScreenControl.RequireSwAt(from, "from"); ScreenControl.RequireSwAt(to, "to");
                         // Walk to it, take hold of the annotation where it is, drag to

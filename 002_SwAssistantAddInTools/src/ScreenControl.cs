@@ -112,6 +112,16 @@ namespace SwAssistant.AddIn.Tools
             return fg;
         }
 
+        /// <summary>RequireSwInFront, giving SOLIDWORKS up to <paramref name="wait"/> to come to the front
+        /// before the refusal stands.</summary>
+        public static IntPtr RequireSwInFront(TimeSpan wait)
+        {
+            var until = DateTime.UtcNow + wait;
+            while (true)
+                try { return RequireSwInFront(); }
+                catch (ToolException) when (DateTime.UtcNow < until) { Thread.Sleep(250); }
+        }
+
         /// <summary>True for the add-in's own windows (this process or its helper processes):
         /// anything else in front means the engineer is elsewhere.</summary>
         internal static bool SydaVikWindow(IntPtr hwnd)
