@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SwAssistant.AddIn.Tests")]
-
 namespace SwAssistant.AddIn.Tools
 {
     /// <summary>
