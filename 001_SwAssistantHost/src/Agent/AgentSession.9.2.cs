@@ -10,14 +10,8 @@ namespace SwAssistant.Host.Agent;
 
 public sealed partial class AgentSession
 {
-    private sealed class ContextReader
+    private sealed partial class kw
     {
-        public AgentSession session;
-
-        public System.Threading.CancellationToken ct;
-
-        public string stamp;
-
         internal async Task<JsonElement?> ReadAsync(string tool, object args)
         {
             try
@@ -35,20 +29,20 @@ public sealed partial class AgentSession
                     bool dead;
                     // The ownership sets and the body cache are locked separately and never
                     // together, so one lock is always released before the other is taken.
-                    lock (session._ownFiles)
+                    lock (chc._ownFiles)
                     {
                         // Both sets are compared by file name without extension, so a cached
                         // "Bracket.SLDPRT" goes stale once "Bracket" shows up in either set.
-                        dead = session._madeFiles.Contains(Path.GetFileNameWithoutExtension(part)) || session._changedDocs.Contains(Path.GetFileNameWithoutExtension(part));
+                        dead = chc._madeFiles.Contains(Path.GetFileNameWithoutExtension(part)) || chc._changedDocs.Contains(Path.GetFileNameWithoutExtension(part));
                     }
-                    lock (session._partBodies)
+                    lock (chc._partBodies)
                     {
-                        if (!dead && session._partBodies.TryGetValue(part, out var recorded)) return recorded;
+                        if (!dead && chc._partBodies.TryGetValue(part, out var recorded)) return recorded;
                     }
                 }
                 // The "return" mode is passed through to the bridge for this read; cancellation
                 // from ct propagates, while any other failure below yields null.
-                var result = FromBridge(await session._bridge.CallToolAsync(tool, arguments, "return", ct));
+                var result = FromBridge(await chc._bridge.CallToolAsync(tool, arguments, "return", ct));
                 if (result.IsError) return null;
                 var body = string.Join("\n", result.Content.OfType<TextItem>().Select(t => t.Text));
                 // A reply that is not valid JSON throws here and is reported as null by the catch,
@@ -59,9 +53,9 @@ public sealed partial class AgentSession
                 if (tool == "get_model_context" && parsed.TryGetProperty("source_stamp", out var sourceStamp)) stamp = sourceStamp.GetString();
                 if (part != null)
                 {
-                    lock (session._partBodies)
+                    lock (chc._partBodies)
                     {
-                        session._partBodies[part] = parsed;
+                        chc._partBodies[part] = parsed;
                     }
                 }
                 return parsed;
@@ -81,7 +75,7 @@ public sealed partial class AgentSession
     {
         public JsonElement? first;
 
-        public ContextReader reader;
+        public kw reader;
 
         internal Task<JsonElement?> ReadAsync(string tool, object args)
         {
@@ -125,10 +119,10 @@ public sealed partial class AgentSession
         internal bool IsOwned(string key)
         {
             // "fixed:" keys carry a name after the six-character prefix, which is normalised
-            // to a bare file name before the lookup in own.
+            // through aon before the lookup in own.
             if (key.StartsWith("fixed:", StringComparison.Ordinal))
             {
-                return own.Contains(Path.GetFileNameWithoutExtension(key.Substring(6, key.Length - 6)));
+                return own.Contains(aon(key.Substring(6, key.Length - 6)));
             }
             if (key.StartsWith("sketch:", StringComparison.Ordinal))
             {
@@ -156,7 +150,7 @@ public sealed partial class AgentSession
 
         internal bool IsMade(string c)
         {
-            return made.Contains(Path.GetFileNameWithoutExtension(c));
+            return made.Contains(aon(c));
         }
 
         internal bool NotOwned((string call, string title) f)
@@ -545,9 +539,9 @@ public sealed partial class AgentSession
         }
     }
 
-    private sealed class ModelCheck
+    private sealed partial class lt
     {
-        public AgentSession session;
+        public AgentSession cjc;
 
         public ProviderClient client;
 
@@ -555,11 +549,24 @@ public sealed partial class AgentSession
 
         public IAgentUi ui;
 
-        public Func<string, bool> usable;
+        public Func<string, bool> cjd;
 
-        internal bool IsUsable(string id)
+        internal bool cjf(string id)
         {
-            return session.Usable(Models.ProviderOf(id));
+            return cjc.Usable(Models.ProviderOf(id));
         }
     }
+
+    // The reader's state: the session it reads through, the caller's token and the latest stamp.
+    private sealed partial class kw
+    {
+        public AgentSession chc;
+
+        public System.Threading.CancellationToken ct;
+
+        public string stamp;
+    }
+
+    /// <summary>A document name as the ownership sets hold it: the file name without extension.</summary>
+    private static string aon(string name) => Path.GetFileNameWithoutExtension(name);
 }
