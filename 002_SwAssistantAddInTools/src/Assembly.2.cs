@@ -8,6 +8,130 @@ using SolidWorks.Interop.swconst;
 
 namespace SwAssistant.AddIn.Tools
 {
+#if LEFT_OUT_OF_BUILD // another version of AddMateTool; the built one is AddMateTool.cs
+    /// <summary>Adds a mate between two entities of the active assembly.</summary>
+    internal sealed class AddMateTool : SwTool
+    {
+        public override string Name { get { return "add_mate"; } }
+        public override string Description
+        {
+            get
+            {
+                return "Add a mate between two entities in the active assembly. Entities are face/edge ids from find_entities (with component filter), or plane references like 'plane:Front Plane@Bracket-1' (a plane of the component Bracket-1 - the file name plus its instance number) / 'plane:Top Plane' (assembly plane). Distances in mm, angles in degrees.";
+            }
+        }
+        public override Dictionary<string, object> Schema
+        {
+            get
+            {
+                return S.Obj(new[] { "type", "entity1", "entity2" },
+                    S.P("type", S.Str("Mate type.", Types.Keys.ToArray())),
+                    S.P("entity1", S.Str("First entity id or plane reference.")),
+                    S.P("entity2", S.Str("Second entity id or plane reference.")),
+                    S.P("alignment", S.Str("Alignment (default closest).", "aligned", "anti_aligned", "closest")),
+                    S.P("distance_mm", S.Num("Distance for distance mates.")),
+                    S.P("angle_deg", S.Num("Angle for angle mates.")),
+                    S.P("flip", S.Bool("Flip dimension direction.")),
+                    S.P("lock_rotation", S.Bool("Concentric: lock rotation.")),
+                    S.P("name", S.Str("Name for the mate.")));
+            }
+        }
+
+        private static readonly Dictionary<string, int> Types = new Dictionary<string, int>
+        {
+            { "coincident", (int)swMateType_e.swMateCOINCIDENT },
+            { "concentric", (int)swMateType_e.swMateCONCENTRIC },
+            { "parallel", (int)swMateType_e.swMatePARALLEL },
+            { "perpendicular", (int)swMateType_e.swMatePERPENDICULAR },
+            { "tangent", (int)swMateType_e.swMateTANGENT },
+            { "distance", (int)swMateType_e.swMateDISTANCE },
+            { "angle", (int)swMateType_e.swMateANGLE },
+            { "lock", (int)swMateType_e.swMateLOCK },
+        };
+
+        /// <summary>Selects a mate reference: a live id, or "plane:Name@Component" / "plane:Name".</summary>
+        private static void SelectRef(ToolContext ctx, ModelDoc2 doc, string r, bool append)
+        {
+            if (!r.StartsWith("plane:", StringComparison.OrdinalIgnoreCase))
+            {
+                ctx.Entities.Select(doc, new List<string> { r }, append, 1);
+                return;
+            }
+            // Drops the "plane:" prefix, which is six characters long.
+            var raw = r.Substring(6);
+            var assembly = (doc.GetTitle() ?? "");
+            // The title can carry the ".SLDASM" extension; it is cut off because the
+            // component-plane candidate names the assembly without it. Example: "Gearbox.SLDASM"
+            // becomes "Gearbox".
+            if (assembly.EndsWith(".SLDASM", StringComparison.OrdinalIgnoreCase)) assembly = assembly.Substring(0, assembly.Length - 7);
+            // Splitting on '@' gives one part for an assembly plane and two for "Plane@Component".
+            // Any further '@' segments are used only by the as-given candidate.
+            var parts = raw.Split('@').Select(p => p.Trim()).ToArray();
+
+            // A component plane is tried as "Plane@Component@Assembly" and as given;
+            // the default plane names "front", "top" and "right" are completed to "Front Plane" etc.
+            if (new[] { "front", "top", "right" }.Contains(parts[0].ToLowerInvariant()))
+                parts[0] = char.ToUpperInvariant(parts[0][0]) + parts[0].Substring(1).ToLowerInvariant() + " Plane";
+            // An assembly plane is tried by its bare name. A component plane is tried first with
+            // the assembly name appended, then exactly as written. Distinct keeps the as-given
+            // form from being tried twice when it already names the assembly.
+            var candidates = parts.Length == 1
+                ? new List<string> { parts[0] }
+                : new List<string> { parts[0] + "@" + parts[1] + "@" + assembly, string.Join("@", parts) };
+            // Any stops at the first candidate that selects, so a later form never adds a second
+            // selection.
+            if (!candidates.Distinct().Any(c => doc.Extension.SelectByID2(c, "PLANE", 0, 0, 0, append, 1, null, 0)))
+                throw new ToolException("Could not select '" + r + "'. Use 'plane:<Plane>@<Component>' (e.g. 'plane:Front Plane@Lid-1') or an assembly plane name; the component name is the one insert_component returned.");
+        }
+
+        public override ToolResult Execute(ToolContext ctx, Args a)
+        {
+            var doc = ctx.Doc;
+            var asm = ctx.Assembly;
+
+            int type;
+            // The type is checked before anything is selected, so an unknown type leaves the
+            // current selection untouched.
+            if (!Types.TryGetValue(a.ReqStr("type"), out type)) throw new ToolException("Unknown mate type.");
+
+            // The mate uses whatever is selected. Clearing first and selecting entity2 with append
+            // keeps the selection to exactly these two references.
+            doc.ClearSelection2(true);
+            SelectRef(ctx, doc, a.ReqStr("entity1"), false);
+            SelectRef(ctx, doc, a.ReqStr("entity2"), true);
+
+            // Any alignment other than "aligned" or "anti_aligned" falls back to closest,
+            // including values the schema does not list.
+            var align = a.Str("alignment", "closest") == "aligned" ? (int)swMateAlign_e.swMateAlignALIGNED
+                : a.Str("alignment", "closest") == "anti_aligned" ? (int)swMateAlign_e.swMateAlignANTI_ALIGNED
+                : (int)swMateAlign_e.swMateAlignCLOSEST;
+
+            int error;
+            // The one distance is passed as value, upper and lower limit, and the one angle the
+            // same way, so no limit range is set. Unused values stay at 0 for mate types that take
+            // no dimension. Millimetres and degrees are converted to metres and radians.
+            var mate = asm.AddMate5(type, align, a.Bool("flip", false),
+                U.M(a.Num("distance_mm", 0)), U.M(a.Num("distance_mm", 0)), U.M(a.Num("distance_mm", 0)),
+                1.0, 1.0, U.Rad(a.Num("angle_deg", 0)), U.Rad(a.Num("angle_deg", 0)), U.Rad(a.Num("angle_deg", 0)),
+                false, a.Bool("lock_rotation", false), 0, out error);
+
+            // The selection is cleared before the null check so that a failed mate does not leave
+            // the two references selected.
+            doc.ClearSelection2(true);
+            if (mate == null) throw new ToolException("Mate failed (" + (swAddMateError_e)error + "). The entities may be incompatible for this mate type or over-define the assembly.");
+
+            var feature = (Feature)mate;
+            // A rejected name is ignored and the mate keeps its default name. The reported name is
+            // read back from the feature, so it shows the name actually used.
+            if (a.Has("name")) { try { feature.Name = a.Str("name", null); } catch { } }
+            // The rebuild runs before the report so that it reflects the state with the new mate
+            // applied.
+            asm.EditRebuild();
+            return ToolResult.Data(Rebuild.Report(doc, new Dictionary<string, object> { { "mate", feature.Name } }));
+        }
+    }
+#endif
+
     /// <summary>Fixes or floats a component.</summary>
     internal sealed class FixComponentTool : SwTool
     {

@@ -183,4 +183,120 @@ namespace SwAssistant.AddIn.Tools
         }
     }
 
+#if LEFT_OUT_OF_BUILD // other versions of PartInterfacesTool and Rebuild; the built ones are PartInterfacesTool.cs and Rebuild.cs
+    /// <summary>How parts fit against each other, for dimensioning, GD&amp;T and process planning: every mate of a component, what faces it references on the part, and remote mates.</summary>
+    internal sealed class PartInterfacesTool : ReadTool
+    {
+        public override string Name { get { return "get_part_interfaces"; } }
+        public override string Description
+        {
+            get { return "For a component in the active assembly: every mate it takes part in, the partner component, and the part's mated face/edge with geometry and a face id registered on the PART (usable in drawing tools). Use it to derive datums (primary = main seating face, etc.), position tolerances for fastener/pin holes, perpendicularity/flatness of seating faces, and fits for concentric mates."; }
+        }
+        public override Dictionary<string, object> Schema
+        {
+            get
+            {
+                return S.Obj(new[] { "component" }, new (string, object)[] {
+                    ("assembly", S.Str("Exact title/path of an open background assembly. No activation needed.")),
+                    ("component", S.Str("Component instance name, e.g. 'Bracket-1'.")) });
+            }
+        }
+        public override ToolResult Execute(ToolContext ctx, Args a)
+        {
+            // The assembly is matched by title or full path, ignoring case; no match gives null
+            // and the throw below.
+            var asmDoc = a.Has("assembly") ? (ctx.App.GetDocuments() as object[] ?? new object[0]).OfType<ModelDoc2>().FirstOrDefault(d => d is AssemblyDoc && (string.Equals(d.GetTitle(), a.Str("assembly"), StringComparison.OrdinalIgnoreCase) || string.Equals(d.GetPathName(), a.Str("assembly"), StringComparison.OrdinalIgnoreCase)))
+                : ctx.Doc;
+            var comp = Asm.Find(asmDoc as AssemblyDoc ?? throw new ToolException("Open the parent assembly and provide its exact title/path."), a.ReqStr("component"));
+            return ToolResult.Data(Collect(ctx, asmDoc, comp));
+        }
+
+        internal static Dictionary<string, object> Collect(ToolContext ctx, ModelDoc2 asmDoc, Component2 comp)
+        {
+            // GetModelDoc2 gives null for lightweight or suppressed components.
+            var part = comp.GetModelDoc2() as ModelDoc2 ?? throw new ToolException("Component is lightweight or suppressed; resolve it first.");
+            // Part face ids are only reliable when the loaded part shows the configuration this
+            // component references.
+            var associated = string.Equals(part.ConfigurationManager.ActiveConfiguration?.Name, comp.ReferencedConfiguration, StringComparison.OrdinalIgnoreCase);
+            var mates = new List<object>();
+            foreach (Mate2 mate in (comp.GetMates() as object[] ?? new object[0]).OfType<Mate2>())
+            {
+                var f = mate as Feature; int mine = -1;
+                // Records the index of this component's entity; if it appears more than once, the
+                // last index wins.
+                for (int i = 0; i < mate.GetMateEntityCount(); i++) if (mate.MateEntity(i)?.ReferenceComponent?.Name2 == comp.Name2) mine = i;
+                // Mates where none of the entities belongs to this component are skipped.
+                if (mine < 0) continue;
+                // Entities without a component, such as assembly planes, are listed as
+                // "(assembly)".
+                var partners = Enumerable.Range(0, mate.GetMateEntityCount()).Where(i => i != mine).Select(i => mate.MateEntity(i)?.ReferenceComponent?.Name2 ?? "(assembly)").ToArray();
+                var row = new Dictionary<string, object> { { "mate", f?.Name ?? "mate" }, { "type", ((swMateType_e)mate.Type).ToString().Replace("swMate", "").ToLowerInvariant() },
+                    { "partners", partners }, { "suppressed", f != null ? (object)f.IsSuppressed() : "unknown" } };
+                var entity = mate.MateEntity(mine).Reference;
+                // Faces are matched only when configurations agree; feature references such as
+                // planes are reported by name.
+                if (associated && entity is Face2 fa)
+                {
+                    if (MatchFace(ctx, part, comp, fa) is Dictionary<string, object> pf) row["part_face"] = pf;
+                }
+                else if (entity is Feature ff) row["part_reference"] = ff.Name;
+                mates.Add(row);
+            }
+            return new Dictionary<string, object> {
+                { "assembly", ModelContextTool.Identity(asmDoc) }, { "assembly_configuration", asmDoc.ConfigurationManager.ActiveConfiguration?.Name }, { "component", comp.Name2 },
+                { "component_configuration", comp.ReferencedConfiguration }, { "configuration_matches_loaded_part", associated },
+                { "transform", U.Arr(comp.Transform2?.ArrayData) }, { "part", part.GetTitle() }, { "mates", mates },
+                { "hint", associated ? "Confirm contact/locator functions with the engineer; mates do not specify fit, loads, datum precedence or tolerance magnitudes." : "Configuration mismatch: face associations omitted. Inspect the referenced configuration before using these mates for a drawing." }
+            };
+        }
+        /// <summary>Find the part face that corresponds to a face selected in the assembly, registered on the part.</summary>
+        private static Dictionary<string, object> MatchFace(ToolContext ctx, ModelDoc2 part, Component2 comp, Face2 asmFace)
+        {
+            var pd = part as PartDoc; if (pd == null) return null;
+            foreach (Body2 body in (pd.GetBodies2((int)swBodyType_e.swSolidBody, true) as object[] ?? new object[0]).OfType<Body2>())
+                foreach (Face2 f in (body.GetFaces() as object[] ?? new object[0]).OfType<Face2>())
+                {
+                    // Cheap area filter before the costly correspondence test: tolerance is 1e-5
+                    // of the area, at least 1e-10 m², so a 0.01 m² face allows 1e-7 m².
+                    if (Math.Abs(f.GetArea() - asmFace.GetArea()) > Math.Max(1e-10, asmFace.GetArea() * 1e-5)) continue;
+                    // The part face is mapped into the assembly and compared by identity, so faces
+                    // with equal area are told apart.
+                    var back = comp.IGetCorrespondingEntity((Entity)f);
+                    if (back != null && ctx.App.IsSame(back, asmFace) == 1) return ctx.Entities.DescribeFace(part, f);
+                }
+            return null;
+        }
+    }
+
+    internal static class Rebuild
+    {
+        public static List<object> Run(ModelDoc2 doc) { doc.ForceRebuild3(false); return Errors(doc); }
+
+        /// <summary>Rebuild errors only (no geometry walk).</summary>
+        public static List<object> Errors(ModelDoc2 doc)
+        {
+            // Fast path when nothing is wrong; if the count call fails, the full feature walk runs
+            // anyway.
+            try { if (doc.Extension.GetWhatsWrongCount() == 0) return new List<object>(); } catch { }
+            var errors = new List<object>();
+            foreach (Feature f in Tree.All(doc))
+            {
+                bool warningOnly;
+                // Warnings count too; warning_only tells them apart from errors.
+                var code = f.GetErrorCode2(out warningOnly);
+                if (code != 0) errors.Add(new Dictionary<string, object> { { "feature", f.Name }, { "error", ((swFeatureError_e)code).ToString().Replace("swFeatureError", "") }, { "warning_only", warningOnly } });
+            }
+            return errors;
+        }
+
+        public static Dictionary<string, object> Report(ModelDoc2 doc, Dictionary<string, object> d = null)
+        {
+            d = d ?? new Dictionary<string, object>();
+            var errors = Run(doc);
+            d["rebuild_errors"] = errors;
+            if (errors.Count > 0) d["hint"] = "The rebuild reported problems. Inspect them and fix or undo.";
+            return d;
+        }
+    }
+#endif
 }

@@ -5,6 +5,52 @@ using SolidWorks.Interop.swconst;
 namespace SwAssistant.AddIn.Tools
 {
 
+#if LEFT_OUT_OF_BUILD // another version of DrawingHoleCalloutTool; the built one is in Tasks.cs
+// --------------- hole callout (Ø / thread / depth / nX) --------------------
+internal sealed class DrawingHoleCalloutTool : SwTool
+{
+    public override string Name => "drawing_add_hole_callout";
+    public override string Description =>
+        "Add a hole callout (size, depth, thread, counterbore/countersink, 'nX' for patterns) to a circular hole "
+        + "edge in a drawing view.";
+
+    public override Dictionary<string, object> Schema => S.Obj(
+        new[] { "view", "edge_id", "position_mm" },
+        ("view", S.Str("Drawing view where the hole shows as a circle.")),
+        ("edge_id", S.Str("Circular model edge id of the hole (find_entities on the model).")),
+        ("position_mm", S.Arr(S.Num(), "Callout text position [x,y] on the sheet (mm).")));
+
+    public override ToolResult Execute(ToolContext ctx, Args a)
+    {
+        var d = Dwg.Active(ctx);
+        var m = (ModelDoc2)d;
+        // Resolve the view before touching the selection, so an unknown view name fails with the
+        // caller's selection left unchanged.
+        var v = Dwg.Find(d, a.ReqStr("view"));
+        // The callout is built from whatever is selected, so stale selections must go before the
+        // edge is picked.
+        m.ClearSelection2(true);
+        Dwg.SelectInView(ctx, d, v, new[] { a.ReqStr("edge_id") }, false);
+        var pos = Dwg.Pos(a, "position_mm");
+        // A null result means SOLIDWORKS rejected the selection, typically an edge not seen as a
+        // circle in this view.
+        var dim = d.AddHoleCallout2(pos[0], pos[1], 0) as DisplayDimension
+            ?? throw new ToolException(
+                "SOLIDWORKS could not add a hole callout here (select the hole's circular edge in a view where "
+                + "it is a circle).");
+        // Clear again so the edge selection does not leak into the next tool call.
+        m.ClearSelection2(true);
+        m.GraphicsRedraw2();
+        return ToolResult.Data(new Dictionary<string, object>
+        {
+            ["callout"] = ((Annotation)dim.GetAnnotation()).GetName(),
+            ["text"] = dim.GetText(0),
+            ["view"] = v.GetName2(),
+        });
+    }
+}
+#endif
+
 // ------------------------- centerlines & center marks ----------------------
 internal sealed class DrawingCenterlinesTool : SwTool
 {

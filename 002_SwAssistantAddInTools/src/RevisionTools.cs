@@ -129,4 +129,52 @@ namespace SwAssistant.AddIn.Tools
             lock (found) { var list = found.ToList(); for (int i = 0; i < list.Count; i++) list[i].Id = "c" + (i + 1); return list; }
         }
     }
+
+#if LEFT_OUT_OF_BUILD // another version of RevScheme; the built one is RevScheme.cs
+    /// <summary>Realizes the firm's revision convention on the open document.</summary>
+    public static class RevScheme
+    {
+        public static bool IsRevisionName(string name)
+        {
+            // Accepts "rev", "rev.", "revision" or "revision." in any case, ignoring surrounding
+            // spaces.
+            return System.Text.RegularExpressions.Regex.IsMatch((name ?? "").Trim(), @"^rev(ision)?\.?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>Excel-style increment preserving case and zero padding ("Z"→"AA", "az"→"ba"). When the current value
+        /// is all dashes (nothing written yet) the result is the first letter 'A'. skipLetters excludes look-alike
+        /// letters (e.g. I and O). Null when there is no scheme.</summary>
+        public static string Next(string current, string skipLetters = "")
+        {
+            string v = (current ?? "").Trim();
+            if (v.Length == 0) return null;
+            if (v.All(c => c == '-')) return "A";  // nothing written yet: the first letter
+            // Trailing digits take precedence: "A09" becomes "A10" and "007" becomes "008",
+            // keeping the original width; "99" becomes "100".
+            int i = v.Length; while (i > 0 && v[i - 1] >= '0' && v[i - 1] <= '9') i--;
+            // A run too long for a long cannot be parsed and gives null.
+            if (i < v.Length) { string digits = v.Substring(i); long n; if (!long.TryParse(digits, out n)) return null; return v.Substring(0, i) + (n + 1).ToString().PadLeft(digits.Length, '0'); }
+            while (i > 0 && ((v[i - 1] >= 'A' && v[i - 1] <= 'Z') || (v[i - 1] >= 'a' && v[i - 1] <= 'z'))) i--;
+            // A value that ends neither in digits nor letters (e.g. "A-") has no scheme and gives
+            // null.
+            if (i == v.Length) return null;
+            // Case follows the last letter only; the whole letter run is emitted in that case.
+            bool lower = char.IsLower(v[v.Length - 1]);
+            var letters = v.Substring(i).ToUpperInvariant().ToCharArray().ToList();
+            string skip = (skipLetters ?? "").ToUpperInvariant();
+            // Each pass is one increment; letters in the skip list force another pass, e.g. with
+            // skip "IO" "H" becomes "J". The guard caps this at 100 increments.
+            for (int guard = 0; guard < 100; guard++)
+            {
+                int k = letters.Count - 1;
+                while (k >= 0 && letters[k] == 'Z') letters[k--] = 'A';
+                // Carry past the front adds a letter: "ZZ" becomes "AAA".
+                if (k < 0) letters.Insert(0, 'A'); else letters[k]++;
+                if (!letters.Any(x => skip.IndexOf(x) >= 0)) break;
+            }
+            string next = new string(letters.ToArray());
+            return v.Substring(0, i) + (lower ? next.ToLowerInvariant() : next);
+        }
+    }
+#endif
 }

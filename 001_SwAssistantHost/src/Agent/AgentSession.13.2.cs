@@ -9,6 +9,91 @@ namespace SwAssistant.Host.Agent;
 
 public sealed partial class AgentSession
 {
+#if LEFT_OUT_OF_BUILD // another version of the measured checks; the built one is DoChecksAsync in AgentSession.19.cs
+    /// <summary>
+    /// Measure the active document and compare it with the baseline taken before the build.
+    /// Under-defined sketches the assistant did not draw are left out of the findings and only counted.
+    /// </summary>
+    public async Task<Measured> MeasureChecksAsync(IAgentUi ui, CancellationToken ct)
+    {
+        if (!SolidWorksToolsAvailable)
+        {
+            // Returns with no findings and not measured, so callers can tell an unavailable check
+            // from a clean one.
+            return new Measured(false, new List<string>(), "Measured checks unavailable (SOLIDWORKS not connected).", false);
+        }
+
+        var callId = "measured_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        ui.Emit(new { type = "tool_call", id = callId, name = "measured_checks", input = new { }, agent = "app" });
+
+        var read = await ReadChecksAsync(ct, false)
+                   ?? new CheckReading(null, "the active document", new List<(string, string)>(), new List<string>(), new List<string>(), 0, false);
+
+        // Findings for sketches not drawn here are dropped from the reading but counted, so the
+        // user still learns they exist.
+        var undrawn = read.Findings.Count(f => NotDrawnHere(read, f));
+        var reading = undrawn != 0
+            ? read with { Findings = read.Findings.Where(f => !NotDrawnHere(read, f)).ToList() }
+            : read;
+
+        CheckReading? baseline;
+        // Baselines, own files and the build log are shared with other tasks, so each is copied
+        // out under its lock before use.
+        lock (_baselines)
+        {
+            _baselines.TryGetValue(reading.Title, out baseline);
+        }
+
+        bool madeFiles;
+        lock (_ownFiles)
+        {
+            madeFiles = _ownFiles.Count > 0;
+        }
+
+        // An assembly with no baseline gets one built from foreign parts when it was not created
+        // here or when files were made, so parts the assistant did not build do not show up as new
+        // defects.
+        if (baseline == null && reading.Type == "assembly" && (!_ownAssembly || madeFiles))
+        {
+            baseline = ForeignBaseline(reading);
+        }
+
+        var (found, ok) = NewFindings(reading, baseline);
+
+        if (undrawn > 0)
+        {
+            ok.Add($"{undrawn} under-defined sketch(es) that MightyCad did not draw are not counted");
+        }
+
+        // Without a sketch list in the reading, build log entries are the only source for
+        // under-defined sketches.
+        if (!reading.SketchesListed)
+        {
+            List<string> log;
+            lock (_buildLog)
+            {
+                log = _buildLog.ToList();
+            }
+
+            foreach (var line in log.Where(l => l.StartsWith("- create_sketch", StringComparison.Ordinal)
+                                                && l.Contains("UnderConstrained", StringComparison.OrdinalIgnoreCase)))
+            {
+                found.Add("a sketch is under-defined (the standard: fully defined from the origin): " + Cut(line, 220));
+            }
+        }
+
+        var message = (found.Count > 0 ? "FOUND:\n" + string.Join("\n", found.Select(f => "- " + f)) + "\n" : "")
+                      + (ok.Count > 0 ? "OK: " + string.Join("; ", ok) + "." : "");
+
+        // The result is flagged as an error whenever anything was found; an empty message is shown
+        // as "Nothing to measure.".
+        ui.Emit(new { type = "tool_result", id = callId, isError = found.Count > 0, content = message.Length > 0 ? message : "Nothing to measure.", images = Array.Empty<string>() });
+        RunTrace.Append(ConversationId, "app", "measured", 0, "measured_checks", found.Count > 0, 0L, Cut(message, 400));
+
+        return new Measured(true, found, message, reading.Type == "assembly");
+    }
+#endif
+
     /// <summary>
     /// Ask the lead model for the whole build in one streamed answer and run each operation as
     /// soon as it arrives. Returns false when nothing was built and the request should be planned

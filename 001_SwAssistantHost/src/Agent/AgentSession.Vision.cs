@@ -17,6 +17,37 @@ namespace SwAssistant.Host.Agent;
 /// feedback redraws it; the approved picture becomes a hard target for this turn.
 public sealed partial class AgentSession
 {
+#if LEFT_OUT_OF_BUILD // other versions of QuickDraft and WantsVision; the built ones are in AgentSession.3.cs
+    /// With "only after my instruction" handling, a drawable job is proposed rather than executed -
+    /// the vision waits for the build word, like the step waves do.
+    private bool QuickDraft(AppSettings s, string message)
+        => s.PlanApproval == "quick" && _pending is null && !AutoRouting.Triage(message).Drawing
+           && s.Orchestration != "single";
+
+    /// Visions only for image requests: the engineer asked to see or render it, or the step traffic runs on the
+    /// vision image model. Detail and dimension steps keep the quiet opening.
+    private bool WantsVision(AppSettings s, string request, string message, bool revision)
+    {
+        if (!s.VisionImage || _metered) return false;
+        if (s.Autonomy == "work") return false;  // "work that builds things alone" is executing by default; "approve" keeps the extra beat
+        // "After my instruction" also asks whether the enclosing area may be read before scouting more detail.
+        // Follow-ups are no exception: before another vision, reading the model can settle the geometry.
+        if (s.PlanApproval == "quick" && !AsksForPicture.IsMatch(request + " " + message)) return false;
+        // A redraw needs an ask for another picture - "fix the model so it matches the vision" must build, not drift.
+        if (revision && !Regex.IsMatch(message,
+            @"\b(new|another|different|regenerate|redo|redraw|update)\b.{0,30}\b(vision|image|picture|render|concept)\b",
+            RegexOptions.IgnoreCase)) return false;
+        if (AutoRouting.Triage(request).Drawing) return false;  // a drawing or page has no shape to show
+        // The traffic: asked-to-visualise image work, on its own default or per the model's step policy.
+        var scn = _routing?.Scenario
+                  ?? TaskProfiles.Detect(request, _activeTitle is null ? null
+                      : Path.GetExtension(_activeTitle).ToUpperInvariant() switch { ".SLDASM" => "assembly", ".SLDDRW" => "drawing", _ => "part" }, null);
+        if (scn is Scenario.Modify or Scenario.Create) return true;
+        return scn is Scenario.BuildOut or Scenario.Reverse
+               && Regex.IsMatch(request + " " + message, @"\b(vision|render|picture|image|concept|visuali[sz]e|mock-?up|show me (how|what))\b", RegexOptions.IgnoreCase);
+    }
+#endif
+
     private async Task ShowVisionAsync(string request, List<UserImage> images, IAgentUi ui, CancellationToken ct)
     {
         // Two minutes, enforced only on THIS call (cooperative - a shared CTS timer can fire after a

@@ -172,6 +172,20 @@ public static class GatewayHttp
     }
 }
 
+#if LEFT_OUT_OF_BUILD // another version of ProviderAccess; the built one is ProviderAccess.cs
+/// <summary>
+/// Which providers this installation can reach - through the gateway or with the shop's own keys.
+/// </summary>
+public static class ProviderAccess
+{
+    /// <summary>Whether this key reaches the given provider. On a gateway key, when no provider list
+    /// has arrived yet, every provider is let through.</summary>
+    public static bool HasKey(string provider) =>
+        !Entitlement.Current.Metered ? SettingsStore.HasSavedKey(provider)
+        : GatewayConfig.Last?.Providers.Contains(provider) ?? true;
+}
+#endif
+
 /// <summary>
 /// The model's thinking, from the moment it starts.
 /// <para>Thinking deltas arrive on the same stream as the answer, so this forwards each piece as it

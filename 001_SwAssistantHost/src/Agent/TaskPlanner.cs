@@ -125,6 +125,102 @@ public static class TaskProfiles
     }
 }
 
+#if LEFT_OUT_OF_BUILD // another version of ModelHealth; the built one is ModelHealth.cs
+/// <summary>Whether a model answers: the model is asked to answer a few words within
+/// thirty seconds, and that is both the check and the warm-up. A model that does not make
+/// the time is left out for a few minutes, not for good, so a slow model is not punished
+/// for a failure of the network or the service.</summary>
+public static class ModelHealth
+{
+    /// <summary>
+    /// This maps a model id to its verdict and when it lapses. Every access locks on this
+    /// dictionary because checks for several models may run at once.
+    /// </summary>
+    static readonly Dictionary<string, (DateTime until, bool ok, string reason)> State = new();
+
+    /// <summary>How long a model is given for the test (rev. 1.13, thirty seconds).</summary>
+    public static TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
+
+    /// <summary>Whether a verdict on this model is already known: known ok stays true.</summary>
+    public static bool Known(string id, out bool ok)
+    {
+        lock (State)
+        {
+            // A lapsed entry counts as unknown but stays stored until the next Mark overwrites it.
+            if (State.TryGetValue(id, out var st) && st.until > DateTime.UtcNow)
+            { ok = st.ok; return true; }
+        }
+        // When nothing is known, ok is true and the return value is false.
+        ok = true;
+        return false;
+    }
+
+    /// <summary>The recorded problem for a model, or null.</summary>
+    public static string? Problem(string id)
+    {
+        lock (State)
+            return State.TryGetValue(id, out var st) && st.until > DateTime.UtcNow && !st.ok
+                ? st.reason : null;
+    }
+
+    public static void Mark(string id, bool ok, string reason, TimeSpan ttl)
+    {
+        // This replaces any earlier verdict, even one that has not lapsed.
+        lock (State) State[id] = (DateTime.UtcNow + ttl, ok, reason);
+    }
+
+    public static void Reset() { lock (State) State.Clear(); }
+
+    /// <summary>Ask the model a few words within Timeout, record the verdict for a few
+    /// minutes, and answer. A model already known ok (twenty minutes) is not asked again.</summary>
+    public static async Task<bool> CheckAsync(ProviderClient client, string id, CancellationToken ct)
+    {
+        // A failure that has not lapsed also returns here, so a failed model is not asked again
+        // until its time runs out.
+        if (Known(id, out var known)) return known;
+        // The linked source ends the request on the caller's cancellation or the timeout. The
+        // catches below tell the two apart by ct.
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        limit.CancelAfter(Timeout);
+        try
+        {
+            // The 64-token cap and low effort keep the check small.
+            await client.CreateAsync(new Anthropic.Models.Messages.MessageCreateParams
+            {
+                Model = id, MaxTokens = 64,
+                Messages = new List<Anthropic.Models.Messages.MessageParam>
+                {
+                    new() { Role = Anthropic.Models.Messages.Role.User,
+                            Content = "Health check: reply with the word OK." },
+                },
+            }, limit.Token, effort: "low", betas: new List<string>());
+            Mark(id, true, "ok", TimeSpan.FromMinutes(20));
+            return true;
+        }
+        // The prompt went through (the provider produced output and charged for it).
+        catch (BilledResponseException) { Mark(id, true, "ok", TimeSpan.FromMinutes(20)); return true; }
+        catch (CreditExhaustedException) { throw; }
+        // An answer overdue is a model problem: the request was cut by the deadline the
+        // check set, not by the caller. Attributed to a model problem for five minutes.
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        { Mark(id, false, $"no answer in {Timeout.TotalSeconds:0} s", TimeSpan.FromMinutes(5)); return false; }
+        catch (OperationCanceledException) { throw; }   // our cancellation: leave the model unmarked.
+        // The check should not wait out a cooldown riding on the account or the provider:
+        // a connection failure skips the model for two minutes, rate-limit and overload
+        // refusals for five, and any other refusal (the model is out of service) for an hour.
+        catch (ProviderLimitException l)
+        {
+            // Kind is compared as exact text. Any other value gets the hour.
+            Mark(id, false, l.Kind,
+                 TimeSpan.FromMinutes(l.Kind == "connection failure" ? 2 : l.Kind is "rate limit" or "overloaded" ? 5 : 60));
+            return false;
+        }
+        catch (Exception ex)
+        { Mark(id, false, ex.Message.Length > 120 ? ex.Message[..120] : ex.Message, TimeSpan.FromMinutes(30)); return false; }
+    }
+}
+#endif
+
 /// <summary>The work's check list: steps from the plan, marked as the executors report
 /// progress, with a final check step that records whether the result was measured
 /// against the request.</summary>

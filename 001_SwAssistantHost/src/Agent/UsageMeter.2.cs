@@ -113,3 +113,143 @@ public static class Models
         K("gemini:gemini-3.1-pro-preview", "Gemini 3.1 Pro (preview)", false, true),
     ];
 }
+
+#if LEFT_OUT_OF_BUILD // another version of UsageMeter and its Row; the built one is UsageMeter.cs
+/// <summary>Per-role, per-model token usage and cost.</summary>
+public sealed class UsageMeter
+{
+    private readonly Dictionary<(string Role, string Model), Row> _rows = [];
+    private int _calls;
+    private string? _currency;
+    public void AddBilled(string role, string model, decimal billed, string currency)
+    {
+        lock (_rows)
+        {
+            // Billing-only rows get created with zero calls and tokens, so breakdown rows can show
+            // calls = 0.
+            if (!_rows.TryGetValue((role, model), out var r)) _rows[(role, model)] = r = new() { Role = role, Model = model };
+            r.Billed += billed;
+            // Only the first currency seen is kept. Billed amounts in other currencies are still
+            // summed into the same totals.
+            _currency ??= currency;
+        }
+    }
+    public decimal Billed
+    {
+        get { lock (_rows) return _rows.Values.Sum(r => r.Billed); }
+    }
+    public string? Currency { get { lock (_rows) return _currency; } }
+
+    public void Add(string role, string model, Usage u)
+        => Add(role, model, u.InputTokens, u.OutputTokens,
+            u.CacheReadInputTokens ?? 0, u.CacheCreationInputTokens ?? 0,
+            u.CacheCreation?.Ephemeral1hInputTokens ?? 0);
+
+    /// <summary>Generic-provider variant: same shape as Add so Cost/Totals/Rows
+    /// serve both flows.</summary>
+    public void Add(string role, string model, long input, long output,
+        long cacheRead, long cacheWrite, long cacheWrite1h = 0)
+    {
+        lock (_rows)
+        {
+            _calls++;
+            if (!_rows.TryGetValue((role, model), out var r)) _rows[(role, model)] = r = new() { Role = role, Model = model };
+            r.Calls++;
+            r.Input += input;
+            r.Output += output;
+            r.CacheRead += cacheRead;
+            r.CacheWrite += cacheWrite;
+            r.CacheWrite1h += cacheWrite1h;
+            // Cost is computed per call from the rate in effect now and added to the row, so later
+            // catalog or custom-rate changes do not reprice earlier calls. A null cost from Get
+            // makes the row's Cost null for good.
+            r.Cost += Models.Get(model).Cost(input, output, cacheRead, cacheWrite, cacheWrite1h);
+        }
+    }
+
+    // Copies, so JSON serialization / string.Join can run outside the meter lock
+    // without racing concurrent Add.
+    private List<Row> Snapshot()
+    {
+        lock (_rows)
+            return _rows.Values.Select(r => r.Copy()).ToList();
+    }
+
+    public int Calls { get { lock (_rows) return _calls; } }
+
+    /// <summary>Live cost + token totals + per-role/model breakdown for the
+    /// usage popup.</summary>
+    public object Totals()
+    {
+        var snap = Snapshot();
+        // The running sum turns null as soon as one row has a null Cost and stays null, so a
+        // single unpriced row makes the total null rather than an undercount.
+        var cost = snap.Aggregate(0m as decimal?, (sum, r) => sum is { } s && r.Cost is { } c ? s + c : null);
+        var breakdown = snap.Select(r => new { role = r.Role, model = Models.Get(r.Model).Label,
+            calls = r.Calls,
+            context = r.Input + r.CacheRead + r.CacheWrite,
+            output = r.Output, cacheRead = r.CacheRead,
+            cost = Models.Round(r.Cost, 4) }).ToList();
+        var byModel = snap.GroupBy(r => r.Model).Select(g => new
+        {
+            model = Models.Get(g.Key).Label, id = g.Key, calls = g.Sum(r => r.Calls),
+            input = g.Sum(r => r.Input),
+            cacheRead = g.Sum(r => r.CacheRead),
+            cacheWrite = g.Sum(r => r.CacheWrite),
+            output = g.Sum(r => r.Output),
+            cost = Models.Round(g.Aggregate(0m as decimal?, (sum, r) => sum is { } s && r.Cost is { } c ? s + c : null), 4),
+            roles = string.Join(", ", g.Select(r => r.Role).Distinct())
+        }).OrderByDescending(m => m.cost ?? -1m).ToList(); // unpriced sorts last
+        return new { cost = Models.Round(cost, 4),
+            context = snap.Sum(r => r.Input + r.CacheRead + r.CacheWrite),
+            output = snap.Sum(r => r.Output), calls = Calls,
+            breakdown, byModel,
+            priceVersion = Models.PriceVersion,
+            billed = Math.Round(snap.Sum(r => r.Billed), 4),
+            currency = _currency,
+            roles = snap.GroupBy(r => r.Role).Select(g => new { role = g.Key,
+                billed = Math.Round(g.Sum(r => r.Billed), 4) }).ToList() };
+    }
+
+    /// <summary>Uncapped model total (null = at least one unpriced model).</summary>
+    public decimal? Cost => Snapshot().Aggregate(0m as decimal?,
+        (sum, r) => sum is { } s && r.Cost is { } c ? s + c : null);
+
+    /// <summary>(role, model, input, output, cacheRead, cacheWrite, cacheWrite1h, cost, billed)
+    /// rows for persistence, built from a snapshot outside the meter lock.</summary>
+    public IEnumerable<(string role, string model, long input, long output, long cacheRead, long cacheWrite, long cacheWrite1h, (decimal? cost, decimal billed) )> Rows
+        => Snapshot().Select(r => (r.Role, r.Model, r.Input, r.Output, r.CacheRead, r.CacheWrite, r.CacheWrite1h, (r.Cost, r.Billed)));
+
+    public object Summary()
+    {
+        var snap = Snapshot(); // one snapshot feeds all aggregates
+        var models = snap.Select(r => new { role = r.Role, model = Models.Get(r.Model).Label,
+            inputTokens = r.Input + r.CacheRead + r.CacheWrite,
+            outputTokens = r.Output, cost = Models.Round(r.Cost, 4) }).ToList();
+        return new { note = "cost",
+            total = Models.Round(snap.Aggregate(0m as decimal?, (sum, r) => sum is { } s && r.Cost is { } c ? s + c : null), 4),
+            models,
+            billed = Math.Round(snap.Sum(r => r.Billed), 4),
+            currency = _currency,
+            roles = snap.GroupBy(r => r.Role).Select(g => new { role = g.Key,
+                billed = Math.Round(g.Sum(r => r.Billed), 4) }).ToList() };
+    }
+
+    private sealed class Row
+    {
+        public string Role = "", Model = "";
+        public int Calls;
+        public long Input, Output, CacheRead, CacheWrite, CacheWrite1h;
+        /// <summary>
+        /// Starts at 0 rather than null, so a row with only billed amounts counts as priced at
+        /// zero.
+        /// </summary>
+        public decimal? Cost = 0m;
+        public decimal Billed;
+        /// <summary>
+        /// A shallow copy is enough because every field is a string or a value type.
+        /// </summary>
+        public Row Copy() => (Row)MemberwiseClone();
+    }
+}
+#endif
