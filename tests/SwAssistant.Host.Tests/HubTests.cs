@@ -1,60 +1,164 @@
-using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using SwAssistant.Host.Bridge;
-using SwAssistant.Host.Web;
+using SwAssistant.Host.Agent;
+using SwAssistant.Host.Background;
+using SwAssistant.Host.Engineering;
+using SwAssistant.Host.Licensing;
 using Xunit;
+using static SwAssistant.Host.Tests.Page;
 
 namespace SwAssistant.Host.Tests;
 
-/// <summary>A browser tab: keeps every frame the hub sends it.</summary>
-sealed class TabSocket : WebSocket
-{
-    public readonly List<JsonElement> Frames = new();
-    public JsonElement Last(string type) => Frames.Last(f => f.GetProperty("type").GetString() == type);
-    public override WebSocketCloseStatus? CloseStatus => null;
-    public override string? CloseStatusDescription => null;
-    public override WebSocketState State => WebSocketState.Open;
-    public override string? SubProtocol => null;
-    public override void Abort() { }
-    public override Task CloseAsync(WebSocketCloseStatus s, string? d, CancellationToken ct) => Task.CompletedTask;
-    public override Task CloseOutputAsync(WebSocketCloseStatus s, string? d, CancellationToken ct) => Task.CompletedTask;
-    public override void Dispose() { }
-    public override Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> b, CancellationToken ct) => Task.Delay(-1, ct).ContinueWith(_ => new WebSocketReceiveResult(0, WebSocketMessageType.Close, true));
-    public override Task SendAsync(ArraySegment<byte> b, WebSocketMessageType t, bool end, CancellationToken ct)
-    {
-        lock (Frames) Frames.Add(JsonDocument.Parse(b.AsMemory()).RootElement.Clone());
-        return Task.CompletedTask;
-    }
-}
-
+/// <summary>The page's jobs, each over the hub's socket.</summary>
 [Collection("settings")]
 public class HubTests
 {
-    static JsonElement Msg(object o) => JsonSerializer.SerializeToElement(o);
+    static readonly string Settings = Path.Combine(TestDir.Settings, "settings.json");
+
+    static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     [Fact]
-    public async Task Send_without_a_licence_is_refused()
+    public async Task Send_with_a_forged_licence_is_refused()
     {
-        File.WriteAllText(Path.Combine(TestDir.Settings, "settings.json"), "{}");
-        var hub = new ChatHub(new BridgeClient("swassistant-test-none"));
-        var tab = new TabSocket();
-        await hub.HandleAsync(tab, Msg(new { type = "send", text = "make a bracket" }));
-        Assert.False(tab.Last("license").GetProperty("valid").GetBoolean());
-        Assert.Contains("No active license", tab.Last("error").GetProperty("message").GetString());
+        // Well-formed claims for this machine, signed with a key that is not the licence server's.
+        var payload = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
+        {
+            product = "swassistant", machine = LicenseClient.MachineId(), exp = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(),
+        }));
+        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        File.WriteAllText(Settings, JsonSerializer.Serialize(new { licenseToken = B64(payload) + "." + B64(other.SignData(payload, HashAlgorithmName.SHA256)) }));
+        try
+        {
+            await using var page = await Open();
+            Assert.Equal("License signature is invalid.", Text(await page.Ask(new { type = "send", text = "make a bracket" }, "error")));
+        }
+        finally { File.WriteAllText(Settings, "{}"); }
     }
 
     [Fact]
     public async Task A_saved_automation_is_listed()
     {
-        var hub = new ChatHub(new BridgeClient("swassistant-test-none"));
-        var tab = new TabSocket();
-        await hub.HandleAsync(tab, Msg(new { type = "automation_save", code = "Print(1);", name = "Count faces", category = "checks" }));
-        var id = tab.Last("automation_stored").GetProperty("id").GetString();
-        await hub.HandleAsync(tab, Msg(new { type = "automations_get" }));
-        var saved = tab.Last("automations").GetProperty("mine").EnumerateArray().Single(a => a.GetProperty("id").GetString() == id);
-        Assert.Equal("Count faces", saved.GetProperty("name").GetString());
-        Assert.Equal("Checks", saved.GetProperty("category").GetString());
+        await using var page = await Open();
+        var id = Text(await page.Ask(new { type = "automation_save", code = "Print(1);", name = "Count faces", category = "checks" }, "automation_stored"), "id");
+        var saved = (await page.Ask(new { type = "automations_get" }, "automations")).GetProperty("mine").EnumerateArray().Single(a => Text(a, "id") == id);
+        Assert.Equal(("Count faces", "Checks"), (Text(saved, "name"), Text(saved, "category")));
+    }
+
+    [Fact]
+    public async Task Conversations_are_listed_opened_and_deleted_but_not_the_open_one()
+    {
+        foreach (var id in new[] { "conv-a", "conv-b" })
+        {
+            ConversationStore.Save(new ConversationState { Id = id, Title = id, Updated = DateTime.Now });
+            ConversationStore.Append(id, ["{\"type\":\"user\",\"text\":\"" + id + "\"}"]);
+        }
+        static IEnumerable<string> Ids(JsonElement chats) => chats.GetProperty("items").EnumerateArray().Select(c => Text(c, "id"));
+        await using var page = await Open();
+        Assert.Contains("conv-b", Ids(await page.Ask(new { type = "chat_list" }, "chats")));
+        Assert.Equal("conv-a", Text(await page.Ask(new { type = "chat_open", id = "conv-a" }, "user"), "text"));
+        Assert.StartsWith("Start a new chat", Text(await page.Ask(new { type = "chat_delete", id = "conv-a" }, "error")));
+        Assert.Equal(["conv-a"], Ids(await page.Ask(new { type = "chat_delete", id = "conv-b" }, "chats")));
+    }
+
+    [Fact]
+    public async Task Design_defaults_are_saved_and_a_blank_save_restores_the_built_in_sheet()
+    {
+        await using var page = await Open();
+        var builtIn = Text(await page.Ask(new { type = "design_defaults_get" }, "design_defaults"), "text");
+        var saved = await page.Ask(new { type = "design_defaults_save", text = "Walls 3 mm" }, "design_defaults");
+        Assert.Equal(("Walls 3 mm", true), (Text(saved, "text"), saved.GetProperty("custom").GetBoolean()));
+        Assert.Equal(builtIn, Text(await page.Ask(new { type = "design_defaults_save", text = " " }, "design_defaults"), "text"));
+    }
+
+    [Fact]
+    public async Task Project_folder_is_made_or_chosen_and_a_dots_name_refused()
+    {
+        var root = Directory.CreateTempSubdirectory("projects").FullName;
+        await using var page = await Open();
+        Assert.StartsWith("Give the new folder a name", Text(await page.Ask(new { type = "project_new", name = "..", parent = root }, "project_error")));
+        Assert.Equal("Bracket", Text(await page.Ask(new { type = "project_new", name = "Bracket", parent = root }, "project"), "name"));
+        Assert.Equal(root, Text(await page.Ask(new { type = "project_set", path = root }, "project"), "path"));
+    }
+
+    [Fact]
+    public async Task Company_folders_are_saved_and_walked_and_a_missing_one_refused()
+    {
+        var dir = Directory.CreateTempSubdirectory("standards").FullName;
+        File.WriteAllText(Path.Combine(dir, "M6 standoff.step"), "");
+        await using var page = await Open();
+        Assert.StartsWith("Folder not found", Text(await page.Ask(new { type = "company_folders_save", folders = new[] { new { path = dir + "-gone" } } }, "company_folders_error"), "text"));
+        await page.Ask(new { type = "company_folders_save", folders = new[] { new { path = dir } } }, "company_folders");
+        await page.Ask(new { type = "company_folders_get" }, "company_folders");
+        var walked = (await page.Next("company_folders")).GetProperty("folders")[0];
+        Assert.Equal((Path.GetFileName(dir), 1), (Text(walked, "name"), walked.GetProperty("files").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Convention_drawings_are_added_and_removed_a_repeat_refused_and_the_report_read()
+    {
+        var dir = Directory.CreateTempSubdirectory("drawings").FullName;
+        File.WriteAllText(Path.Combine(dir, "bracket.pdf"), "%PDF-1.4");
+        Directory.CreateDirectory(ConventionsStore.Dir);
+        File.WriteAllText(ConventionsStore.ReportPath, "# Company conventions");
+        await using var page = await Open();
+        var item = (await page.Ask(new { type = "conv_add_path", path = dir }, "conv_state")).GetProperty("items").EnumerateArray().Single();
+        Assert.Equal(("bracket.pdf", "queued"), (Text(item, "name"), Text(item, "status")));
+        Assert.Equal("bracket.pdf: already in the list.", Text(await page.Ask(new { type = "conv_add_path", path = dir }, "conv_error")));
+        Assert.Equal("# Company conventions", Text(await page.Ask(new { type = "conv_get" }, "conv_current"), "markdown"));
+        Assert.Empty((await page.Ask(new { type = "conv_remove", id = Text(item, "id") }, "conv_state")).GetProperty("items").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Activation_goes_to_the_licence_server_set_and_its_refusal_is_shown()
+    {
+        using var server = Serve("""{"ok":false,"error":"Unknown license key."}""", out var url);
+        try
+        {
+            await using var page = await Open();
+            await page.Ask(new { type = "set_license_server", server = url }, "license");
+            Assert.Equal("Unknown license key.", Text(await page.Ask(new { type = "activate", email = "a@b.example", key = "WRONG" }, "license_error")));
+            Assert.False((await page.Next("license")).GetProperty("valid").GetBoolean());
+        }
+        finally { File.WriteAllText(Settings, "{}"); }
+    }
+
+    [Fact]
+    public async Task Update_check_of_an_installed_copy_offers_the_feed_s_newer_version()
+    {
+        // An installed copy: the host folder, with the connector beside it in the app folder.
+        var host = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("app").FullName, "host")).FullName;
+        File.WriteAllText(Path.Combine(host, "SwAssistant.Host.exe"), "");
+        File.WriteAllText(Path.Combine(host, "..", "SydaVik for SOLIDWORKS.exe"), "");
+        using var feed = Serve("""{"version":"99.0.0","editions":[{"edition":"no-admin","url":"http://127.0.0.1/p.zip"}]}""", out var url);
+        File.WriteAllText(Settings, """{"autoUpdate":false}""");
+        Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", url);
+        try
+        {
+            await using var page = await Open();
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", host);
+            var update = await page.Ask(new { type = "update_check" }, "update");
+            Assert.Equal(("available", "99.0.0"), (Text(update, "state"), Text(update, "version")));
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", null);
+            Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", null);
+            File.WriteAllText(Settings, "{}");
+        }
+    }
+
+    [Fact]
+    public async Task Task_new_is_refused_without_a_licence_and_a_stored_task_is_shown_and_unscheduled()
+    {
+        File.WriteAllText(Settings, "{}");
+        var task = new BackgroundTask { Kind = "request", Title = "Nightly check", Status = "scheduled", Schedule = new TaskSchedule("day", "19:00", null) };
+        TaskStore.Save(task);
+        await using var page = await Open();
+        Assert.StartsWith("No active license", Text(await page.Ask(new { type = "task_new", kind = "request", request = "a bracket" }, "task_error")));
+        Assert.Equal("Nightly check", Text((await page.Ask(new { type = "task_get", id = task.Id }, "task_detail")).GetProperty("task"), "title"));
+        var off = (await page.Ask(new { type = "task_schedule_off", id = task.Id }, "task")).GetProperty("task");
+        Assert.Equal(("stopped", JsonValueKind.Null), (Text(off, "status"), off.GetProperty("schedule").ValueKind));
+        TaskStore.Delete(task.Id);
     }
 }
-
