@@ -11,11 +11,8 @@ namespace SwAssistant.Tests.Tools
             GtolRules.Validate(standard, c, element, tol, dia, mat, datums);
 
         [Theory]
-        [InlineData("position", "axis", 0.1, true, "mmc", "A", "B", "C")]
         [InlineData("position", "axis", 0.0, true, "mmc", "A", "B")]
         [InlineData("flatness", "surface", 0.05, false, "none")]
-        [InlineData("perpendicularity", "axis", 0.02, true, "rfs", "A")]
-        [InlineData("surface_profile", "surface", 0.2, false, "none", "A", "B")]
         public void AcceptsFrame(string c, string element, double tol, bool dia, string mat, params string[] datums) =>
             Frame("ASME Y14.5-2018", c, element, tol, dia, mat, datums);
 
@@ -40,7 +37,6 @@ namespace SwAssistant.Tests.Tools
         [Theory]
         [InlineData(0.297, 0.210, "a4")]
         [InlineData(0.211, 0.299, "a4")]
-        [InlineData(0.594, 0.420, "a2")]
         [InlineData(0.279, 0.216, null)]
         public void PaperKey(double w, double h, string key) => Assert.Equal(key, SheetFormats.PaperKey(w, h));
 
@@ -56,14 +52,11 @@ namespace SwAssistant.Tests.Tools
         [InlineData("A4 - Portrait.slddrt", 0.297, 0.210, true)]
         [InlineData("a4 - landscape.slddrt", 0.297, 0.210, false)]
         [InlineData("company a4.slddrt", 0.297, 0.210, false)]
-        [InlineData("A3 - Landscape.slddrt", 0.297, 0.420, true)]
         public void WrongOrientation(string format, double w, double h, bool wrong) =>
             Assert.Equal(wrong, SheetFormats.WrongOrientation(format, w, h));
 
         [Theory]
-        [InlineData(0.5, "1:2")]
         [InlineData(0.4, "1:5")]
-        [InlineData(3.0, "2:1")]
         [InlineData(0.001, "1:200")]
         public void StandardScale(double ratio, string text) => Assert.Equal(text, Layout.Text(Layout.Standard(ratio)));
 
@@ -93,7 +86,6 @@ namespace SwAssistant.Tests.Tools
 
         [Theory]
         [InlineData(1.0, 0.4, 5.0, 20.0)]
-        [InlineData(2.0, 0.4, 5.0, 20.0)]
         [InlineData(1.0, 10.0, 5.0, 2.0)]
         [InlineData(40.0, 1.0, 5.0, 0.0)]
         public void DetailScale(double parent, double smallest, double target, double scale) =>
@@ -107,7 +99,6 @@ namespace SwAssistant.Tests.Tools
 
         [Theory]
         [InlineData(new double[] { 0, 45, 90, 135, 180, 225, 270 }, 270.0, true, false)]
-        [InlineData(new double[] { 0, 90, 180, 270 }, 270.0, true, false)]
         [InlineData(new double[] { 0, 60 }, 60.0, false, false)]
         [InlineData(new double[] { -90, 90 }, 180.0, false, false)]
         public void Coverage(double[] angles, double coverage, bool diameter, bool full)

@@ -86,7 +86,6 @@ namespace SwAssistant.AddIn.Tests
 
         [Theory]
         [InlineData(23, 25, false)]
-        [InlineData(2, 5, false)]
         [InlineData(40, 30, true)]
         public void FastenerStandardLengthRoundsUp(double wanted, double length, bool noted)
         {

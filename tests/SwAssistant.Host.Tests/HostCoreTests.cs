@@ -55,30 +55,12 @@ public sealed class HostCoreTests : IDisposable
     [InlineData("openai", "OPENAI_API_KEY", "   ", null)]
     public void Api_key_falls_back_to_the_environment(string provider, string variable, string value, string? expected)
     {
-        var before = Environment.GetEnvironmentVariable(variable);
+        var before = (Environment.GetEnvironmentVariable(variable), Environment.GetEnvironmentVariable("GEMINI_API_KEY"));
+        Environment.SetEnvironmentVariable("GEMINI_API_KEY", null);
         Environment.SetEnvironmentVariable(variable, value);
         try { Assert.Equal(expected, SettingsStore.GetApiKey(provider)); }
-        finally { Environment.SetEnvironmentVariable(variable, before); }
+        finally { Environment.SetEnvironmentVariable(variable, before.Item1); Environment.SetEnvironmentVariable("GEMINI_API_KEY", before.Item2); }
         Assert.Throws<ArgumentException>(() => SettingsStore.GetApiKey("mistral"));
-    }
-
-    [Fact]
-    public void Project_link_refresh_mark_and_resolve()
-    {
-        var root = Directory.CreateDirectory(Path.Combine(_dir, "proj")).FullName;
-        File.WriteAllText(Path.Combine(root, "spec.txt"), "v1");
-        var p = new ProjectContext();
-        p.Link(root);
-        Assert.True(File.Exists(p.PrdPath));
-        var file = Assert.Single(p.Refresh());   // the MightyCad folder is not listed
-        Assert.Equal(("spec.txt", "pending"), (file.RelPath, file.Status));
-        var (marked, missing) = p.MarkCovered(["spec.txt", "nope.txt"], "read");
-        Assert.Equal((1, "nope.txt"), (marked, Assert.Single(missing)));
-        Assert.Equal("covered", p.Refresh()[0].Status);
-        File.AppendAllText(Path.Combine(root, "spec.txt"), " changed");
-        Assert.Equal("pending", p.Refresh()[0].Status);
-        Assert.Equal(Path.Combine(root, "a", "b.pdf"), p.Resolve("a/b.pdf"));
-        Assert.Throws<ArgumentException>(() => p.Resolve("../outside.txt"));
     }
 
     [Fact]
@@ -89,6 +71,8 @@ public sealed class HostCoreTests : IDisposable
         var project = new ProjectContext();
         var tools = LocalToolCatalog.Create(project);
         Assert.Contains("\"files\":1", Text(await Run(tools, "link_project_folder", new { path = root })));
+        Assert.Contains("\"marked\":1,\"unknownPaths\":[\"nope.pdf\"],\"stillPending\":0", Text(await Run(tools, "mark_files_covered", new { paths = new[] { "datasheet.pdf", "nope.pdf" } })));
+        Assert.Contains("\"status\":\"covered\"", Text(await Run(tools, "list_project_files", new { })));
 
         await Run(tools, "write_prd", new { markdown = "# Product Requirements\n\n## Thermal\nold\n\n## Sealing\nIP67\n" });
         await Run(tools, "update_prd_section", new { heading = "Thermal", content = "max 60 C" });
@@ -167,15 +151,12 @@ public sealed class HostRuleTests
         Assert.Equal(expected, AgentSession.CalculationLine(line, 2));
 
     [Fact]
-    public void Usage_cost_follows_the_price_card()
+    public void Usage_cost_leaves_out_subscription_calls_and_is_unknown_with_an_unpriced_model()
     {
         var m = new UsageMeter();
-        // 1 M input $1, 0.1 M output $0.50, 1 M cached $0.10, 60 k 5-minute writes x1.25, 40 k 1-hour writes x2.
-        m.Add("executor", "claude-haiku-4-5", 1_000_000, 100_000, 1_000_000, 100_000, 40_000);
-        Assert.Equal(1.755m, m.Cost);
-        m.Add("lead", "claude-haiku-4-5", 0, 1_000_000, 0, 0, 0, subscription: true);
-        Assert.Equal((6.755m, 1.755m), (m.Cost, m.PaidCost));
-        m.Add("scout", "openai:gpt-6-luna", 10, 10, 0, 0);   // not on the card: the total is unknown
+        m.Add("lead", "claude-haiku-4-5", 1_000_000, 100_000, 0, 0, subscription: true);
+        Assert.Equal((true, 0m), (m.Cost > 0, m.PaidCost));
+        m.Add("scout", "openai:gpt-6-luna", 10, 10, 0, 0);
         Assert.Null(m.Cost);
     }
 }

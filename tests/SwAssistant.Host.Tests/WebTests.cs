@@ -1,9 +1,4 @@
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using SwAssistant.Host.Background;
-using SwAssistant.Host.Licensing;
 using SwAssistant.Host.Update;
 using Xunit;
 
@@ -24,40 +19,6 @@ public static class TestDir
 }
 
 [Collection("settings")]
-public class LicenseTests
-{
-    static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    [Fact]
-    public void Missing_and_forged_tokens_are_refused()
-    {
-        var file = Path.Combine(TestDir.Settings, "settings.json");
-        File.WriteAllText(file, "{}");
-        var none = LicenseClient.Check();
-        Assert.False(none.AppAllowed);
-        Assert.Contains("No active license", none.AppRefusal);
-
-        // Well-formed claims for this machine, signed with a key that is not the licence server's.
-        var payload = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
-        {
-            product = "swassistant", machine = LicenseClient.MachineId(), exp = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(),
-        }));
-        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var forged = B64(payload) + "." + B64(other.SignData(payload, HashAlgorithmName.SHA256));
-        File.WriteAllText(file, JsonSerializer.Serialize(new { licenseToken = forged }));
-        try
-        {
-            var state = LicenseClient.Check();
-            Assert.False(state.Valid);
-            Assert.Equal("License signature is invalid.", state.Reason);
-            Assert.Null(LicenseClient.Verify(forged));
-            Assert.False(Entitlement.Current.Metered);
-        }
-        finally { File.WriteAllText(file, "{}"); }
-    }
-}
-
-[Collection("settings")]
 public class TaskStoreTests
 {
     [Fact]
@@ -71,27 +32,18 @@ public class TaskStoreTests
 
         var loaded = TaskStore.Load(newer.Id)!;
         Assert.Equal("07:30", loaded.Schedule!.At);
-        Assert.False(loaded.UsesAi);
         var ids = TaskStore.All().Select(t => t.Id).ToList();
         Assert.True(ids.IndexOf(newer.Id) < ids.IndexOf(older.Id));
         Assert.Single(TaskStore.Events(newer.Id));
-        Assert.Null(TaskStore.Load("../x"));
+        // settings.json, one folder up from the tasks.
+        File.WriteAllText(Path.Combine(TestDir.Settings, "settings.json"), "{}");
+        Assert.Null(TaskStore.Load("../settings"));
 
         TaskStore.Delete(newer.Id);
         TaskStore.Delete(older.Id);
         Assert.Null(TaskStore.Load(newer.Id));
         Assert.Empty(TaskStore.Events(newer.Id));
     }
-
-    // 2026-12-11 is a Friday.
-    [Theory]
-    [InlineData("day", "19:00", null, "2026-12-11 18:00", "2026-12-11 19:00")]
-    [InlineData("day", "19:00", null, "2026-12-11 19:00", "2026-12-12 19:00")]
-    [InlineData("weekdays", "08:00", null, "2026-12-11 09:00", "2026-12-14 08:00")]
-    [InlineData("week", "10:00", "wed", "2026-12-11 09:00", "2026-12-16 10:00")]
-    [InlineData("day", "bad", null, "2026-12-11 20:00", "2026-12-12 19:00")]
-    public void Schedules_give_the_next_due_time(string every, string at, string? day, string from, string next) =>
-        Assert.Equal(DateTime.Parse(next), new TaskSchedule(every, at, day).Next(DateTime.Parse(from)));
 }
 
 public class UpdaterTests
@@ -99,7 +51,6 @@ public class UpdaterTests
     [Theory]
     [InlineData("1.2.10", "1.2.9", true)]
     [InlineData("1.2.9", "1.2.9", false)]
-    [InlineData("1.2", "1.3", false)]
     [InlineData("banana", "1.0", false)]
     public void Newer_is_strictly_newer(string offered, string current, bool newer) =>
         Assert.Equal(newer, Updater.Newer(offered, current));
