@@ -65,7 +65,7 @@ sealed class Page : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await _ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
+        if (_ws.State == WebSocketState.Open) await _ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
         await App.StopAsync();
         await App.DisposeAsync();
     }

@@ -132,6 +132,7 @@ public class HubTests
         File.WriteAllText(Path.Combine(host, "..", "SydaVik for SOLIDWORKS.exe"), "");
         using var feed = Serve("""{"version":"99.0.0","editions":[{"edition":"no-admin","url":"http://127.0.0.1/p.zip"}]}""", out var url);
         File.WriteAllText(Settings, """{"autoUpdate":false}""");
+        var (feedBefore, baseDir) = (Environment.GetEnvironmentVariable("SYDAVIK_UPDATE_FEED"), AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY"));
         Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", url);
         try
         {
@@ -142,8 +143,8 @@ public class HubTests
         }
         finally
         {
-            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", null);
-            Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", null);
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDir);
+            Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", feedBefore);
             File.WriteAllText(Settings, "{}");
         }
     }
