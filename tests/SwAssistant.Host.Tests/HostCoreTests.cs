@@ -30,7 +30,9 @@ public sealed class HostCoreTests : IDisposable
     [Fact]
     public void Load_adopts_task_routing_and_build_first_once_and_keeps_other_keys()
     {
-        SettingsFile.Update(SettingsStore.FilePath, o => { o["autoCallLimit"] = 60; o["planApproval"] = "full"; o["cursorOnly"] = true; o["extra"] = "kept"; });
+        // The flags are stated too: a page of an earlier test may still load (and so adopt) in this folder.
+        SettingsFile.Update(SettingsStore.FilePath, o => { o["autoCallLimit"] = 60; o["planApproval"] = "full"; o["cursorOnly"] = true; o["extra"] = "kept";
+            o["taskRoutingAdopted"] = false; o["buildFirstAdopted"] = false; });
         var s = SettingsStore.Load();
         Assert.Equal(("task", "quick", false, 200), (s.RoutingMode, s.PlanApproval, s.CursorOnly, s.AutoCallLimit));
         var raw = SettingsFile.Read(SettingsStore.FilePath);
