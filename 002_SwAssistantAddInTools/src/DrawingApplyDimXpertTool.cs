@@ -54,6 +54,15 @@ namespace SwAssistant.AddIn.Tools
                 doc.ClearSelection2(true);
             }
             var added = Layout.Annotations(drw, false).Where(x => !before.Contains(x.View + "/" + x.Name)).ToList();
+            // Sizes, distances, BASIC and overall dimensions come in under one flag: the added ones of a
+            // category that was not asked are deleted again.
+            foreach (var x in added.Where(x => x.Kind == "dimension" && !(x.A.GetSpecificAnnotation() is DisplayDimension dd && dd.IsHoleCallout())
+                && !include.Contains(Category(x, views.FirstOrDefault(v => v.GetName2() == x.View)))).ToList())
+            {
+                doc.ClearSelection2(true);
+                if (x.A.Select3(false, null) && doc.Extension.DeleteSelection2(0)) { added.Remove(x); imported--; }
+            }
+            doc.ClearSelection2(true);
             int rfs = 0;
             if (!a.Bool("material_modifiers", false))
                 foreach (var g in added.Select(x => x.A.GetSpecificAnnotation() as Gtol).Where(g => g != null))
@@ -83,6 +92,24 @@ namespace SwAssistant.AddIn.Tools
                 ["added"] = added.Select(x => new Dictionary<string, object> { ["name"] = x.Name, ["view"] = x.View, ["kind"] = x.Kind, ["text"] = x.Text }).ToList(),
                 ["modifiers_removed"] = rfs, ["checks"] = checks,
                 ["next"] = checks.Count > 0 ? "Resolve every check, then drawing_check." : "Run drawing_arrange, then drawing_check." });
+        }
+
+        static string Category(Layout.Ann x, View v) => Category(x, v == null ? null : Layout.Outline(v), v?.ScaleDecimal ?? 1);
+
+        /// <summary>
+        /// The category of a DimXpert dimension: BASIC first, then diameters and radii as sizes; a
+        /// straight dimension that spans the model's extent in its direction in the view (the view's
+        /// outline over its scale, less the 5 % margin that drawing_check gives a detail) is overall;
+        /// any other is a distance.
+        /// </summary>
+        internal static string Category(Layout.Ann x, double[] outline, double scale)
+        {
+            if (Layout.IsBasic(x)) return "basic";
+            if (x.DimType == "diameter" || x.DimType == "radial") return "sizes";
+            var across = Layout.DimOrientation(x);
+            if (outline == null || !x.ValueMm.HasValue || across == "") return "distances";
+            var extent = U.Mm((across == "h" ? outline[2] - outline[0] : outline[3] - outline[1]) / Math.Max(1e-6, scale));
+            return Math.Abs(x.ValueMm.Value) >= extent * 0.95 ? "overall" : "distances";
         }
     }
 }
