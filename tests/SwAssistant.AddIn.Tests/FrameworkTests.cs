@@ -34,6 +34,7 @@ namespace SwAssistant.AddIn.Tests
             var dir = Path.Combine(Path.GetTempPath(), "swa-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"licenseToken\":\"not-a-token\"}");
+            var was = Environment.GetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR");
             Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", dir);
             try
             {
@@ -43,7 +44,7 @@ namespace SwAssistant.AddIn.Tests
                 var text = (string)((List<Dictionary<string, object>>)r["content"])[0]["text"];
                 Assert.StartsWith("LICENSE: Invalid license token.", text);
             }
-            finally { Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", null); Directory.Delete(dir, true); }
+            finally { Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", was); Directory.Delete(dir, true); }
         }
     }
 

@@ -104,6 +104,7 @@ namespace SwAssistant.AddIn.Tests
         [Fact]
         public void CompanyConventionsSaveKeepsBackupAndReadBack()
         {
+            var was = Environment.GetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR");
             Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", TempDir());
             try
             {
@@ -119,7 +120,7 @@ namespace SwAssistant.AddIn.Tests
                 Assert.Equal("pre\n## tolerance\nA", Text(get.Execute(null, A("parameters", "tol"))));
                 Assert.Equal("No parameter group 'x'. Groups: tolerance, notes", Text(get.Execute(null, A("parameters", "x"))));
             }
-            finally { Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", null); }
+            finally { Environment.SetEnvironmentVariable("SWASSISTANT_SETTINGS_DIR", was); }
         }
 
         [Fact]
