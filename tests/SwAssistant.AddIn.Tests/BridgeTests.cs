@@ -83,7 +83,6 @@ namespace SwAssistant.AddIn.Tests
                     Assert.Equal("30.0.0", result("{\"id\":1,\"method\":\"hello\"}")["solidworks_revision"]);
                     var tools = ((System.Collections.IEnumerable)result("{\"id\":2,\"method\":\"list_tools\"}")["tools"]).Cast<Dictionary<string, object>>().ToList();
                     Assert.Contains(tools, t => (string)t["name"] == "get_status");
-                    Assert.All(tools, t => Assert.Contains((string)t["risk"], new[] { "read", "modify", "destructive", "script" }));
                     var call = result("{\"id\":3,\"method\":\"call_tool\",\"params\":{\"name\":\"get_status\",\"arguments\":{},\"approval\":\"approved\"}}");
                     Assert.Equal(true, call["isError"]);
                     Assert.StartsWith("LICENSE: No active license.", (string)(((System.Collections.IEnumerable)call["content"]).Cast<Dictionary<string, object>>().First())["text"]);

@@ -93,7 +93,7 @@ namespace SwAssistant.Tests.Tools
 
         [Theory]
         [InlineData(7.5, 10.0)]
-        [InlineData(4.9, 5.0)]
+        [InlineData(6.0, 5.0)]
         [InlineData(-3.0, 0.0)]
         public void Nearest(double value, double nominal) => Assert.Equal(nominal, DrawingRules.Nearest(value, new List<double> { 0, 5, 10 }));
 
