@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -44,7 +46,7 @@ namespace SwAssistant.AddIn.Tests
         }
     }
 
-    /// <summary>The bridge pipe, the add-in's start, the connector's "already running" and the worker's start.</summary>
+    /// <summary>The bridge pipe, the add-in's start, the connector's "already running", the worker's start and the host's.</summary>
     [Collection("settings dir")]
     public sealed class BridgeTests : IDisposable
     {
@@ -104,6 +106,39 @@ namespace SwAssistant.AddIn.Tests
             Assert.True(served());
             Ui.Do(() => addIn.DisconnectFromSW());
             Assert.False(served());
+        }
+
+        [Fact]
+        public void HostProcess_starts_the_built_host_whose_page_answers_until_it_is_disposed()
+        {
+            var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));   // tests/SwAssistant.AddIn.Tests/bin/<configuration>
+            var dll = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "001_SwAssistantHost", "bin", Path.GetFileName(bin), "net10.0", "SwAssistant.Host.dll"));
+            Assert.True(File.Exists(dll), dll + " is missing: dotnet build SwAssistant.sln builds it");
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            string[] was = { Environment.GetEnvironmentVariable("SWASSISTANT_HOST"), Environment.GetEnvironmentVariable("SWASSISTANT_PORT") };
+            Environment.SetEnvironmentVariable("SWASSISTANT_HOST", dll);
+            Environment.SetEnvironmentVariable("SWASSISTANT_PORT", port.ToString());
+            try
+            {
+                var host = new HostProcess();
+                try
+                {
+                    string page = null;
+                    for (var until = DateTime.UtcNow.AddSeconds(30); page == null && DateTime.UtcNow < until; )
+                        try { page = new WebClient { Proxy = null }.DownloadString(host.Url); } catch (WebException) { Thread.Sleep(200); }
+                    Assert.Contains("<title>Assistant</title>", page);
+                }
+                finally { host.Dispose(); }
+                Assert.True(SpinWait.SpinUntil(() => !host.IsUp, 5000), "the host still answers after Dispose");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SWASSISTANT_HOST", was[0]);
+                Environment.SetEnvironmentVariable("SWASSISTANT_PORT", was[1]);
+            }
         }
 
         [Fact]
