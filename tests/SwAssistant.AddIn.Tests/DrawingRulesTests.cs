@@ -97,6 +97,20 @@ namespace SwAssistant.Tests.Tools
         [InlineData(-3.0, 0.0)]
         public void Nearest(double value, double nominal) => Assert.Equal(nominal, DrawingRules.Nearest(value, new List<double> { 0, 5, 10 }));
 
+        // DimXpert dimensions come in under one flag and are sorted: a view 80 x 30 mm on the sheet at 2:1 shows 40 x 15 mm.
+        [Theory]
+        [InlineData("diameter", "", 40.0, "sizes")]
+        [InlineData("linear", "h", 39.0, "overall")]
+        [InlineData("linear", "h", 30.0, "distances")]
+        [InlineData("linear", "v", 15.0, "overall")]
+        [InlineData("linear", "", 40.0, "distances")]
+        public void DimXpertCategory(string type, string across, double mm, string category)
+        {
+            var x = new Layout.Ann { Kind = "dimension", DimType = type, ValueMm = mm, GeoRead = true,
+                Geo = across == "" ? null : new DimensionLayout.Geo { Horizontal = across == "h" } };
+            Assert.Equal(category, DrawingApplyDimXpertTool.Category(x, new[] { 0.1, 0.1, 0.18, 0.13 }, 2.0));
+        }
+
         [Theory]
         [InlineData(new double[] { 0, 45, 90, 135, 180, 225, 270 }, 270.0, true, false)]
         [InlineData(new double[] { 0, 60 }, 60.0, false, false)]
