@@ -27,7 +27,8 @@ public class HubTests
             product = "swassistant", machine = LicenseClient.MachineId(), exp = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(),
         }));
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        File.WriteAllText(Settings, JsonSerializer.Serialize(new { licenseToken = B64(payload) + "." + B64(other.SignData(payload, HashAlgorithmName.SHA256)) }));
+        // The page refreshes a stored token with the licence server: here a closed port on this machine.
+        File.WriteAllText(Settings, JsonSerializer.Serialize(new { licenseToken = B64(payload) + "." + B64(other.SignData(payload, HashAlgorithmName.SHA256)), licenseServer = "http://127.0.0.1:1" }));
         try
         {
             await using var page = await Open();

@@ -56,6 +56,7 @@ public class ModelTurnTests
         var pipe = "swassistant-test-" + Guid.NewGuid().ToString("N");
         _ = ServeBridge(pipe, cts.Token);
         var file = Path.Combine(TestDir.Settings, "settings.json");
+        var before = (Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL"), Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY"));
         try
         {
             using (var http = new HttpClient())
@@ -82,7 +83,7 @@ public class ModelTurnTests
         finally
         {
             cts.Cancel(); standIn.Kill(); File.WriteAllText(file, "{}");
-            Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", null); Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", null);
+            Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", before.Item1); Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", before.Item2);
         }
     }
 }
