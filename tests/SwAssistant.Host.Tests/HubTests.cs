@@ -47,6 +47,42 @@ public class HubTests
     }
 
     [Fact]
+    public async Task Saved_settings_and_the_effort_switch_show_in_get_settings_and_an_unknown_flow_is_refused()
+    {
+        File.WriteAllText(Settings, """{"taskRoutingAdopted":true,"buildFirstAdopted":true,"planApproval":"never"}""");
+        await using var page = await Open();
+        await page.Ask(new { type = "save_settings", settings = new { planApproval = "bogus", autoCallLimit = 77 } }, "settings");
+        await page.Ask(new { type = "set_effort", level = "high" }, "switches");
+        var shown = (await page.Ask(new { type = "get_settings" }, "settings")).GetProperty("settings");
+        Assert.Equal((77, "never", "high"), (shown.GetProperty("autoCallLimit").GetInt32(), Text(shown, "planApproval"), Text(shown, "effortLevel")));
+        File.WriteAllText(Settings, "{}");
+    }
+
+    [Fact]
+    public async Task Discovered_models_carry_the_price_list_s_prices_and_a_failing_list_is_reported()
+    {
+        // One answer serves as the provider's model list and both price lists; the benchmark lists are on a closed port.
+        using var server = Serve("""{"data":[{"id":"claude-test-9","display_name":"Claude Test 9"}],"has_more":false,"claude-test-9":{"litellm_provider":"anthropic","mode":"chat","input_cost_per_token":0.000002,"output_cost_per_token":0.00001}}""", out var url);
+        var values = new Dictionary<string, string?>
+        {
+            ["ANTHROPIC_BASE_URL"] = url, ["ANTHROPIC_API_KEY"] = "test-key", ["OPENAI_API_KEY"] = null, ["GEMINI_API_KEY"] = null, ["GOOGLE_API_KEY"] = null,
+            ["SWASSISTANT_LITELLM_URL"] = url, ["SWASSISTANT_OPENROUTER_URL"] = url, ["SWASSISTANT_EPOCH_URL"] = "http://127.0.0.1:1/", ["SWASSISTANT_LMARENA_URL"] = "http://127.0.0.1:1/",
+        };
+        var before = values.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        foreach (var (k, v) in values) Environment.SetEnvironmentVariable(k, v);
+        File.WriteAllText(Settings, "{}");
+        try
+        {
+            await using var page = await Open();
+            var found = await page.Ask(new { type = "discover_models" }, "discovered_models");
+            var model = found.GetProperty("models").EnumerateArray().Single();
+            Assert.Equal(("claude-test-9", 2m, 10m), (Text(model, "id"), model.GetProperty("input").GetDecimal(), model.GetProperty("output").GetDecimal()));
+            Assert.Contains(found.GetProperty("errors").EnumerateArray(), e => e.GetString()!.StartsWith("benchmarks (Epoch AI):"));
+        }
+        finally { foreach (var (k, v) in before) Environment.SetEnvironmentVariable(k, v); }
+    }
+
+    [Fact]
     public async Task Conversations_are_listed_opened_and_deleted_but_not_the_open_one()
     {
         foreach (var id in new[] { "conv-a", "conv-b" })
