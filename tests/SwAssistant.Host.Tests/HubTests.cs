@@ -161,27 +161,42 @@ public class HubTests
     }
 
     [Fact]
-    public async Task Update_check_of_an_installed_copy_offers_the_feed_s_newer_version()
+    public async Task Update_check_of_an_installed_copy_offers_the_feed_s_newer_version_and_keeps_only_a_download_that_matches()
     {
         // An installed copy: the host folder, with the connector beside it in the app folder.
         var host = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("app").FullName, "host")).FullName;
         File.WriteAllText(Path.Combine(host, "SwAssistant.Host.exe"), "");
         File.WriteAllText(Path.Combine(host, "..", "SydaVik for SOLIDWORKS.exe"), "");
-        using var feed = Serve("""{"version":"99.0.0","editions":[{"edition":"no-admin","url":"http://127.0.0.1/p.zip"}]}""", out var url);
+        using var package = Serve("package", out var packageUrl);
+        string Feed(string sha256) => $$"""{"version":"99.0.0","editions":[{"edition":"no-admin","url":"{{packageUrl}}p.zip","sha256":"{{sha256}}"}]}""";
+        using var wrongFeed = Serve(Feed(new string('0', 64)), out var wrongUrl);
+        using var feed = Serve(Feed(Convert.ToHexString(SHA256.HashData("package"u8)).ToLowerInvariant()), out var url);
         File.WriteAllText(Settings, """{"autoUpdate":false}""");
-        var (feedBefore, baseDir) = (Environment.GetEnvironmentVariable("SYDAVIK_UPDATE_FEED"), AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY"));
-        Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", url);
+        var (feedBefore, dirBefore, baseDir) = (Environment.GetEnvironmentVariable("SYDAVIK_UPDATE_FEED"), Environment.GetEnvironmentVariable("SYDAVIK_UPDATES_DIR"), AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY"));
+        Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", wrongUrl);
+        Environment.SetEnvironmentVariable("SYDAVIK_UPDATES_DIR", Directory.CreateTempSubdirectory("updates").FullName);
         try
         {
             await using var page = await Open();
             AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", host);
             var update = await page.Ask(new { type = "update_check" }, "update");
             Assert.Equal(("available", "99.0.0"), (Text(update, "state"), Text(update, "version")));
+            async Task<string> Download()
+            {
+                var u = await page.Ask(new { type = "update_download" }, "update");
+                while (Text(u, "state") == "downloading") u = await page.Next("update");
+                return Text(u, "state");
+            }
+            Assert.Equal("failed", await Download());
+            Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", url);
+            await page.Ask(new { type = "update_check" }, "update");
+            Assert.Equal("ready", await Download());
         }
         finally
         {
             AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDir);
             Environment.SetEnvironmentVariable("SYDAVIK_UPDATE_FEED", feedBefore);
+            Environment.SetEnvironmentVariable("SYDAVIK_UPDATES_DIR", dirBefore);
             File.WriteAllText(Settings, "{}");
         }
     }
