@@ -83,6 +83,25 @@ public class HubTests
     }
 
     [Fact]
+    public async Task Automation_exported_then_imported_is_stored_as_imported_and_other_text_refused()
+    {
+        // The export goes to the Documents folder, which is the home folder here: a temporary one.
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("home").FullName);
+        try
+        {
+            await using var page = await Open();
+            var id = Text(await page.Ask(new { type = "automation_save", code = "Print(2);", name = "Hole count", category = "checks" }, "automation_stored"), "id");
+            var path = Text(await page.Ask(new { type = "automation_export", id }, "automation_exported"), "path");
+            var imported = Text(await page.Ask(new { type = "automation_import", text = File.ReadAllText(path) }, "automation_stored"), "id");
+            var stored = (await page.Ask(new { type = "automations_get" }, "automations")).GetProperty("mine").EnumerateArray().Single(a => Text(a, "id") == imported);
+            Assert.Equal(("Hole count", "import", "Print(2);"), (Text(stored, "name"), Text(stored, "source"), Text(stored, "code")));
+            Assert.Equal("That file is not a SydaVik automation (.mcauto).", Text(await page.Ask(new { type = "automation_import", text = "Print(2);" }, "error")));
+        }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+    }
+
+    [Fact]
     public async Task Conversations_are_listed_opened_and_deleted_but_not_the_open_one()
     {
         foreach (var id in new[] { "conv-a", "conv-b" })
