@@ -102,6 +102,35 @@ public class HubTests
     }
 
     [Fact]
+    public async Task Without_the_add_in_status_says_not_connected_and_parameters_say_not_running()
+    {
+        var pipe = Environment.GetEnvironmentVariable("SWASSISTANT_PIPE");
+        Environment.SetEnvironmentVariable("SWASSISTANT_PIPE", "swassistant-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            await using var page = await Open();
+            Assert.False((await page.Ask(new { type = "status" }, "status")).GetProperty("connected").GetBoolean());
+            Assert.Equal("The parameters could not be read: SOLIDWORKS is not running or the SydaVik add-in is not loaded.",
+                Text(await page.Ask(new { type = "params_get" }, "params"), "error"));
+        }
+        finally { Environment.SetEnvironmentVariable("SWASSISTANT_PIPE", pipe); }
+    }
+
+    [Fact]
+    public async Task Vision_approval_with_nothing_waiting_is_answered_and_a_discard_ignored()
+    {
+        await using var page = await Open();
+        Assert.StartsWith("That vision is no longer waiting", Text(await page.Ask(new { type = "vision_approve", id = "v-gone" }, "error")));
+        await page.Next("busy");
+        var seen = page.Types.Count;
+        await page.Ask(new { type = "vision_discard", id = "v-gone" }, "busy");
+        Assert.False((await page.Next("busy")).GetProperty("busy").GetBoolean());
+        Assert.DoesNotContain("error", page.Types.Skip(seen));
+        // The approval's echo started a saved conversation; the conversation test counts them.
+        foreach (var c in ConversationStore.List(50)) ConversationStore.Delete(c.Id);
+    }
+
+    [Fact]
     public async Task Conversations_are_listed_opened_and_deleted_but_not_the_open_one()
     {
         foreach (var id in new[] { "conv-a", "conv-b" })
