@@ -46,8 +46,10 @@ public class ModelTurnTests
         }
     }
 
-    [Fact]
-    public async Task A_turn_behind_the_licence_check_calls_the_tool_the_model_names_and_reports_its_result()
+    // A session behind the licence check, with the model stand-in and the bridge above: RunAsync and SideAskAsync ->
+    // PrepareAsync refuse without a licence, so the test starts behind it: the rest of PrepareAsync (InitAsync), then
+    // the step the request goes on to, with the session's client and settings.
+    static async Task<List<JsonElement>> BehindTheLicence(string step, Func<object, object, EventUi, CancellationToken, object?[]> args)
     {
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         var psi = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ModelApi.StandIn.dll")]) { Environment = { ["MODEL_STANDIN_PORT"] = port.ToString() } };
@@ -67,23 +69,34 @@ public class ModelTurnTests
             Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "test-key");
             File.WriteAllText(file, """{"taskRoutingAdopted":true,"buildFirstAdopted":true,"routingMode":"manual","orchestration":"single"}""");
 
-            // RunAsync -> PrepareAsync refuses without a licence; the test starts behind it: the rest of
-            // PrepareAsync (InitAsync), then the single-model build RunAsync goes on to, with the session's client.
             var session = new AgentSession(new BridgeClient(pipe), new ProjectContext());
             const BindingFlags F = BindingFlags.Instance | BindingFlags.NonPublic;
             object Field(string n) => typeof(AgentSession).GetField(n, F)!.GetValue(session)!;
             Task Call(string n, params object?[] a) => (Task)typeof(AgentSession).GetMethod(n, F)!.Invoke(session, a)!;
             await Call("InitAsync", cts.Token);
             var ui = new EventUi();
-            await Call("BuildAsync", Field("_client"), Field("_settings"), new UsageMeter(), ui, "call get_status {}", new List<UserImage>(), null, null, cts.Token);
-
-            Assert.Contains(ui.Events, e => e.GetProperty("type").GetString() == "tool_call" && e.GetProperty("name").GetString() == "get_status");
-            Assert.Contains(ui.Events, e => e.GetProperty("type").GetString() == "assistant" && e.GetProperty("text").GetString()!.Contains("2 documents open, bracket.SLDPRT active"));
+            await Call(step, args(Field("_client"), Field("_settings"), ui, cts.Token));
+            return ui.Events;
         }
         finally
         {
             cts.Cancel(); standIn.Kill(); File.WriteAllText(file, "{}");
             Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", before.Item1); Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", before.Item2);
         }
+    }
+
+    [Fact]
+    public async Task A_turn_behind_the_licence_check_calls_the_tool_the_model_names_and_reports_its_result()
+    {
+        var events = await BehindTheLicence("BuildAsync", (client, settings, ui, ct) => [client, settings, new UsageMeter(), ui, "call get_status {}", new List<UserImage>(), null, null, ct]);
+        Assert.Contains(events, e => e.GetProperty("type").GetString() == "tool_call" && e.GetProperty("name").GetString() == "get_status");
+        Assert.Contains(events, e => e.GetProperty("type").GetString() == "assistant" && e.GetProperty("text").GetString()!.Contains("2 documents open, bracket.SLDPRT active"));
+    }
+
+    [Fact]
+    public async Task A_side_question_behind_the_licence_check_is_answered_with_a_read_tool()
+    {
+        var events = await BehindTheLicence("SideAnswerAsync", (client, settings, ui, ct) => [client, settings, "call get_status {}", new List<UserImage>(), false, ui, ct]);
+        Assert.Contains(events, e => e.GetProperty("type").GetString() == "answer" && e.GetProperty("text").GetString()!.Contains("2 documents open, bracket.SLDPRT active"));
     }
 }

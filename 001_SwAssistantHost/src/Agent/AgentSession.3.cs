@@ -182,6 +182,12 @@ public sealed partial class AgentSession
 	public async Task SideAskAsync(string text, IReadOnlyList<UserImage> images, bool mainBusy, IAgentUi ui, CancellationToken ct)
 	{
 		var (client, settings) = await PrepareAsync(ui, ct, main: false);
+		await SideAnswerAsync(client, settings, text, images, mainBusy, ui, ct);
+	}
+
+	// The side question behind the licence check: one read-only exchange, answered to the page.
+	private async Task SideAnswerAsync(ProviderClient client, AppSettings settings, string text, IReadOnlyList<UserImage> images, bool mainBusy, IAgentUi ui, CancellationToken ct)
+	{
 		// This falls back to the executor model when no side model is set.
 		var model = Models.Get(string.IsNullOrWhiteSpace(settings.SideModel) ? settings.ExecutorModel : settings.SideModel);
 		// The prompt is built once per session and reused, so settings changed later do not reach
