@@ -98,7 +98,7 @@ public sealed partial class AgentSession
             var other = !string.Equals(title, activeTitle, StringComparison.OrdinalIgnoreCase);
             // A document that cannot be brought to the front is skipped, so another document is
             // not saved in its place.
-            if (other && await CallAsync("open_document", new { title }) == null) continue;
+            if ((other || titles.Count > 1) && await CallAsync("open_document", new { title }) == null) continue;
             if (await CallAsync("save_document", new { }) != null) saved.Add(title);
         }
         // Reopen the active document only when another one was brought forward.
@@ -183,16 +183,19 @@ public sealed partial class AgentSession
         var front = (await CallAsync("get_active_doc", new { })).Node?["title"]?.GetValue<string>();
         var lines = new List<string>();
         var defined = 0;
+        var current = front;
         foreach (var (file, names) in open)
         {
             // A file is opened only when it is not already in front. If it cannot be opened, its
             // sketches are skipped.
-            if (file.Length > 0 && !string.Equals(file, front, StringComparison.OrdinalIgnoreCase)
-                && (await CallAsync("open_document", new { title = file })).Error)
+            var target = file.Length > 0 ? file : front;
+            if (target != null && !string.Equals(target, current, StringComparison.OrdinalIgnoreCase)
+                && (await CallAsync("open_document", new { title = target })).Error)
             {
-                lines.Add(file + ": could not be opened");
+                lines.Add((file.Length > 0 ? file : "active part") + ": could not be opened");
                 continue;
             }
+            if (target != null) current = target;
             var (node, text, error) = await CallAsync("define_sketches", new { sketches = names });
             if (error)
             {
