@@ -40,7 +40,7 @@ public sealed partial class AgentSession
                 // A copy already made for this part is reused - re-running the request never makes a
                 // second, differently-named copy of a part that is already done.
                 var existing = log.LastOrDefault(l => l.StartsWith($"- drawing for {Path.GetFileNameWithoutExtension(model)} (app) → saved ", StringComparison.Ordinal)
-                                                            || (l.Contains("- drawing for ", StringComparison.Ordinal) && l.Contains(Path.GetFileNameWithoutExtension(model) + " (app) → saved ", StringComparison.Ordinal)));
+                                                            || (l.Contains("- drawing for ", StringComparison.Ordinal) && l.Contains("- drawing for " + Path.GetFileNameWithoutExtension(model) + " (app) → saved ", StringComparison.Ordinal)));
                 if (existing != null)
                 {
                     // The offset 8 is the length of "→ saved " (arrow, space, "saved", space). For
