@@ -471,8 +471,8 @@ public sealed partial class AgentSession
 
     /// <summary>The model the routing tier picks for a role.</summary>
     private ModelInfo TierModel(string role) => Models.Get(AutoRouting.SelectModel(
-        _settings, role == "executor" ? (_executorBoost ? 2 : Math.Min(_routing!.Tier, _routing!.Repairs >= 2 ? 2 : 1))
-            : role == "scout" ? 0 : Math.Max(1, _routing!.Tier),
+        _settings, role == "executor" ? (_executorBoost ? 2 : Math.Min(_routing?.Tier ?? 0, (_routing?.Repairs ?? 0) >= 2 ? 2 : 1))
+            : role == "scout" ? 0 : Math.Max(1, _routing?.Tier ?? 0),
         role != "executor", Usable, ProviderAccess.HasKey));
 
     /// <summary>Tells the engineer which models this request runs on and why.</summary>

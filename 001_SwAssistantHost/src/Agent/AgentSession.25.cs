@@ -411,8 +411,8 @@ public sealed partial class AgentSession
         // or more repairs; tier 2 with 0 repairs gives 1, with 2 repairs gives 2, and tier 0 stays
         // 0. The scout always gets 0, and every other role gets at least 1.
         int tier = role == "executor"
-            ? (_executorBoost ? 2 : Math.Min(_routing.Tier, _routing.Repairs >= 2 ? 2 : 1))
-            : role == "scout" ? 0 : Math.Max(1, _routing.Tier);
+            ? (_executorBoost ? 2 : Math.Min(_routing?.Tier ?? 0, (_routing?.Repairs ?? 0) >= 2 ? 2 : 1))
+            : role == "scout" ? 0 : Math.Max(1, _routing?.Tier ?? 0);
         return Models.Get(AutoRouting.SelectModel(_settings, tier, role != "executor", Usable, ProviderAccess.HasKey));
     }
 
