@@ -214,10 +214,13 @@ public sealed partial class AgentSession
         var active=await Call("get_active_doc",new{});
         var front=active.Node?["title"]?.GetValue<string>();
         var lines=new List<string>();int defined=0;
+        var cur=front;
         foreach(var (file,names) in open){
-            // The document is opened only when it is named and is not already the front one.
-            bool swapped=file.Length>0 && !string.Equals(file,front,StringComparison.OrdinalIgnoreCase);
-            if(swapped && (await Call("open_document",new{title=file})).Error) {lines.Add(file+": could not be opened");continue;}
+            // The document (the original front one for a bare sketch) is opened only when it is not already in front.
+            var target=file.Length>0?file:front;
+            bool swapped=target!=null && !string.Equals(target,cur,StringComparison.OrdinalIgnoreCase);
+            if(swapped && (await Call("open_document",new{title=target})).Error) {lines.Add(target+": could not be opened");continue;}
+            if(swapped) cur=target;
             var (r,call,err)=await Call("define_sketches",new{sketches=names});
             if(err){
                 // an old bridge build has no define_sketches at all: stop asking for a tool that is not there,
