@@ -26,7 +26,7 @@ public sealed partial class AgentSession
         // saved.
         if (activeTitle is null) return;
 
-        var open = (await PostToolAsync("get_model_context", new { open_documents_limit = 1 }, ct))
+        var open = (await PostToolAsync("get_model_context", new { open_documents_limit = int.MaxValue }, ct))
             ?["open_documents"] as JsonArray ?? [];
         // The active title is appended because the open-documents list may omit it; assemblies
         // sort first so they are saved before the other documents.
