@@ -84,6 +84,7 @@ public sealed partial class AgentSession
         int done = 0;
         string failure = "";
         bool declined = false;
+        bool stopped = false;
 
         // On an unbounded channel TryWrite succeeds until the writer is completed. After that the
         // operation is dropped.
@@ -97,7 +98,7 @@ public sealed partial class AgentSession
             {
                 // WaitToReadAsync returns false only once the writer is completed and the queue is
                 // empty, so this loop ends after the stream's finally block runs TryComplete.
-                while (await pending.Reader.WaitToReadAsync(ct))
+                while (!stopped && await pending.Reader.WaitToReadAsync(ct))
                     while (pending.Reader.TryRead(out JsonElement op))
                     {
                         List<string>? held = null;
@@ -148,12 +149,13 @@ public sealed partial class AgentSession
                             {
                                 // Keep everything already built; the remaining operations
                                 // go through the regular build.
+                                stopped = true;
                                 break;
                             }
                             // An operation that wants data it was not given gets it
                             // before the next one is built.
                             var paused = _pause.Next(op);
-                            if (paused is not null) { failure = paused; break; }
+                            if (paused is not null) { failure = paused; stopped = true; break; }
                         }
                         finally { RaveTools.InSwMutex.Release(); }
                     }
