@@ -115,7 +115,7 @@ public sealed record GatewayConfig(
 
         // a missing or blank value keeps the local model
         c.LeadModel = Setting("leadModel") is { Length: > 0 } lm ? lm : c.LeadModel;
-        c.ReviewerModel = Setting("reviewerModel") ?? c.ReviewerModel;
+        c.ReviewerModel = Setting("reviewerModel") is { Length: > 0 } rm ? rm : c.ReviewerModel;
         c.ExecutorModel = Setting("executorModel") is { Length: > 0 } em ? em : c.ExecutorModel;
         c.SideModel = Setting("sideModel") is { Length: > 0 } sm ? sm : c.SideModel;
         c.ScoutModel = Setting("scoutModel") is { Length: > 0 } co ? co : c.ScoutModel;
