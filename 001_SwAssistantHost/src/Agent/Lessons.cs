@@ -37,18 +37,21 @@ public static class Lessons
 
     /// <summary>This user's lessons.json plus the shipped lessons whose id or rule it doesn't
     /// already hold.</summary>
-    public static List<Lesson> All()
+    public static List<Lesson> All() => All(false);
+
+    // With strict, an unreadable user file throws instead of reading as no lessons.
+    private static List<Lesson> All(bool strict)
     {
         lock (Gate)
         {
             List<Lesson> mine;
             try
             {
-                // A missing or unreadable user file reads as no lessons.
+                // A missing user file reads as no lessons; so does an unreadable one unless strict.
                 mine = !File.Exists(FilePath) ? new()
                     : JsonSerializer.Deserialize<Store>(File.ReadAllText(FilePath), Json)?.Lessons ?? new();
             }
-            catch { mine = new(); }
+            catch when (!strict) { mine = new(); }
             var have = new HashSet<string>(mine.Select(l => l.Id), StringComparer.OrdinalIgnoreCase);
             var rules = new HashSet<string>(mine.Select(l => l.Rule.Trim()), StringComparer.OrdinalIgnoreCase);
             // The user's lessons win. A shipped lesson is dropped when its id or its trimmed rule
@@ -219,7 +222,7 @@ public static class Lessons
     /// <summary>Merge the distilled lessons into the store and return what changed.</summary>
     public static Learned Apply(LessonRun run, JsonObject distilled, string outcome, double seconds, decimal costUsd)
     {
-        var all = All();
+        var all = All(true);
         var now = DateTime.UtcNow;
         // Null or empty entries are filtered out on the next line.
         var repeated = (distilled["repeated"] as JsonArray)?.Select(n => n?.ToString() ?? "").ToHashSet() ?? new();
