@@ -282,7 +282,7 @@ public static class ModelBenchmarks
         // Only models with a price and at least one category score take part in ranking and the
         // median.
         var ranked = priced.Where(r => (r.price.HasValue) && (r.intel ?? r.cod ?? r.ovr).HasValue).ToList();
-        if (ranked.Count == 0) { return priced.Select(r => new Suggestion(r.id, "", "No benchmark data for this model.", r.intel, r.cod, r.ovr, r.price)).ToList(); }
+        if (ranked.Count == 0) { return priced.Select(r => new Suggestion(r.id, "", (r.intel ?? r.cod ?? r.ovr) is null ? "No benchmark data for this model." : "No price - enter $ in / $ out to get a suggestion.", r.intel, r.cod, r.ovr, r.price)).ToList(); }
         // For an even count this takes the upper of the two middle prices. With four prices, index
         // 2 is used.
         var medianPrice = ranked.Select(r => r.price!.Value).OrderBy(p => p).ElementAt(ranked.Count / 2);
