@@ -55,7 +55,7 @@ public static class Presentation
         // Text that is not JSON skips the per-type handling but still goes through the name
         // replacement below.
         try { node = JsonNode.Parse(json); }
-        catch (JsonException) { return json; }                 // not JSON: passed through
+        catch (JsonException) { node = null; }                 // not JSON: only names replaced
 
         if (node is JsonObject o)
         {
