@@ -79,7 +79,7 @@ public sealed record RouteDecision(
 
     /// Climb one step when the first attempt fell short.
     public RouteDecision? Harder() => Calculations ? null :
-        Size == "small" || Kind == "lookup" ? this with
+        Size == "small" && Kind != "lookup" ? this with
         {
             Size = "medium",
             Reason = "the first attempt was not usable - more effort",
