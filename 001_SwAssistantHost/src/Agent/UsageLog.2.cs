@@ -28,8 +28,8 @@ public static class UsageLog
                     rave ? 0          : r.Output,
                     rave ? 0          : r.CacheRead,
                     rave ? 0          : r.CacheWrite,
-                    rave ? r.Item9.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture)
-                         : (r.Item8?.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture) ?? "unknown"),
+                    rave ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0000}", r.Item8.Item2)
+                         : (r.Item8.Item1 is { } cost ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0000}", cost) : "unknown"),
                     "\"" + text + "\""));
             // All rows of one call go out in a single append, after the header when the file is
             // new.
