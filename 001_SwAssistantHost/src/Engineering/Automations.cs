@@ -27,15 +27,18 @@ public static class Automations
     /// <summary>The user's own automations, newest first.</summary>
     public static List<Automation> Mine()
     {
-        // Save, Delete and Ran call this while already holding Gate; C# lock is re-entrant, so the
+        // Delete and Ran call this while already holding Gate; C# lock is re-entrant, so the
         // nesting does not block.
         lock (Gate)
         {
             // A missing file, a JSON null or an unreadable file all read as an empty list.
-            try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<List<Automation>>(File.ReadAllText(FilePath), Json) ?? new() : new(); }
+            try { return Read(); }
             catch { return new(); }
         }
     }
+
+    private static List<Automation> Read() =>
+        File.Exists(FilePath) ? JsonSerializer.Deserialize<List<Automation>>(File.ReadAllText(FilePath), Json) ?? new() : new();
 
     private static void Write(List<Automation> list)
     {
@@ -68,7 +71,7 @@ public static class Automations
                 .ToList();
             if (a.Source is not ("chat" or "library" or "import")) a.Source = "chat";
             a.Updated = DateTime.Now;
-            var list = Mine();
+            var list = Read();
             var i2 = list.FindIndex(x => x.Id == a.Id);
             // New automations go to the front, which keeps the list newest first; an edited one
             // keeps its place.
@@ -289,7 +292,7 @@ public static class Automations
                 : new List<string>();
             return (result, log);
         }
-        catch (JsonException) { return (text.Length > 600 ? text[..600] + "…" : text, new List<string>()); }
+        catch (Exception e) when (e is JsonException or InvalidOperationException) { return (text.Length > 600 ? text[..600] + "…" : text, new List<string>()); }
     }
 
     /// <summary>One header per line, the script after a blank line: a text file someone can read and a model can write.</summary>
