@@ -66,6 +66,12 @@ public static class CalcWorkbook
 
         int existing = wb.GetSheetIndex(sheet);
         if (existing >= 0) wb.RemoveSheetAt(existing);
+        // A default code whose names point at another sheet gets a number (BOLTCHEC2, BOLTCHEC3,
+        // ...), so this sheet leaves that sheet's names alone.
+        var root = code;
+        for (int n = 2; Str(a, "code") == null && Enumerable.Range(0, wb.NumberOfNames).Select(wb.GetNameAt).Any(x =>
+                 x.NameName.StartsWith(code + "_", StringComparison.OrdinalIgnoreCase) && !string.Equals(x.SheetName, sheet, StringComparison.OrdinalIgnoreCase)); n++)
+            code = root + n;
         // This loop walks backwards because RemoveName shifts the indexes that follow it. Every
         // name carrying this code's prefix is dropped, including those defined from another sheet
         // that uses the same code.
@@ -229,7 +235,8 @@ public static class CalcWorkbook
         UpdateSummary(wb);
 
         // Evaluate and report actual values ------------------------------
-        XSSFFormulaEvaluator.EvaluateAllFormulaCells(wb);
+        try { XSSFFormulaEvaluator.EvaluateAllFormulaCells(wb); }
+        catch (Exception e) { result.Warnings.Add($"workbook evaluation incomplete ({e.Message})"); }
         var eval = wb.GetCreationHelper().CreateFormulaEvaluator();
         foreach (var (sym, rrow) in calcRows)
         {
