@@ -165,7 +165,7 @@ public sealed class ConventionsDb {
   // ------------------------------------------------------------------------------ counting ---
 
   public (int NewParams, int NewValues) Add(DrawingRecord rec) {
-    Drawings.RemoveAll(d => d.Sha == rec.Sha && rec.Sha.Length > 0); // same file again: replace, do not double count
+    if (Drawings.RemoveAll(d => d.Sha == rec.Sha && rec.Sha.Length > 0) > 0) Rescore(); // same file again: replace, do not double count
     // The weight is computed against the current time, which is why Rescore recomputes it.
     rec.Weight = WeightOf(rec.DrawingDate, rec.Preliminary);
     rec.NewByGroup = new();
