@@ -206,7 +206,7 @@ public sealed class ConventionsDb
     public (int newParameters, int newValues) Add(DrawingRecord rec)
     {
         // The SHA length check keeps records with an empty SHA from replacing one another.
-        Drawings.RemoveAll(d => d.Sha == rec.Sha && rec.Sha.Length > 0);
+        if (Drawings.RemoveAll(d => d.Sha == rec.Sha && rec.Sha.Length > 0) > 0) Rescore();
         rec.Weight = WeightOf(rec.DrawingDate, rec.Preliminary);
         // Reset so the counts reflect only what this drawing added.
         rec.NewByGroup = [];
