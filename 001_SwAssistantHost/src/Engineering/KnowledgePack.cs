@@ -245,12 +245,16 @@ public sealed class KnowledgePack
         lock (Gate)
         {
             // The shared in-memory database lives only while at least one connection to it is
-            // open. The keeper stays open, so the index is built once per pack instance.
+            // open. The keeper stays open, so the index is built once per pack id while it is held.
             if (_keeper == null)
             {
                 var db = new SqliteConnection(ConnectionString);
                 db.Open();
-                BuildIndex(db);
+                using (var probe = db.CreateCommand())
+                {
+                    probe.CommandText = "SELECT count(*) FROM sqlite_master WHERE name = 'search'";
+                    if (Convert.ToInt64(probe.ExecuteScalar()) == 0) BuildIndex(db);
+                }
                 _keeper = db;
             }
         }
@@ -315,7 +319,7 @@ public sealed class KnowledgePack
                     insert.Parameters[i].Value = v.ValueKind switch
                     {
                         JsonValueKind.String => v.GetString(),
-                        JsonValueKind.Number => v.TryGetInt64(out var l) ? l : v.GetDouble(),
+                        JsonValueKind.Number => v.TryGetInt64(out var l) ? (object)l : v.GetDouble(),
                         JsonValueKind.Null or JsonValueKind.Undefined => DBNull.Value,
                         _ => v.GetRawText(),
                     };
