@@ -309,5 +309,5 @@ internal sealed class ReadProjectFileTool : ILocalTool
     }
 
     private static readonly string[] TextExt = new[] { ".txt", ".md", ".csv", ".tsv", ".json", ".xml", ".log", ".ini", ".yaml", ".yml", ".net", ".cir", ".sp", ".bom", ".rpt", ".html", ".htm" };
-    private static readonly string[] ImageExt = new[] { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff", ".webp" };
+    private static readonly string[] ImageExt = new[] { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff" };
 }

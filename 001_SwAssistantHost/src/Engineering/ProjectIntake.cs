@@ -324,5 +324,5 @@ internal sealed class ReadProjectFileTool(ProjectContext p) : ILocalTool
     /// Extensions are lowercase because ReadFile lowercases before comparing.
     /// </summary>
     static readonly string[] TextExt = { ".txt", ".md", ".csv", ".tsv", ".json", ".xml", ".log", ".ini", ".yaml", ".yml", ".net", ".cir", ".sp", ".bom", ".rpt", ".html", ".htm" };
-    static readonly string[] ImageExt = { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff", ".webp" };
+    static readonly string[] ImageExt = { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff" };
 }
