@@ -65,8 +65,8 @@ public sealed class McpServer
     {
         while (!ct.IsCancellationRequested)
         {
-            // Once tools have been seen, this loop only sleeps. It announces list_changed at most
-            // once, and ListToolsAsync setting the flag first suppresses it entirely.
+            // Once tools have been seen, this loop only sleeps until a failed listing clears the
+            // flag. It then announces list_changed once more, unless ListToolsAsync sets the flag first.
             if (!_hadTools && await _bridge.TryConnectAsync(500, ct))
             {
                 _hadTools = true;
@@ -162,6 +162,7 @@ public sealed class McpServer
             // SOLIDWORKS not running (or the add-in hasn't loaded its router). Hide SOLIDWORKS tools
             // rather than advertise placeholders — the client only shows tools that actually exist,
             // never a fake "0 tools" entry. WatchConnectionAsync re-advertises once the bridge returns.
+            _hadTools = false;
         }
 
         // Local tools are appended regardless of whether SOLIDWORKS is connected, so drawing

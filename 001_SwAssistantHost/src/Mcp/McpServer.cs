@@ -104,8 +104,8 @@ public sealed class McpServer
     {
         while (!ct.IsCancellationRequested)
         {
-            // Once _hadTools is true the loop only sleeps; a connection is sought until the first
-            // success and never again.
+            // Once _hadTools is true the loop only sleeps, until a failed listing clears it and a
+            // connection is sought again.
             if (!_hadTools && await _bridge.TryConnectAsync(500, ct))
             {
                 _hadTools = true;
@@ -207,7 +207,7 @@ public sealed class McpServer
             // change the client has already seen.
             _hadTools = true;
         }
-        catch (BridgeException) { /* SOLIDWORKS isn't running; local tools still register */ }
+        catch (BridgeException) { _hadTools = false; /* SOLIDWORKS isn't running; local tools still register */ }
 
         foreach (var t in _local.Values.Where(t => Listed(t.Name)))
             tools.Add(new JsonObject
