@@ -461,17 +461,31 @@ namespace SwAssistant.AddIn.Tools
             // Only the concentric mate comes back in first, so the report names it and not the
             // coincident or angle mate.
             first = Two(a.ReqStr("entity1"), a.ReqStr("entity2"), (int)swMateType_e.swMateCONCENTRIC, 0, 0, 0);
-            Two(a.ReqStr("entity3"), a.ReqStr("entity4"), (int)swMateType_e.swMateCOINCIDENT, 0, 0, 0);
-            if (a.Has("min_deg") || a.Has("max_deg"))
+            var made = new List<Feature> { first };
+            try
             {
-                var ang = a.StrList("hinge_angle_entities");
-                if (ang.Count != 2) throw new ToolException("Hinge angle limits need hinge_angle_entities: the two faces whose angle is limited.");
-                var lo = U.Rad(a.Num("min_deg", 0));
-                var hi = U.Rad(a.Num("max_deg", 180));
-                // AddMate5 takes the angle, then the upper limit, then the lower, so hi goes
-                // before lo. With only min_deg=30 given, the limits are 30 to 180 and the start
-                // angle is (30+180)/2 = 105 degrees.
-                Two(ang[0], ang[1], (int)swMateType_e.swMateANGLE, U.Rad(a.Num("angle_deg", (a.Num("min_deg", 0) + a.Num("max_deg", 180)) / 2)), hi, lo);
+                made.Add(Two(a.ReqStr("entity3"), a.ReqStr("entity4"), (int)swMateType_e.swMateCOINCIDENT, 0, 0, 0));
+                if (a.Has("min_deg") || a.Has("max_deg"))
+                {
+                    var ang = a.StrList("hinge_angle_entities");
+                    if (ang.Count != 2) throw new ToolException("Hinge angle limits need hinge_angle_entities: the two faces whose angle is limited.");
+                    var lo = U.Rad(a.Num("min_deg", 0));
+                    var hi = U.Rad(a.Num("max_deg", 180));
+                    // AddMate5 takes the angle, then the upper limit, then the lower, so hi goes
+                    // before lo. With only min_deg=30 given, the limits are 30 to 180 and the start
+                    // angle is (30+180)/2 = 105 degrees.
+                    Two(ang[0], ang[1], (int)swMateType_e.swMateANGLE, U.Rad(a.Num("angle_deg", (a.Num("min_deg", 0) + a.Num("max_deg", 180)) / 2)), hi, lo);
+                }
+            }
+            catch
+            {
+                // The mates made so far are removed so a failed hinge leaves none behind.
+                doc.ClearSelection2(true);
+                foreach (var x in made) x.Select2(true, 0);
+                doc.EditDelete();
+                doc.ClearSelection2(true);
+                first = null;
+                throw;
             }
             return true;
         }
