@@ -327,12 +327,12 @@ namespace SwAssistant.AddIn.Tools {
                     if (dir != null) Asm.SelectRef(ctx, doc, dir, true, 2);
                     double rot = step.Has("rotate_deg") ? U.Rad(step.ReqNum("rotate_deg")) : 0;
                     // Without rotation_axis the move axis is used, and a reference direction (axis
-                    // -1) counts as x, so RotationIndex passes 1.
-                    int axy = RotationIndex(step.Has("rotation_axis") ? AxisIndex(step.ReqStr("rotation_axis").ToLowerInvariant()) : Math.Max(axis, 0));
+                    // -1) counts as x, so 0 is passed.
+                    int axy = step.Has("rotation_axis") ? AxisIndex(step.ReqStr("rotation_axis").ToLowerInvariant()) : Math.Max(axis, 0);
                     // axis is -1 when moving along a reference; that reference was selected with
                     // mark 2 just above.
                     es = config.AddExplodeStep2(dist, axis, reverse, rot, axy,
-                        step.Bool("reverse_rotation"), step.Bool("rotate_about_each_origin", true), false, out err);
+                        step.Bool("reverse_rotation"), step.Bool("rotate_about_each_origin"), false, out err);
                     // A step made along a reference may come back without a direction: set it from
                     // the reference once the step exists.
                     if (dir != null && es is ExplodeStep made) {
