@@ -42,9 +42,9 @@ namespace SwAssistant.AddIn.Tools
             // Only the presence of angle_deg switches the type; its value is read further down.
             bool useAngle = a.Has("angle_deg");
             int options = 4 | (a.Bool("flip", false) ? 1 : 0);
-            // Type 16 gives an equal-distance chamfer, where the angle argument has no effect;
+            // Type 4 gives an equal-distance chamfer, where the angle argument has no effect;
             // type 1 uses the angle and distance.
-            int type = useAngle ? 1 : 16;
+            int type = useAngle ? 1 : 4;
 
             // The same distance is passed for both sides, so the equal-distance mode gets one
             // length d.
