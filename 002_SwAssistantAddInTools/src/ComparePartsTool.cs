@@ -421,7 +421,7 @@ namespace SwAssistant.AddIn.Tools
         // Replace calls turn a negative zero into zero so that tiny values on either side of 0
         // share one key.
         var key = string.Format(CultureInfo.InvariantCulture, "{0}|{1:0.0000}|{2:0.0000},{3:0.0000},{4:0.0000}|{5:0.000},{6:0.000},{7:0.000}",
-          hole, p[6] * 1000, dir[0], dir[1], dir[2], onAxis[0], onAxis[1], onAxis[2]).Replace("-0.0000", "0.0000").Replace("-0.000,", "0.000,");
+          hole, p[6] * 1000, dir[0], dir[1], dir[2], onAxis[0], onAxis[1], Math.Round(onAxis[2], 3) + 0).Replace("-0.0000", "0.0000").Replace("-0.000,", "0.000,");
         cyls.Add((key, onAxis, dir, p[6] * 2000, hole, from, to, angles));
       }
       foreach (var g in cyls.GroupBy(x => x.Key))
