@@ -389,6 +389,7 @@ namespace SwAssistant.AddIn.Tools
             // First try with object[] arrays, ignoring errors. Success is judged by new instances
             // rather than by the return value.
             try { Go(false); } catch { }
+            asm.EditRebuild();
             // The typed retry runs only if nothing was created, so a first call that worked is not
             // repeated.
             if (Asm.NewSince(asm, before).Count == 0)
