@@ -139,8 +139,8 @@ namespace SwAssistant.AddIn.Tools
             else if (!double.TryParse(text.Replace("mm", "").Replace("deg", "").Replace("°", "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                 throw new ToolException("'" + key + "': '" + text + "' is not a number.");
             // The cast calls the SOLIDWORKS GetType on the interface. Without it, the call binds
-            // to Object.GetType. A result of 1 takes the angle branch.
-            var angle = ((IDimension)dimension).GetType() == 1;
+            // to Object.GetType. An angular result takes the angle branch.
+            var angle = ((IDimension)dimension).GetType() == (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular;
             var status = ((int)dimension.SetSystemValue3(angle ? U.Rad(number) : U.M(number), (int)swSetValueInConfiguration_e.swSetValue_InSpecificConfigurations, fallback));
             if (status != 0) throw new ToolException(string.Format("SOLIDWORKS rejected {0} = {1} ({2}) in {3}. It may be a driven or reference dimension.", key, number, (swSetValueReturnStatus_e)status, string.Join(", ", configs)));
             return string.Format("{0} = {1} {2}", key, number, angle ? "deg" : "mm");
@@ -201,7 +201,7 @@ namespace SwAssistant.AddIn.Tools
                     if (overridden != null && overridden.Length > 0 && overridden[0] != 0 && dimension.Value != 0)
                         value = overridden[0] * dimension.SystemValue / dimension.Value;
                 }
-                return ((IDimension)dimension).GetType() == 1 ? U.Deg(value) : U.Mm(value);
+                return ((IDimension)dimension).GetType() == (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular ? U.Deg(value) : U.Mm(value);
             }
             catch (ToolException) { return null; }
         }

@@ -150,6 +150,10 @@ namespace SolidWorks.Interop.swconst
     {
         swDimensionDriven,
     }
+    public enum swDimensionParamType_e
+    {
+        swDimensionParamTypeDoubleAngular,
+    }
     public enum swDimensionTextParts_e
     {
         swDimensionTextPrefix,
