@@ -302,7 +302,8 @@ namespace SwAssistant.AddIn.Tools
                     // Only the callout is compared, and the definition is modified only when the
                     // callout differs.
                     try { if (!string.Equals(d.ThreadCallout, callout, StringComparison.Ordinal)) { d.ThreadCallout = callout; changed = true; } } catch { }
-                    if (changed && !first.ModifyDefinition(d, targetDoc, null))
+                    if (!changed) { try { d.ReleaseSelectionAccess(); } catch { } }
+                    else if (!first.ModifyDefinition(d, targetDoc, null))
                     { notes.Add("the size/callout/end condition could not be updated on the feature"); try { d.ReleaseSelectionAccess(); } catch { } }
                 }
                 var balloon = 41;
