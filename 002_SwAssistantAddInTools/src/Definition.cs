@@ -309,7 +309,7 @@ namespace SwAssistant.AddIn.Tools
             var extras = a.StrList("extra_folders");
             // Blank entries, case-insensitive duplicates and folders that do not exist are dropped
             // before scanning.
-            var dirs = tplFolders.Concat(sheetFolders).Concat(extras).Concat(new[] { System.IO.Path.GetDirectoryName(defaultTemp ?? "") })
+            var dirs = tplFolders.Concat(sheetFolders).Concat(extras).Concat(new[] { string.IsNullOrWhiteSpace(defaultTemp) ? "" : System.IO.Path.GetDirectoryName(defaultTemp) })
                 .Where(d => !string.IsNullOrWhiteSpace(d)).Select(d => d.Trim()).Distinct(StringComparer.OrdinalIgnoreCase)
                 .Where(System.IO.Directory.Exists).ToList();
 
