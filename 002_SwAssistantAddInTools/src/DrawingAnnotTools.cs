@@ -77,6 +77,9 @@ internal sealed class DrawingCenterlinesTool : SwTool
             // The count is read before and after insertion, so the reported number covers only
             // marks added by this call.
             int before = v.GetCenterMarkCount();
+            // Center marks go to the selected view, so this view is selected alone first.
+            m.ClearSelection2(true);
+            m.Extension.SelectByID2(v.GetName2(), "DRAWINGVIEW", 0, 0, 0, false, 0, null, 0);
             // Bit flags combined into one mask; 7 requests all three feature kinds at once.
             int kinds = 7; // holes | fillets | slots
             // Sizes here are in meters, the API's unit, so 0.0025 is 2.5 mm and 0.0005 is 0.5 mm.
