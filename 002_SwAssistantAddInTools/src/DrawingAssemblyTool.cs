@@ -137,8 +137,8 @@ namespace SwAssistant.AddIn.Tools
                         swBOMConfigurationAnchorType_e anchorType = a.Has("position_mm")
                           ? swBOMConfigurationAnchorType_e.swBOMConfigurationAnchor_TopLeft
                           : swBOMConfigurationAnchorType_e.swBOMConfigurationAnchor_TopRight;
-                        // The BOM lists the anchor view's model in its active configuration.
-                        string config = anchor.ReferencedDocument.ConfigurationManager.ActiveConfiguration.Name;
+                        // The BOM lists the anchor view's model in the configuration the view shows.
+                        string config = anchor.ReferencedConfiguration;
                         BomTableAnnotation bom = anchor.InsertBomTable4(
                           !a.Has("position_mm"), position[0], position[1], (int)anchorType, (int)type,
                           config, template, false, 1, false)
