@@ -50,8 +50,8 @@ namespace SwAssistant.AddIn.Tools
 
             if (!(ctx.App.ActiveDoc is DrawingDoc))
             {
-                var part = (ctx.App.ActiveDoc as ModelDoc2)?.GetPathName();
-                // An open drawing of the active model is reused before anything is created. When
+                var part = a.Has("model_path") ? a.Str("model_path") : (ctx.App.ActiveDoc as ModelDoc2)?.GetPathName();
+                // An open drawing of model_path (or the active model) is reused before anything is created. When
                 // the active document has no path, the first open drawing with any model is taken.
                 var existing = (ctx.App.GetDocuments() as object[] ?? new object[0]).OfType<DrawingDoc>().FirstOrDefault(d =>
                 {
