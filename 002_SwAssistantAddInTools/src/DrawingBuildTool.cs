@@ -331,7 +331,8 @@ namespace SwAssistant.AddIn.Tools {
                         // already on sheet 1: only give it its role
                         string existingRole = view.Str("role");
                         if (existingRole == null) continue;
-                        var existing = Dwg.Views(drw).FirstOrDefault(x => OrientationOf(x) == viewOrient);
+                        var existing = Dwg.Views(drw).FirstOrDefault(x => OrientationOf(x) == viewOrient)
+                            ?? (viewOrient == "*Front" && baseOfSheet != null ? Dwg.Find(drw, baseOfSheet) : null);
                         if (existing == null) continue;
                         // The role is stored both bare and qualified by sheet name, so sections
                         // and details can reach it either way.
