@@ -300,10 +300,11 @@ namespace SwAssistant.AddIn.Tools
                 {
                     return null;
                 }
-                // Reuses any non-sheet view with the same orientation and a scale within 1e-6 of
-                // v's.
+                // Reuses any non-sheet view other than v with the same orientation and a scale
+                // within 1e-6 of v's.
                 View existing = Dwg.Views(drw).FirstOrDefault(x =>
                     x.Type != (int)swDrawingViewTypes_e.swDrawingSheet
+                    && x.GetName2() != v.GetName2()
                     && DrawingViewTool.OrientationName(x) == orient
                     && Math.Abs(x.ScaleDecimal - v.ScaleDecimal) < 1e-06);
                 if (existing != null)
