@@ -40,7 +40,7 @@ namespace SwAssistant.AddIn.Tools
             else
             {
                 // A null result counts as no vertices and ends at the throw below.
-                foreach (Vertex vx in (v.GetVisibleEntities2(null, 2) as object[]
+                foreach (Vertex vx in (v.GetVisibleEntities2(null, 3) as object[]
                     ?? new object[0]).OfType<Vertex>())
                 {
                     double[] s = Sheet(U.Arr(vx.GetPoint()));
