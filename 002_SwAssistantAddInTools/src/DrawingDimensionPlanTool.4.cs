@@ -416,7 +416,7 @@ namespace SwAssistant.AddIn.Tools
                             }
                             int axisOf = d == "horizontal" ? 0 : 1;
                             var strung = forms.Where(x => (EntityCenterMm(ctx, v, x) is double[] cx)
-                                                          && Math.Abs(cx[axisOf] - (d == "horizontal" ? view[axisOf] : view[axisOf + 1])) * 0.03937 >= 0.05).ToList();
+                                                          && Math.Abs(cx[axisOf] - U.Mm(view[axisOf])) * 0.03937 >= 0.05).ToList();
                             if (strung.Count == 0) continue;
                             double on = d == "horizontal" ? U.Mm((view[0] + view[2]) / 2) : U.Mm((view[1] + view[3]) / 2);
                             // The outline is xmin, ymin, xmax, ymax in metres. The chain sits 10
