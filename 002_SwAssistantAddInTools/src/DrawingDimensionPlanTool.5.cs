@@ -19,6 +19,8 @@ namespace SwAssistant.AddIn.Tools
             {
                 try
                 {
+                    var nt = a.A.GetSpecificAnnotation() as Note;
+                    if (nt == null || a.View != v.GetName2() || !tags.Contains((nt.GetText() ?? "").Trim())) continue;
                     var arr = (U.Arr(a.A.GetLeaderPointsAtIndex(0)));
                     if (arr == null || arr.Length < 6) continue;
                     var pos = U.Arr(a.A.GetPosition());
