@@ -48,7 +48,7 @@ namespace SwAssistant.AddIn.Tools
             doc.ClearSelection2(true);
             // The first new annotation is taken as the zero; when none appears, nothing was made
             // and null is returned.
-            var baseAnn = Layout.Annotations(drw, false).FirstOrDefault(x => !before.Contains(x.Name));
+            var baseAnn = Layout.Annotations(drw, false).FirstOrDefault(x => x.View == v.GetName2() && !before.Contains(x.Name));
             if (baseAnn == null) return null;
             // The zero is selected first without appending, then each target is appended, so
             // EditOrdinate adds the targets to this ordinate.
@@ -64,7 +64,7 @@ namespace SwAssistant.AddIn.Tools
             }
             // This list includes the zero itself, which is why the rebuild report counts
             // fresh.Count - 1 values.
-            fresh = Layout.Annotations(drw, false).Where(x => !before.Contains(x.Name)).ToList();
+            fresh = Layout.Annotations(drw, false).Where(x => x.View == v.GetName2() && !before.Contains(x.Name)).ToList();
             var set = new OrdinateSet
             {
                 Doc = doc.GetPathName() ?? doc.GetTitle(),
