@@ -171,13 +171,14 @@ namespace SwAssistant.AddIn.Tools
             if (string.IsNullOrWhiteSpace(onto) && LeaderOffSheet(drw, (Annotation)g.GetAnnotation()))
             {
                 leaderNote = "its leader starts off the sheet - attach it to the feature's edge in this view (entity_id of an edge) or to its dimension (attach_to_dimension)";
+                bool lost = false;
                 try
                 { // keep the frame's position, insert it again on the entity
                     // The old frame's position is read before it is deleted, so the new frame can
                     // be placed at the same spot.
                     var spot = ((Annotation)g.GetAnnotation()).GetPosition() as double[];
                     doc.ClearSelection2(true);
-                    if (((Annotation)g.GetAnnotation()).Select3(false, null)) doc.Extension.DeleteSelection2(0);
+                    if (((Annotation)g.GetAnnotation()).Select3(false, null)) { doc.Extension.DeleteSelection2(0); lost = true; }
                     doc.ClearSelection2(true);
                     Dwg.SelectInView(ctx, drw, view, new[] { a.ReqStr("entity_id") }, false, false);
                     var g3 = doc.InsertGtol() as Gtol;
@@ -189,6 +190,7 @@ namespace SwAssistant.AddIn.Tools
                         if (spot != null && spot.Length >= 2)
                             ((Annotation)g3.GetAnnotation()).SetPosition2(spot[0], spot[1], 0);
                         g = g3;
+                        lost = false;
                         // The note changes only if the new leader stays on the sheet. Otherwise
                         // the edge fallback below runs on g3.
                         if (!LeaderOffSheet(drw, (Annotation)g.GetAnnotation()))
@@ -196,6 +198,8 @@ namespace SwAssistant.AddIn.Tools
                     }
                 }
                 catch { }
+                if (lost)
+                    throw new ToolException("The frame was removed to attach its leader again but could not be inserted again - undo and retry.");
                 // Fallback: move the leader's end to the midpoint of the longest visible edge of
                 // the entity. A face uses its edges; an edge uses itself. Any failure leaves the
                 // leader as it is.
