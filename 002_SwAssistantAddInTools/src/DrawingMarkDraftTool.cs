@@ -123,8 +123,9 @@ namespace SwAssistant.AddIn.Tools
                 foreach (var f in anns.Where(x => x.Kind == "gtol"))
                 {
                     if (TagIt(f.A)) tagged.Add(f.Name);
-                    // Frames are recorded by bare name, without a view.
-                    if (!state.Tagged.Contains(f.Name, StringComparer.OrdinalIgnoreCase)) state.Tagged.Add(f.Name);
+                    // Frames are recorded by name and view, so release finds each one.
+                    var key = string.IsNullOrEmpty(f.View) ? f.Name : f.Name + "@" + f.View;
+                    if (!state.Tagged.Contains(key, StringComparer.OrdinalIgnoreCase)) state.Tagged.Add(key);
                 }
             }
 
