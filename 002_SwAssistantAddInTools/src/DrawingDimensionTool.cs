@@ -129,8 +129,11 @@ namespace SwAssistant.AddIn.Tools
                         break;
                     case "fit":
                         t.Type = (int)swTolType_e.swTolMETRIC;
-                        // The same fit class is passed for both arguments, defaulting to H7.
-                        t.SetFitValues(tol.Str("fit", "H7"), tol.Str("fit", "H7"));
+                        // An upper-case fit class (e.g. 'H7') goes in the hole field and a
+                        // lower-case one (e.g. 'g6') in the shaft field; the other stays empty.
+                        string fit = tol.Str("fit", "H7") ?? "";
+                        bool holeFit = fit.Length > 0 && char.IsUpper(fit[0]);
+                        t.SetFitValues(holeFit ? fit : "", holeFit ? "" : fit);
                         break;
                     default:
                         t.Type = (int)swTolType_e.swTolBILAT;

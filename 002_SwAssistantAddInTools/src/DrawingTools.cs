@@ -241,8 +241,16 @@ namespace SwAssistant.AddIn.Tools
                     // type differs.
                     case "limit": tol.Type = (int)swTolType_e.swTolLIMIT; set(-minus, plus); break;
                     case "basic": tol.Type = (int)swTolType_e.swTolBASIC; break;
-                    // The same fit string is passed for both the hole and the shaft fields.
-                    case "fit": tol.Type = (int)swTolType_e.swTolMETRIC; tol.SetFitValues(t.Str("fit", "H7"), t.Str("fit", "H7")); break;
+                    // An upper-case fit class (e.g. 'H7') goes in the hole field and a lower-case
+                    // one (e.g. 'g6') in the shaft field; the other field is left empty.
+                    case "fit":
+                        {
+                            tol.Type = (int)swTolType_e.swTolMETRIC;
+                            string fit = t.Str("fit", "H7") ?? "";
+                            bool holeFit = fit.Length > 0 && char.IsUpper(fit[0]);
+                            tol.SetFitValues(holeFit ? fit : "", holeFit ? "" : fit);
+                            break;
+                        }
                     default: tol.Type = (int)swTolType_e.swTolBILAT; set(-minus, plus); break;
                 }
             }
