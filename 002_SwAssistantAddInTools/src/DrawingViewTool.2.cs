@@ -128,6 +128,14 @@ namespace SwAssistant.AddIn.Tools
                     "may be taken from a section. Pass allow_derived_parent=true only for a deliberate exception.");
         }
 
+        private static void DeleteSketch(ModelDoc2 imd, List<SketchSegment> segs)
+        {
+            if (segs.Count == 0) return;
+            imd.ClearSelection2(true);
+            for (int i = 0; i < segs.Count; i++) segs[i].Select4(i > 0, null);
+            imd.Extension.DeleteSelection2(0);
+        }
+
         internal static string OrientationName(View x)
         {
             // A view without an orientation, or one whose call throws, reports an empty name, so
@@ -398,6 +406,7 @@ namespace SwAssistant.AddIn.Tools
                     double[] wantPos = a.Vec("position_mm") is double[] pp ? new[] { U.M(pp[0]), U.M(pp[1]) } : null;
                     string label = a.Str("name", null);
                     View created;
+                    var sketch = new List<SketchSegment>();
 
                     if (action == "section")
                     {
@@ -473,7 +482,7 @@ namespace SwAssistant.AddIn.Tools
                             path.Add(new[] { o[0] - 4e-3, c[1] });
                             path.Add(new[] { o[2] + 4e-3, c[1] });
                         }
-                        var segs = new List<SketchSegment>();
+                        var segs = sketch;
                         for (int i = 0; i + 1 < path.Count; i++)
                         {
                             var p0 = Layout.SheetToViewSketch(ctx, parent, path[i][0], path[i][1]);
@@ -522,8 +531,8 @@ namespace SwAssistant.AddIn.Tools
                                 wantPos = Layout.FreeSpotOrNull(doc, halfSpan, cutDepth, Layout.Grid(doc, halfSpan, cutDepth));
                                 overflow = wantPos != null;
                             }
-                            if (wantPos == null) throw new ToolException("No free space on this sheet for the section " +
-                                "view - add a sheet (action=add_sheet), reduce the scale, or give position_mm.");
+                            if (wantPos == null) { DeleteSketch(imd, sketch); throw new ToolException("No free space on this sheet for the section " +
+                                "view - add a sheet (action=add_sheet), reduce the scale, or give position_mm."); }
                         }
                         // Section options: 2 = offset (stepped line), 4 = flipped, 16 = partial,
                         // 64 = exclude fasteners.
@@ -544,6 +553,7 @@ namespace SwAssistant.AddIn.Tools
                         double[] ctv = Layout.SheetToViewSketch(ctx, parent, c[0], c[1]);
                         SketchSegment circ = sm.CreateCircleByRadius(ctv[0], ctv[1], 0, radius)
                             ?? throw new ToolException("Could not sketch the detail circle in the view.");
+                        sketch.Add(circ);
                         imd.ClearSelection2(true);
                         circ.Select4(false, null);
                         double[] sc = Layout.ParseScale(a.Str("scale") ?? "")
@@ -555,8 +565,8 @@ namespace SwAssistant.AddIn.Tools
                         // A detail wider than 45 % of the shorter sheet side is refused rather
                         // than placed.
                         if (span > Math.Min(sheetNow[0], sheetNow[1]) * 0.45)
-                            throw new ToolException(string.Format("The detail would be {0:0} mm across at {1}:{2} - use " +
-                                "a smaller radius_mm or scale.", U.Mm(span), sc[0], sc[1]));
+                        { DeleteSketch(imd, sketch); throw new ToolException(string.Format("The detail would be {0:0} mm across at {1}:{2} - use " +
+                                "a smaller radius_mm or scale.", U.Mm(span), sc[0], sc[1])); }
                         // The extra 12 mm of height reserves room below the view. Unlike sections,
                         // this uses FreeSpot, which never returns null here, so no overflow flag
                         // is set.
@@ -564,8 +574,8 @@ namespace SwAssistant.AddIn.Tools
                         created = doc.CreateDetailViewAt4(wantPos[0], wantPos[1], 0, 0, sc[0], sc[1], label ?? "B",
                             1, true, false, false, 5) as View;
                     }
-                    if (created == null) throw new ToolException("SOLIDWORKS could not create the " + action +
-                        " view (does the cut/circle cross the part in '" + parent.GetName2() + "'?)." );
+                    if (created == null) { DeleteSketch(imd, sketch); throw new ToolException("SOLIDWORKS could not create the " + action +
+                        " view (does the cut/circle cross the part in '" + parent.GetName2() + "'?)." ); }
                     data["created"] = created.GetName2();
                     data["cut_or_center_mm"] = Layout.Mm(c);
                     break;

@@ -866,7 +866,12 @@ namespace SwAssistant.AddIn.Tools
                             // Radius that makes the needed space equal the limit. For example, an
                             // 80 mm limit at 2:1 on 1:1 gives 60 / 4 = 15 mm.
                             var radiusNew = (sheetSmall - 0.020) * Math.Max(1e-9, parent.ScaleDecimal) / (2 * dsp[0] / dsp[1]);
-                            if (radiusNew < 0.002) throw new ToolException($"The detail would be {U.Mm(hit):0} mm across at {dsp[0]}:{dsp[1]} - use a smaller scale.");
+                            if (radiusNew < 0.002)
+                            {
+                                // Discard the sketched circle so the parent view stays clean.
+                                try { md.ClearSelection2(true); circ.Select4(false, null); md.EditDelete(); md.ClearSelection2(true); } catch { }
+                                throw new ToolException($"The detail would be {U.Mm(hit):0} mm across at {dsp[0]}:{dsp[1]} - use a smaller scale.");
+                            }
                             // The oversized circle is deleted before the smaller one is sketched.
                             // The new one is then the only selected entity.
                             circ.Select4(false, null); md.EditDelete();
