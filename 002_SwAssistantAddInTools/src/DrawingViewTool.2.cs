@@ -534,11 +534,9 @@ namespace SwAssistant.AddIn.Tools
                             if (wantPos == null) { DeleteSketch(imd, sketch); throw new ToolException("No free space on this sheet for the section " +
                                 "view - add a sheet (action=add_sheet), reduce the scale, or give position_mm."); }
                         }
-                        // Section options: 2 = offset (stepped line), 4 = flipped, 16 = partial,
-                        // 64 = exclude fasteners.
-                        int opts = (cutKind == "offset" ? 2 : 0)
-                            | (a.Bool("partial", false) ? 16 : 0)
-                            | (a.Bool("flip", false) ? 4 : 0)
+                        // Section options: 2 = flipped, 16 = partial, 64 = exclude fasteners.
+                        int opts = (a.Bool("partial", false) ? 16 : 0)
+                            | (a.Bool("flip", false) ? 2 : 0)
                             | (a.Bool("exclude_fasteners", false) ? 64 : 0)
                             | (overflow ? 1 : 0);
                         // The label "A" is used when no name is given. Depth 0 means no depth

@@ -813,12 +813,16 @@ namespace SwAssistant.AddIn.Tools
                             // This message text contains "No free space", which is what Execute's
                             // scale-reduction retry looks for.
                             if (spot == null)
+                            {
+                                // Discard the sketched cut so the parent view stays clean.
+                                try { md.ClearSelection2(true); foreach (var ss in cutSegs) ss.Select4(true, null); md.EditDelete(); md.ClearSelection2(true); } catch { }
                                 throw new ToolException("No free space on this sheet for the section view, even at a quarter of its parent's scale - add a sheet (action=add_sheet) or give position_mm.");
+                            }
                         }
 
-                        // Option bits come from the cut kind, partial, flip, exclude_fasteners and
+                        // Option bits come from partial, flip, exclude_fasteners and
                         // whether the spot left the parent's alignment.
-                        int typ = (cutKind == "offset" ? 2 : 0) | (a.Bool("partial") ? 16 : 0) | (a.Bool("flip") ? 4 : 0) | (a.Bool("exclude_fasteners") ? 64 : 0) | (unaligned ? 1 : 0);
+                        int typ = (a.Bool("partial") ? 16 : 0) | (a.Bool("flip") ? 2 : 0) | (a.Bool("exclude_fasteners") ? 64 : 0) | (unaligned ? 1 : 0);
                         // Label defaults to "A". A depth of 0 is passed when depth_mm is absent.
                         newView = doc.CreateSectionViewAt5(spot[0], spot[1], 0, letter ?? "A", typ, null, a.Has("depth_mm") ? U.M(a.ReqNum("depth_mm")) : 0);
                         // A requested scale is applied only when it is larger than the parent's
@@ -839,16 +843,18 @@ namespace SwAssistant.AddIn.Tools
                         // parent's is raised to the first standard scale that reaches it.
                         var dsp = Layout.ParseScale(a.Str("scale") ?? "") ?? new[] { parent.ScaleDecimal * 2, 1.0 };
                         // A requested detail scale below 1.5x the parent's is raised to the first
-                        // of 2, 5, 10, 20, 50 that reaches it. For example, parent 1:1 with 1:1
+                        // standard scale from 1:50 to 50:1 that reaches it. For example, parent 1:1 with 1:1
                         // requested becomes 2:1, and parent 2:1 needs at least 3, so it becomes
                         // 5:1. Above 33.3x no entry qualifies and the request stays.
                         if (dsp[0] / dsp[1] < parent.ScaleDecimal * 1.5 - 1e-9)
                         {
-                            var raised = new[] { 2.0, 5, 10, 20, 50 }.FirstOrDefault(x => x >= parent.ScaleDecimal * 1.5 - 1e-9);
-                            if (raised > 0)
+                            var raised = new[] { new[] { 1.0, 50 }, new[] { 1.0, 20 }, new[] { 1.0, 10 }, new[] { 1.0, 5 }, new[] { 1.0, 2 }, new[] { 1.0, 1 },
+                                                 new[] { 2.0, 1 }, new[] { 5.0, 1 }, new[] { 10.0, 1 }, new[] { 20.0, 1 }, new[] { 50.0, 1 } }
+                                         .FirstOrDefault(x => x[0] / x[1] >= parent.ScaleDecimal * 1.5 - 1e-9);
+                            if (raised != null)
                             {
-                                d["scale_raised"] = $"{dsp[0]:0.##}:{dsp[1]:0.##} -> {raised:0}:1 (the parent is {Layout.Text(Layout.Standard(parent.ScaleDecimal))})";
-                                dsp = new[] { raised, 1.0 };
+                                d["scale_raised"] = $"{dsp[0]:0.##}:{dsp[1]:0.##} -> {raised[0]:0}:{raised[1]:0} (the parent is {Layout.Text(Layout.Standard(parent.ScaleDecimal))})";
+                                dsp = raised;
                             }
                         }
                         // Space the detail needs on the sheet: circle diameter x (detail scale /
