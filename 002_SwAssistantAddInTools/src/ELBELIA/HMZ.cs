@@ -23,6 +23,35 @@ namespace ELBELIA
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
         }
 
+        // Appends one outline vertex; b is the sweep in degrees from the previous vertex.
+        private static void AddPt(List<double[]> pt, double x, double y, double b)
+        {
+            if (pt.Count == 1 && Math.Abs(Math.Abs(b) - 360.0) < 1e-6)
+            {
+                double cx = pt[0][0], cy = pt[0][1], rr = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                pt.Clear();
+                for (int j = 0; j < 48; j++) pt.Add(new[] { cx + rr * Math.Cos(2 * Math.PI * j / 48), cy + rr * Math.Sin(2 * Math.PI * j / 48) });
+                return;
+            }
+            if (pt.Count > 0 && Math.Abs(b) > 1e-6)
+            {
+                double x0 = pt[pt.Count - 1][0], y0 = pt[pt.Count - 1][1], ang = b * Math.PI / 180;
+                double chord = Math.Sqrt((x - x0) * (x - x0) + (y - y0) * (y - y0));
+                if (chord > 1e-9)
+                {
+                    double r = chord / 2 / Math.Sin(Math.Abs(ang) / 2);
+                    double mx = (x0 + x) / 2, my = (y0 + y) / 2, h = Math.Sqrt(Math.Max(r * r - chord * chord / 4, 0));
+                    double nx = -(y - y0) / chord, ny = (x - x0) / chord;
+                    int sign = ang > 0 == Math.Abs(ang) < Math.PI ? 1 : -1;
+                    double cx = mx + sign * h * nx, cy = my + sign * h * ny;
+                    double a0 = Math.Atan2(y0 - cy, x0 - cx);
+                    int seg = 16;
+                    for (int s = 1; s < seg; s++) pt.Add(new[] { cx + r * Math.Cos(a0 + ang * s / seg), cy + r * Math.Sin(a0 + ang * s / seg) });
+                }
+            }
+            pt.Add(new[] { x, y });
+        }
+
         public static Idf Read(string path)
         {
             var d = new Idf { Path = path, Lines = System.IO.File.ReadAllLines(path) };
@@ -98,7 +127,7 @@ namespace ELBELIA
                     for (; k < el.Length && !el[k].StartsWith(".END"); k++)
                     {
                         var c = el[k].Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
-                        if (c.Length >= 3 && c[0] == "0") oline.Add(new[] { double.Parse(c[1], G.CI) * ku, double.Parse(c[2], G.CI) * ku });
+                        if (c.Length >= 3 && c[0] == "0") AddPt(oline, double.Parse(c[1], G.CI) * ku, double.Parse(c[2], G.CI) * ku, c.Length >= 4 ? double.Parse(c[3], G.CI) : 0);
                     }
                     // The separator character keeps geometry and part-number pairs from colliding
                     // when joined.
