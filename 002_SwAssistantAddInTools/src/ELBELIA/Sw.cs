@@ -104,7 +104,9 @@ namespace ELBELIA
             }
 
             var root = Doc.ConfigurationManager.ActiveConfiguration.GetRootComponent3(true);
-            foreach (Component2 c in (object[])root.GetChildren())
+            var rootKids = root.GetChildren() as object[];
+            if (rootKids == null) { return true; }
+            foreach (Component2 c in rootKids)
             {
                 Walk(c, true, folderOf);
             }
