@@ -133,6 +133,7 @@ namespace SwAssistant.AddIn.Tools
             foreach (var c in holes)
             {
                 var desc = (c.Comp?.Name2 ?? "part") + " Ø" + FastenerStandards.Mm(c.Diameter);
+                var inserted = new List<Component2>();
                 try
                 {
                     var entry = HoleGeo.Entry(c, from);
@@ -228,12 +229,12 @@ namespace SwAssistant.AddIn.Tools
                     {
                         var wpath = FastenerParts.Ensure(ctx, folder, "washer", want, thr, 0, material, created);
                         underHead = Insert(ctx, doc, asm, wpath, entryMm, entry.Outward);
-                        ours.Add(underHead.Name2); insts.Add(underHead.Name2);
+                        inserted.Add(underHead); ours.Add(underHead.Name2); insts.Add(underHead.Name2);
                         mates.Add(Concentric(doc, asm, c.Face, underHead, FastenerStandards.PlainWasher[thr.Size].D1 / 2));
                         mates.Add(Seat(ctx, doc, asm, underHead, "Seat", () => Pick(doc, entry.Seat, false), entry.Outward));
                     }
                     var inst = Insert(ctx, doc, asm, path, entryMm, entry.Outward);
-                    ours.Add(inst.Name2); insts.Add(inst.Name2);
+                    inserted.Add(inst); ours.Add(inst.Name2); insts.Add(inst.Name2);
                     mates.Add(Concentric(doc, asm, c.Face, inst, thr.D / 2));
                     mates.Add(underHead != null ? Seat(ctx, doc, asm, inst, "Seat", () => PickFeature(underHead, "Outer", false), entry.Outward)
                                                 : Seat(ctx, doc, asm, inst, "Seat", () => Pick(doc, entry.Seat, false), entry.Outward));
@@ -251,13 +252,13 @@ namespace SwAssistant.AddIn.Tools
                             {
                                 var wpath2 = FastenerParts.Ensure(ctx, folder, "washer", want, thr, 0, material, created);
                                 underNut = Insert(ctx, doc, asm, wpath2, last.Exit.Center, last.Exit.Outward);
-                                ours.Add(underNut.Name2); insts.Add(underNut.Name2);
+                                inserted.Add(underNut); ours.Add(underNut.Name2); insts.Add(underNut.Name2);
                                 mates.Add(Concentric(doc, asm, last.Hole.Face, underNut, FastenerStandards.PlainWasher[thr.Size].D1 / 2));
                                 mates.Add(Seat(ctx, doc, asm, underNut, "Seat", () => Pick(doc, last.Exit.Seat, false), last.Exit.Outward));
                             }
                             var npath = FastenerParts.Ensure(ctx, folder, "nut", want, thr, 0, material, created);
                             var ni = Insert(ctx, doc, asm, npath, last.Exit.Center, last.Exit.Outward);
-                            ours.Add(ni.Name2); insts.Add(ni.Name2);
+                            inserted.Add(ni); ours.Add(ni.Name2); insts.Add(ni.Name2);
                             mates.Add(Concentric(doc, asm, last.Hole.Face, ni, thr.D / 2));
                             mates.Add(underNut != null ? Seat(ctx, doc, asm, ni, "Seat", () => PickFeature(underNut, "Outer", false), last.Exit.Outward)
                                                        : Seat(ctx, doc, asm, ni, "Seat", () => Pick(doc, last.Exit.Seat, false), last.Exit.Outward));
@@ -268,7 +269,18 @@ namespace SwAssistant.AddIn.Tools
                     row["mates"] = mates.Where(m => m != null).ToList();
                     placed.Add(row);
                 }
-                catch (ToolException ex) { skipped.Add(new Dictionary<string, object> { ["hole"] = desc, ["why"] = ex.Message }); }
+                catch (ToolException ex)
+                {
+                    // Parts already inserted for this hole are removed with their mates.
+                    if (inserted.Count > 0)
+                    {
+                        doc.ClearSelection2(true);
+                        foreach (var ic in inserted) ic.Select4(true, null, false);
+                        doc.Extension.DeleteSelection2(0);
+                        doc.ClearSelection2(true);
+                    }
+                    skipped.Add(new Dictionary<string, object> { ["hole"] = desc, ["why"] = ex.Message });
+                }
             }
 
             // One rebuild after all holes, not one per hole.
