@@ -37,7 +37,7 @@ namespace SwAssistant.AddIn.Tools
                 // throws contributes nothing. Across all folders the results are deduplicated,
                 // company files are sorted before stock ones and then by file name, and only the
                 // first 150 are kept.
-                return dirs.SelectMany(d => { try { return System.IO.Directory.EnumerateFiles(d, pattern, System.IO.SearchOption.AllDirectories).Take(300); } catch { return Enumerable.Empty<string>(); } })
+                return dirs.SelectMany(d => { try { return (IEnumerable<string>)System.IO.Directory.EnumerateFiles(d, pattern, System.IO.SearchOption.AllDirectories).Take(300).ToList(); } catch { return Enumerable.Empty<string>(); } })
                     .Distinct(StringComparer.OrdinalIgnoreCase).Select(p => new { p, stock = IsStock(p) })
                     .OrderBy(x => x.stock).ThenBy(x => System.IO.Path.GetFileName(x.p)).Take(150)
                     .Select(x => (object)new Dictionary<string, object> { { "path", x.p }, { "name", System.IO.Path.GetFileNameWithoutExtension(x.p) }, { "company", !x.stock }, { "modified", System.IO.File.GetLastWriteTime(x.p).ToString("yyyy-MM-dd") } }).ToList();
