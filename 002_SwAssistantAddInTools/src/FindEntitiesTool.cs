@@ -129,6 +129,7 @@ namespace SwAssistant.AddIn.Tools
                         if (surface == "cone" && !geometry.IsCone()) continue;
                         if (surface == "sphere" && !geometry.IsSphere()) continue;
                         if (surface == "torus" && !geometry.IsTorus()) continue;
+                        if (surface == "freeform" && (geometry.IsPlane() || geometry.IsCylinder() || geometry.IsCone() || geometry.IsSphere() || geometry.IsTorus())) continue;
                         // A normal filter limits the results to planar faces even when no surface
                         // filter is given.
                         if (normal != null)
