@@ -82,7 +82,7 @@ static partial class Layout
         main.Position = new[]{m0[0]+0.034-cur![0], m0[1]+(sheet[1]-0.022-0.012)-cur[3]};
         // The notes column: beside the views, filled top to bottom, starting a
         // new column to the right when the space below runs out.
-        cur = Union(sides); var noteX = cur![2]+0.025; var y = sheet[1]-0.022-0.005;
+        cur = Union(sides); var noteX = cur![2]+0.025; var y = sheet[1]-0.022-0.005; var colW = 0d;
         foreach (var n in views.Where(Annotatable))
         {
             var o = Outline(n); if (o == null) continue;
@@ -90,13 +90,14 @@ static partial class Layout
             // The 190 mm x 70 mm title block sits at the bottom right. A column reaching into that
             // width stops 80 mm up, otherwise 22 mm up.
             var wrap = noteX+w > sheet[0]-0.19 ? 0.080 : 0.022; // stop above the title block where the column reaches over it
-            // The new column is shifted by this note's width plus the 25 mm gap.
-            if (y-h < wrap) { noteX += w+0.025; y = sheet[1]-0.022-0.005; }
+            // The new column is shifted by the widest note of the previous column plus the 25 mm gap.
+            if (y-h < wrap) { noteX += colW+0.025; y = sheet[1]-0.022-0.005; colW = 0; }
             var p = U.Arr(n.Position);
             // Move so that the note's outline, not its position point, is centred in the column
             // with its top at y.
             n.Position = new[]{p[0]+((noteX+w/2)-(o[0]+o[2])/2), p[1]+((y-h/2)-(o[1]+o[3])/2)};
             y -= h+0.025;
+            colW = Math.Max(colW, w);
         }
         var problems = new List<string>();
         var rendered = views
