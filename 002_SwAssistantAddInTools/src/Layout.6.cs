@@ -333,6 +333,7 @@ namespace SwAssistant.AddIn.Tools
             var vp = Union(bodies);
             double stackX = vp[2] + 0.025;
             double stackY = sh[1] - 0.022 - 0.005;
+            double colW = 0;
             foreach (View v in views.Where(Stacked))
             {
                 var o = Outline(v);
@@ -343,11 +344,12 @@ namespace SwAssistant.AddIn.Tools
                 double need = stackX + w > sh[0] - 0.190 ? 0.080 : 0.022;
                 // When a view does not fit below, a new column starts 25 mm to the right, back at
                 // the top.
-                if (stackY - h < need) { stackX += w + 0.025; stackY = sh[1] - 0.022 - 0.005; }
+                if (stackY - h < need) { stackX += colW + 0.025; stackY = sh[1] - 0.022 - 0.005; colW = 0; }
                 var p = U.Arr(v.Position);
                 double ncx = stackX + w / 2, ncy = stackY - h / 2;
                 v.Position = new[] { p[0] + (ncx - (o[0] + o[2]) / 2), p[1] + (ncy - (o[1] + o[3]) / 2) };
                 stackY -= h + 0.025;
+                colW = Math.Max(colW, w);
             }
 
             // Verify the result.
