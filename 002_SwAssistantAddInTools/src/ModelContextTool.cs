@@ -105,7 +105,9 @@ namespace SwAssistant.AddIn.Tools{
    // next_offset 80; a cut list with null total compares against its item count.
    foreach(string name in new[]{"dimensions","features","faces","components"})if(full.TryGetValue(name,out var value)&&value is Dictionary<string,object>bucket&&bucket["items"]is List<object>items){int? total=bucket["total"]as int?;var page=new Dictionary<string,object>{["total"]=total,["next_offset"]=limit>=(total??items.Count)?(int?)null:limit,["items"]=items.Take(limit).ToList()};if(bucket.ContainsKey("incomplete"))page["incomplete"]=true;result[name]=page;}
    // Long interface lists are cut to the page size.
-   if(full.TryGetValue("assembly_interfaces",out var ai)&&ai is List<object>list&&list.Count>limit)result["assembly_interfaces"]=list.Take(limit).ToList();
+   if(full.TryGetValue("assembly_interfaces",out var ai)&&ai is List<object>list&&list.Count>limit){result["assembly_interfaces"]=list.Take(limit).ToList();
+    var notes=(full.TryGetValue("issues",out var ni)&&ni is List<string>nl?nl:new List<string>()).Where(i=>!i.EndsWith("more component instances; continue with offset "+FullLimit)).ToList();
+    notes.Add("assembly_interfaces: more component instances; continue with offset "+limit);result["issues"]=notes;result["status"]="partial";}
    return result;}
   /// <summary>Materialises a SolidWorks enumeration until the shared deadline passes or a call times
   /// out; <paramref name="cut"/> tells whether the list stopped early.</summary>
