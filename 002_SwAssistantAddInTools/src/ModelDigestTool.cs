@@ -105,10 +105,10 @@ namespace SwAssistant.AddIn.Tools
                 try
                 {
                     var text = Build(ctx, doc, stamp);
-                    // The stamp is read again after the tools have run. If the model changed while
-                    // it was being digested, the new stamp will not match the next sweep's stamp,
+                    // The stamp recorded is the one read before the tools ran. If the model changed while
+                    // it was being digested, that stamp will not match the next sweep's stamp,
                     // and the document is redone rather than marked current.
-                    text["source_stamp"] = ModelContextTool.Stamp(doc);
+                    text["source_stamp"] = stamp;
                     string img = Path.ChangeExtension(digest, ".png");
                     Log.Info("digest " + Path.GetFileName(path) + ": picture");
                     ModelDoc2 active2 = ctx.App.ActiveDoc as ModelDoc2;
