@@ -162,8 +162,8 @@ namespace SwAssistant.AddIn.Tools
                 // an empty list nothing is selected.
                 f.Select2(i > 0, 0);
             }
-            // swDeleteSelectionOptions_e.swDelete_Children: also removes child features.
-            if (!doc.Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Children))
+            // swDeleteSelectionOptions_e.swDelete_Absorbed: also removes absorbed features such as sketches.
+            if (!doc.Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Absorbed))
                 throw new ToolException("SOLIDWORKS refused to delete the selection (other features may depend on it).");
             return ToolResult.Data(Rebuild.Report(doc, new Dictionary<string, object> { { "deleted", names } }));
         }

@@ -136,6 +136,7 @@ namespace SolidWorks.Interop.swconst
     }
     public enum swDeleteSelectionOptions_e
     {
+        swDelete_Absorbed,
         swDelete_Children,
     }
     public enum swDetCircleShowType_e
