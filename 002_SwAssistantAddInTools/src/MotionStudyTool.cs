@@ -378,11 +378,11 @@ namespace SwAssistant.AddIn.Tools
                 // step begins at start_s. A failure here is not recorded.
                 foreach (Component2 c in targets) { Drag(asm, c, build); drags++; }   // a first drag that does not move
                 var failed = new HashSet<string>();
-                // The same 1/steps transform is applied at every key point, built once for all of
-                // them.
-                MathTransform step = move1(1.0 / steps);
+                // Each key point applies the change from the previous key point's fraction of the
+                // move to its own, so the steps compose to the whole move.
                 for (int k = 1; k <= steps; k++)
                 {
+                    MathTransform step = (MathTransform)((MathTransform)move1((k - 1.0) / steps).Inverse()).Multiply(move1((double)k / steps));
                     // Key point k sits at start + length * k / steps, e.g. start 2 s, length 1 s,
                     // 6 steps gives 2.17, 2.33 and so on up to 3.0 s.
                     study.SetTime(start + length * k / steps);

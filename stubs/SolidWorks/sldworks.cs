@@ -787,6 +787,7 @@ namespace SolidWorks.Interop.sldworks
     public interface MathTransform
     {
         object Inverse();
+        object Multiply(MathTransform a);
         object ArrayData { get; }
     }
     public interface MathUtility
