@@ -179,7 +179,7 @@ namespace SwAssistant.AddIn.Tools
                           ?? throw new ToolException("Parameter '" + name + "' not found. Use get_parameters.");
                 bool wasAngle = false;
                 // If the type cannot be read, the value is taken as millimetres.
-                try { wasAngle = ((SolidWorks.Interop.sldworks.IDimension)sld).GetType() == 1; } catch { }
+                try { wasAngle = ((SolidWorks.Interop.sldworks.IDimension)sld).GetType() == (int)SolidWorks.Interop.swconst.swDimensionParamType_e.swDimensionParamTypeDoubleAngular; } catch { }
                 var unit = wasAngle ? "deg" : "mm";
                 // Values are converted to radians or metres and applied to this configuration
                 // only.
