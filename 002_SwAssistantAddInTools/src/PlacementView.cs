@@ -199,9 +199,10 @@ namespace SwAssistant.AddIn.Tools
                             // region.
                             if (bo != null && Layout.Overlap(bo, zb, 0)) g.DrawRectangle(others, Rect(Area(bo)));
                         }
+                    double[] vo = Layout.Outline(view);
                     using (var vp = new System.Drawing.Pen(System.Drawing.Color.FromArgb(200, 0, 90, 255), 2)
                         { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
-                        g.DrawRectangle(vp, Rect(Area(Layout.Outline(view))));
+                        if (vo != null) g.DrawRectangle(vp, Rect(Area(vo)));
                     int n = 0;
                     using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(220, 230, 30, 30), 2))
                     using (var font = new System.Drawing.Font("Segoe UI", 10, System.Drawing.FontStyle.Bold))
