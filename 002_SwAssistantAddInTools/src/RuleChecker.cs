@@ -449,7 +449,10 @@ namespace SwAssistant.AddIn.Tools
                     var (t0, t1) = Extent(h);
                     // the boss must spread over the hole, or it is just a post standing inside it
                     var (u0, u1) = Extent(b);
-                    if (Math.Min(t1, u1) < Math.Max(t0, u0) - 1e-7) continue;
+                    // The boss span is mapped onto the hole's axis, from the hole's origin.
+                    var along = Rv.Dot(Rv.Sub(b.Origin, h.Origin), h.Axis);
+                    var (v0, v1) = Rv.Dot(h.Axis, b.Axis) > 0 ? (u0 + along, u1 + along) : (along - u1, along - u0);
+                    if (Math.Min(t1, v1) < Math.Max(t0, v0) - 1e-7) continue;
                     // The wall is the radius difference: a boss of R6 around a hole of R4 gives 2
                     // mm.
                     hits.Add(NewHit(part, (b.Radius - h.Radius) * 1000,
