@@ -401,7 +401,8 @@ namespace SwAssistant.AddIn.Tools
             if (keys.Count == 0) throw new ToolException("No key given.");
             // The bans are checked on the parsed keys, so aliases such as "menu" or "alt" are both
             // caught.
-            if (keys.Contains(Keys.Menu) && keys.Contains(Keys.F4)) throw new ToolException("Alt+F4 is not allowed (it closes SOLIDWORKS or a dialog without saving choices).");
+            if (keys.Contains(Keys.LWin) || keys.Contains(Keys.RWin)) throw new ToolException("Windows-key combinations are not allowed (they act outside SOLIDWORKS).");
+            if ((keys.Contains(Keys.Menu) || keys.Contains(Keys.LMenu) || keys.Contains(Keys.RMenu)) && keys.Contains(Keys.F4)) throw new ToolException("Alt+F4 is not allowed (it closes SOLIDWORKS or a dialog without saving choices).");
             if (keys.Contains(Keys.ControlKey) && keys.Contains(Keys.Menu) && keys.Contains(Keys.Delete)) throw new ToolException("Ctrl+Alt+Delete is not allowed.");
             return keys;
         }
