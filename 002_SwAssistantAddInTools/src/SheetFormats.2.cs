@@ -45,7 +45,7 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>Sheets get an explicit format when they lack one.</summary>
         public static string Ensure(ToolContext ctx, DrawingDoc drw)
         {
-            Sheet sheet = drw.GetCurrentSheet();
+            Sheet sheet = (Sheet)drw.GetCurrentSheet();
             // An existing, readable template is left alone and null tells the caller nothing was
             // changed.
             if (!string.IsNullOrEmpty(sheet.GetTemplateName()) && File.Exists(sheet.GetTemplateName())) return null;
