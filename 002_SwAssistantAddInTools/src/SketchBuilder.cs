@@ -254,12 +254,12 @@ namespace SwAssistant.AddIn.Tools
                     for (int i = pts.Count - 1; i > 0; i--) if (Same(pts[i], pts[i - 1])) pts.RemoveAt(i);
                     // A closing vertex equal to the first is dropped so a closed polyline does not
                     // get a zero-length final segment.
-                    if (pts.Count > 2 && Same(pts[pts.Count - 1], pts[0])) pts.RemoveAt(pts.Count - 1);
+                    if (e.Bool("closed", true) && pts.Count > 2 && Same(pts[pts.Count - 1], pts[0])) pts.RemoveAt(pts.Count - 1);
                     // The check follows deduplication, so repeated identical points count as one.
                     if (pts.Count < 2) throw new ToolException("A polyline needs at least 2 points.");
                     // Closed is the default; the first vertex is appended to make the final
                     // segment.
-                    if (e.Bool("closed", true)) pts.Add(pts[0]);
+                    if (e.Bool("closed", true) && pts.Count > 2) pts.Add(pts[0]);
                     for (int i = 0; i + 1 < pts.Count; i++)
                     {
                         var s = _sm.CreateLine(pts[i][0], pts[i][1], 0, pts[i + 1][0], pts[i + 1][1], 0)
