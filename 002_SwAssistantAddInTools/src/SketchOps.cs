@@ -27,7 +27,7 @@ namespace SwAssistant.AddIn.Tools
             doc.Extension.SelectByID2("Point1@Origin", "EXTSKETCHPOINT", 0, 0, 0, false, 6, null, 0);
             // With relations=false only dimensions are added; DefineOpenSketch uses that as a
             // second pass.
-            int result = sm.FullyDefineSketch(true, relations, 6, true, 1, null, 1, null, -1, -1);
+            int result = sm.FullyDefineSketch(relations, true, 6, true, 1, null, 1, null, -1, -1);
             doc.ClearSelection2(true);
             return result;
         }
@@ -209,7 +209,12 @@ namespace SwAssistant.AddIn.Tools
             app.SetUserPreferenceToggle(InputDimValOnCreate, false);
             sketchMgr.InsertSketch(true); // enter edit mode
 
-            var sketch = sketchMgr.ActiveSketch ?? throw new ToolException("SOLIDWORKS did not enter sketch mode (is the target planar?).");
+            var sketch = sketchMgr.ActiveSketch;
+            if (sketch == null)
+            {
+                app.SetUserPreferenceToggle(InputDimValOnCreate, inputDimVal);
+                throw new ToolException("SOLIDWORKS did not enter sketch mode (is the target planar?).");
+            }
             Feature sketchFeat = (Feature)sketch;
             var prefs = new[] {
                 swUserPreferenceToggle_e.swSketchInference
