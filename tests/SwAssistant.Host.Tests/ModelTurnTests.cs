@@ -93,6 +93,48 @@ public class ModelTurnTests
         Assert.Contains(events, e => e.GetProperty("type").GetString() == "assistant" && e.GetProperty("text").GetString()!.Contains("2 documents open, bracket.SLDPRT active"));
     }
 
+    // Two open parts, A in front: open_document brings one forward, define_sketches and save_document act on the front one.
+    static async Task ServeDocuments(string name, List<string> done, CancellationToken ct)
+    {
+        using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        await pipe.WaitForConnectionAsync(ct);
+        var r = new StreamReader(pipe); var w = new StreamWriter(pipe) { AutoFlush = true, NewLine = "\n" };
+        var front = "A.SLDPRT";
+        while (await r.ReadLineAsync(ct) is { } line)
+        {
+            var q = JsonNode.Parse(line)!; var args = q["params"]?["arguments"];
+            JsonNode? reply = (string?)q["params"]?["name"] switch
+            {
+                "get_active_doc" => new JsonObject { ["title"] = front },
+                "get_status" => JsonNode.Parse($$"""{"active_document":"{{front}}","open_documents":[{"title":"A.SLDPRT"},{"title":"B.SLDPRT"}]}"""),
+                "open_document" => new JsonObject { ["opened"] = front = (string)args!["title"]! },
+                "define_sketches" => new JsonObject { ["still_under_defined"] = 0, ["document"] = front },
+                "save_document" => new JsonObject { ["saved"] = front },
+                _ => null,
+            };
+            if (reply?["document"] is not null || reply?["saved"] is not null) done.Add(front + " " + (reply["saved"] is null ? args!["sketches"]!.ToJsonString() : "saved"));
+            var result = (string)q["method"]! == "hello" ? new JsonObject { ["solidworks_revision"] = "test" }
+                : new JsonObject { ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = reply?.ToJsonString() ?? "" }) };
+            await w.WriteLineAsync(new JsonObject { ["id"] = (int)q["id"]!, ["result"] = result }.ToJsonString());
+        }
+    }
+
+    [Fact]
+    public async Task Sketches_are_defined_in_their_own_part_and_each_changed_part_is_saved()
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(1));
+        var pipe = "swassistant-test-" + Guid.NewGuid().ToString("N");
+        var done = new List<string>();
+        _ = ServeDocuments(pipe, done, cts.Token);
+        var session = new AgentSession(new BridgeClient(pipe), new ProjectContext());
+        const BindingFlags F = BindingFlags.Instance | BindingFlags.NonPublic;
+        typeof(AgentSession).GetProperty("SolidWorksToolsAvailable")!.SetValue(session, true);
+        var measured = new AgentSession.Measured(true, ["sketch Slot in B.SLDPRT is under-defined", "sketch Base is under-defined"], "");
+        await (Task<bool>)typeof(AgentSession).GetMethod("DefineSketchesAsync", F)!.Invoke(session, [measured, new EventUi(), cts.Token])!;
+        cts.Cancel();
+        Assert.Equal(["B.SLDPRT [\"Slot\"]", "A.SLDPRT [\"Base\"]", "B.SLDPRT saved", "A.SLDPRT saved"], done);
+    }
+
     [Fact]
     public async Task A_side_question_behind_the_licence_check_is_answered_with_a_read_tool()
     {
