@@ -136,6 +136,23 @@ public class ModelTurnTests
     }
 
     [Fact]
+    public void A_drawing_stage_under_manual_routing_gets_its_model_from_the_tier_rules()
+    {
+        var file = Path.Combine(TestDir.Settings, "settings.json");
+        var found = File.Exists(file) ? File.ReadAllText(file) : "{}";
+        File.WriteAllText(file, """{"apiKeyProtected":"saved"}""");
+        try
+        {
+            const BindingFlags F = BindingFlags.Instance | BindingFlags.NonPublic;
+            var session = new AgentSession(new BridgeClient("swassistant-test-unused"), new ProjectContext());
+            ((AppSettings)typeof(AgentSession).GetField("_settings", F)!.GetValue(session)!).RoutingMode = "manual";
+            var model = (ModelInfo)typeof(AgentSession).GetMethod("RouteModel", F)!.Invoke(session, ["executor"])!;
+            Assert.Equal(AutoRouting.SelectModel(new AppSettings(), 0, false, ProviderAccess.HasKey), model.Id);
+        }
+        finally { File.WriteAllText(file, found); }
+    }
+
+    [Fact]
     public async Task A_side_question_behind_the_licence_check_is_answered_with_a_read_tool()
     {
         var events = await BehindTheLicence("SideAnswerAsync", (client, settings, ui, ct) => [client, settings, "call get_status {}", new List<UserImage>(), false, ui, ct]);
