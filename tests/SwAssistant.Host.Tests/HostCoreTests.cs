@@ -104,6 +104,37 @@ public sealed class HostCoreTests : IDisposable
         Assert.Equal(2, slice.PageCount);
         Assert.True((await Run(tools, "read_project_file", new { path = "datasheet.pdf", pages = "two" })).IsError);
     }
+
+    [Fact]
+    public void Calculation_sheets_with_the_same_default_code_keep_their_own_inputs()
+    {
+        var path = Path.Combine(_dir, "calc.xlsx");
+        foreach (var (sheet, force) in new[] { ("Flange bolts", 1000), ("Flange bolts B", 2000) })
+            CalcWorkbook.WriteSheet(path, JsonSerializer.SerializeToElement(new
+            {
+                sheet, inputs = new object[] { new { symbol = "F", value = force }, new { symbol = "A", value = 20 } },
+                calcs = new object[] { new { symbol = "sigma", formula = "F/A" } },
+            }));
+        using var doc = JsonDocument.Parse(JsonSerializer.Serialize(CalcWorkbook.Read(path)));
+        var rows = doc.RootElement.GetProperty("sheets").EnumerateArray().ToDictionary(s => s.GetProperty("name").GetString()!,
+            s => s.GetProperty("rows").EnumerateArray().Select(r => r.GetString()!).ToList());
+        Assert.Contains(rows["Flange bolts"], r => r.StartsWith("sigma |  | 50 |"));
+        Assert.Contains(rows["Flange bolts B"], r => r.StartsWith("sigma |  | 100 |"));
+    }
+
+    [Fact]
+    public void Saving_lessons_or_an_automation_keeps_an_unreadable_file()
+    {
+        const string cut = "[{\"id\":\"a1\",\"rule\":\"Export PDF\"";
+        var file = Path.Combine(SettingsStore.Dir, "automations.json");
+        Directory.CreateDirectory(SettingsStore.Dir);
+        File.WriteAllText(file, cut);
+        File.WriteAllText(Lessons.FilePath, cut);
+        Assert.ThrowsAny<Exception>(() => Automations.Save(new Automation { Name = "Count faces", Code = "return 1;" }));
+        Assert.ThrowsAny<Exception>(() => Lessons.Apply(new LessonRun("make a bracket", ["part"]), new(), "done", 1, 0));
+        Assert.Equal((cut, cut), (File.ReadAllText(file), File.ReadAllText(Lessons.FilePath)));
+        Assert.Equal("42", Automations.Output("42", true).Result);
+    }
 }
 
 public sealed class HostRuleTests
@@ -133,6 +164,10 @@ public sealed class HostRuleTests
         var d = TaskRouter.ByRules(request, active);
         Assert.Equal((kind, "medium", calculations, "rules"), (d.Kind, d.Size, d.Calculations, d.By));
     }
+
+    [Fact]
+    public void A_failed_lookup_climbs_to_the_strong_model() =>
+        Assert.True(new RouteDecision("lookup", "medium", false, "", "").Harder()!.Calculations);
 
     [Theory]
     [InlineData("```json\n{\"kind\":\"edit\",\"size\":\"small\",\"calculations\":\"true\",\"reason\":\"one hole\"}\n```", "edit")]
