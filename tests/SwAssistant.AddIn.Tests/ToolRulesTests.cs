@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using SolidWorks.Interop;
 using SwAssistant.AddIn;
 using SwAssistant.AddIn.Tools;
 using Xunit;
@@ -99,6 +100,16 @@ namespace SwAssistant.AddIn.Tests
         public void FastenerStandardLengthDown(double limit, double length)
         {
             Assert.Equal(length, FastenerStandards.StandardLengthDown("socket_head", "M3", limit));
+        }
+
+        [Fact]
+        public void FindDrawingTemplatesListsExtraFoldersWhenNoDefaultTemplateIsSet()
+        {
+            string dir = TempDir();
+            File.WriteAllText(Path.Combine(dir, "Company A3.drwdot"), "");
+            var ctx = new ToolContext(Ui.Do(() => new StandInApp()), new EntityRegistry());
+            var d = Data(new FindDrawingTemplatesTool().Execute(ctx, new Args(new Dictionary<string, object> { { "extra_folders", new object[] { dir } } })));
+            Assert.Equal(1, Convert.ToInt32(d["company_templates"]));
         }
 
         [Fact]
