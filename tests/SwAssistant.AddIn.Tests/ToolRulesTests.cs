@@ -64,6 +64,20 @@ namespace SwAssistant.AddIn.Tests
             Assert.StartsWith("Board file not found", e.Message);
         }
 
+        [Fact]
+        public void HeightMapReadsRoundPartFootprint()
+        {
+            string dir = TempDir(), board = Path.Combine(dir, "round.emn");
+            File.WriteAllText(board, ".HEADER\nBOARD_FILE 3.0 \"Test ECAD\" 2024/01/01.12:00:00 1\nround MM\n.END_HEADER\n" +
+                ".BOARD_OUTLINE ECAD\n1.6\n0 0 0 0\n0 50 0 0\n0 50 30 0\n0 0 30 0\n0 0 0 0\n.END_BOARD_OUTLINE\n" +
+                ".PLACEMENT\nCAP_D4 100U C1\n30 15 0 0 TOP PLACED\n.END_PLACEMENT\n");
+            File.WriteAllText(Path.Combine(dir, "round.emp"), ".ELECTRICAL\nCAP_D4 100U MM 5.4\n0 0 0 0\n0 2 0 360\n.END_ELECTRICAL\n");
+            var outline = ELBELIA.Idf.Read(board).Parts.Single().Outline;
+            Assert.True(outline.Count >= 3);
+            Assert.Equal(4.0, outline.Max(p => p[0]) - outline.Min(p => p[0]), 3);
+            Assert.Equal(4.0, outline.Max(p => p[1]) - outline.Min(p => p[1]), 3);
+        }
+
         [Theory]
         [InlineData(" m12x200 ", "M12")]
         [InlineData("5", "M5")]
@@ -145,6 +159,16 @@ namespace SwAssistant.AddIn.Tests
             WorkBudget.Clear();
             Assert.False(WorkBudget.Active);
             Assert.False(WorkBudget.Expired);
+        }
+
+        [Fact]
+        public void ModelContextPageOfInterfacesSaysWhereToGoOn()
+        {
+            var full = new Dictionary<string, object> { ["assembly_interfaces"] = Enumerable.Range(0, 250).Select(i => (object)i).ToList(),
+                ["issues"] = new List<string> { "Top.SLDASM: more component instances; continue with offset 250" }, ["status"] = "partial" };
+            var page = ModelContextTool.Slice(full, 80, "collected");
+            Assert.Equal(80, ((List<object>)page["assembly_interfaces"]).Count);
+            Assert.Equal(new[] { "assembly_interfaces: more component instances; continue with offset 80" }, (List<string>)page["issues"]);
         }
     }
 }
