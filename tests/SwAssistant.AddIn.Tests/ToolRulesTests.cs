@@ -79,6 +79,15 @@ namespace SwAssistant.AddIn.Tests
         }
 
         [Theory]
+        [InlineData("lwin+r", "Windows-key")]
+        [InlineData("lmenu+f4", "Alt+F4")]
+        public void KeyComboRefusesWindowsKeyAndAltF4(string combo, string refused)
+        {
+            var e = Assert.Throws<ToolException>(() => ScreenControl.ParseCombo(combo));
+            Assert.StartsWith(refused, e.Message);
+        }
+
+        [Theory]
         [InlineData(" m12x200 ", "M12")]
         [InlineData("5", "M5")]
         [InlineData("M2.0", null)]
