@@ -87,6 +87,30 @@ namespace SwAssistant.AddIn.Tests
             Assert.StartsWith(refused, e.Message);
         }
 
+        // Answers every call with a default, or with another fake for an interface result.
+        sealed class Fake : System.Runtime.Remoting.Proxies.RealProxy
+        {
+            Fake(Type t) : base(t) { }
+            public static T Of<T>() { return (T)new Fake(typeof(T)).GetTransparentProxy(); }
+            public override System.Runtime.Remoting.Messaging.IMessage Invoke(System.Runtime.Remoting.Messaging.IMessage msg)
+            {
+                var call = (System.Runtime.Remoting.Messaging.IMethodCallMessage)msg;
+                var t = ((System.Reflection.MethodInfo)call.MethodBase).ReturnType;
+                object r = t.IsInterface ? new Fake(t).GetTransparentProxy() : t.IsValueType && t != typeof(void) ? Activator.CreateInstance(t) : null;
+                return new System.Runtime.Remoting.Messaging.ReturnMessage(r, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Theory]
+        [InlineData("[[0,0],[10,0],[10,5],[0,0]]", false, 3)]
+        [InlineData("[[0,0],[10,0]]", true, 1)]
+        public void PolylineKeepsItsOpenEndAndDrawsTwoPointsOnce(string points, bool closed, int lines)
+        {
+            var b = new SketchBuilder(Fake.Of<SolidWorks.Interop.sldworks.ISldWorks>(), Fake.Of<SolidWorks.Interop.sldworks.ModelDoc2>(), false);
+            b.Add(new Args(Json.ParseObject("{\"type\":\"polyline\",\"points\":" + points + ",\"closed\":" + (closed ? "true" : "false") + "}")));
+            Assert.Equal(lines, b.Created);
+        }
+
         [Theory]
         [InlineData(" m12x200 ", "M12")]
         [InlineData("5", "M5")]
