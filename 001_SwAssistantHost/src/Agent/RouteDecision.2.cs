@@ -32,7 +32,7 @@ public sealed record RouteDecision(
         {
             // Setting Calculations switches both Chain and Effort, to the strong chain at high
             // effort.
-            if (Size != "small" && Kind != "lookup")
+            if (Size != "small" || Kind == "lookup")
                 return this with { Calculations = true, Reason = "the first attempt was not usable - the strong model", By = "escalation" };
             // For a small job that is not a lookup, raising the size to medium lifts effort from
             // low to medium, so a further retry then reaches the strong model.
