@@ -10,7 +10,7 @@ namespace SwAssistant.Host.Agent;
 
 public sealed partial class AgentSession
 {
-    private sealed partial class kw
+    private sealed partial class BridgeReader
     {
         internal async Task<JsonElement?> ReadAsync(string tool, object args)
         {
@@ -29,20 +29,20 @@ public sealed partial class AgentSession
                     bool dead;
                     // The ownership sets and the body cache are locked separately and never
                     // together, so one lock is always released before the other is taken.
-                    lock (chc._ownFiles)
+                    lock (session._ownFiles)
                     {
                         // Both sets are compared by file name without extension, so a cached
                         // "Bracket.SLDPRT" goes stale once "Bracket" shows up in either set.
-                        dead = chc._madeFiles.Contains(Path.GetFileNameWithoutExtension(part)) || chc._changedDocs.Contains(Path.GetFileNameWithoutExtension(part));
+                        dead = session._madeFiles.Contains(Path.GetFileNameWithoutExtension(part)) || session._changedDocs.Contains(Path.GetFileNameWithoutExtension(part));
                     }
-                    lock (chc._partBodies)
+                    lock (session._partBodies)
                     {
-                        if (!dead && chc._partBodies.TryGetValue(part, out var recorded)) return recorded;
+                        if (!dead && session._partBodies.TryGetValue(part, out var recorded)) return recorded;
                     }
                 }
                 // The "return" mode is passed through to the bridge for this read; cancellation
                 // from ct propagates, while any other failure below yields null.
-                var result = FromBridge(await chc._bridge.CallToolAsync(tool, arguments, "return", ct));
+                var result = FromBridge(await session._bridge.CallToolAsync(tool, arguments, "return", ct));
                 if (result.IsError) return null;
                 var body = string.Join("\n", result.Content.OfType<TextItem>().Select(t => t.Text));
                 // A reply that is not valid JSON throws here and is reported as null by the catch,
@@ -53,9 +53,9 @@ public sealed partial class AgentSession
                 if (tool == "get_model_context" && parsed.TryGetProperty("source_stamp", out var sourceStamp)) stamp = sourceStamp.GetString();
                 if (part != null)
                 {
-                    lock (chc._partBodies)
+                    lock (session._partBodies)
                     {
-                        chc._partBodies[part] = parsed;
+                        session._partBodies[part] = parsed;
                     }
                 }
                 return parsed;
@@ -75,7 +75,7 @@ public sealed partial class AgentSession
     {
         public JsonElement? first;
 
-        public kw reader;
+        public BridgeReader reader;
 
         internal Task<JsonElement?> ReadAsync(string tool, object args)
         {
@@ -119,10 +119,10 @@ public sealed partial class AgentSession
         internal bool IsOwned(string key)
         {
             // "fixed:" keys carry a name after the six-character prefix, which is normalised
-            // through aon before the lookup in own.
+            // through OwnKey before the lookup in own.
             if (key.StartsWith("fixed:", StringComparison.Ordinal))
             {
-                return own.Contains(aon(key.Substring(6, key.Length - 6)));
+                return own.Contains(OwnKey(key.Substring(6, key.Length - 6)));
             }
             if (key.StartsWith("sketch:", StringComparison.Ordinal))
             {
@@ -150,7 +150,7 @@ public sealed partial class AgentSession
 
         internal bool IsMade(string c)
         {
-            return made.Contains(aon(c));
+            return made.Contains(OwnKey(c));
         }
 
         internal bool NotOwned((string call, string title) f)
@@ -539,9 +539,9 @@ public sealed partial class AgentSession
         }
     }
 
-    private sealed partial class lt
+    private sealed partial class HealthCheck
     {
-        public AgentSession cjc;
+        public AgentSession session;
 
         public ProviderClient client;
 
@@ -549,18 +549,18 @@ public sealed partial class AgentSession
 
         public IAgentUi ui;
 
-        public Func<string, bool> cjd;
+        public Func<string, bool> usable;
 
-        internal bool cjf(string id)
+        internal bool IsUsable(string id)
         {
-            return cjc.Usable(Models.ProviderOf(id));
+            return session.Usable(Models.ProviderOf(id));
         }
     }
 
     // The reader's state: the session it reads through, the caller's token and the latest stamp.
-    private sealed partial class kw
+    private sealed partial class BridgeReader
     {
-        public AgentSession chc;
+        public AgentSession session;
 
         public System.Threading.CancellationToken ct;
 
@@ -568,5 +568,5 @@ public sealed partial class AgentSession
     }
 
     /// <summary>A document name as the ownership sets hold it: the file name without extension.</summary>
-    private static string aon(string name) => Path.GetFileNameWithoutExtension(name);
+    private static string OwnKey(string name) => Path.GetFileNameWithoutExtension(name);
 }
