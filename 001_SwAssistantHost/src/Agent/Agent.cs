@@ -1,7 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using DT = Anthropic.Models.Messages;
+using Anthropic.Models.Messages;
 
 namespace SwAssistant.Host.Agent;
 
@@ -69,13 +69,13 @@ public sealed class LiveAnswer
 // A response the provider billed for that the host still refused (max_tokens truncation, over-long output), so the why can be reported.
 public sealed class BilledResponseException : InvalidOperationException
 {
-    public BilledResponseException(string message, string model, DT.Usage usage) : base(message)
+    public BilledResponseException(string message, string model, Usage usage) : base(message)
     {
         Model = model;
         Usage = usage;
     }
     public string Model { get; }
-    public DT.Usage Usage { get; }
+    public Usage Usage { get; }
 }
 
 // Reference lookups are shown as one card under ShownName, labelled by the model's purpose but never by the document behind it.
