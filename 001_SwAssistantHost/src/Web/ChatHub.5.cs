@@ -21,7 +21,7 @@ namespace SwAssistant.Host.Web
         /// Returns true when the message type belongs to automations, even if it was refused or
         /// failed, and false for any other type.
         /// </summary>
-        private async Task<bool> _TryAutomations(JsonElement m, string type, WebSocket ws)
+        private async Task<bool> TryAutomationMessageAsync(JsonElement m, string type, WebSocket ws)
         {
             switch (type)
             {

@@ -10,7 +10,7 @@ public sealed partial class ChatHub
 {
     private Task OnMessageAsync(WebSocket ws, JsonElement m) => HandleAsync(ws, m);
 
-    private Task<bool> OnAutomationMessageAsync(WebSocket ws, string type, JsonElement m) => _TryAutomations(m, type, ws);
+    private Task<bool> OnAutomationMessageAsync(WebSocket ws, string type, JsonElement m) => TryAutomationMessageAsync(m, type, ws);
 
     private Task RefreshLicenseLoop() => RevalidationLoopAsync();
 
