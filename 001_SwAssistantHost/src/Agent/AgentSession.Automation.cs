@@ -11,7 +11,7 @@ namespace SwAssistant.Host.Agent;
 // new automation - the engineer runs it later from the Automations list, no AI involved.
 public sealed partial class AgentSession
 {
-#if LEFT_OUT_OF_BUILD // another version of AutomationAsk; the built one is the record in AgentSession.13.cs
+#if LEFT_OUT_OF_BUILD // another version of AutomationAsk; the built one is the record in AgentSession.StageAgent.cs
     // What the engineer asked for this turn on top of a plain build: which automation is being changed (null = a new
     // one to save).
     public sealed class AutomationAsk

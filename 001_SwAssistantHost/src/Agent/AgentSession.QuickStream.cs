@@ -9,7 +9,7 @@ namespace SwAssistant.Host.Agent;
 
 public sealed partial class AgentSession
 {
-#if LEFT_OUT_OF_BUILD // another version of the measured checks; the built one is DoChecksAsync in AgentSession.19.cs
+#if LEFT_OUT_OF_BUILD // another version of the measured checks; the built one is DoChecksAsync in AgentSession.ExecuteToolAndChecks.cs
     /// <summary>
     /// Measure the active document and compare it with the baseline taken before the build.
     /// Under-defined sketches the assistant did not draw are left out of the findings and only counted.

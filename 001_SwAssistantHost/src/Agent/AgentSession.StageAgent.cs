@@ -424,7 +424,7 @@ public sealed partial class AgentSession
         public List<string> AngleLabels = new();
     }
 
-#if LEFT_OUT_OF_BUILD // another version of ResumePoint; the built one is in AgentSession.14.cs
+#if LEFT_OUT_OF_BUILD // another version of ResumePoint; the built one is in AgentSession.Records.cs
     public sealed partial record ResumePoint(string Key, string Request, List<UserImage> Images, JsonElement? Spec,
         string LastStage, UserImage? Concept, List<string> Lessons, string? Answers, string Request2,
         List<UserImage> ConceptImages);

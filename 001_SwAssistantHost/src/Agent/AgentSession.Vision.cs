@@ -17,7 +17,7 @@ namespace SwAssistant.Host.Agent;
 /// feedback redraws it; the approved picture becomes a hard target for this turn.
 public sealed partial class AgentSession
 {
-#if LEFT_OUT_OF_BUILD // other versions of QuickDraft and WantsVision; the built ones are in AgentSession.3.cs
+#if LEFT_OUT_OF_BUILD // other versions of QuickDraft and WantsVision; the built ones are in AgentSession.ImportAndApproval.cs
     /// With "only after my instruction" handling, a drawable job is proposed rather than executed -
     /// the vision waits for the build word, like the step waves do.
     private bool QuickDraft(AppSettings s, string message)
