@@ -147,7 +147,7 @@ Change it as the engineer asks, keep what they did not ask to change, test it, t
         authored = Automations.Save(authored);
         _authored = authored;
         // Ticks the third worksheet step, the save.
-        if (_progress is { } wks && wks.StepsDone(3, authored.Name)) EmitProgress(ui);
+        if (_progress is { } progress && progress.StepsDone(3, authored.Name)) EmitProgress(ui);
         ui.Emit(new { type = "automation_saved", id = authored.Id, name = authored.Name, description = authored.Description,
             category = authored.Category, inputs = authored.Inputs, code = authored.Code, replaced = existing != null });
         return ToolOutput.Text($"Saved as \"{authored.Name}\" ({authored.Category}, {authored.Inputs.Count} input(s)) - it is in the engineer's Automations list.", false);
@@ -159,13 +159,13 @@ Change it as the engineer asks, keep what they did not ask to change, test it, t
     {
         // Acts only on an automation turn with the three-step worksheet, and only for
         // run_csharp_script. Other tools never move the save gate.
-        if (_authoring == null || _progress is not { Steps.Count: >= 3 } wks || tool != "run_csharp_script") return;
+        if (_authoring == null || _progress is not { Steps.Count: >= 3 } progress || tool != "run_csharp_script") return;
         _lastScriptOk = !error;   // the save only lands after a run that worked (the save gate above)...
         // Once any script has run, looking at what is open is past.
-        wks.Steps[0].Status = "done";
-        wks.Steps[1].Status = error ? "now" : "done";   // ...and the step status agrees
-        wks.Steps[1].Detail = error ? "the test run failed - fixing it" : "the test run worked";
-        if (!error && wks.Steps[2].Status == "todo") wks.Steps[2].Status = "now";
+        progress.Steps[0].Status = "done";
+        progress.Steps[1].Status = error ? "now" : "done";   // ...and the step status agrees
+        progress.Steps[1].Detail = error ? "the test run failed - fixing it" : "the test run worked";
+        if (!error && progress.Steps[2].Status == "todo") progress.Steps[2].Status = "now";
         EmitProgress(ui);
     }
 }

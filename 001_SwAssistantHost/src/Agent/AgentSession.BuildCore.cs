@@ -33,16 +33,16 @@ public sealed partial class AgentSession
         // The auto-routing path replaces everything below and returns.
         if (_routing != null) { await BuildAutoAsync(client, s, meter, ui, request, images, plan, approvalNotes, ct); return; }
 
-        var catMi = Models.Get(s.ExecutorModel);
+        var executorModel = Models.Get(s.ExecutorModel);
         // A blank or whitespace reviewer setting falls back to the lead model.
-        var cfgMi = Models.Get(string.IsNullOrWhiteSpace(s.ReviewerModel) ? s.LeadModel : s.ReviewerModel);
+        var reviewerModel = Models.Get(string.IsNullOrWhiteSpace(s.ReviewerModel) ? s.LeadModel : s.ReviewerModel);
 
         // An approval, even an empty one, counts as having answered the engineer's and height-map
         // questions.
         _engineerAnswered = approvalNotes != null || StatesThickness(request);
         _mapAnswered = approvalNotes != null || StatesHeightMapInputs(request);
 
-        ui.Emit(new { type = "phase", phase = "executing", model = catMi.Label });
+        ui.Emit(new { type = "phase", phase = "executing", model = executorModel.Label });
         var exec = new StringBuilder(request);
         exec.Append(await SnapshotAsync(ui, ct, digests: true));
         exec.Append(KnowledgeStore.Current().Context(request));
@@ -89,7 +89,7 @@ public sealed partial class AgentSession
             lr = new LoopResult(fine, new List<string>(), null, false, false, false, false, false);
         }
         else
-            lr = await RunLoopAsync(client, "executor", catMi, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter,
+            lr = await RunLoopAsync(client, "executor", executorModel, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter,
                 null, maxTurns: 60, ct);
         var toolLog = new List<string>(lr.ToolLog);
         // The spec's log is placed first so it reads in build order ahead of the executor's calls.
@@ -105,7 +105,7 @@ public sealed partial class AgentSession
         {
             var takeover = Models.Get(s.LeadModel);
             ui.Emit(new { type = "activity",
-                text = $"{catMi.Label} made no progress - handing over to {takeover.Label}" });
+                text = $"{executorModel.Label} made no progress - handing over to {takeover.Label}" });
             ui.Emit(new { type = "phase", phase = "executing", model = takeover.Label });
             // A fresh conversation that is not added to _history. It carries the full build prompt
             // plus only the last 15 calls, so the stronger model does not inherit the stalled
@@ -114,15 +114,15 @@ public sealed partial class AgentSession
                 exec + "\n\n<runtime_note>Another model inspected without changing anything. Its calls:\n" +
                 string.Join("\n", toolLog.TakeLast(15)) + "\n" +
                 "Do not repeat those look-ups: carry out the plan now with the modifying tools (create/edit sketches, features, drawings, dimensions).</runtime_note>") } };
-            catMi = takeover;
-            lr = await RunLoopAsync(client, "executor", catMi, s.LeadEffort, _execSystem, ExecTools, conversation, ui, meter,
+            executorModel = takeover;
+            lr = await RunLoopAsync(client, "executor", executorModel, s.LeadEffort, _execSystem, ExecTools, conversation, ui, meter,
                 null, maxTurns: 60, ct);
             toolLog.AddRange(lr.ToolLog);
             // A second run with no progress ends the request without the drawing check or review.
             // The digest still records it as not carried out.
             if (lr.NoProgress)
             {
-                ui.Emit(new { type = "error", message = $"The plan was not carried out: no model was changed (the builder and then {catMi.Label} only inspected). Send the request again, or approve the plan with a note on what to change first." });
+                ui.Emit(new { type = "error", message = $"The plan was not carried out: no model was changed (the builder and then {executorModel.Label} only inspected). Send the request again, or approve the plan with a note on what to change first." });
                 if (lr.FinalText.Length > 0) ui.Emit(new { type = "assistant", text = lr.FinalText });
                 _digest.Add((request, "Not carried out - no model changed. " + lr.FinalText));
                 return;
@@ -150,13 +150,13 @@ public sealed partial class AgentSession
         for (var round = 1; round <= 4 && Changed() && !fix.Pass && !lr.Blocked; round++)
         {
             ct.ThrowIfCancellationRequested();
-            ui.Emit(new { type = "phase", phase = "continuing", model = catMi.Label });
+            ui.Emit(new { type = "phase", phase = "continuing", model = executorModel.Label });
             conversation.Add(new MessageParam { Role = Role.User, Content = new List<ContentBlockParam>
             {
                 new TextBlockParam { Text = $"<automatic_drawing_check round=\"{round}\">\n{fix.Text}\n</automatic_drawing_check>\n" +
                     "The drawing is not complete. Continue the approved plan from the current drawing state - do not ask for permission for work inside the plan (the app asks the engineer when an action needs approval). Fix every error, cover every feature listed by drawing_feature_checklist, create the planned sections/details, apply the drawing status markings, then run drawing_check again. Only stop for a question whose answer changes what gets built." }
             } });
-            lr = await RunLoopAsync(client, "executor", catMi, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter, null, 60, ct);
+            lr = await RunLoopAsync(client, "executor", executorModel, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter, null, 60, ct);
             toolLog.AddRange(lr.ToolLog);
             fix = await VerifyDrawingAsync(ui, ct, release);
         }
@@ -171,13 +171,13 @@ public sealed partial class AgentSession
         for (var round = 1; round <= maxRounds && postReview; round++)
         {
         ct.ThrowIfCancellationRequested();
-        ui.Emit(new { type = "phase", phase = "reviewing", model = cfgMi.Label });
+        ui.Emit(new { type = "phase", phase = "reviewing", model = reviewerModel.Label });
         var reviewOfficial = await SnapshotAsync(ui, ct);
         // plan is non-null here because postReview requires it. The tool log is cut to its last 80
         // entries.
         var reviewMsg = new List<MessageParam> { new MessageParam { Role = Role.User, Content = WithDigests(Attach(images,
             $"USER REQUEST:\n{request}\n\nYOUR PLAN:\n{PlanForPrompt(plan!.Value)}\n\nENGINEER'S APPROVAL / CHANGES:\n{approvalNotes ?? "(none)"}\n\nCHECKS YOU ASKED FOR:\n{string.Join("\n", Arr(plan, "review_checks").Select(c => "- " + c))}\n\nWHAT THE EXECUTOR DID (tool log):\n{string.Join("\n", toolLog.TakeLast(80))}\n\nEXECUTOR'S FINAL MESSAGE:\n{lr.FinalText}\n\nAUTOMATIC DRAWING CHECK:\n{fix.Text}\n\nYou are the LEAD ENGINEER reviewing this work (review round {round}). Verify the result yourself with the read-only tools\n(the model context below is current - do not re-read it; single facts directly with get_dimensions / measure / get_mass_properties / check_interference / get_mates;\nask_scout only for multi-step investigations, batched into one call; view_model to see it; read_calculations, read_prd),\nthen call submit_review exactly once. For drawings: run drawing_check and drawing_feature_checklist yourself and look at the sheet with view_model (views ['current']) -\nany drawing_check error, unresolved manufacturing requirement, wrong association, stale configuration or unreadable layout requires correction.\nDo not require datums, position, MMC or a three-datum frame unless the functional requirements call for them.\n{(Changed() ? DrawingStatus.Rules(release) : "")}\n{reviewOfficial} Only return verdict 'fix' for real defects against the request, the approved plan or engineering practice.\n{ExplicitnessNote(true, round)}"), ui) } };
-        var rr = await RunLoopAsync(client, "reviewer", cfgMi, s.ReviewerEffort, _leadSystem, LeadTools(), reviewMsg, ui, meter,
+        var rr = await RunLoopAsync(client, "reviewer", reviewerModel, s.ReviewerEffort, _leadSystem, LeadTools(), reviewMsg, ui, meter,
             submitTool: "submit_review", maxTurns: 12, ct);
         // A missing submit_review is treated as an "incomplete" verdict rather than a pass.
         var review = rr.Submitted ?? JsonSerializer.SerializeToElement(new { verdict = "incomplete", summary = "The lead did not submit a complete structured review. " + rr.FinalText });
@@ -197,7 +197,7 @@ public sealed partial class AgentSession
             verdict = "fix";
             issues.Add(("Automatic drawing verification did not pass.", fix.Text));
         }
-        ui.Emit(new { type = "review", model = cfgMi.Label, round, verdict,
+        ui.Emit(new { type = "review", model = reviewerModel.Label, round, verdict,
             summary = Str(review, "summary") ?? "",
             issues = issues.Select(x => new { problem = x.problem, fix = x.fix }).ToList() });
         // The real grade for the lesson log is the lead's verdict.
@@ -212,12 +212,12 @@ public sealed partial class AgentSession
         if (round == maxRounds)
         { ui.Emit(new { type = "error", message = "The lead engineer still reports open issues after the maximum review rounds - see the review above." }); break; }
 
-        ui.Emit(new { type = "phase", phase = "fixing", model = catMi.Label });
+        ui.Emit(new { type = "phase", phase = "fixing", model = executorModel.Label });
         conversation.Add(new MessageParam { Role = Role.User, Content = new List<ContentBlockParam> { new TextBlockParam { Text =
             $"<lead_engineer_review round=\"{round}\">\n" +
             string.Join("\n", issues.Select((x, i) => $"{i + 1}. PROBLEM: {x.problem}" + (x.fix.Length > 0 ? $"\n   DO EXACTLY THIS:\n   {x.fix.Replace("\n", "\n   ")}" : ""))) +
             "\n</lead_engineer_review>\nCarry out the instructions above literally, in order, with the exact tools and values given - do not improvise or substitute your own approach. Verify each step as instructed, then summarise what you changed." } } });
-        lr = await RunLoopAsync(client, "executor", catMi, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter,
+        lr = await RunLoopAsync(client, "executor", executorModel, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter,
             null, maxTurns: 60, ct);
         toolLog.AddRange(lr.ToolLog);
         // The check is re-run so the next review round sees the current drawing state.

@@ -113,10 +113,10 @@ public sealed partial class AgentSession
                 var budget = _routing != null ? Math.Clamp(_routing.RemainingCalls(s) - 1, 2, 60) : 60;
                 ui.Emit(new { type = "phase", phase = attempt == 1 ? "executing" : "fixing", model = executor.Label });
                 _clock.Mark(attempt == 1 ? "builder model" : "fixing");
-                var ground = await AppToolAsync("drawing_read", new { document = currentReference }, "return", ui, ct);
+                var referenceRead = await AppToolAsync("drawing_read", new { document = currentReference }, "return", ui, ct);
                 var prompt = $"USER REQUEST:\n{request}\nENGINEER NOTES:\n{approvalNotes}\n" +
                     "THE APP ALREADY MADE THE DRAWINGS: it copied the reference drawing file for each part and pointed its views at that part (no AI). Sheets, sheet format, title block, notes, views and scales are the reference's own.\n" +
-                    $"REFERENCE DRAWING: {currentReference}\n{(ground.failed ? "" : Cut(ground.text, 20000))}\n" +
+                    $"REFERENCE DRAWING: {currentReference}\n{(referenceRead.failed ? "" : Cut(referenceRead.text, 20000))}\n" +
                     "THE COPIES AND WHAT STILL DIFFERS FROM THE REFERENCE (drawing_compare, no AI):\n" +
                     Cut(diffs.text, 30000) + "\n" +
                     (failed.Count > 0 ? "NOT MADE (report these, do not work around them):\n" + string.Join("\n", failed.Select(f => "- " + f)) + "\n" : "") +

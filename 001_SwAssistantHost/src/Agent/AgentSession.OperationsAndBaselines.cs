@@ -34,9 +34,9 @@ public sealed partial class AgentSession
         for (var i = 0; i < ops.Count; i++)
         {
             var target = _docTarget;
-            var args = ops[i].GetProperty("tool").GetString();
-            var come = ops[i].TryGetProperty("arguments", out var rawArgs) ? rawArgs : default;
-            var refused = DocumentTarget.Refuse(target, args, come);
+            var tool = ops[i].GetProperty("tool").GetString();
+            var arguments = ops[i].TryGetProperty("arguments", out var rawArgs) ? rawArgs : default;
+            var refused = DocumentTarget.Refuse(target, tool, arguments);
             if (refused != null)
                 return new DirectRun(true, false, 0, ops.Count,
                     $"operation {i + 1} ({ops[i].GetProperty("tool").GetString()}): {refused}", RemainingOperations(0), false);

@@ -259,16 +259,16 @@ public static class RulesOfThumb
         // Review mistakes come first, then back and forth, then the rest, with tool errors and
         // repeated failures last. The sort is stable and only 20 are kept. Their 1-based positions
         // are the numbers the model answers with.
-        var army = run.Mistakes.OrderBy(m => m.Kind == "review" ? 0 : m.Kind == "back_and_forth" ? 1 : m.Kind is "tool_error" or "repeated_failure" ? 3 : 2).Take(20).ToList();
+        var mistakes = run.Mistakes.OrderBy(m => m.Kind == "review" ? 0 : m.Kind == "back_and_forth" ? 1 : m.Kind is "tool_error" or "repeated_failure" ? 3 : 2).Take(20).ToList();
         var pack = All();
         var given = pack.Where(o => run.GivenRules.Contains(o.Id)).ToList();
         var notes = new List<string>();
-        foreach (var m in army)
+        foreach (var m in mistakes)
             foreach (var n in EngineeringNotes.SearchNames(m.Detail, 3))
                 if (IsTopic(n) && !notes.Contains(n)) notes.Add(n);
         // Notes are kept in order of first appearance, up to three per mistake.
         notes = notes.Take(6).ToList();   // what the model is asked about; the orders come from the whole pack
-        var mistakeWords = army.SelectMany(m => Words(m.Detail)).ToHashSet();
+        var mistakeWords = mistakes.SelectMany(m => Words(m.Detail)).ToHashSet();
         var sb = new StringBuilder();
         sb.Append("You keep SydaVik's RULES OF THUMB (its system 1): short orders distilled from its engineering notes (system 2). An AI mechanical ")
           .Append("engineer made the MISTAKES below in one run. For each mistake decide whether the engineering notes ALREADY covered it:\n")
@@ -278,8 +278,8 @@ public static class RulesOfThumb
           .Append("- not covered (a tool's mechanics, an app fault, something the notes do not say) -> leave it out.\n")
           .Append("Only trace a mistake when the order or rule really would have prevented it. Answer with compact JSON only, no explanation: {\"traces\": [...]}\n\n")
           .Append("TASK: ").Append(run.Request).Append("\nKINDS: ").Append(string.Join(", ", run.Kinds)).Append("\n\nMISTAKES:\n");
-        for (int i = 0; i < army.Count; i++)
-            sb.Append(i + 1).Append(". (").Append(army[i].Kind).Append(") ").Append(army[i].Detail).Append('\n');
+        for (int i = 0; i < mistakes.Count; i++)
+            sb.Append(i + 1).Append(". (").Append(mistakes[i].Kind).Append(") ").Append(mistakes[i].Detail).Append('\n');
         sb.Append("\nORDERS GIVEN THIS RUN:\n");
         if (given.Count == 0) sb.Append("(none)\n");
         foreach (var o in given)
@@ -299,7 +299,7 @@ public static class RulesOfThumb
             foreach (var (r, _) in rel)
                 sb.Append("rule ").Append(r.Key).Append(": ").Append(LessonRun.Cut(r.Value, 320)).Append('\n');
         }
-        return (sb.ToString(), army);
+        return (sb.ToString(), mistakes);
     }
     /// <summary>Whether a note is a topic note (not an MC/ note, a MOC, the index or a source listing).</summary>
     private static bool IsTopic(string n) => !n.StartsWith("Sources/", StringComparison.OrdinalIgnoreCase) && !n.StartsWith("MC/", StringComparison.OrdinalIgnoreCase) && !n.StartsWith("MOC", StringComparison.OrdinalIgnoreCase) && !n.Equals("00 Index", StringComparison.OrdinalIgnoreCase);
