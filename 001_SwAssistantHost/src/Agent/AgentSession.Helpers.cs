@@ -52,7 +52,7 @@ public sealed partial class AgentSession
 
     // 2.5 seconds: a tool call that finishes well inside that is not a doer, and telling the engineer
     // "MightyCad wants to work..." for one produced false alarms - operations can come and go in
-    // under the line (#641).
+    // under the line.
     static CancellationTokenSource FrontNotice(IAgentUi ui)
     {
         var hold = new CancellationTokenSource();
@@ -83,7 +83,7 @@ public sealed partial class AgentSession
         => _comments.Enqueue((id, text, images));
 
     /// Comments handed in but not yet read by a model this run - for a calling queue to know whether
-    /// it can retarget a still-waiting request instead of starting its run once more (STATUS #739).
+    /// it can retarget a still-waiting request instead of starting its run once more.
     public int PendingComments => _comments.Count;
 
     /// A run starts from its request alone: the comments delivered to an earlier attempt's model
@@ -165,7 +165,7 @@ public sealed partial class AgentSession
             : [];
 
     /// A question the plan raised for the user, with the answer the lead was ready to give if the
-    /// assumption was right (#677): the renderer shows the pair as the "if this is wrong" path. No
+    /// assumption was right: the renderer shows the pair as the "if this is wrong" path. No
     /// proposed answer, or a list of bare strings (plans mined for transcript comparisons), showed
     /// as the question on its own - never as a failure.
     internal static List<(string Question, string Proposed)> Questions(JsonElement? plan)
