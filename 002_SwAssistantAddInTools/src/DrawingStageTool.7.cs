@@ -18,9 +18,9 @@ namespace SwAssistant.AddIn.Tools
             /// cluster of nearby small sizes. All sheet distances here are in metres, and U.Mm
             /// turns them into millimetres for the tools.
             /// </summary>
-            internal void fsx()
+            internal void DetailSmallSizes()
             {
-                fsh(sheetName =>
+                EachSheet(sheetName =>
                 {
                     try
                     {
@@ -78,7 +78,7 @@ namespace SwAssistant.AddIn.Tools
                                 double detailScale = DrawingRules.DetailScale(scale, smallest, 5);
                                 if (detailScale <= 0) continue;
 
-                                Dictionary<string, object> created = fsg("drawing_view", new Dictionary<string, object>
+                                Dictionary<string, object> created = CallTool("drawing_view", new Dictionary<string, object>
                                 {
                                     ["action"] = "detail",
                                     ["view"] = v.GetName2(),
@@ -123,7 +123,7 @@ namespace SwAssistant.AddIn.Tools
                                         // Horizontal sizes go 6 mm above the detail's outline and
                                         // move up 6 mm for each one already moved. Vertical sizes
                                         // go 6 mm right of the outline, at its mid height.
-                                        Dictionary<string, object> added = fsg("drawing_add_dimension", new Dictionary<string, object>
+                                        Dictionary<string, object> added = CallTool("drawing_add_dimension", new Dictionary<string, object>
                                         {
                                             ["view"] = name,
                                             ["entity_ids"] = entityIds,
@@ -142,7 +142,7 @@ namespace SwAssistant.AddIn.Tools
                                         if (added != null && added.TryGetValue("value_mm", out value) && value != null
                                             && Math.Abs(Convert.ToDouble(value, CultureInfo.InvariantCulture) - ann.ValueMm.Value) <= 0.01)
                                         {
-                                            fsg("drawing_delete_annotations", new Dictionary<string, object>
+                                            CallTool("drawing_delete_annotations", new Dictionary<string, object>
                                             {
                                                 ["names"] = new List<object> { ann.Name + "@" + ann.View }
                                             }, ann.Name + " (" + ann.View + ") now in " + name);
@@ -155,7 +155,7 @@ namespace SwAssistant.AddIn.Tools
                                             object copy;
                                             if (added != null && added.TryGetValue("dimension", out copy) && copy != null)
                                             {
-                                                fsg("drawing_delete_annotations", new Dictionary<string, object>
+                                                CallTool("drawing_delete_annotations", new Dictionary<string, object>
                                                 {
                                                     ["names"] = new List<object> { Convert.ToString(copy) + "@" + name }
                                                 }, "the copy in " + name + " read another value - removed");
@@ -168,7 +168,7 @@ namespace SwAssistant.AddIn.Tools
                                 // is left.
                                 if (moved == 0)
                                 {
-                                    fsg("drawing_view", new Dictionary<string, object>
+                                    CallTool("drawing_view", new Dictionary<string, object>
                                     {
                                         ["action"] = "delete",
                                         ["view"] = name
@@ -181,47 +181,47 @@ namespace SwAssistant.AddIn.Tools
                 });
             }
 
-            internal void fsz(string sheetName)
+            internal void MergeRepeatedRadiiOn(string sheetName)
             {
                 List<string> merged = DimensionLayout.MergeRepeatedRadii(drw);
                 if (merged.Count > 0) steps.Add("repeated radii merged (" + sheetName + "): " + string.Join(", ", merged));
             }
 
             /// <summary>
-            /// True when bjx(a) is in featureKinds and fsq(a) is false. ftd and fte are true when
-            /// fsq(a) is true.
+            /// True when KindOf(a) is in featureKinds and InDerivedView(a) is false.
+            /// IsSectionItem and IsSectionCheck are true when InDerivedView(a) is true.
             /// </summary>
-            internal bool fta(Args a)
+            internal bool IsFeatureItem(Args a)
             {
-                return featureKinds.Contains(bjx(a)) && !fsq(a);
+                return featureKinds.Contains(KindOf(a)) && !InDerivedView(a);
             }
 
-            internal bool ftb(Args a)
+            internal bool IsFeatureCheck(Args a)
             {
-                return featureKinds.Contains(bjx(a)) && !fsq(a);
+                return featureKinds.Contains(KindOf(a)) && !InDerivedView(a);
             }
 
-            internal void ftc(string sheetName)
+            internal void ArrangeFeaturesOn(string sheetName)
             {
                 // The sheet name is added to the step text only when the drawing has more than one
                 // sheet.
-                fsf("drawing_arrange", new Dictionary<string, object>(),
+                call("drawing_arrange", new Dictionary<string, object>(),
                     sheets.Length > 1 ? "dimension arrangement (" + sheetName + ")" : "dimension arrangement");
             }
 
-            internal bool ftd(Args a)
+            internal bool IsSectionItem(Args a)
             {
-                return featureKinds.Contains(bjx(a)) && fsq(a);
+                return featureKinds.Contains(KindOf(a)) && InDerivedView(a);
             }
 
-            internal bool fte(Args a)
+            internal bool IsSectionCheck(Args a)
             {
-                return featureKinds.Contains(bjx(a)) && fsq(a);
+                return featureKinds.Contains(KindOf(a)) && InDerivedView(a);
             }
 
-            internal void ftf(string sheetName)
+            internal void ArrangeSectionsOn(string sheetName)
             {
-                fsf("drawing_arrange", new Dictionary<string, object>(),
+                call("drawing_arrange", new Dictionary<string, object>(),
                     sheets.Length > 1 ? "dimension arrangement (" + sheetName + ")" : "dimension arrangement");
             }
 
@@ -229,7 +229,7 @@ namespace SwAssistant.AddIn.Tools
             /// The hole-table note is added only when a visible position tolerance frame is on the
             /// sheet.
             /// </summary>
-            internal void ftg(string sheetName)
+            internal void HoleTableTitleOn(string sheetName)
             {
                 try
                 {
@@ -266,7 +266,7 @@ namespace SwAssistant.AddIn.Tools
                 catch (Exception ex) { problems.Add("table locations note: " + ex.Message); }
             }
 
-            internal void fth(string sheetName)
+            internal void ProfileTableTitleOn(string sheetName)
             {
                 foreach (Layout.Ann general in Layout.Annotations(drw, false).Where(x =>
                 {
@@ -292,7 +292,7 @@ namespace SwAssistant.AddIn.Tools
             /// The merges and rounding run before the scale labels, and annotations are read again
             /// for each view after them.
             /// </summary>
-            internal void fti(string sheetName)
+            internal void MergeSizesAndLabelsOn(string sheetName)
             {
                 List<string> merged = DimensionLayout.MergeRepeatedRadii(drw);
                 if (merged.Count > 0) steps.Add("repeated radii merged (" + sheetName + "): " + string.Join(", ", merged));
@@ -342,13 +342,13 @@ namespace SwAssistant.AddIn.Tools
                 }
             }
 
-            internal void ftj(string sheetName)
+            internal void ArrangeLayoutOn(string sheetName)
             {
-                fsf("drawing_arrange", new Dictionary<string, object>(),
+                call("drawing_arrange", new Dictionary<string, object>(),
                     sheets.Length > 1 ? "dimension arrangement (" + sheetName + ")" : "dimension arrangement");
             }
 
-            internal void ftk(string sheetName)
+            internal void SheetScaleFromMainViewOn(string sheetName)
             {
                 try
                 {
@@ -384,13 +384,13 @@ namespace SwAssistant.AddIn.Tools
                 catch (Exception ex) { problems.Add(sheetName + ": sheet scale: " + ex.Message); }
             }
 
-            internal bool ftl(string name)
+            internal bool IsOtherSheet(string name)
             {
                 // True for every sheet except mainSheet, with case ignored.
                 return !string.Equals(name, mainSheet, StringComparison.OrdinalIgnoreCase);
             }
 
-            internal void ftm(string sheetName)
+            internal void UnalignDatumsOn(string sheetName)
             {
                 try
                 {
@@ -402,7 +402,7 @@ namespace SwAssistant.AddIn.Tools
             /// <summary>
             /// Each part is in its own try, so a failure is recorded and the later parts still run.
             /// </summary>
-            internal void ftn(string sheetName)
+            internal void LayoutCheckedOn(string sheetName)
             {
                 try
                 {
@@ -441,9 +441,9 @@ namespace SwAssistant.AddIn.Tools
                 catch (Exception ex) { problems.Add("notes block: " + ex.Message); }
             }
 
-            internal void fto(string sheetName)
+            internal void DraftFramesOn(string sheetName)
             {
-                fsf("drawing_mark_draft", new Dictionary<string, object>
+                call("drawing_mark_draft", new Dictionary<string, object>
                 {
                     ["action"] = "mark",
                     ["all_frames"] = true
@@ -453,7 +453,7 @@ namespace SwAssistant.AddIn.Tools
             /// <summary>
             /// Runs the drawing check for the current sheet and records its failures.
             /// </summary>
-            internal void ftp(string sheetName)
+            internal void GateOn(string sheetName)
             {
                 Dictionary<string, object> report;
                 try
@@ -505,13 +505,13 @@ namespace SwAssistant.AddIn.Tools
                 }
             }
 
-            internal double ftq(string key)
+            internal double ExtentMm(string key)
             {
                 // A key that is not set reads as 0.
                 return env.Num(key, 0);
             }
 
-            internal bool ftr(Layout.Ann x)
+            internal bool IsOverallCandidate(Layout.Ann x)
             {
                 // Only visible non-angular, non-diameter, non-radial sizes with a value that lie
                 // on a sheet other than mainSheet are selected.

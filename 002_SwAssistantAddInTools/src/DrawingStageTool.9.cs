@@ -124,11 +124,11 @@ namespace SwAssistant.AddIn.Tools
 
         private sealed partial class StageRun
         {
-            public Func<string, Dictionary<string, object>, string, Dictionary<string, object>> fsf;
-            internal Dictionary<string, object> fsg(string tool, Dictionary<string, object> args, string note) { return fsf(tool, args, note); }
-            internal void fsh(Action<string> act) { ForEachSheet(act); }
-            internal string bjx(Args a) { return ItemKind(a); }
-            internal bool fsq(Args a) { return IsInDerivedView(a); }
+            public Func<string, Dictionary<string, object>, string, Dictionary<string, object>> call;
+            internal Dictionary<string, object> CallTool(string tool, Dictionary<string, object> args, string note) { return call(tool, args, note); }
+            internal void EachSheet(Action<string> act) { ForEachSheet(act); }
+            internal string KindOf(Args a) { return ItemKind(a); }
+            internal bool InDerivedView(Args a) { return IsInDerivedView(a); }
         }
 
         // One sheet of a tidy: the second size of a feature goes.
@@ -136,7 +136,7 @@ namespace SwAssistant.AddIn.Tools
         {
             public StageRun run;
             public string why;
-            internal void Apply(string sheet) { RemoveDuplicateSizes(run.drw, why, run.problems, (t, args, note) => run.fsf(t, args, note), sheet); }
+            internal void Apply(string sheet) { RemoveDuplicateSizes(run.drw, why, run.problems, (t, args, note) => run.call(t, args, note), sheet); }
         }
 
         // Items whose faces no view could select, still waiting for a view or section.
