@@ -264,15 +264,15 @@ namespace SwAssistant.AddIn.Tools
 			bool IsSectionItem(Args i) => run.IsSectionItem(i);
 			bool IsSectionCheck(Args i) => run.IsSectionCheck(i);
 			bool OverallCandidate(Layout.Ann x) => run.IsOverallCandidate(x);
-			void OverallDimsOn(string s) => run.MergeRepeatedRadiiOn(s);
-			void HoleViewsOn(string s) => run.ArrangeFeaturesOn(s);
-			void SectionsOn(string s) => run.ArrangeSectionsOn(s);
-			void HoleTableOn(string s) => run.HoleTableTitleOn(s);
+			void MergeRepeatedRadiiOn(string s) => run.MergeRepeatedRadiiOn(s);
+			void ArrangeFeaturesOn(string s) => run.ArrangeFeaturesOn(s);
+			void ArrangeSectionsOn(string s) => run.ArrangeSectionsOn(s);
+			void HoleTableTitleOn(string s) => run.HoleTableTitleOn(s);
 			void ProfileTableTitleOn(string s) => run.ProfileTableTitleOn(s);
-			void LayoutOn(string s) => run.MergeSizesAndLabelsOn(s);
-			void CenterMarksOn(string s) => run.ArrangeLayoutOn(s);
-			void SurfacesOn(string s) => run.SheetScaleFromMainViewOn(s);
-			void FramesCheckedOn(string s) => run.UnalignDatumsOn(s);
+			void MergeSizesAndLabelsOn(string s) => run.MergeSizesAndLabelsOn(s);
+			void ArrangeLayoutOn(string s) => run.ArrangeLayoutOn(s);
+			void SheetScaleFromMainViewOn(string s) => run.SheetScaleFromMainViewOn(s);
+			void UnalignDatumsOn(string s) => run.UnalignDatumsOn(s);
 			void LayoutCheckedOn(string s) => run.LayoutCheckedOn(s);
 			void DraftFramesOn(string s) => run.DraftFramesOn(s);
 			void GateOn(string s) => run.GateOn(s);
@@ -296,7 +296,7 @@ namespace SwAssistant.AddIn.Tools
 				case "features":
 				{
 					RunCriteria(new string[3] { "sizes", "distances", "hole_callouts" }, false);
-					EachSheet(OverallDimsOn);
+					EachSheet(MergeRepeatedRadiiOn);
 					PlaceItems(IsFeatureItem, "feature sizes and positions");
 					CheckItems(IsFeatureCheck);
 					FeatureViews();
@@ -341,7 +341,7 @@ namespace SwAssistant.AddIn.Tools
 					{
 						steps.Add($"centre marks on {marksAdded} hole(s) and slot(s)");
 					}
-					EachSheet(HoleViewsOn);
+					EachSheet(ArrangeFeaturesOn);
 					break;
 				}
 				case "sections":
@@ -350,7 +350,7 @@ namespace SwAssistant.AddIn.Tools
 					SectionCuts();
 					SectionDetails();
 					Tidy("sections");
-					EachSheet(SectionsOn);
+					EachSheet(ArrangeSectionsOn);
 					break;
 				case "gdt":
 				{
@@ -386,7 +386,7 @@ namespace SwAssistant.AddIn.Tools
 				case "tables":
 					PlaceItems((Args i) => KindOf(i) == "hole_table", "hole positions (ordinates from the walls)");
 					Tolerances();
-					EachSheet(HoleTableOn);
+					EachSheet(HoleTableTitleOn);
 					try
 					{
 						// Entities of locate items with six or more entities count as tabled
@@ -432,9 +432,9 @@ namespace SwAssistant.AddIn.Tools
 					}
 					break;
 				case "layout":
-					EachSheet(LayoutOn);
+					EachSheet(MergeSizesAndLabelsOn);
 					Tidy("layout");
-					EachSheet(CenterMarksOn);
+					EachSheet(ArrangeLayoutOn);
 					call("drawing_space_views", new Dictionary<string, object>(), "views spaced - nothing overlaps");
 					Tidy("after the spacing");
 					try
@@ -484,7 +484,7 @@ namespace SwAssistant.AddIn.Tools
 			}
 			if (stage == "views" || stage == "layout")
 			{
-				EachSheet(SurfacesOn);
+				EachSheet(SheetScaleFromMainViewOn);
 			}
 			if (stage == "notes" || stage == "layout")
 			{
@@ -513,7 +513,7 @@ namespace SwAssistant.AddIn.Tools
 			}
 			if (stage == "gdt" && a.Bool("check_only"))
 			{
-				EachSheet(FramesCheckedOn);
+				EachSheet(UnalignDatumsOn);
 			}
 			if (stage == "gdt" || stage == "layout")
 			{
