@@ -351,9 +351,9 @@ namespace SwAssistant.AddIn.Tools
                             if (o2 != null)
                             {
                                 string o2n = item.Str("origin_2");
-                                if (o2n != null && Resolve(ctx, v, o2n) is Face2 walf && walf.GetSurface() is Surface wals && wals.IsPlane())
+                                if (o2n != null && Resolve(ctx, v, o2n) is Face2 wallFace && wallFace.GetSurface() is Surface wallSurface && wallSurface.IsPlane())
                                 {
-                                    double[] wp = U.Arr(wals.PlaneParams);
+                                    double[] wp = U.Arr(wallSurface.PlaneParams);
                                     if (wp != null && wp.Length >= 6)
                                     {
                                         double[] nrm = { wp[0], wp[1], wp[2] };

@@ -143,7 +143,7 @@ namespace SwAssistant.AddIn.Tools
             // one row per feature: the model point, its two distances from the origin in
             // the view, and its extents across the view.
             var rows = new List<(string id, double x, double y, double w, double hgt)>();
-            var hole_label = new Dictionary<string, string>();
+            var holeLabel = new Dictionary<string, string>();
             var holeRadii = new List<double>();       // every hole's radius, for the callouts that
                                                       // may already be on the drawing (see below)
             foreach (var id_ in ids)
@@ -156,7 +156,7 @@ namespace SwAssistant.AddIn.Tools
                     if (hp != null && hp.Length >= 7)
                     {
                         var ht = M(new[] { U.Mm(hp[0]), U.Mm(hp[1]), U.Mm(hp[2]) });
-                        hole_label[id_] = HoleTruth(edHole) ?? ("Ø" + Math.Round(U.Mm(hp[6] * 2), 2).ToString("0.##", CultureInfo.InvariantCulture));
+                        holeLabel[id_] = HoleTruth(edHole) ?? ("Ø" + Math.Round(U.Mm(hp[6] * 2), 2).ToString("0.##", CultureInfo.InvariantCulture));
                         holeRadii.Add(hp[6]);
                         rows.Add((id_, ht[0] - ox.Value, ht[1] - oy.Value, 0, 0));
                         continue;
@@ -202,7 +202,7 @@ namespace SwAssistant.AddIn.Tools
                             (e.GetCurve() as Curve) is Curve cc && cc.IsCircle()))
                     {
                         var ec = U.Arr(((Curve)circ[0].GetCurve()).CircleParams);
-                        if (ec != null && ec.Length >= 7) hole_label[faceId ?? id_] = "Ø" + Math.Round(U.Mm(ec[6] * 2), 2).ToString("0.##", CultureInfo.InvariantCulture);
+                        if (ec != null && ec.Length >= 7) holeLabel[faceId ?? id_] = "Ø" + Math.Round(U.Mm(ec[6] * 2), 2).ToString("0.##", CultureInfo.InvariantCulture);
                     }
                 }
                 catch { }
@@ -236,7 +236,7 @@ namespace SwAssistant.AddIn.Tools
                 string dmm;
                 // The size column falls back to width × height only when both exceed 0.01;
                 // otherwise it stays empty.
-                var lb = hole_label.TryGetValue(rows[k].id, out dmm) ? dmm
+                var lb = holeLabel.TryGetValue(rows[k].id, out dmm) ? dmm
                     : (rows[k].w > 0.01 && rows[k].hgt > 0.01 ? F(rows[k].w) + " × " + F(rows[k].hgt) : "");
                 cells.Add(new[] { letter + (k + 1), F(rows[k].x), F(rows[k].y), lb });
             }
@@ -246,7 +246,7 @@ namespace SwAssistant.AddIn.Tools
             TableAnnotation AddTable(double x, double y) => tt.InsertTable(x, y);
             bool TableInside(TableAnnotation tb, double x, double y) => tt.MoveTableToFreeSpot(tb, x, y);
             View AddSheetMetricView() => tt.FindOrCreateTagView();
-            string SongMarker = letter;
+            string tagLetter = letter;
             var tagged = TagFeatures(v);
             // Without any tag there is no table.
             if (tagged.Count == 0)
@@ -329,13 +329,13 @@ namespace SwAssistant.AddIn.Tools
                 if (!TableInside(table, vo[2] + 0.005, vo[3]))
                 {
                     var names = drw.GetSheetNames() as string[] ?? new string[0];
-                    var dim_sheet = names.FirstOrDefault(n => n.EndsWith("TABLES", StringComparison.OrdinalIgnoreCase));
+                    var tableSheet = names.FirstOrDefault(n => n.EndsWith("TABLES", StringComparison.OrdinalIgnoreCase));
                     // An existing sheet ending in TABLES is reused. Otherwise, when sheets are
                     // named like "1 - VIEWS", the new one is numbered on: with three sheets it
                     // becomes "4 - TABLES".
-                    if (dim_sheet == null) dim_sheet = names.Any(n => System.Text.RegularExpressions.Regex.IsMatch(n, @"^\d+\s*-\s*\S"))
+                    if (tableSheet == null) tableSheet = names.Any(n => System.Text.RegularExpressions.Regex.IsMatch(n, @"^\d+\s*-\s*\S"))
                         ? (names.Length + 1) + " - TABLES" : "TABLES";
-                    var sn = dim_sheet;
+                    var sn = tableSheet;
                     View table_view = null;   // the sheet's metric isometric, when one comes with it
                     // A sheet picked from the existing names always takes the else branch.
                     if (!(drw.GetSheetNames() as string[] ?? new string[0]).Contains(sn))
@@ -410,16 +410,16 @@ namespace SwAssistant.AddIn.Tools
                         // leaderless marker notes left behind with the table deleted go too
                         if (moved.Count > 0) try
                         {
-                            var any_song = false;
+                            var anySelected = false;
                             foreach (var a in Layout.Annotations(drw).Where(x
-                                => x.Kind == "note" && x.Text.IndexOf(SongMarker, StringComparison.Ordinal) >= 0
+                                => x.Kind == "note" && x.Text.IndexOf(tagLetter, StringComparison.Ordinal) >= 0
                                 && !x.A.GetLeader()))
                             {
                                 // Select3 with true adds to the selection, so all the notes are
                                 // deleted together.
-                                try { any_song |= a.A.Select3(true, null); } catch { }
+                                try { anySelected |= a.A.Select3(true, null); } catch { }
                             }
-                            if (any_song) doc.Extension.DeleteSelection2(0);
+                            if (anySelected) doc.Extension.DeleteSelection2(0);
                             doc.ClearSelection2(true);
                             tagged = moved;
                         }
@@ -431,11 +431,11 @@ namespace SwAssistant.AddIn.Tools
                         {
                             // For example "POSITIONS TABLE: SHEET 4 - TABLES", placed 8 mm below
                             // the view outline's first corner.
-                            var dewey = moved.Count > 0
+                            var noteTitle = moved.Count > 0
                                 ? (holes ? "HOLE POSITIONS (TAGS AND TABLE)" : "POSITIONS (TAGS AND TABLE)")
                                 : (holes ? "HOLE TABLE" : "POSITIONS TABLE");
                             Run(tools, ctx, "drawing_add_note", new Dictionary<string, object> {
-                                { "text", dewey + ": SHEET " + sn },
+                                { "text", noteTitle + ": SHEET " + sn },
                                 { "position_mm", new object[] { U.Mm(vo[0]), U.Mm(vo[1]) - 8 } } });
                         }
                         catch (ToolException) { }
