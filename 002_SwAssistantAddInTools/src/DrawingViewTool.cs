@@ -526,7 +526,7 @@ namespace SwAssistant.AddIn.Tools
                                         if (surf.IsCylinder() && Math.Abs(axis[0] * nv[0] + axis[1] * nv[1] + axis[2] * nv[2]) > 0.1) continue;
                                         // Rounds above 6 mm radius are not recorded, so a cut
                                         // through them is never moved.
-                                        if (rr > 6.0 * 0.001) continue;       // only small rounds (corner fillets)
+                                        if (rr > 6.0 * MM) continue;       // only small rounds (corner fillets)
                                         // Extent along the cut normal: project the face box's corners.
                                         var zs = new List<double>();
                                         // Extent is taken from the face's model-axis box corners
