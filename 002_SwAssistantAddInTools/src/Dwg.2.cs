@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SwConst = SolidWorks.Interop.swconst;
-using Obj = System.Object;
 
 namespace SwAssistant.AddIn.Tools
 {
@@ -137,7 +136,7 @@ namespace SwAssistant.AddIn.Tools
                     if (Math.Abs(n[2]) > 1e-3 * Math.Sqrt(n[0] * n[0] + n[1] * n[1] + n[2] * n[2]))
                         throw new ToolException($"Face '{id}' is seen face-on in view '{view.GetName2()}' - use a view where it shows as a line.");
                     var lines = new List<object>();
-                    foreach (Edge e in (f.GetEdges() as Obj[] ?? new Obj[0]).OfType<Edge>())
+                    foreach (Edge e in (f.GetEdges() as object[] ?? new object[0]).OfType<Edge>())
                     {
                         if (!((Curve)e.GetCurve()).IsLine()) continue;
                         double[] p0 = U.Arr(((Vertex)e.GetStartVertex())?.GetPoint());
@@ -156,7 +155,7 @@ namespace SwAssistant.AddIn.Tools
                 }
                 else
                 {
-                    result.Add(new List<Obj> { o });
+                    result.Add(new List<object> { o });
                 }
             }
             return result;
