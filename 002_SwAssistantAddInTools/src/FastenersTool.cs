@@ -8,7 +8,7 @@ using SolidWorks.Interop.swconst;
 namespace SwAssistant.AddIn.Tools
 {
     /// <summary>
-    /// Assembly fasteners (P4 of doc/design/fasteners-and-structures.md). Given the holes a part already has,
+    /// Assembly fasteners. Given the holes a part already has,
     /// it picks the fastener from the hole (tapped hole thread or clearance diameter), the length from the
     /// material stack on its axis (standard lengths), makes the part once in the project's Fasteners folder (ISO, with BOM
     /// properties) and inserts copies: concentric with the hole, seated on its entry face.
