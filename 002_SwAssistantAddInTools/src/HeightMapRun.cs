@@ -112,11 +112,11 @@ namespace SwAssistant.AddIn.Tools
             // frame x and y and its thin axis t to frame z. Using (t+1)%3 and (t+2)%3 keeps the
             // axes in cyclic order, so the frame stays right-handed.
             var pcb2m = new double[16]; pcb2m[u * 3] = 1; pcb2m[v * 3 + 1] = 1; pcb2m[t * 3 + 2] = 1; pcb2m[12] = 1;
-            var asm2pcb = G.Inv((double[])b.Comp.Transform2.ArrayData);
+            var asm2pcb = Maths.Inv((double[])b.Comp.Transform2.ArrayData);
             var box = (double[])b.Body.GetBodyBox();
             return new Frame
             {
-                ToFrame = G.Then(asm2pcb, pcb2m),
+                ToFrame = Maths.Then(asm2pcb, pcb2m),
                 U0 = box[u], U1 = box[u + 3], V0 = box[v], V1 = box[v + 3],
                 NTop = box[t + 3], NBot = box[t]
             };
@@ -132,7 +132,7 @@ namespace SwAssistant.AddIn.Tools
                 // Bit i picks the min or max of each axis, so the eight values of i give every
                 // corner of the assembly-space box. Their bounds in the board frame enclose the
                 // part even when the board is tilted in the assembly.
-                var p = G.Xf(new[] { (i & 1) == 0 ? b[0] : b[3], (i & 2) == 0 ? b[1] : b[4], (i & 4) == 0 ? b[2] : b[5] }, f.ToFrame);
+                var p = Maths.Xf(new[] { (i & 1) == 0 ? b[0] : b[3], (i & 2) == 0 ? b[1] : b[4], (i & 4) == 0 ? b[2] : b[5] }, f.ToFrame);
                 for (int k = 0; k < 3; k++) { mn[k] = Math.Min(mn[k], p[k]); mx[k] = Math.Max(mx[k], p[k]); }
             }
             // The outline test has no margin: a part must overlap the board's u/v extent itself.
@@ -370,9 +370,9 @@ namespace SwAssistant.AddIn.Tools
             return v.Rows.Count + " parts near the board (" + v.Rows.Count(r => r.Cat == Cat.Housing) +
                    " housing, " + v.Rows.Count(r => r.Cat == Cat.Thermal) + " thermal, " +
                    v.Rows.Count(r => r.Cat == Cat.Screw) + " screws, " + v.Rows.Count(r => r.Cat == Cat.Ignore) +
-                   " ignored); margin " + G.F(s.Margin) + " mm, thermal window " + G.F(s.ThermalMin) + "/+" +
-                   G.F(s.ThermalMax) + " mm, grid " + G.F(s.Grid) + " mm, " + th.Length + " height steps (" +
-                   G.F(th[0]) + "-" + G.F(th[th.Length - 1]) + " mm)";
+                   " ignored); margin " + Maths.F(s.Margin) + " mm, thermal window " + Maths.F(s.ThermalMin) + "/+" +
+                   Maths.F(s.ThermalMax) + " mm, grid " + Maths.F(s.Grid) + " mm, " + th.Length + " height steps (" +
+                   Maths.F(th[0]) + "-" + Maths.F(th[th.Length - 1]) + " mm)";
         }
 
         /// <summary>
@@ -408,7 +408,7 @@ namespace SwAssistant.AddIn.Tools
                 // A list is joined with spaces in invariant culture, so list and string input end
                 // up in the same form.
                 var steps = a.Raw["height_steps_mm"] as string
-                            ?? string.Join(" ", (a.List("height_steps_mm") ?? new List<object>()).Select(o => Convert.ToDouble(o, G.CI).ToString(G.CI)));
+                            ?? string.Join(" ", (a.List("height_steps_mm") ?? new List<object>()).Select(o => Convert.ToDouble(o, Maths.CI).ToString(Maths.CI)));
                 s.Steps = steps;
                 try { if (s.StepList().Length == 0) throw new FormatException(); }
                 catch { throw new ToolException("height_steps_mm must be numbers (mm), e.g. \"0 0.5 1 1.5 2 3 4 5 10 20 40\"."); }

@@ -70,7 +70,7 @@ namespace SwAssistant.AddIn.Tools
             questions.Add(Q("Roles of the parts near the board (housing / thermal / screw / ignore)?",
                 string.Join("; ", v.Rows.GroupBy(x => x.Cat).Select(g => g.Key.ToString().ToLowerInvariant() + ": " + string.Join(", ", g.Take(12).Select(x => Path.GetFileName(x.File))) + (g.Count() > 12 ? " (+" + (g.Count() - 12) + ")" : "")))));
             // A grid of 0.25 mm or finer is called final; anything coarser is called a draft.
-            questions.Add(Q("Margin, thermal window, grid and height steps?", "margin " + G.F(s.Margin) + " mm, thermal window " + G.F(s.ThermalMin) + "/+" + G.F(s.ThermalMax) + " mm, grid " + G.F(s.Grid) + " mm (" + (s.Grid <= 0.25 ? "final" : "draft; 0.25 for the final file") + "), height steps " + s.Steps));
+            questions.Add(Q("Margin, thermal window, grid and height steps?", "margin " + Maths.F(s.Margin) + " mm, thermal window " + Maths.F(s.ThermalMin) + "/+" + Maths.F(s.ThermalMax) + " mm, grid " + Maths.F(s.Grid) + " mm (" + (s.Grid <= 0.25 ? "final" : "draft; 0.25 for the final file") + "), height steps " + s.Steps));
             // Hidden parts are asked about only when they are not already included and at least
             // one lies near the board.
             if (!s.IncludeHidden && v.Hidden > 0) questions.Add(Q("Also use the " + v.Hidden + " hidden component(s) near the board (older mechanics versions)?", "no"));
@@ -170,7 +170,7 @@ namespace SwAssistant.AddIn.Tools
             {
                 string qq = "Height map for " + (v != null ? HeightMapRun.Leafname(v.Board.Comp.Name2) : pcb) + " - IDF " + Path.GetFileName(idf) + "; "
                     + (v != null ? HeightMapRun.Summary(v, s)
-                                 : "re-made from the last measurement: margin " + G.F(s.Margin) + " mm, thermal window " + G.F(s.ThermalMin) + "/+" + G.F(s.ThermalMax) + " mm")
+                                 : "re-made from the last measurement: margin " + Maths.F(s.Margin) + " mm, thermal window " + Maths.F(s.ThermalMin) + "/+" + Maths.F(s.ThermalMax) + " mm")
                     + (v != null && !remake ? (v.Lean ? ". Measured on this assembly." : ". Measured on a temporary lean copy (only the board and these parts).") : ".")
                     + " Make it?";
                 // Point by the model the bubble sits beside - the SW mouse is not where the engineer looks.
@@ -209,7 +209,7 @@ namespace SwAssistant.AddIn.Tools
                 bool makeLean = leanArg == "make" || (leanArg == "auto" && !v.Lean);
                 result["lean_check"] = (v.Lean ? "lean: " : "large: ") + v.LeanWhy;
                 if (v.BoardWarning != null) notes.Add(v.BoardWarning);
-                if (v.Needed.Count == 0) notes.Add("No housing, cover, screw or thermal pad is over the board within " + ELBELIA.G.F(s.Range) + " mm: the map has no limits.");
+                if (v.Needed.Count == 0) notes.Add("No housing, cover, screw or thermal pad is over the board within " + ELBELIA.Maths.F(s.Range) + " mm: the map has no limits.");
                 ModelDoc2 lean = null;
                 try
                 {
@@ -272,13 +272,13 @@ namespace SwAssistant.AddIn.Tools
             var idfBlocks = ELBELIA.Idf.Read(idf);
             var z = ELBELIA.Zones.Make(m, s, idfBlocks, log.Add);
             // A poor match only adds a warning. The files are still written from this IDF.
-            if (z.Match < 0.95) notes.Add("WARNING: the board matches the IDF outline only " + (z.Match * 100).ToString("F0", G.CI) + "% - is it the right IDF for this PCB?");
+            if (z.Match < 0.95) notes.Add("WARNING: the board matches the IDF outline only " + (z.Match * 100).ToString("F0", Maths.CI) + "% - is it the right IDF for this PCB?");
             string outEmn = Path.Combine(outDir, pcb + " HEIGHT MAP.emn");
             string written = z.WriteIdf(outEmn);
             string outEmp = Path.ChangeExtension(outEmn, ".emp");
             // The .emp holds only a header with the current time. The invariant culture keeps the
             // date digits and separators fixed.
-            string stamp = ".HEADER\r\nLIBRARY_FILE 3.0 \"SOLIDWORKS height map\" " + DateTime.Now.ToString("yyyy/MM/dd.HH:mm:ss", G.CI) + " 1\r\n.END_HEADER\r\n";
+            string stamp = ".HEADER\r\nLIBRARY_FILE 3.0 \"SOLIDWORKS height map\" " + DateTime.Now.ToString("yyyy/MM/dd.HH:mm:ss", Maths.CI) + " 1\r\n.END_HEADER\r\n";
             File.WriteAllText(outEmp, stamp);
             z.WriteJson(Path.Combine(outDir, pcb + " zones.json"));
             string outEmnView = Path.Combine(outDir, pcb + " HEIGHT MAP view.emn");
@@ -286,7 +286,7 @@ namespace SwAssistant.AddIn.Tools
             string outCsv = Path.Combine(outDir, pcb + " layout check.csv");
             // The part and detail fields are quoted and the others are not. Heights use three
             // decimals with the invariant culture, so the decimal mark is always a dot.
-            File.WriteAllLines(outCsv, new[] { "result,refdes,side,part,height_mm,detail" }.Concat(z.Check.Select(r => string.Format(G.CI, "{0},{1},{2},\"{3}\",{4:F3},\"{5}\"", r.Result, r.Ref, r.Side, r.Pn, r.H, r.Detail))));
+            File.WriteAllLines(outCsv, new[] { "result,refdes,side,part,height_mm,detail" }.Concat(z.Check.Select(r => string.Format(Maths.CI, "{0},{1},{2},\"{3}\",{4:F3},\"{5}\"", r.Result, r.Ref, r.Side, r.Pn, r.H, r.Detail))));
             string outHtml = Path.Combine(outDir, pcb + " height map preview.html");
             z.WritePreview(outHtml, outEmn, written);
             result["files"] = new Dictionary<string, object> {
@@ -296,10 +296,10 @@ namespace SwAssistant.AddIn.Tools
             result["view_only_blocks"] = view + " (for IDF viewers and reviews - NOT for importing into the layout)";
             // Rot counts quarter turns, so Rot = 3 is reported as 270. A negative Mir means
             // mirrored.
-            result["idf_match"] = (z.Match * 100).ToString("F1", G.CI) + "% (rotation " + (z.Rot * 90) + ", " + (z.Mir < 0 ? "mirrored" : "not mirrored") + "); board +n side = IDF " + z.SideName[0];
+            result["idf_match"] = (z.Match * 100).ToString("F1", Maths.CI) + "% (rotation " + (z.Rot * 90) + ", " + (z.Mir < 0 ? "mirrored" : "not mirrored") + "); board +n side = IDF " + z.SideName[0];
             result["features"] = z.Features.Select(f => f.Name + " (" + f.Polys.Count + ")").ToList();
             result["current_layout"] = new Dictionary<string, object> { ["too_tall"] = z.Check.Count(r => r.Result == "TOO TALL"), ["too_low"] = z.Check.Count(r => r.Result == "TOO LOW"), ["no_height"] = z.Check.Count(r => r.Result == "NO HEIGHT"),
-                ["first"] = z.Check.Where(r => r.Result != "NO HEIGHT").Take(15).Select(r => r.Result + " " + r.Ref + " " + r.Side + " " + r.H.ToString("F2", G.CI) + " mm: " + r.Detail).ToList() };
+                ["first"] = z.Check.Where(r => r.Result != "NO HEIGHT").Take(15).Select(r => r.Result + " " + r.Ref + " " + r.Side + " " + r.H.ToString("F2", Maths.CI) + " mm: " + r.Detail).ToList() };
             // Duplicate conflicts are removed first, then at most 10 are returned.
             var conflicts = z.Conflicts.Distinct().ToList();
             if (conflicts.Count > 0) result["conflicts"] = conflicts.Take(10).ToList();

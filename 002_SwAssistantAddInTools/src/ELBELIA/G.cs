@@ -5,7 +5,7 @@ using System.Web.Script.Serialization;
 namespace ELBELIA
 {
     // ------------------------------------------------------------------ maths
-    static class G
+    static class Maths
     {
         public static readonly CultureInfo CI = CultureInfo.InvariantCulture;
         /// <summary>

@@ -69,7 +69,7 @@ namespace ELBELIA
                 var c = d.Lines[i].Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
                 if (c.Length < 4) continue;
                 int k = int.Parse(c[0]);
-                double x = double.Parse(c[1], G.CI) * d.Unit, y = double.Parse(c[2], G.CI) * d.Unit, b = double.Parse(c[3], G.CI);
+                double x = double.Parse(c[1], Maths.CI) * d.Unit, y = double.Parse(c[2], Maths.CI) * d.Unit, b = double.Parse(c[3], Maths.CI);
                 if (!byLoop.TryGetValue(k, out var pt)) byLoop[k] = pt = new List<double[]>();
                 // A 360-degree entry counts as a circle only when it is the loop's second point;
                 // it becomes 48 points with no repeated closing vertex.
@@ -127,11 +127,11 @@ namespace ELBELIA
                     for (; k < el.Length && !el[k].StartsWith(".END"); k++)
                     {
                         var c = el[k].Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
-                        if (c.Length >= 3 && c[0] == "0") AddPt(oline, double.Parse(c[1], G.CI) * ku, double.Parse(c[2], G.CI) * ku, c.Length >= 4 ? double.Parse(c[3], G.CI) : 0);
+                        if (c.Length >= 3 && c[0] == "0") AddPt(oline, double.Parse(c[1], Maths.CI) * ku, double.Parse(c[2], Maths.CI) * ku, c.Length >= 4 ? double.Parse(c[3], Maths.CI) : 0);
                     }
                     // The separator character keeps geometry and part-number pairs from colliding
                     // when joined.
-                    shapes[nm[0] + "\u0001" + nm[1]] = Tuple.Create(double.Parse(nm[3], G.CI) * ku, oline);
+                    shapes[nm[0] + "\u0001" + nm[1]] = Tuple.Create(double.Parse(nm[3], Maths.CI) * ku, oline);
                     // Resumes after the .END line of this record.
                     i = k;
                 }
@@ -143,7 +143,7 @@ namespace ELBELIA
                     var a = Tok(d.Lines[i]);
                     var b = Tok(d.Lines[i + 1]);
                     if (a.Length < 3 || b.Length < 5) continue;
-                    var p = new Part { Geom = a[0], Pn = a[1], Ref = a[2], X = double.Parse(b[0], G.CI) * d.Unit, Y = double.Parse(b[1], G.CI) * d.Unit, Rot = double.Parse(b[3], G.CI), Side = b[4] };
+                    var p = new Part { Geom = a[0], Pn = a[1], Ref = a[2], X = double.Parse(b[0], Maths.CI) * d.Unit, Y = double.Parse(b[1], Maths.CI) * d.Unit, Rot = double.Parse(b[3], Maths.CI), Side = b[4] };
                     Tuple<double, List<double[]>> sh;
                     if (shapes.TryGetValue(a[0] + "\u0001" + a[1], out sh))
                     {

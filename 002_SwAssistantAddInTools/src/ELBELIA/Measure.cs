@@ -32,8 +32,8 @@ public class Measure {
                 // The axis letter is the last character of fields like "u=part X".
                 var ax = t.Skip(1).Select(s => "XYZ".IndexOf(s[s.Length - 1])).ToArray();
                 m.IU = ax[0]; m.IV = ax[1]; m.Thin = ax[2];
-            } else if (t[0] == "# n_faces") { m.NBot = double.Parse(t[1], G.CI); m.NTop = double.Parse(t[2], G.CI); }
-            else if (t[0] == "# step") m.Step = double.Parse(t[1], G.CI);
+            } else if (t[0] == "# n_faces") { m.NBot = double.Parse(t[1], Maths.CI); m.NTop = double.Parse(t[2], Maths.CI); }
+            else if (t[0] == "# step") m.Step = double.Parse(t[1], Maths.CI);
             else if (t[0] == "C") {
                 m.ObstFolder.Add(t[2]); m.ObstVisible.Add(t[3] == "1"); m.ObstName.Add(t[4]);
                 m.ObstPath.Add(t[5]);
@@ -46,8 +46,8 @@ public class Measure {
             else if (t[0] == "R") hitLines.Add(t);
         }
         // reconstruct grid
-        double u0 = hitLines.Min(l => double.Parse(l[2], G.CI)), v0 = hitLines.Min(l => double.Parse(l[3], G.CI));
-        double u1 = hitLines.Max(l => double.Parse(l[2], G.CI)), v1 = hitLines.Max(l => double.Parse(l[3], G.CI));
+        double u0 = hitLines.Min(l => double.Parse(l[2], Maths.CI)), v0 = hitLines.Min(l => double.Parse(l[3], Maths.CI));
+        double u1 = hitLines.Max(l => double.Parse(l[2], Maths.CI)), v1 = hitLines.Max(l => double.Parse(l[3], Maths.CI));
         m.U0 = u0; m.V0 = v0;
         // The grid is rebuilt from the extent of the written points. Example: u from 0.500 to
         // 9.500 with step 1 gives NI = 10. With no R lines, Min throws.
@@ -57,15 +57,15 @@ public class Measure {
         foreach (var t in hitLines) {
             // Any side other than "+N" is read as the bottom side.
             int side = t[1] == "+N" ? 0 : 1;
-            int i = (int)Math.Round((double.Parse(t[2], G.CI) - u0) / m.Step);
-            int j = (int)Math.Round((double.Parse(t[3], G.CI) - v0) / m.Step);
+            int i = (int)Math.Round((double.Parse(t[2], Maths.CI) - u0) / m.Step);
+            int j = (int)Math.Round((double.Parse(t[3], Maths.CI) - v0) / m.Step);
             int idx = i * m.NJ + j;
             m.OnBoard[idx] = true;
             // Four fixed fields plus at least one (D, O, In) triple. Points without hits stay on
             // board with a null hit list.
             if (t.Length >= 7) {
                 var hs = new List<Hit>();
-                for (int p = 4; p + 2 < t.Length; p += 3) hs.Add(new Hit { D = float.Parse(t[p], G.CI), O = int.Parse(t[p + 1]), In = t[p + 2] == "I" });
+                for (int p = 4; p + 2 < t.Length; p += 3) hs.Add(new Hit { D = float.Parse(t[p], Maths.CI), O = int.Parse(t[p + 1]), In = t[p + 2] == "I" });
                 m.Hits[side][idx] = hs;
             }
         }
@@ -113,7 +113,7 @@ public class Measure {
         foreach (Face2 f in fs) {
             if (!(f.GetTessTriangles(true) is float[] ts)) continue;
             for (int k = 0; k + 2 < ts.Length; k += 3) {
-                var p = G.Xf(new double[] { ts[k], ts[k + 1], ts[k + 2] }, t);
+                var p = Maths.Xf(new double[] { ts[k], ts[k + 1], ts[k + 2] }, t);
                 all.Add(p[0]); all.Add(p[1]); all.Add(p[2]);
             }
         }
@@ -132,7 +132,7 @@ public class Measure {
         var bdf = new double[16]; bdf[m.IU * 3 + 0] = 1; bdf[m.IV * 3 + 1] = 1; bdf[m.Thin * 3 + 2] = 1; bdf[12] = 1;
         // Maps assembly coordinates into the board frame: undo the component placement, then
         // permute the axes.
-        var t = G.Then(G.Inv((double[])b.Comp.Transform2.ArrayData), bdf);
+        var t = Maths.Then(Maths.Inv((double[])b.Comp.Transform2.ArrayData), bdf);
 
         // box of the board body in board part coordinates
         var box = (double[])b.Body.GetBodyBox();
@@ -155,7 +155,7 @@ public class Measure {
             Raster(bt, k, (i, j, _) => { if (!onBd[i * NJ + j]) { onBd[i * NJ + j] = true; nOn++; } });
         }
         m.OnBoard = onBd;
-        log(string.Format(G.CI, "Board {0}: {1:F2} mm thick, {2} grid points on board material.", b.Comp.Name2, m.NTop - m.NBot, nOn));
+        log(string.Format(Maths.CI, "Board {0}: {1:F2} mm thick, {2} grid points on board material.", b.Comp.Name2, m.NTop - m.NBot, nOn));
 
         // obstructions: leaf components near the board; board parts and ignored parts are excluded
         var tris = new List<List<double>>(); var trisComp = new List<int>();
@@ -171,7 +171,7 @@ public class Measure {
             // part bbox corners -> board frame
             var lo = new double[] { 1e9, 1e9, 1e9 }; var hi = new double[] { -1e9, -1e9, -1e9 };
             for (int k2 = 0; k2 < 8; k2++) {
-                var c = G.Xf(new[] { (k2 & 1) == 0 ? cbox[0] : cbox[3], (k2 & 2) == 0 ? cbox[1] : cbox[4], (k2 & 4) == 0 ? cbox[2] : cbox[5] }, t);
+                var c = Maths.Xf(new[] { (k2 & 1) == 0 ? cbox[0] : cbox[3], (k2 & 2) == 0 ? cbox[1] : cbox[4], (k2 & 4) == 0 ? cbox[2] : cbox[5] }, t);
                 for (int ax = 0; ax < 3; ax++) { lo[ax] = Math.Min(lo[ax], c[ax]); hi[ax] = Math.Max(hi[ax], c[ax]); }
             }
             // The box from the transformed corners encloses the part, so skipping on no overlap
@@ -185,15 +185,15 @@ public class Measure {
             int oi = m.Obst.Count;
             m.Obst.Add(L); m.ObstCat.Add(roleByFile[L.C.GetPathName()]);
             m.ObstName.Add(L.C.Name2); m.ObstPath.Add(L.C.GetPathName()); m.ObstFolder.Add(L.Folder); m.ObstVisible.Add(L.Visible);
-            var tc = G.Then((double[])L.C.Transform2.ArrayData, t);  // component -> board frame
+            var tc = Maths.Then((double[])L.C.Transform2.ArrayData, t);  // component -> board frame
             // cached tri-soup in part space, transformed per leaf
             string mkey = L.C.GetPathName() + "|" + L.C.ReferencedConfiguration;
-            if (!meshCache.TryGetValue(mkey, out var cached)) cached = Sw.Bodies(L.C).Select(x => Mesh(x, G.Ident)).ToList();
+            if (!meshCache.TryGetValue(mkey, out var cached)) cached = Sw.Bodies(L.C).Select(x => Mesh(x, Maths.Ident)).ToList();
             meshCache[mkey] = cached;
             foreach (var bm in cached) {
                 if (bm.Count == 0) continue;
                 var tb = new List<double>(bm.Count);
-                for (int k = 0; k + 2 < bm.Count; k += 3) { var p = G.Xf(new[] { bm[k], bm[k + 1], bm[k + 2] }, tc); tb.Add(p[0]); tb.Add(p[1]); tb.Add(p[2]); }
+                for (int k = 0; k + 2 < bm.Count; k += 3) { var p = Maths.Xf(new[] { bm[k], bm[k + 1], bm[k + 2] }, tc); tb.Add(p[0]); tb.Add(p[1]); tb.Add(p[2]); }
                 tris.Add(tb); trisComp.Add(oi); totTris += tb.Count / 9;
             }
             if (++nDone % 10 == 0) log($"  read {nDone} of {all.Count} components");
@@ -262,8 +262,8 @@ public class Measure {
             w.WriteLine("# assembly\t" + Assembly + "\t" + Config);
             var an = AxisNames;
             w.WriteLine($"# axes\tu=part {an[0]}\tv=part {an[1]}\tn=part {an[2]}");
-            w.WriteLine(string.Format(G.CI, "# n_faces\t{0:F4}\t{1:F4}", NBot, NTop));
-            w.WriteLine("# step\t" + G.F(Step));
+            w.WriteLine(string.Format(Maths.CI, "# n_faces\t{0:F4}\t{1:F4}", NBot, NTop));
+            w.WriteLine("# step\t" + Maths.F(Step));
             w.WriteLine("# method\tmesh (Height Map app)");
             for (int k = 0; k < ObstName.Count; k++)
                 w.WriteLine(string.Join("\t", new[] { "C", k.ToString(), ObstFolder[k], ObstVisible[k] ? "1" : "0", ObstName[k], ObstPath[k], ObstCat[k].ToString() }));
@@ -273,9 +273,9 @@ public class Measure {
                         if (!OnBoard[i * NJ + j]) continue;
                         // Coordinates are written in mm to three decimals. Load rounds them back
                         // to grid indices, which absorbs this rounding.
-                        var sb = new System.Text.StringBuilder(string.Format(G.CI, "R\t{0}\t{1:F3}\t{2:F3}", sd == 0 ? "+N" : "-N", U0 + i * Step, V0 + j * Step));
+                        var sb = new System.Text.StringBuilder(string.Format(Maths.CI, "R\t{0}\t{1:F3}\t{2:F3}", sd == 0 ? "+N" : "-N", U0 + i * Step, V0 + j * Step));
                         var hs = Hits[sd][i * NJ + j];
-                        if (hs != null) foreach (var h in hs.Take(3)) sb.Append(string.Format(G.CI, "\t{0:F3}\t{1}\t{2}", h.D, h.O, h.In ? "I" : "-"));
+                        if (hs != null) foreach (var h in hs.Take(3)) sb.Append(string.Format(Maths.CI, "\t{0:F3}\t{1}\t{2}", h.D, h.O, h.In ? "I" : "-"));
                         w.WriteLine(sb.ToString());
                     }
         }

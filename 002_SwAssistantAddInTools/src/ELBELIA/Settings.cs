@@ -35,7 +35,7 @@ namespace ELBELIA
         public double[] StepList()
         {
             return Steps.Split(new[] { ' ', ';', ',' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(s => double.Parse(s, G.CI)).OrderBy(x => x).ToArray();
+                        .Select(s => double.Parse(s, Maths.CI)).OrderBy(x => x).ToArray();
         }
 
         static string PathFile
@@ -61,7 +61,7 @@ namespace ELBELIA
                 if (!File.Exists(PathFile)) { return s; }
                 // A top level that is not a JSON object fails the cast and lands in the catch.
                 var d = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(PathFile));
-                Func<string, double, double> rd = (k, def) => d.ContainsKey(k) ? Convert.ToDouble(d[k], G.CI) : def;
+                Func<string, double, double> rd = (k, def) => d.ContainsKey(k) ? Convert.ToDouble(d[k], Maths.CI) : def;
                 s.Margin = rd("margin", s.Margin);
                 s.ThermalMin = rd("thermal_min", s.ThermalMin);
                 s.ThermalMax = rd("thermal_max", s.ThermalMax);

@@ -38,7 +38,7 @@ namespace ELBELIA
         /// </summary>
         public override string ToString()
         {
-            return string.Format(G.CI, "{0}   ({1:F2} mm thick, {2:F0} x {3:F0} mm)",
+            return string.Format(Maths.CI, "{0}   ({1:F2} mm thick, {2:F0} x {3:F0} mm)",
                 Comp.Name2.Substring(Comp.Name2.LastIndexOf('/') + 1), ThickMm,
                 Math.Sqrt(AreaMm2 * Aspect), Math.Sqrt(AreaMm2 / Aspect));
         }

@@ -40,7 +40,7 @@ namespace ELBELIA
         {
             // Rounded to 3 decimals so heights that differ only by float noise share one
             // definition; e.g. a height of 1.2 gives the key "1:1.2:1.2".
-            string key = kind + ":" + Math.Round(lo, 3).ToString(G.CI) + ":" + Math.Round(hi, 3).ToString(G.CI);
+            string key = kind + ":" + Math.Round(lo, 3).ToString(Maths.CI) + ":" + Math.Round(hi, 3).ToString(Maths.CI);
             int i;
             if (!defIdx.TryGetValue(key, out i))
             {
@@ -112,7 +112,7 @@ namespace ELBELIA
                             hi = ok.D;
                             if (hi < lo)
                             {
-                                z.Conflicts.Add(string.Format(G.CI,
+                                z.Conflicts.Add(string.Format(Maths.CI,
                                     "pad window {0:F2}-{1:F2} mm does not fit under {2}",
                                     lo, D + s.ThermalMax, m.ObstName[ok.O]));
                                 // The conflict reports the full window up to D + ThermalMax. The
@@ -147,7 +147,7 @@ namespace ELBELIA
             z.BuildFeatures();
             z.CheckLayout();
 
-            log(string.Format(G.CI, "Matched to the IDF outline: {0:F1}% (rotation {1}, {2}); board +n side = IDF {3}.",
+            log(string.Format(Maths.CI, "Matched to the IDF outline: {0:F1}% (rotation {1}, {2}); board +n side = IDF {3}.",
                 z.Match * 100, z.Rot * 90, z.Mir < 0 ? "mirrored" : "not mirrored", z.SideName[0]));
             log(string.Format("{0} features (one per height and side), {1} outlines.",
                 z.Features.Count, z.Features.Sum(f => f.Polys.Count)));
@@ -402,8 +402,8 @@ namespace ELBELIA
                     string side = SideName[sd];
                     var f = new ZFeature { Side = side, BoardSide = sd == 0 ? "+N" : "-N",
                                            Kind = d.Kind == 1 ? "MAX" : "TIM", Height = d.Hi };
-                    if (d.Kind == 1) f.Name = side + " " + (d.Hi == 0 ? "0 - no parts" : G.F(d.Hi));
-                    else { f.Min = d.Lo; f.Name = "TIM " + side + " " + G.F(d.Lo) + "-" + G.F(d.Hi); }
+                    if (d.Kind == 1) f.Name = side + " " + (d.Hi == 0 ? "0 - no parts" : Maths.F(d.Hi));
+                    else { f.Min = d.Lo; f.Name = "TIM " + side + " " + Maths.F(d.Lo) + "-" + Maths.F(d.Hi); }
                     foreach (var r in Regions(g.Value))
                         foreach (var outline in SimplePieces(r))
                             f.Polys.Add(Shrink(outline));
@@ -501,10 +501,10 @@ namespace ELBELIA
                 string who = limBy >= 0 ? " (" + Leafname(M.ObstName[limBy]) + ")" : "";
                 if (p.H > lim + 1e-6)
                     Check.Add(new CheckRow { Result = "TOO TALL", Ref = p.Ref, Side = p.Side, Pn = p.Pn, H = p.H,
-                        Detail = "limit " + G.F(lim) + " mm" + who });
+                        Detail = "limit " + Maths.F(lim) + " mm" + who });
                 else if (!double.IsNaN(thermLow) && p.H < thermLow - 1e-6)
                     Check.Add(new CheckRow { Result = "TOO LOW", Ref = p.Ref, Side = p.Side, Pn = p.Pn, H = p.H,
-                        Detail = "thermal zone needs at least " + G.F(thermLow) + " mm" });
+                        Detail = "thermal zone needs at least " + Maths.F(thermLow) + " mm" });
             }
             // TOO TALL first, then TOO LOW, then NO HEIGHT, each sorted by Ref.
             Check = Check.OrderBy(r => r.Result == "TOO TALL" ? 0 : r.Result == "TOO LOW" ? 1 : 2)
@@ -539,17 +539,17 @@ namespace ELBELIA
                     if (a2 < 0) pts.Reverse();
                     // Converts mm to file units; e.g. with Unit 0.0254, 2.54 mm is written as
                     // 100.0000.
-                    var coords = pts.Select(q => string.Format(G.CI, "0 {0:F4} {1:F4} 0", q[0] / u, q[1] / u)).ToList();
+                    var coords = pts.Select(q => string.Format(Maths.CI, "0 {0:F4} {1:F4} 0", q[0] / u, q[1] / u)).ToList();
                     coords.Add(coords[0]);
                     o.Add(".PLACE_KEEPOUT MCAD");
-                    o.Add(string.Format(G.CI, "{0} {1:F4}", f.Side, f.Height / u));
+                    o.Add(string.Format(Maths.CI, "{0} {1:F4}", f.Side, f.Height / u));
                     o.AddRange(coords);
                     o.Add(".END_PLACE_KEEPOUT");
                     nk++;
                     if (f.Kind == "TIM")
                     {
                         o.Add(".OTHER_OUTLINE MCAD");
-                        o.Add(string.Format(G.CI, "TIM_{0}_{1}-{2} {3:F4} {0}", f.Side, G.F(f.Min), G.F(f.Height), f.Height / u));
+                        o.Add(string.Format(Maths.CI, "TIM_{0}_{1}-{2} {3:F4} {0}", f.Side, Maths.F(f.Min), Maths.F(f.Height), f.Height / u));
                         o.AddRange(coords);
                         o.Add(".END_OTHER_OUTLINE");
                         nt++;
@@ -596,12 +596,12 @@ namespace ELBELIA
 
                     // The library outline stays in mm around the centre (declared MM), while the
                     // placement below is divided by Unit.
-                    emp.Add(".MECHANICAL"); emp.Add(string.Format(G.CI, "\"{0}\" \"{1}\" MM {2:F4}", name, label, h));
-                    foreach (var q in poly) emp.Add(string.Format(G.CI, "0 {0:F4} {1:F4} 0", q[0], q[1]));
+                    emp.Add(".MECHANICAL"); emp.Add(string.Format(Maths.CI, "\"{0}\" \"{1}\" MM {2:F4}", name, label, h));
+                    foreach (var q in poly) emp.Add(string.Format(Maths.CI, "0 {0:F4} {1:F4} 0", q[0], q[1]));
                     emp.Add(".END_MECHANICAL");
 
                     pl.Add(string.Format("\"{0}\" \"{1}\" {2}", name, label, shape));
-                    pl.Add(string.Format(G.CI, "{0:F4} {1:F4} 0.0000 0.000 {2} MCAD", cx / I.Unit, cy / I.Unit, f.Side));
+                    pl.Add(string.Format(Maths.CI, "{0:F4} {1:F4} 0.0000 0.000 {2} MCAD", cx / I.Unit, cy / I.Unit, f.Side));
                 }
             pl.Add(".END_PLACEMENT");
             o.AddRange(pl);
@@ -710,12 +710,12 @@ namespace ELBELIA
             sb.Append(".sw{display:inline-block;width:14px;height:14px;margin:0 3px 0 10px;vertical-align:middle;border:1px solid #999}table{border-collapse:collapse;margin:8px 0 24px}td,th{border:1px solid #ccc;padding:3px 8px;text-align:left}");
             sb.Append(".grid{display:grid;grid-template-columns:1fr 1fr;gap:24px}@media(max-width:1200px){.grid{grid-template-columns:1fr}}.bad{color:#a00;font-weight:600}</style></head><body>");
             sb.AppendFormat("<h1>Height map - {0}</h1>", H(Path.GetFileNameWithoutExtension(M.BoardPath)));
-            sb.AppendFormat(G.CI, "<p>Assembly: {0} ({1}), {2}<br>Board IDF: {3} - matched with {4:F1}% overlap; board +n side = IDF {5}.<br>Settings: margin {6} mm, thermal window {7} / +{8} mm, grid {9} mm.<br>Xpedition file: <b>{10}</b> ({11}).</p>",
+            sb.AppendFormat(Maths.CI, "<p>Assembly: {0} ({1}), {2}<br>Board IDF: {3} - matched with {4:F1}% overlap; board +n side = IDF {5}.<br>Settings: margin {6} mm, thermal window {7} / +{8} mm, grid {9} mm.<br>Xpedition file: <b>{10}</b> ({11}).</p>",
                 H(M.Assembly), H(M.Config), DateTime.Now.ToString("yyyy-MM-dd HH:mm"), H(I.Path), Match * 100, SideName[0],
-                G.F(S.Margin), G.F(S.ThermalMin), G.F(S.ThermalMax), G.F(M.Step), H(idfOut), H(idfSummary));
+                Maths.F(S.Margin), Maths.F(S.ThermalMin), Maths.F(S.ThermalMax), Maths.F(M.Step), H(idfOut), H(idfSummary));
             sb.Append("<p>Both pictures are seen from the TOP, in Xpedition coordinates (x right, y up). Allowed component height in mm:<br>");
             foreach (double sstep in steps)
-                sb.AppendFormat("<span class=\"sw\" style=\"background:{0}\"></span>{1} ", ColorTranslator.ToHtml(Col(new ZoneDef { Kind = 1, Hi = sstep }, top)), G.F(sstep));
+                sb.AppendFormat("<span class=\"sw\" style=\"background:{0}\"></span>{1} ", ColorTranslator.ToHtml(Col(new ZoneDef { Kind = 1, Hi = sstep }, top)), Maths.F(sstep));
             sb.Append("<span class=\"sw\" style=\"background:#c846c8\"></span>thermal window " +
                       "<span class=\"sw\" style=\"background:#e2e8e2\"></span>no limit</p>");
             sb.AppendFormat("<div class=\"grid\"><div><h2>TOP</h2><img src=\"data:image/png;base64,{0}\"></div><div><h2>BOTTOM (seen from top)</h2><img src=\"data:image/png;base64,{1}\"></div></div>", imgTop, imgBot);
@@ -728,7 +728,7 @@ namespace ELBELIA
                     Check.Count(r => r.Result == "TOO TALL"), Check.Count(r => r.Result == "TOO LOW"), Check.Count(r => r.Result == "NO HEIGHT"));
                 // The table stops at 400 rows; the counts above it use the whole list.
                 foreach (var r in Check.Take(400))
-                    sb.AppendFormat(G.CI, "<tr><td class=\"bad\">{0}</td><td>{1}</td><td>{2}</td><td>{3}</td><td>{4:F2}</td><td>{5}</td></tr>",
+                    sb.AppendFormat(Maths.CI, "<tr><td class=\"bad\">{0}</td><td>{1}</td><td>{2}</td><td>{3}</td><td>{4:F2}</td><td>{5}</td></tr>",
                         r.Result, H(r.Ref), r.Side, H(r.Pn), r.H, H(r.Detail));
                 sb.Append("</table>");
             }
