@@ -38,12 +38,12 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>
         /// Null or blank text, and any other word, gives null.
         /// </summary>
-        public static Cat? Role(string s) => (s ?? "").Trim().ToLowerInvariant() switch
+        public static Category? Role(string s) => (s ?? "").Trim().ToLowerInvariant() switch
         {
-            "housing" or "mechanics" or "cover" => Cat.Housing,
-            "thermal" or "tim" or "thermal pad" => Cat.Thermal,
-            "screw" or "screws" or "fastener" => Cat.Screw,
-            "ignored" or "ignore" or "none" => Cat.Ignore,
+            "housing" or "mechanics" or "cover" => Category.Housing,
+            "thermal" or "tim" or "thermal pad" => Category.Thermal,
+            "screw" or "screws" or "fastener" => Category.Screw,
+            "ignored" or "ignore" or "none" => Category.Ignore,
             _ => null
         };
 
@@ -173,7 +173,7 @@ namespace SwAssistant.AddIn.Tools
         }
 
         internal static Survey Read(ISldWorks app, ModelDoc2 doc, Settings s, string board,
-                                    Dictionary<string, Cat> roles)
+                                    Dictionary<string, Category> roles)
         {
             var v = new Survey { Doc = doc, S = s, Sw = Sw.Of(app) };
             PcbBuildTool.Quiet(app, doc, () =>
@@ -222,7 +222,7 @@ namespace SwAssistant.AddIn.Tools
                 {
                     // Ignore is tested before visibility, so a hidden part with the ignore role
                     // counts as ignored, not hidden.
-                    if (catByFile[l.C.GetPathName()] == Cat.Ignore) v.Ignored++;
+                    if (catByFile[l.C.GetPathName()] == Category.Ignore) v.Ignored++;
                     else if (!l.Visible && !s.IncludeHidden) v.Hidden++;
                     else v.Needed.Add(l);
                 }
@@ -280,7 +280,7 @@ namespace SwAssistant.AddIn.Tools
 
         /// <summary>Builds a new, empty assembly with the same components in folders (HOUSING / THERMAL / SCREWS)
         /// at the same place. Nothing in the engineer's file is changed.</summary>
-        internal static ModelDoc2 MakeLean(ISldWorks app, Survey v, Dictionary<string, Cat> cat, List<string> notes)
+        internal static ModelDoc2 MakeLean(ISldWorks app, Survey v, Dictionary<string, Category> cat, List<string> notes)
         {
             var tpl = app.GetUserPreferenceStringValue((int)swUserPreferenceStringValue_e.swDefaultTemplateAssembly);
             if (string.IsNullOrEmpty(tpl) || !File.Exists(tpl))
@@ -293,7 +293,7 @@ namespace SwAssistant.AddIn.Tools
             {
                 ("PCB", new List<Leaf> { new Leaf { C = v.Board.Comp, Visible = true } })
             };
-            foreach (var (role, title) in new[] { (Cat.Housing, "HOUSING"), (Cat.Thermal, "THERMAL"), (Cat.Screw, "SCREWS") })
+            foreach (var (role, title) in new[] { (Category.Housing, "HOUSING"), (Category.Thermal, "THERMAL"), (Category.Screw, "SCREWS") })
             {
                 // Every needed part's path must be a key in cat, or the indexer throws.
                 var list = v.Needed.Where(l => cat[l.C.GetPathName()] == role).ToList();
@@ -367,9 +367,9 @@ namespace SwAssistant.AddIn.Tools
         {
             // Summary reads th[0] and the last step, so StepList must hold at least one value.
             var th = s.StepList();
-            return v.Rows.Count + " parts near the board (" + v.Rows.Count(r => r.Cat == Cat.Housing) +
-                   " housing, " + v.Rows.Count(r => r.Cat == Cat.Thermal) + " thermal, " +
-                   v.Rows.Count(r => r.Cat == Cat.Screw) + " screws, " + v.Rows.Count(r => r.Cat == Cat.Ignore) +
+            return v.Rows.Count + " parts near the board (" + v.Rows.Count(r => r.Cat == Category.Housing) +
+                   " housing, " + v.Rows.Count(r => r.Cat == Category.Thermal) + " thermal, " +
+                   v.Rows.Count(r => r.Cat == Category.Screw) + " screws, " + v.Rows.Count(r => r.Cat == Category.Ignore) +
                    " ignored); margin " + Maths.F(s.Margin) + " mm, thermal window " + Maths.F(s.ThermalMin) + "/+" +
                    Maths.F(s.ThermalMax) + " mm, grid " + Maths.F(s.Grid) + " mm, " + th.Length + " height steps (" +
                    Maths.F(th[0]) + "-" + Maths.F(th[th.Length - 1]) + " mm)";
@@ -420,10 +420,10 @@ namespace SwAssistant.AddIn.Tools
             if (s.Range <= 0) throw new ToolException("range_mm must be above 0.");
         }
 
-        internal static Dictionary<string, Cat> Roles(Args a)
+        internal static Dictionary<string, Category> Roles(Args a)
         {
             var o = a.Obj("roles");
-            var d = new Dictionary<string, Cat>(StringComparer.OrdinalIgnoreCase);
+            var d = new Dictionary<string, Category>(StringComparer.OrdinalIgnoreCase);
             if (o == null) return d;
             foreach (var r in o.Raw)
             {

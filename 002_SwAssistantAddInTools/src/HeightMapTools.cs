@@ -232,7 +232,7 @@ namespace SwAssistant.AddIn.Tools
                             rows = msw.Rows(b, s);
                             // A part in the lean copy that was not among the original rows becomes
                             // Ignore.
-                            foreach (var r in rows) r.Cat = roleOf.TryGetValue(r.File, out var c) ? c : Cat.Ignore;   // categories are the names' business, not the lean's
+                            foreach (var r in rows) r.Cat = roleOf.TryGetValue(r.File, out var c) ? c : Category.Ignore;   // categories are the names' business, not the lean's
                             // This runs after s.Save above, so the forced change is not stored
                             // with the remembered settings. It keeps needed parts that are hidden
                             // from being dropped from the lean measurement.

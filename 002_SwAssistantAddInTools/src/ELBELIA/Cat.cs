@@ -3,7 +3,7 @@ namespace ELBELIA
     /// <summary>
     /// Each member has an explicit number, so reordering the members keeps their values.
     /// </summary>
-    public enum Cat
+    public enum Category
     {
         Housing = 0,
         Thermal = 1,

@@ -16,11 +16,11 @@ public class Measure {
     public bool[] OnBoard;
     public List<Hit>[][] Hits = new List<Hit>[2][];  // [+N/-N][i*NJ+j]
     public List<Leaf> Obst = new List<Leaf>();
-    public List<Cat> ObstCat = new List<Cat>();
+    public List<Category> ObstCat = new List<Category>();
     public List<string> ObstName = new List<string>(), ObstPath = new List<string>(), ObstFolder = new List<string>();
     public List<bool> ObstVisible = new List<bool>();
 
-    public static Measure Load(string path, Dictionary<string, Cat> roleByFile) {
+    public static Measure Load(string path, Dictionary<string, Category> roleByFile) {
         var m = new Measure();
         var hitLines = new List<string[]>();
         foreach (var ln in File.ReadLines(path)) {
@@ -40,7 +40,7 @@ public class Measure {
                 // The caller's current role for the file overrides the saved one. Without either,
                 // the part counts as Housing.
                 var role = roleByFile != null && roleByFile.TryGetValue(t[5], out var rr) ? rr
-                    : (t.Length > 6 ? (Cat)Enum.Parse(typeof(Cat), t[6]) : Cat.Housing);
+                    : (t.Length > 6 ? (Category)Enum.Parse(typeof(Category), t[6]) : Category.Housing);
                 m.ObstCat.Add(role);
             }
             else if (t[0] == "R") hitLines.Add(t);
@@ -164,7 +164,7 @@ public class Measure {
         var all = new List<Leaf>();
         foreach (var L in sw.Leaves) {
             if (Sw.InBoard(L, b)) continue;                     // board module: never counts as obstruction
-            if (!roleByFile.TryGetValue(L.C.GetPathName(), out var oc) || oc == Cat.Ignore) continue;
+            if (!roleByFile.TryGetValue(L.C.GetPathName(), out var oc) || oc == Category.Ignore) continue;
             if (!L.Visible && !s.IncludeHidden) continue;
             var cbox = (L.C.GetBox(false, false) as double[]);
             if (cbox == null) continue;

@@ -55,7 +55,7 @@ namespace ELBELIA
         public string Folder;
         public int Count;
         public int Hidden;
-        public Cat Cat;
+        public Category Cat;
         public bool AutoCat;
     }
 
@@ -239,7 +239,7 @@ namespace ELBELIA
                     // different folders share one. An unknown saved name makes Enum.Parse throw.
                     if (s.CatByFile.TryGetValue(Path.GetFileName(fp), out saved))
                     {
-                        row.Cat = (Cat)Enum.Parse(typeof(Cat), saved);
+                        row.Cat = (Category)Enum.Parse(typeof(Category), saved);
                     }
                     else
                     {
@@ -249,9 +249,9 @@ namespace ELBELIA
                         // Thermal is tested before screw, so a name matching both lists counts as
                         // thermal. Matching ignores case over instance name plus folder, so "M3 x
                         // 8" matches "M3 x".
-                        if (fl.StartsWith("THERMAL") || fl.StartsWith("TIM") || tw.Any(t => up.Contains(t.Trim().ToUpperInvariant()))) { row.Cat = Cat.Thermal; }
-                        else if (fl.StartsWith("SCREW") || sw.Any(t => up.Contains(t.Trim().ToUpperInvariant()))) { row.Cat = Cat.Screw; }
-                        else { row.Cat = Cat.Housing; }
+                        if (fl.StartsWith("THERMAL") || fl.StartsWith("TIM") || tw.Any(t => up.Contains(t.Trim().ToUpperInvariant()))) { row.Cat = Category.Thermal; }
+                        else if (fl.StartsWith("SCREW") || sw.Any(t => up.Contains(t.Trim().ToUpperInvariant()))) { row.Cat = Category.Screw; }
+                        else { row.Cat = Category.Housing; }
                     }
                     map[fp] = row;
                 }

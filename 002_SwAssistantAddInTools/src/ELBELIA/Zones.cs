@@ -89,9 +89,9 @@ namespace ELBELIA
                     bool screw = false;
                     foreach (Hit h in hh)
                     {
-                        Cat c = m.ObstCat[h.O];
-                        if (c == Cat.Thermal) { if (thermal == null) thermal = h; }
-                        else if (c == Cat.Screw && h.In) screw = true;
+                        Category c = m.ObstCat[h.O];
+                        if (c == Category.Thermal) { if (thermal == null) thermal = h; }
+                        else if (c == Category.Screw && h.In) screw = true;
                         else if (ok == null) ok = h;
                     }
 
