@@ -159,7 +159,7 @@ namespace SwAssistant.AddIn.Tools
 
             // The tight box from the extreme points; the body box as a fallback.
             var box = TightBox(body) ?? U.Arr(body.GetBodyBox());
-            var faces = new List<F>();
+            var faces = new List<SurveyFace>();
             bool partial = false;
             // The profile lives per thread and per call, and it is reset to null once copied out.
             _prof = StepClock.Enabled ? new Dictionary<string, (long, int)>() : null;
@@ -205,7 +205,7 @@ namespace SwAssistant.AddIn.Tools
             bool colourMarksIt = colours.Count > 1;
             // Only with two or more colours does a face count as machined: its colour differs from
             // the body colour and is not "none".
-            Func<F, bool> machinedFace = x => colourMarksIt && x.Colour != bodyColour && x.Colour != "none";
+            Func<SurveyFace, bool> machinedFace = x => colourMarksIt && x.Colour != bodyColour && x.Colour != "none";
             // Concave round faces grouped by radius and axis line, so a bore split into several
             // faces is one entry. d is the largest diameter and dmin the smallest, which differ
             // only for cones.
@@ -637,7 +637,7 @@ namespace SwAssistant.AddIn.Tools
             return seen;
         }
 
-        private static Dictionary<string, object> PartingLine(List<F> planes, double[] box)
+        private static Dictionary<string, object> PartingLine(List<SurveyFace> planes, double[] box)
         {
             var drafted = planes.Where(p => Dir(p.N) == "oblique").ToList();
             // Fewer than ten oblique planes is too little to estimate a parting line.
@@ -655,7 +655,7 @@ namespace SwAssistant.AddIn.Tools
             var perp = new[] { 0, 1, 2 }.Where(i => i != ai2).ToArray();
             // An outer wall is a drafted wall lying within 4 % of the box extent of either box
             // end, on at least one axis square to the pull.
-            Func<F, bool> shoulder = f => Math.Abs(f.N[ai2]) > 3e-3 && Math.Abs(f.N[ai2]) < 0.2
+            Func<SurveyFace, bool> shoulder = f => Math.Abs(f.N[ai2]) > 3e-3 && Math.Abs(f.N[ai2]) < 0.2
                 && perp.Any(i => { double tol = 0.04 * (box[i + 3] - box[i]);
                     return f.Box[i] - box[i] < tol || box[i + 3] - f.Box[i + 3] < tol; });
             var walls = drafted.Where(shoulder).ToList();
@@ -691,7 +691,7 @@ namespace SwAssistant.AddIn.Tools
         /// lowest wall height that meets a host; width and length come from
         /// the floor's box, or from its area and perimeter when it is not a
         /// rectangle.</summary>
-        private static List<object> Recesses(List<F> planes, double[] box, Ids ids)
+        private static List<object> Recesses(List<SurveyFace> planes, double[] box, Ids ids)
         {
             var result = new List<object>();
             double size = Math.Max(box[3] - box[0], Math.Max(box[4] - box[1], box[5] - box[2]));
@@ -836,7 +836,7 @@ namespace SwAssistant.AddIn.Tools
 
         /// <summary>Whether the two planes' boxes overlap (within 1 mm) on
         /// both axes other than the normal.</summary>
-        private static bool Overlaps(F f, F h, int normalAxis)
+        private static bool Overlaps(SurveyFace f, SurveyFace h, int normalAxis)
             => normalAxis < 0 || Enumerable.Range(0, 3).Where(ax => ax != normalAxis)
                 .All(ax => f.Box[ax] - 0.001 <= h.Box[ax + 3] && f.Box[ax + 3] + 0.001 >= h.Box[ax]);
         private static double[] Centre(double[] b) { return new[] { Math.Round(U.Mm((b[0] + b[3]) / 2), 1), Math.Round(U.Mm((b[1] + b[4]) / 2), 1), Math.Round(U.Mm((b[2] + b[5]) / 2), 1) }; }
@@ -851,12 +851,12 @@ namespace SwAssistant.AddIn.Tools
                 var body = (part.GetBodies2((int)swBodyType_e.swSolidBody, true) as object[] ?? new object[0])
                     .OfType<Body2>().OrderByDescending(b => b.GetFaceCount()).FirstOrDefault();
                 if (body == null) return null;
-                var fs = new List<F>();
+                var fs = new List<SurveyFace>();
                 foreach (var f in (body.GetFaces() as object[] ?? new object[0]).OfType<Face2>())
                     try
                     {
                         var surf = (Surface)f.GetSurface();
-                        var rec = new F { Face = f, Area = f.GetArea(), Box = U.Arr(f.GetBox()), Kind = "freeform" };
+                        var rec = new SurveyFace { Face = f, Area = f.GetArea(), Box = U.Arr(f.GetBox()), Kind = "freeform" };
                         if (surf.IsPlane()) { rec.Kind = "plane"; rec.N = U.Arr(f.Normal); }
                         else if (surf.IsCylinder() || surf.IsCone())
                         {
@@ -885,7 +885,7 @@ namespace SwAssistant.AddIn.Tools
             catch { return null; }
         }
 
-        private static string AxisLine(double[] o, double[] a) { var r = LineKey(new F { O = o, A = a });
+        private static string AxisLine(double[] o, double[] a) { var r = LineKey(new SurveyFace { O = o, A = a });
             // The line key without the axis sign: faces on the same line with opposite axis senses
             // share one key.
             return Dir(a).TrimStart('+', '-') + r.Substring(r.IndexOf('|')); }
@@ -893,7 +893,7 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>Every face of the part as an (axis line, axis, area,
         /// planar) row: round faces on their axis, axis-square planes on the
         /// axis line they sit on, everything else on none.</summary>
-        private static List<(string axis, string dir, double area, bool planar)> TurnedRows(List<F> fs)
+        private static List<(string axis, string dir, double area, bool planar)> TurnedRows(List<SurveyFace> fs)
         {
             string Unsigned(double[] v) { return Dir(v).TrimStart('+', '-'); }
             var result = new List<(string, string, double, bool)>();
@@ -908,7 +908,7 @@ namespace SwAssistant.AddIn.Tools
                     if (a == null || Dir(a) == "oblique") continue;
                     var key = AxisLine(o, a);
                     result.Add((key, Unsigned(a), f.Area, false));
-                    seen.Add((key, "XYZ".IndexOf(Unsigned(a)[0]), AxisPoint(new F { O = o, A = a })));
+                    seen.Add((key, "XYZ".IndexOf(Unsigned(a)[0]), AxisPoint(new SurveyFace { O = o, A = a })));
                 }
             }
             foreach (var f in fs)
@@ -937,13 +937,13 @@ namespace SwAssistant.AddIn.Tools
             return result;
         }
 
-        private static F Read(Face2 face)
+        private static SurveyFace Read(Face2 face)
         {
             // Every query crosses the COM boundary; P times each one when
             // profiling is on.
             var s = P("GetSurface", () => (Surface)face.GetSurface());
             int k = P("Identity", () => s.Identity());
-            var f = new F { Face = face, Area = P("GetArea", () => face.GetArea()), Box = P("GetBox", () => U.Arr(face.GetBox())), Colour = P("Colour", () => Colour(face)) };
+            var f = new SurveyFace { Face = face, Area = P("GetArea", () => face.GetArea()), Box = P("GetBox", () => U.Arr(face.GetBox())), Colour = P("Colour", () => Colour(face)) };
             if (k == (int)swSurfaceTypes_e.PLANE_TYPE)
             {
                 f.Kind = "plane"; f.N = P("Normal", () => U.Arr(face.Normal));
@@ -977,7 +977,7 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>Angles (degrees, in [-180, 180]) of the face's
         /// tessellation vertices around its axis, sampled down to about 240
         /// vertices.</summary>
-        private static List<double> AnglesRound(F f, float[] tess)
+        private static List<double> AnglesRound(SurveyFace f, float[] tess)
         {
             if (tess == null || tess.Length < 9) return null;
             var axis = f.A;
@@ -1008,7 +1008,7 @@ namespace SwAssistant.AddIn.Tools
 
         /// <summary>How far around the axis this face's points spread: 360 for
         /// a round bore, 90 for a slot floor.</summary>
-        private static double Coverage(List<F> g)
+        private static double Coverage(List<SurveyFace> g)
         {
             var all = g.Where(x => x.Angles != null).SelectMany(x => x.Angles).ToList();
             // Fewer than six sampled angles cannot be binned: a whole revolution counts as 360,
@@ -1019,9 +1019,9 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>Whether the group's faces span a whole revolution (their
         /// extent across the axis reaches the diameter), with the smallest and
         /// largest radius and the depth along the axis.</summary>
-        private static (bool whole, double rmin, double rmax, double depth) Revolution(List<F> g)
+        private static (bool whole, double rmin, double rmax, double depth) Revolution(List<SurveyFace> g)
         {
-            F f = g[0];
+            SurveyFace f = g[0];
             // Only axes within 1e-5 of X, Y or Z are measured. Any other axis returns not whole,
             // with the face radius at both ends and zero depth.
             int ax = Math.Abs(f.A[0]) > 0.99999 ? 0 : Math.Abs(f.A[1]) > 0.99999 ? 1 : Math.Abs(f.A[2]) > 0.99999 ? 2 : -1;
@@ -1053,7 +1053,7 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>Whether the face is a bore (its material outside its own
         /// cylinder) rather than a post or boss: from the tessellation normal,
         /// else from the surface normal at an edge point.</summary>
-        private static bool Concave(Face2 face, Surface s, F f, float[] tv)
+        private static bool Concave(Face2 face, Surface s, SurveyFace f, float[] tv)
         {
             try
             {
@@ -1101,13 +1101,13 @@ namespace SwAssistant.AddIn.Tools
             catch { return "none"; }
         }
 
-        static string AxisKey(F f) { return Math.Round(U.Mm(f.R), 2) + "|" + LineKey(f); }
+        static string AxisKey(SurveyFace f) { return Math.Round(U.Mm(f.R), 2) + "|" + LineKey(f); }
         /// <summary>
         /// Faces share a line key when their axis direction, with its sign, and axis point agree to
         /// 0.1 mm. AxisKey adds the radius to 0.01 mm, so split faces of one bore share it while a
         /// counterbore step does not.
         /// </summary>
-        static string LineKey(F f) { var p = AxisPoint(f); return string.Format("{0}|{1:0.0}|{2:0.0}|{3:0.0}", Dir(f.A), p[0], p[1], p[2]); }
+        static string LineKey(SurveyFace f) { var p = AxisPoint(f); return string.Format("{0}|{1:0.0}|{2:0.0}|{3:0.0}", Dir(f.A), p[0], p[1], p[2]); }
 
         private static readonly (string name, double tap, double clearance)[] Metric =
         {
@@ -1136,7 +1136,7 @@ namespace SwAssistant.AddIn.Tools
         /// The axis point is the foot of the perpendicular from the world origin to the axis line.
         /// Every face on one line gives the same point, in mm to 0.1, whatever its own origin.
         /// </summary>
-        private static double[] AxisPoint(F f) { double t = Dot(f.O, f.A); return new[] { Math.Round(U.Mm(f.O[0] - t * f.A[0]), 1), Math.Round(U.Mm(f.O[1] - t * f.A[1]), 1), Math.Round(U.Mm(f.O[2] - t * f.A[2]), 1) }; }
+        private static double[] AxisPoint(SurveyFace f) { double t = Dot(f.O, f.A); return new[] { Math.Round(U.Mm(f.O[0] - t * f.A[0]), 1), Math.Round(U.Mm(f.O[1] - t * f.A[1]), 1), Math.Round(U.Mm(f.O[2] - t * f.A[2]), 1) }; }
 
         static string Dir(double[] v)
         {
@@ -1162,7 +1162,7 @@ namespace SwAssistant.AddIn.Tools
             return Math.Round(nearest[nearest.Count / 2], 2);   // median nearest-neighbour
         }
 
-        private static double Ext(F f)
+        private static double Ext(SurveyFace f)
         {
             // Box corners projected onto the axis give the face's extent along it, taken from its
             // box rather than its edges.
@@ -1298,7 +1298,7 @@ namespace SwAssistant.AddIn.Tools
         /// All lengths are in metres and areas in m², as the API returns them. The tools convert to
         /// mm only for output.
         /// </summary>
-        private sealed class F
+        private sealed class SurveyFace
         {
             public Face2 Face;
             public string Kind;
