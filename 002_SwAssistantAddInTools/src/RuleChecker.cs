@@ -276,10 +276,10 @@ namespace SwAssistant.AddIn.Tools
                         if (s.IsPlane())
                         {
                             fi.Kind = "plane";
-                            fi.Normal = Rv.Unit(U.Arr(face.Normal));
+                            fi.Normal = Vectors.Unit(U.Arr(face.Normal));
                             // The description's own point and direction are not trusted: a planar face's description
                             // has appeared with a zero normal, which left the face without any orientation at all.
-                            var m = Rv.Mid(fi.Box);
+                            var m = Vectors.Mid(fi.Box);
                             var closest = U.Arr(face.GetClosestPointOn(m[0], m[1], m[2]));
                             // The stored point is the face's nearest point to its box centre, so
                             // it lies on the face itself. The wall and hole checks rely on that.
@@ -290,7 +290,7 @@ namespace SwAssistant.AddIn.Tools
                             var p = U.Arr(s.CylinderParams);
                             fi.Kind = "cylinder";
                             fi.Origin = new[] { p[0], p[1], p[2] };
-                            fi.Axis = Rv.Unit(new[] { p[3], p[4], p[5] });
+                            fi.Axis = Vectors.Unit(new[] { p[3], p[4], p[5] });
                             // Origin, axis and radius are in metres.
                             fi.Radius = p[6];
                             fi.Convex = !FaceSense.IsConcave(face);
@@ -303,7 +303,7 @@ namespace SwAssistant.AddIn.Tools
                             var p = U.Arr(s.TorusParams);
                             fi.Kind = "torus";
                             fi.Origin = new[] { p[0], p[1], p[2] };
-                            fi.Axis = Rv.Unit(new[] { p[3], p[4], p[5] });
+                            fi.Axis = Vectors.Unit(new[] { p[3], p[4], p[5] });
                             // TorusParams ends with the sweep radius and then the tube radius. The
                             // tube radius (p[7]) is the blend radius of a fillet.
                             fi.Radius = p[7];
@@ -330,7 +330,7 @@ namespace SwAssistant.AddIn.Tools
                 var b = U.Arr(p.EndPoint);
                 // A circular edge whose start and end meet within 1 nm is a whole circle, so the
                 // face wraps all the way round.
-                if (a != null && b != null && Rv.Dist(a, b) < 1e-9) return true;
+                if (a != null && b != null && Vectors.Dist(a, b) < 1e-9) return true;
             }
             return false;
         }
@@ -366,7 +366,7 @@ namespace SwAssistant.AddIn.Tools
                     // normals it falls back to the face normal, which is null for non-planar
                     // faces.
                     fi.SampleNormals.Add(nms != null && nms.Length >= i + 9
-                        ? Rv.Unit(new[] { (double)nms[i] + nms[i + 3] + nms[i + 6], (double)nms[i + 1] + nms[i + 4] + nms[i + 7], (double)nms[i + 2] + nms[i + 5] + nms[i + 8] })
+                        ? Vectors.Unit(new[] { (double)nms[i] + nms[i + 3] + nms[i + 6], (double)nms[i + 1] + nms[i + 4] + nms[i + 7], (double)nms[i + 2] + nms[i + 5] + nms[i + 8] })
                         : fi.Normal);
                 }
             }
@@ -378,7 +378,7 @@ namespace SwAssistant.AddIn.Tools
             try
             {
                 var cp = U.Arr(fi.Face.GetClosestPointOn(q[0], q[1], q[2]));
-                return cp != null && Rv.Dist(new[] { cp[0], cp[1], cp[2] }, q) < tol;
+                return cp != null && Vectors.Dist(new[] { cp[0], cp[1], cp[2] }, q) < tol;
             }
             catch { return false; }
         }
@@ -394,7 +394,7 @@ namespace SwAssistant.AddIn.Tools
                 // ymax, zmax], covering all eight corners. For an axis not along x, y or z the
                 // span comes out wider than the face.
                 var corner = new[] { (k & 1) == 0 ? b[0] : b[3], (k & 2) == 0 ? b[1] : b[4], (k & 4) == 0 ? b[2] : b[5] };
-                var t = Rv.Dot(Rv.Sub(corner, f.Origin), f.Axis);
+                var t = Vectors.Dot(Vectors.Sub(corner, f.Origin), f.Axis);
                 lo = Math.Min(lo, t);
                 hi = Math.Max(hi, t);
             }
@@ -417,19 +417,19 @@ namespace SwAssistant.AddIn.Tools
                     var a = planes[i]; var b = planes[j];
                     if (a.Body != b.Body || a.Body != b.Body) continue;          // the same body only, compared by reference
                     // Normals must be within about 1.8° of exactly opposite.
-                    if (Rv.Dot(a.Normal, b.Normal) > -0.9995) continue;
-                    var d = Rv.Dot(Rv.Sub(a.Point, b.Point), a.Normal);          // gap measured from A
+                    if (Vectors.Dot(a.Normal, b.Normal) > -0.9995) continue;
+                    var d = Vectors.Dot(Vectors.Sub(a.Point, b.Point), a.Normal);          // gap measured from A
                     // Normals point out of the material, so a positive d means B lies behind A
                     // with material between them. Zero or negative means an open gap, such as a
                     // slot, or coplanar faces.
                     if (d <= 1e-7) continue;
                     // close the gap on A by d - opposing walls then meet on the same plane
-                    var shift = Rv.Scale(a.Normal, -d);
-                    if (!BoxesMeet(Rv.Shift(a.Box, shift), b.Box)) continue;
+                    var shift = Vectors.Scale(a.Normal, -d);
+                    if (!BoxesMeet(Vectors.Shift(a.Box, shift), b.Box)) continue;
                     // The boxes meeting on a plane is not enough - two holes side by side in a plate have
                     // coplanar ends whose boxes touch while the material between them is hundreds of mm wide.
                     // Require actual material: A pressed against B overlaps B somewhere.
-                    if (!Overlap(a, b, shift) && !Overlap(b, a, Rv.Scale(b.Normal, -d))) continue;
+                    if (!Overlap(a, b, shift) && !Overlap(b, a, Vectors.Scale(b.Normal, -d))) continue;
                     hits.Add(NewHit(part, d * 1000, N(d * 1000) + " mm between faces {ids}", a.Face, b.Face));
                 }
 
@@ -444,14 +444,14 @@ namespace SwAssistant.AddIn.Tools
                 {
                     // Axes must be within about 0.8° of parallel, and the boss origin within 10 µm
                     // of the bore's axis line.
-                    if (Math.Abs(Rv.Dot(h.Axis, b.Axis)) < 0.9999) continue;
-                    if (Rv.LineDist(h.Origin, h.Axis, b.Origin) > 1e-5 || b.Radius <= h.Radius) continue;
+                    if (Math.Abs(Vectors.Dot(h.Axis, b.Axis)) < 0.9999) continue;
+                    if (Vectors.LineDist(h.Origin, h.Axis, b.Origin) > 1e-5 || b.Radius <= h.Radius) continue;
                     var (t0, t1) = Extent(h);
                     // the boss must spread over the hole, or it is just a post standing inside it
                     var (u0, u1) = Extent(b);
                     // The boss span is mapped onto the hole's axis, from the hole's origin.
-                    var along = Rv.Dot(Rv.Sub(b.Origin, h.Origin), h.Axis);
-                    var (v0, v1) = Rv.Dot(h.Axis, b.Axis) > 0 ? (u0 + along, u1 + along) : (along - u1, along - u0);
+                    var along = Vectors.Dot(Vectors.Sub(b.Origin, h.Origin), h.Axis);
+                    var (v0, v1) = Vectors.Dot(h.Axis, b.Axis) > 0 ? (u0 + along, u1 + along) : (along - u1, along - u0);
                     if (Math.Min(t1, v1) < Math.Max(t0, v0) - 1e-7) continue;
                     // The wall is the radius difference: a boss of R6 around a hole of R4 gives 2
                     // mm.
@@ -467,14 +467,14 @@ namespace SwAssistant.AddIn.Tools
                 foreach (var pl in planes)
                 {
                     // Only planes parallel to the bore axis count, within about 0.06°.
-                    if (Math.Abs(Rv.Dot(pl.Normal, h.Axis)) > 0.001) continue;
-                    var along = Rv.Dot(Rv.Sub(pl.Point, axMid), pl.Normal);
+                    if (Math.Abs(Vectors.Dot(pl.Normal, h.Axis)) > 0.001) continue;
+                    var along = Vectors.Dot(Vectors.Sub(pl.Point, axMid), pl.Normal);
                     // along is the distance from the middle of the bore axis to the plane,
                     // measured along the plane's outward normal, and it must clear the bore
                     // radius. A hole of R3 with the face 5 mm off the axis gives a 2 mm wall.
                     if (along <= h.Radius + 1e-7) continue;
                     // the foot of the perpendicular from the bore must lie on the face itself
-                    var up = Rv.Add(axMid, Rv.Scale(pl.Normal, along));
+                    var up = Vectors.Add(axMid, Vectors.Scale(pl.Normal, along));
                     if (!OnFace(pl, up, 2e-6)) continue;
                     hits.Add(NewHit(part, (along - h.Radius) * 1000,
                         N((along - h.Radius) * 1000) + " mm from hole {ids} to the face beside it", h.Face, pl.Face));
@@ -486,14 +486,14 @@ namespace SwAssistant.AddIn.Tools
                 for (int j = i + 1; j < hole.Count; j++)
                 {
                     var a = hole[i]; var b = hole[j];
-                    if (Math.Abs(Rv.Dot(a.Axis, b.Axis)) < 0.9999) continue;
+                    if (Math.Abs(Vectors.Dot(a.Axis, b.Axis)) < 0.9999) continue;
                     if (a.Body != b.Body && a.Body != b.Body) continue;
                     // Holes of Ø6 and Ø4 with axes 10 mm apart leave 10 - 3 - 2 = 5 mm.
-                    var wall = Rv.LineDist(a.Origin, a.Axis, b.Origin) - a.Radius - b.Radius;
+                    var wall = Vectors.LineDist(a.Origin, a.Axis, b.Origin) - a.Radius - b.Radius;
                     if (wall <= 1e-7) continue;
                     var (t0, t1) = Extent(a);
                     var (u0, u1) = Extent(b);
-                    var along = Rv.Dot(Rv.Sub(b.Origin, a.Origin), a.Axis);
+                    var along = Vectors.Dot(Vectors.Sub(b.Origin, a.Origin), a.Axis);
                     // Each extent is measured along its own face's axis. B's span is therefore
                     // mapped onto A's axis for both the same and the reversed direction, and the
                     // pair is skipped only when neither mapping overlaps.
@@ -515,9 +515,9 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>Whether A pressed against B by SHIFT has material in common with B.</summary>
         private static bool Overlap(FaceInfo a, FaceInfo b, double[] shift)
         {
-            if (OnFace(b, Rv.Add(a.Point, shift))) return true;
+            if (OnFace(b, Vectors.Add(a.Point, shift))) return true;
             Sample(a, 12);
-            return a.Samples.Any(s => OnFace(b, Rv.Add(s, shift)));
+            return a.Samples.Any(s => OnFace(b, Vectors.Add(s, shift)));
         }
 
         // -- draft: the angle between each face and the pull direction
@@ -536,17 +536,17 @@ namespace SwAssistant.AddIn.Tools
                 // between are measured at sample normals. A face whose tessellation failed yields
                 // no normals and no finding.
                 if (f.Kind == "plane") ns = new[] { f.Normal };
-                else if (f.Kind == "cylinder" && Math.Abs(Rv.Dot(f.Axis, pull)) > 0.9998)
+                else if (f.Kind == "cylinder" && Math.Abs(Vectors.Dot(f.Axis, pull)) > 0.9998)
                     // A cylinder along the pull is a straight wall - its normal is square to the pull
                     // everywhere, so its draft is zero.
-                    ns = new[] { Rv.Perp(f.Axis) };
-                else if (f.Kind == "cylinder" && Math.Abs(Rv.Dot(f.Axis, pull)) < 0.0002)
+                    ns = new[] { Vectors.Perp(f.Axis) };
+                else if (f.Kind == "cylinder" && Math.Abs(Vectors.Dot(f.Axis, pull)) < 0.0002)
                     continue;   // perpendicular to the pull: its draft is constant - sampling across it only adds false ends
                 else { Sample(f, 24); ns = f.SampleNormals.Where(n => n != null); }
                 double worst = double.MaxValue;
                 foreach (var n in ns)
                 {
-                    double c = Rv.Dot(n, pull);       // cos of the angle between the surface NORMAL and the pull
+                    double c = Vectors.Dot(n, pull);       // cos of the angle between the surface NORMAL and the pull
                     // Normals within about 1.1° of the pull belong to tops and bottoms, which have
                     // no draft to measure.
                     if (Math.Abs(c) > 0.9998) continue;
@@ -571,7 +571,7 @@ namespace SwAssistant.AddIn.Tools
         private static double[] AxisMid(FaceInfo f)
         {
             var (t0, t1) = Extent(f);
-            return Rv.Add(f.Origin, Rv.Scale(f.Axis, (t0 + t1) / 2));
+            return Vectors.Add(f.Origin, Vectors.Scale(f.Axis, (t0 + t1) / 2));
         }
 
         private List<Hit> Undercuts(ModelDoc2 part, List<FaceInfo> faces, Args r, List<string> notes)
@@ -597,17 +597,17 @@ namespace SwAssistant.AddIn.Tools
                         // The normal travels with its own point.
                         var n = f.Kind == "plane" ? f.Normal : (s < f.SampleNormals.Count ? f.SampleNormals[s] : null);
                         if (n == null) continue;
-                        double c = Rv.Dot(n, pull);
+                        double c = Vectors.Dot(n, pull);
                         // one-sided: the back of a face visible from the pull means it cannot be demoulded
                         if (!two && c < -0.02) { hits.Add(NewHit(part, double.NaN, "{ids} faces away from the pull", f.Face)); hits[hits.Count - 1].Always = true; break; }
                         if (Math.Abs(c) <= 0.02) continue;       // a wall is not an undercut
                         // In two-sided mode a face pointing against the pull is tested towards the
                         // other mould half, so each ray leaves through the side its face looks out
                         // of.
-                        var dir = two && c < 0 ? Rv.Scale(pull, -1) : pull;
+                        var dir = two && c < 0 ? Vectors.Scale(pull, -1) : pull;
                         // The start is lifted 20 µm out along the normal so the ray does not begin
                         // inside its own face.
-                        queries.Add((f, Rv.Add(pts[s], Rv.Scale(n, 2e-5)), dir));
+                        queries.Add((f, Vectors.Add(pts[s], Vectors.Scale(n, 2e-5)), dir));
                     }
                 }
                 if (queries.Count == 0) continue;
@@ -648,7 +648,7 @@ namespace SwAssistant.AddIn.Tools
                     int ray = (int)hits[k + 1];
                     // The starts are lifted 20 µm off their surfaces, so a hit within 50 µm of the
                     // start is the ray's own face. Only farther hits count as blocking.
-                    if (ray >= 0 && ray < from.Count && Rv.Dist(new[] { hits[k + 3], hits[k + 4], hits[k + 5] }, from[ray]) > 5e-5)
+                    if (ray >= 0 && ray < from.Count && Vectors.Dist(new[] { hits[k + 3], hits[k + 4], hits[k + 5] }, from[ray]) > 5e-5)
                         blocked.Add(ray);
                 }
                 return blocked;
@@ -662,7 +662,7 @@ namespace SwAssistant.AddIn.Tools
         {
             var hits = new List<Hit>();
             double[]? dir = null;
-            { var d = r.Vec("tool_axis", null); dir = d != null ? Rv.Unit(d) : null; }
+            { var d = r.Vec("tool_axis", null); dir = d != null ? Vectors.Unit(d) : null; }
             // The filter reads as (cylinder and not a whole bore) or torus, because && binds
             // first. A concave request selects faces that are not convex. Whole bores are holes,
             // not corners.
@@ -670,7 +670,7 @@ namespace SwAssistant.AddIn.Tools
             {
                 // With a tool axis, only cylinders along it (within about 1.1°) count, and tori
                 // are skipped.
-                if (dir != null && (f.Kind != "cylinder" || Math.Abs(Rv.Dot(f.Axis, dir)) < 0.9998)) continue;
+                if (dir != null && (f.Kind != "cylinder" || Math.Abs(Vectors.Dot(f.Axis, dir)) < 0.9998)) continue;
                 hits.Add(NewHit(part, f.Radius * 1000, "{ids} R" + N(f.Radius * 1000), f.Face));
             }
             // Sharp inner corners count as radius 0 and fail any positive minimum. Outer sharp
@@ -706,30 +706,30 @@ namespace SwAssistant.AddIn.Tools
                 var s0 = (Surface)(object)faces[0].GetSurface();
                 var s1 = (Surface)(object)faces[1].GetSurface();
                 if (!s0.IsPlane() || !s1.IsPlane()) return false;     // a curved neighbour: not a sharp corner
-                var n0 = Rv.Unit(U.Arr(faces[0].Normal));
-                var n1 = Rv.Unit(U.Arr(faces[1].Normal));
-                if (Math.Abs(Rv.Dot(n0, n1)) > 0.999) return false;   // coplanar: not an edge at all
+                var n0 = Vectors.Unit(U.Arr(faces[0].Normal));
+                var n1 = Vectors.Unit(U.Arr(faces[1].Normal));
+                if (Math.Abs(Vectors.Dot(n0, n1)) > 0.999) return false;   // coplanar: not an edge at all
                 var p = e.GetCurveParams3();
                 var a = U.Arr(p.StartPoint);
                 var b = U.Arr(p.EndPoint);
-                var edir = Rv.Unit(Rv.Sub(b, a));
-                if (axis != null && Math.Abs(Rv.Dot(edir, axis)) < 0.9998) return false;   // not along the tool axis
-                var mid = Rv.Scale(Rv.Add(a, b), 0.5);
+                var edir = Vectors.Unit(Vectors.Sub(b, a));
+                if (axis != null && Math.Abs(Vectors.Dot(edir, axis)) < 0.9998) return false;   // not along the tool axis
+                var mid = Vectors.Scale(Vectors.Add(a, b), 0.5);
                 // Step off the edge across the first face, turning round if the probe misses that face, so the
                 // direction points into it; the second face's normal leaning that way makes the corner concave.
-                var perp = Rv.Unit(Rv.Cross(n0, edir));
-                var probe = Rv.Add(mid, Rv.Scale(perp, 1e-4));
+                var perp = Vectors.Unit(Vectors.Cross(n0, edir));
+                var probe = Vectors.Add(mid, Vectors.Scale(perp, 1e-4));
                 var fp = U.Arr(faces[0].GetClosestPointOn(probe[0], probe[1], probe[2]));
                 // The probe sits 0.1 mm off the edge midpoint. If the first face's nearest point
                 // is more than 2 µm from it, the probe landed outside that face and the direction
                 // is reversed.
-                if (fp == null || Rv.Dist(new[] { fp[0], fp[1], fp[2] }, probe) > 2e-6) perp = Rv.Scale(perp, -1);
+                if (fp == null || Vectors.Dist(new[] { fp[0], fp[1], fp[2] }, probe) > 2e-6) perp = Vectors.Scale(perp, -1);
                 // The probe direction lies in the first face, pointing away from the edge. The
                 // corner is concave when the second face's outward normal leans the same way. A
                 // floor with normal +z running off in +x, meeting a wall with normal +x, gives a
                 // dot of 1: an inner corner. A top face running off in -x with a side normal +x
                 // gives -1: an outer corner.
-                return Rv.Dot(n1, perp) > 1e-6;
+                return Vectors.Dot(n1, perp) > 1e-6;
             }
             catch { return false; }
         }
@@ -751,19 +751,19 @@ namespace SwAssistant.AddIn.Tools
                 SolidWorks.Interop.sldworks.Face2 bestFace = null;
                 foreach (var f in planes)
                 {
-                    if (Math.Abs(Rv.Dot(f.Normal, h.Axis)) > 0.001) continue;   // the plane must cut the bore end-on
-                    var along = Rv.Dot(Rv.Sub(f.Point, axMid), f.Normal);
+                    if (Math.Abs(Vectors.Dot(f.Normal, h.Axis)) > 0.001) continue;   // the plane must cut the bore end-on
+                    var along = Vectors.Dot(Vectors.Sub(f.Point, axMid), f.Normal);
                     // A plane within the bore radius, or no nearer than the best found so far, is
                     // passed over.
                     if (along <= h.Radius || along >= best) continue;
                     // the point at that distance must lie INSIDE the face: the plane also extends far past its edges
-                    if (!OnFace(f, Rv.Add(axMid, Rv.Scale(f.Normal, along)))) continue;
+                    if (!OnFace(f, Vectors.Add(axMid, Vectors.Scale(f.Normal, along)))) continue;
                     best = along; bestFace = f.Face;
                 }
                 foreach (var f in open)
                 {
-                    if (Math.Abs(Rv.Dot(f.Axis, h.Axis)) < 0.9999) continue;    // parallel only
-                    var d = Rv.LineDist(f.Origin, f.Axis, axMid);
+                    if (Math.Abs(Vectors.Dot(f.Axis, h.Axis)) < 0.9999) continue;    // parallel only
+                    var d = Vectors.LineDist(f.Origin, f.Axis, axMid);
                     // Concentric cylinders, within 10 µm, are skipped.
                     if (d < 1e-5) continue;
                     if (d + h.Radius >= f.Radius) continue;                     // the bore reaches outside it - it is not material around

@@ -49,7 +49,7 @@ namespace SwAssistant.AddIn.Tools
                 {
                     { "normal", U.Arr(f.Normal).Select(x => Math.Round(x, 3)).ToArray() },
                     { "area_mm2", Math.Round(f.GetArea() * 1e6) },
-                    { "centre_mm", Rv.Mid(b).Select(x => Math.Round(U.Mm(x), 2)).ToArray() },
+                    { "centre_mm", Vectors.Mid(b).Select(x => Math.Round(U.Mm(x), 2)).ToArray() },
                     { "size_mm", new[] { b[3] - b[0], b[4] - b[1], b[5] - b[2] }.Select(x => Math.Round(U.Mm(x), 2)).ToArray() },
                 };
             }).ToList();
