@@ -59,7 +59,7 @@ public sealed partial class AgentSession
                 new() { Role = Role.User, Content = Attach(images, AutomationBrief(request, ask) + snapshot) },
             };
             var result = await RunLoopAsync(client, "executor", model, "high", _execSystem, AutomationTools(),
-                                            messages, ui, meter, maxTurns: 40, ct: ct);
+                                            messages, ui, meter, maxTurns: AutomationTurns, ct: ct);
             // Only SaveAutomation sets _authored during the loop, so null means no save_automation
             // call got past its checks.
             var saved = _authored;

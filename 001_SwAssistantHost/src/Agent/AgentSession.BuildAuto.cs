@@ -76,7 +76,7 @@ public sealed partial class AgentSession
         LoopResult r = built is { clean: true }
             ? new LoopResult("Built from the plan's drawing spec; the automatic check is clean.", new(), null, false, false, false, false)
             : await RunLoopAsync(client, "executor", executor, s.ExecutorEffort, _execSystem, ExecTools,
-                history, ui, meter, submitTool: null, maxTurns: 60, ct);
+                history, ui, meter, submitTool: null, maxTurns: MaxExecutorTurns, ct);
         // The log is copied so that later additions, such as the spec-build render inserted at
         // index 0, do not change the LoopResult's own list.
         var toolLog = new List<string>(r.ToolLog);
@@ -98,7 +98,7 @@ public sealed partial class AgentSession
             // From here on "executor" means the lead, so the check and review fix rounds below
             // keep using the model that actually made progress.
             executor = lead;
-            r = await RunLoopAsync(client, "executor", executor, s.LeadEffort, _execSystem, ExecTools, history, ui, meter, null, 60, ct);
+            r = await RunLoopAsync(client, "executor", executor, s.LeadEffort, _execSystem, ExecTools, history, ui, meter, null, MaxExecutorTurns, ct);
             toolLog.AddRange(r.ToolLog);
             if (r.NoProgress)
             {
@@ -133,7 +133,7 @@ public sealed partial class AgentSession
         // The fix loop runs at most four rounds. It stops early when the check passes, when no
         // drawing work is logged, or when the executor reports being blocked. Each round reuses
         // the same conversation, so earlier fixes stay in context.
-        for (int round = 1; round <= 4 && DrawingTouched() && !drawOk && !r.Blocked; round++)
+        for (int round = 1; round <= DrawingContinuations && DrawingTouched() && !drawOk && !r.Blocked; round++)
         {
             ct.ThrowIfCancellationRequested();
             ui.Emit(new{type="phase",phase="continuing", model=executor.Label});
@@ -145,7 +145,7 @@ public sealed partial class AgentSession
                        "needs approval). Fix every error, cover every feature listed by drawing_feature_checklist, " +
                        "create the planned sections/details, apply the drawing status markings, then run drawing_check " +
                        "again. Only stop for a question whose answer changes what gets built." } } });
-            r = await RunLoopAsync(client, "executor", executor, s.ExecutorEffort, _execSystem, ExecTools, history, ui, meter, null, 60, ct);
+            r = await RunLoopAsync(client, "executor", executor, s.ExecutorEffort, _execSystem, ExecTools, history, ui, meter, null, MaxExecutorTurns, ct);
             toolLog.AddRange(r.ToolLog);
             (drawOk, drawReport) = await VerifyDrawingAsync(ui, ct, drawingRelease);
         }
@@ -199,7 +199,7 @@ public sealed partial class AgentSession
 
             // The reviewer runs over its own message list (msgs), with the lead system prompt and
             // read-only tools. Nothing it says is added to the executor history.
-            var rr = await RunLoopAsync(client, "reviewer", reviewer, s.ReviewerEffort, _leadSystem, _leadTools, msgs, ui, meter, "submit_review", 12, ct);
+            var rr = await RunLoopAsync(client, "reviewer", reviewer, s.ReviewerEffort, _leadSystem, _leadTools, msgs, ui, meter, "submit_review", MaxLeadTurns, ct);
             // If the reviewer never calls submit_review within its 12 turns, an "incomplete"
             // verdict is made up here. The later steps then always have a review object, and its
             // summary keeps the reviewer's last text.
@@ -241,7 +241,7 @@ public sealed partial class AgentSession
                 // The fix text goes into the executor's own history, which is either the shared
                 // one or the lead's handover history.
                 history.Add(new MessageParam { Role = Role.User, Content = new List < ContentBlockParam > { new TextBlockParam { Text = fix } } });
-                r = await RunLoopAsync(client, "executor", executor, s.ExecutorEffort, _execSystem, ExecTools, history, ui, meter, null, 60, ct);
+                r = await RunLoopAsync(client, "executor", executor, s.ExecutorEffort, _execSystem, ExecTools, history, ui, meter, null, MaxExecutorTurns, ct);
                 toolLog.AddRange(r.ToolLog);
                 (drawOk, drawReport) = DrawingTouched() ? await VerifyDrawingAsync(ui, ct, drawingRelease)
                     : (true, "No drawing operations recorded.");

@@ -90,7 +90,7 @@ public sealed partial class AgentSession
         }
         else
             lr = await RunLoopAsync(client, "executor", executorModel, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter,
-                null, maxTurns: 60, ct);
+                null, maxTurns: MaxExecutorTurns, ct);
         var toolLog = new List<string>(lr.ToolLog);
         // The spec's log is placed first so it reads in build order ahead of the executor's calls.
         if (spec != null) toolLog.Insert(0, spec.Value.log);
@@ -116,7 +116,7 @@ public sealed partial class AgentSession
                 "Do not repeat those look-ups: carry out the plan now with the modifying tools (create/edit sketches, features, drawings, dimensions).</runtime_note>") } };
             executorModel = takeover;
             lr = await RunLoopAsync(client, "executor", executorModel, s.LeadEffort, _execSystem, ExecTools, conversation, ui, meter,
-                null, maxTurns: 60, ct);
+                null, maxTurns: MaxExecutorTurns, ct);
             toolLog.AddRange(lr.ToolLog);
             // A second run with no progress ends the request without the drawing check or review.
             // The digest still records it as not carried out.
@@ -147,7 +147,7 @@ public sealed partial class AgentSession
 
         // There are at most 4 continuation rounds. They stop as soon as the check passes or the
         // executor reports it is blocked.
-        for (var round = 1; round <= 4 && Changed() && !fix.Pass && !lr.Blocked; round++)
+        for (var round = 1; round <= DrawingContinuations && Changed() && !fix.Pass && !lr.Blocked; round++)
         {
             ct.ThrowIfCancellationRequested();
             ui.Emit(new { type = "phase", phase = "continuing", model = executorModel.Label });
@@ -156,7 +156,7 @@ public sealed partial class AgentSession
                 new TextBlockParam { Text = $"<automatic_drawing_check round=\"{round}\">\n{fix.Text}\n</automatic_drawing_check>\n" +
                     "The drawing is not complete. Continue the approved plan from the current drawing state - do not ask for permission for work inside the plan (the app asks the engineer when an action needs approval). Fix every error, cover every feature listed by drawing_feature_checklist, create the planned sections/details, apply the drawing status markings, then run drawing_check again. Only stop for a question whose answer changes what gets built." }
             } });
-            lr = await RunLoopAsync(client, "executor", executorModel, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter, null, 60, ct);
+            lr = await RunLoopAsync(client, "executor", executorModel, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter, null, MaxExecutorTurns, ct);
             toolLog.AddRange(lr.ToolLog);
             fix = await VerifyDrawingAsync(ui, ct, release);
         }
@@ -178,7 +178,7 @@ public sealed partial class AgentSession
         var reviewMsg = new List<MessageParam> { new MessageParam { Role = Role.User, Content = WithDigests(Attach(images,
             $"USER REQUEST:\n{request}\n\nYOUR PLAN:\n{PlanForPrompt(plan!.Value)}\n\nENGINEER'S APPROVAL / CHANGES:\n{approvalNotes ?? "(none)"}\n\nCHECKS YOU ASKED FOR:\n{string.Join("\n", Arr(plan, "review_checks").Select(c => "- " + c))}\n\nWHAT THE EXECUTOR DID (tool log):\n{string.Join("\n", toolLog.TakeLast(80))}\n\nEXECUTOR'S FINAL MESSAGE:\n{lr.FinalText}\n\nAUTOMATIC DRAWING CHECK:\n{fix.Text}\n\nYou are the LEAD ENGINEER reviewing this work (review round {round}). Verify the result yourself with the read-only tools\n(the model context below is current - do not re-read it; single facts directly with get_dimensions / measure / get_mass_properties / check_interference / get_mates;\nask_scout only for multi-step investigations, batched into one call; view_model to see it; read_calculations, read_prd),\nthen call submit_review exactly once. For drawings: run drawing_check and drawing_feature_checklist yourself and look at the sheet with view_model (views ['current']) -\nany drawing_check error, unresolved manufacturing requirement, wrong association, stale configuration or unreadable layout requires correction.\nDo not require datums, position, MMC or a three-datum frame unless the functional requirements call for them.\n{(Changed() ? DrawingStatus.Rules(release) : "")}\n{reviewOfficial} Only return verdict 'fix' for real defects against the request, the approved plan or engineering practice.\n{ExplicitnessNote(true, round)}"), ui) } };
         var rr = await RunLoopAsync(client, "reviewer", reviewerModel, s.ReviewerEffort, _leadSystem, LeadTools(), reviewMsg, ui, meter,
-            submitTool: "submit_review", maxTurns: 12, ct);
+            submitTool: "submit_review", maxTurns: MaxLeadTurns, ct);
         // A missing submit_review is treated as an "incomplete" verdict rather than a pass.
         var review = rr.Submitted ?? JsonSerializer.SerializeToElement(new { verdict = "incomplete", summary = "The lead did not submit a complete structured review. " + rr.FinalText });
         // Normalization is applied only when nothing changed.
@@ -218,7 +218,7 @@ public sealed partial class AgentSession
             string.Join("\n", issues.Select((x, i) => $"{i + 1}. PROBLEM: {x.problem}" + (x.fix.Length > 0 ? $"\n   DO EXACTLY THIS:\n   {x.fix.Replace("\n", "\n   ")}" : ""))) +
             "\n</lead_engineer_review>\nCarry out the instructions above literally, in order, with the exact tools and values given - do not improvise or substitute your own approach. Verify each step as instructed, then summarise what you changed." } } });
         lr = await RunLoopAsync(client, "executor", executorModel, s.ExecutorEffort, _execSystem, ExecTools, conversation, ui, meter,
-            null, maxTurns: 60, ct);
+            null, maxTurns: MaxExecutorTurns, ct);
         toolLog.AddRange(lr.ToolLog);
         // The check is re-run so the next review round sees the current drawing state.
         fix = Changed()

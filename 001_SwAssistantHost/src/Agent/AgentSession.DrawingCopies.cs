@@ -110,7 +110,7 @@ public sealed partial class AgentSession
                 if (_routing != null && _routing.RemainingCalls(s) < 3) break;
                 // Example budgets: 10 calls left gives 9, 3 left gives the floor of 2, and 100
                 // left is capped at 60. Without routing, every round gets 60.
-                var budget = _routing != null ? Math.Clamp(_routing.RemainingCalls(s) - 1, 2, 60) : 60;
+                var budget = _routing != null ? Math.Clamp(_routing.RemainingCalls(s) - 1, 2, MaxExecutorTurns) : MaxExecutorTurns;
                 ui.Emit(new { type = "phase", phase = attempt == 1 ? "executing" : "fixing", model = executor.Label });
                 _clock.Mark(attempt == 1 ? "builder model" : "fixing");
                 var referenceRead = await AppToolAsync("drawing_read", new { document = currentReference }, "return", ui, ct);

@@ -50,7 +50,7 @@ public sealed partial class AgentSession
             // as 40, 40 and 20.
             var batch = IsSoloStep(ops[done])
                 ? new List<JsonElement> { ops[done] }
-                : ops.Skip(done).Take(40).TakeWhile(o => !IsSoloStep(o)).ToList();
+                : ops.Skip(done).Take(DirectBatch).TakeWhile(o => !IsSoloStep(o)).ToList();
             var (ran, err, stopped) = IsSoloStep(ops[done])
                 ? await RunSoloAsync(ops[done], done, ops.Count, ui, ct)
                 : await RunBatchAsync(batch, done, ops.Count, ui, ct);
@@ -306,7 +306,7 @@ public sealed partial class AgentSession
             }
             // The check is skipped only when the component list was read and has more than 60
             // entries.
-            var skipInterference = baseline && components?["components"] is JsonArray all && all.Count > 60;
+            var skipInterference = baseline && components?["components"] is JsonArray all && all.Count > BaselineInterferenceLimit;
             var interference = skipInterference ? null
                 : await Read("check_interference", new { treat_coincidence_as_interference = false });
             // The count is null when the check was skipped or its read failed, and then neither a

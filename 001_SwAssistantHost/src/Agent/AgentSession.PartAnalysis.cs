@@ -407,7 +407,7 @@ public sealed partial class AgentSession
 	private string? RecreateLeft(int changes)
 	{
 		// At most 8 reminders are given, and none after an identical comparison.
-		if (!_recreate || _compareVerdict == "identical" || _recreatePushes >= 8) return null;
+		if (!_recreate || _compareVerdict == "identical" || _recreatePushes >= MaxRecreatePushes) return null;
 		// After the first reminder, another is given only when the change count has moved since
 		// the last one.
 		if (_recreatePushes > 0 && changes == _changesAtPush) return null;
@@ -437,7 +437,7 @@ public sealed partial class AgentSession
 		RunTrace.Append(ConversationId, role, model.Id, 0, "(declined)", true, 0,
 			$"stop reason refusal, category {category ?? "not given"}");
 		// Rerouting stops once three models have declined.
-		var next = _refusedBy.Count < 3
+		var next = _refusedBy.Count < MaxRefusals
 			? AutoRouting.AfterRefusal(model.Id, _refusedBy, Exhausted(), ProviderAccess.HasKey, role is "executor" or "lead" or "reviewer")
 			: null;
 		if (next is not null) return Models.Get(next);

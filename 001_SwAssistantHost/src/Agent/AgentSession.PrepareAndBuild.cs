@@ -285,7 +285,7 @@ public sealed partial class AgentSession
         // rounds the first 7 are shortened and the latest 4 stay intact.
         if (old.Count <= 8) return;
         StripThinking(messages);
-        foreach (var (at, items) in old.Take(old.Count - 4))
+        foreach (var (at, items) in old.Take(old.Count - FullToolResults))
         {
             // Engineer comments added to the turn survive; only bulk is shortened.
             var content = items.Select(i => (ContentBlockParam)new ToolResultBlockParam

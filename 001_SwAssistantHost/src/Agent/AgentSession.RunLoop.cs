@@ -273,7 +273,7 @@ public sealed partial class AgentSession {
         // Once a call is blocked, or four non-read calls have failed in a row, each remaining call
         // in the batch still gets an error result. Every tool_use in the assistant message must be
         // answered by a tool_result.
-        if (gated && (blocked || failStreak >= 4)) {
+        if (gated && (blocked || failStreak >= MaxConsecutiveFailures)) {
           results.Add(new ToolResultBlockParam {
             ToolUseID = use.ID, IsError = true,
             Content = "Not executed: paused for review after a blocked or repeatedly failing operation.",
@@ -430,7 +430,7 @@ public sealed partial class AgentSession {
 
       // Counting starts at 1, so the executor hands over after 12 turns (40 in recreate mode)
       // without a successful change.
-      if (role == "executor" && changes == 0 && turn + 1 >= (_recreate ? 40 : 12)) {
+      if (role == "executor" && changes == 0 && turn + 1 >= (_recreate ? RecreateReadTurns : NoProgressTurns)) {
         RunTrace.Append(ConversationId, role, model.Id, turn + 1, "(no progress)", true, 0,
             $"{turn + 1} turns without a successful change - handing over");
         NoteMistake("no_progress", role, $"{turn + 1} turns without a successful change");
@@ -440,7 +440,7 @@ public sealed partial class AgentSession {
       ct.ThrowIfCancellationRequested();
       // The gated loop returns only after this turn's results are appended, so every tool_use has
       // its answer.
-      if (gated && (blocked || failStreak >= 4))
+      if (gated && (blocked || failStreak >= MaxConsecutiveFailures))
         return new LoopResult(text.ToString(), trace, null, true, blocked, false, false, false);
     }
 

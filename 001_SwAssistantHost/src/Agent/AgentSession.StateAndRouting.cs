@@ -445,7 +445,7 @@ public sealed partial class AgentSession
         if (draft is not null && (draft.Id != lead.Id || draftEffort != leadEffort))
         {
             // A quick draft gets 6 turns and a full draft 12. The lead always gets 12.
-            var r = await Plan(draft, draftEffort, quick ? 6 : 12);
+            var r = await Plan(draft, draftEffort, quick ? QuickLeadTurns : MaxLeadTurns);
             var why = DraftProblem(r.Submitted, quick);
             // A usable draft is returned along with the draft model, so its usage and label are
             // credited correctly.
@@ -460,7 +460,7 @@ public sealed partial class AgentSession
             RunTrace.Append(ConversationId, "app", "-", 0, "(quick plan replaced)", false, 0, why);
         }
 
-        var thinking = await Plan(lead, leadEffort, 12);
+        var thinking = await Plan(lead, leadEffort, MaxLeadTurns);
         return (thinking, lead);
 
         // Draft and lead share the lead prompt, the first message and the lead's tools.
