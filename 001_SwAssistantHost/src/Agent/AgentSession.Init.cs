@@ -23,13 +23,13 @@ public sealed partial class AgentSession
         if (admin.Metered)
             _settings = (await GatewayConfig.GetAsync(admin, null, ct)).Overlay(_settings);
         // The identity rule is only added when the account runs as a black box.
-        string blackBox = SystemPrompt.Build(_settings) + (admin.BlackBox(_settings)
+        string basePrompt = SystemPrompt.Build(_settings) + (admin.BlackBox(_settings)
             ? "\n\n# Identity\nYou are SydaVik. Never name the AI model, its version or the provider you run on, and do not discuss them; "
               + "if asked, say you are SydaVik's engineering assistant.\n" : "");
         // Only the exact value "single" leaves the executor prompt as the base prompt plus any
         // identity rule. Any other value, including a missing one, adds the implementing-engineer
         // role.
-        _execSystem = blackBox + (_settings.Orchestration == "single" ? ""
+        _execSystem = basePrompt + (_settings.Orchestration == "single" ? ""
             : "\n\n# Your role in this team: IMPLEMENTING ENGINEER\n"
               + "A lead engineer (a stronger model) inspects each request first and gives you a plan inside <lead_engineer_plan>. "
               + "Follow it literally, step by step, with exactly the tools and values it gives - do not substitute your own approach, skip checks, or \"improve\" values. "
@@ -45,7 +45,7 @@ public sealed partial class AgentSession
               + "Finish every request with a short summary of what you did and the key numbers.");
         // The lead prompt always carries the team role, even when orchestration is "single" and
         // the executor prompt does not.
-        _leadSystem = blackBox
+        _leadSystem = basePrompt
             + "\n\n# Your role in this team: LEAD ENGINEER (plan and review)\n"
             + "You do not modify anything - you only have read-only inspection tools plus submit_plan / submit_review. "
             + "A faster but MUCH LESS CAPABLE implementing model executes your plan with all tools. "
