@@ -51,16 +51,16 @@ public sealed partial class AgentSession
                 }
                 // With an empty reference, only the model path is sent and the tool chooses the
                 // reference. Its reply may then name it in "reference".
-                var tw = await AppToolAsync("drawing_duplicate",
+                var duplicate = await AppToolAsync("drawing_duplicate",
                     currentReference.Length > 0
                         ? (object)new { reference = currentReference, model_path = model }
                         : new { model_path = model }, "approved", ui, ct);
                 string? copiedAs = null;
-                if (!tw.failed)
+                if (!duplicate.failed)
                 {
                     try
                     {
-                        using var doc = JsonDocument.Parse(tw.text);
+                        using var doc = JsonDocument.Parse(duplicate.text);
                         copiedAs = doc.RootElement.TryGetProperty("saved", out var sv) &&
                                    sv.ValueKind == JsonValueKind.String ? sv.GetString() : null;
                         if (doc.RootElement.TryGetProperty("reference", out var used) &&
@@ -82,8 +82,8 @@ public sealed partial class AgentSession
                 // A failed call, an unparseable reply or a reply without a string "saved" makes
                 // the part count as failed. Its text is cut to 400 characters.
                 if (copiedAs != null) made.Add(copiedAs);
-                else failed.Add(Path.GetFileName(model) + ": " + (tw.text.Length > 400 ? tw.text[..400] + "…" : tw.text));
-                log.Add(CopyLine(model, copiedAs, copiedAs == null, tw.text.Length > 300 ? tw.text[..300] + "…" : tw.text));
+                else failed.Add(Path.GetFileName(model) + ": " + (duplicate.text.Length > 400 ? duplicate.text[..400] + "…" : duplicate.text));
+                log.Add(CopyLine(model, copiedAs, copiedAs == null, duplicate.text.Length > 300 ? duplicate.text[..300] + "…" : duplicate.text));
             }
             // With no copy made, nothing is compared and the request ends as blocked. It still
             // returns true.
