@@ -514,15 +514,15 @@ public sealed partial class ProviderClient
         {
             if (o[key] is not JsonValue jv || !jv.TryGetValue(out string? s)) continue;
             if (props[key] is not JsonObject p) continue;
-            var struct_ = S(p, "type");
+            var declaredType = S(p, "type");
             // Only string values with a declared non-string type are tried. "[1,2]" for an array
             // becomes [1,2], "5" for an integer becomes 5, and "abc" for a number stays a string
             // because parsing fails.
-            if (struct_ is "string" or null) continue;
+            if (declaredType is "string" or null) continue;
             try
             {
                 var parsed = JsonNode.Parse(s);
-                var ok = struct_ switch
+                var ok = declaredType switch
                 {
                     "array" => parsed?.GetValueKind() == JsonValueKind.Array,
                     "object" => parsed?.GetValueKind() == JsonValueKind.Object,

@@ -261,13 +261,13 @@ public sealed partial class ChatHub : IAgentUi
                     try
                     {
                         using var written = JsonDocument.Parse(body);
-                        var written_ = written.RootElement;
-                        if (written_.TryGetProperty("rebuild_errors", out var broken) &&
+                        var writtenRoot = written.RootElement;
+                        if (writtenRoot.TryGetProperty("rebuild_errors", out var broken) &&
                             broken.ValueKind == JsonValueKind.Array && broken.GetArrayLength() > 0)
                             note = "The model rebuilt with errors at this value: " + string.Join(", ", broken.EnumerateArray()
                                 .Select(x => x.TryGetProperty("feature", out var fe) ? fe.GetString() : x.ToString())) +
                                 ". Put the value back, or ask SydaVik to repair it.";
-                        else if (written_.TryGetProperty("solid_warning", out var warning))
+                        else if (writtenRoot.TryGetProperty("solid_warning", out var warning))
                             note = warning.GetString();
                     }
                     catch (JsonException) { }
