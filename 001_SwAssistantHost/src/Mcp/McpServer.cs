@@ -278,7 +278,7 @@ public sealed class McpServer
                 foreach (var item in output.Content)
                     content.Add(item switch
                     {
-                        TextItem t => (JsonObject)new JsonObject { ["type"] = "text", ["text"] = t.Text },
+                        TextItem t => new JsonObject { ["type"] = "text", ["text"] = t.Text },
                         ImageItem i => new JsonObject { ["type"] = "image", ["data"] = i.Base64, ["mimeType"] = i.MediaType },
                         PdfItem d => new JsonObject
                         {
@@ -290,7 +290,7 @@ public sealed class McpServer
                                 ["blob"] = d.Base64,
                             },
                         },
-                        _ => (JsonObject)new JsonObject { ["type"] = "text", ["text"] = "" },
+                        _ => new JsonObject { ["type"] = "text", ["text"] = "" },
                     });
                 return new JsonObject { ["content"] = content, ["isError"] = output.IsError };
             }
