@@ -546,9 +546,9 @@ public sealed class ConventionsBuilder
         using var src = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         var n = src.PageCount;
         // A PDF of four pages or fewer is sent byte for byte, without re-saving.
-        if (n <= 4) return (Convert.ToBase64String(File.ReadAllBytes(path)), $"1-{n}", n);
+        if (n <= MaxPagesPerDrawing) return (Convert.ToBase64String(File.ReadAllBytes(path)), $"1-{n}", n);
         var head = new PdfDocument();
-        for (var i = 0; i < 4; i++) head.AddPage(src.Pages[i]);
+        for (var i = 0; i < MaxPagesPerDrawing; i++) head.AddPage(src.Pages[i]);
         using var ms = new MemoryStream();
         head.Save(ms);
         // For example, a 9-page PDF gives its first four pages, the label "1-4" and a total of 9.
