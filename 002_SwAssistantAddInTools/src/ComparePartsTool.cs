@@ -88,7 +88,7 @@ namespace SwAssistant.AddIn.Tools
       var limit = TimeSpan.FromSeconds(Math.Max(10, a.Int("time_limit_s", 240)));
       var asked = a.StrList("checks") ?? new List<string>();
       // An empty or missing checks list means every check runs.
-      bool Want(string ed) { return asked.Count == 0 || asked.Any(x => string.Equals(x, ed, StringComparison.OrdinalIgnoreCase)); }
+      bool Want(string check) { return asked.Count == 0 || asked.Any(x => string.Equals(x, check, StringComparison.OrdinalIgnoreCase)); }
 
       // closeOriginal starts as a no-op so the finally block can call it even if opening the
       // original throws.
@@ -110,34 +110,34 @@ namespace SwAssistant.AddIn.Tools
         bool? modelled = copied.Count == 0;
 
         bool? sameSize = null, sameFff = null, sameFaces = null, subtracts = null;
-        var parts_ = new Dictionary<string, object>();
+        var parts = new Dictionary<string, object>();
         var notes = new List<string>();
-        var owVolume = originalBodies.Sum(Recreate.VolumeMm3);
-        var rbVolume = rebuiltBodies.Sum(Recreate.VolumeMm3);
-        var volTol = RecreateMath.ToleranceMm3(owVolume, tolPercent);
+        var originalVolume = originalBodies.Sum(Recreate.VolumeMm3);
+        var rebuiltVolume = rebuiltBodies.Sum(Recreate.VolumeMm3);
+        var volTol = RecreateMath.ToleranceMm3(originalVolume, tolPercent);
 
         // first - the overall size and the volume (the cheap check: read it first)
         if (Want("size"))
         {
-          var ownBox = Box(originalBodies);
-          var ogBox = Box(rebuiltBodies);
+          var originalBox = Box(originalBodies);
+          var rebuiltBox = Box(rebuiltBodies);
           // Boxes are [minX, minY, minZ, maxX, maxY, maxZ] in mm. biggest is the largest shift of
           // any of the six sides.
-          var biggest = ownBox == null || ogBox == null ? double.NaN
-            : Enumerable.Range(0, 6).Max(k => Math.Abs(ownBox[k] - ogBox[k]));
-          var volumeAgrees = Math.Abs(owVolume - rbVolume) <= volTol;
+          var biggest = originalBox == null || rebuiltBox == null ? double.NaN
+            : Enumerable.Range(0, 6).Max(k => Math.Abs(originalBox[k] - rebuiltBox[k]));
+          var volumeAgrees = Math.Abs(originalVolume - rebuiltVolume) <= volTol;
           // When a box cannot be measured, biggest is NaN and every comparison with it is false.
           // Size then fails only when the volume disagrees; otherwise it stays undecided (null)
           // and does not pass.
           sameSize = double.IsNaN(biggest) ? (volumeAgrees && biggest <= gap ? (bool?)true : !volumeAgrees ? (bool?)false : null)
                                            : (volumeAgrees && biggest <= gap);
-          parts_["size"] = new Dictionary<string, object>
+          parts["size"] = new Dictionary<string, object>
           {
-            { "original_volume_mm3", U.R(owVolume, 4) }, { "rebuilt_volume_mm3", U.R(rbVolume, 4) },
-            { "difference_mm3", U.R(rbVolume - owVolume, 4) }, { "tolerance_mm3", U.R(volTol, 4) },
+            { "original_volume_mm3", U.R(originalVolume, 4) }, { "rebuilt_volume_mm3", U.R(rebuiltVolume, 4) },
+            { "difference_mm3", U.R(rebuiltVolume - originalVolume, 4) }, { "tolerance_mm3", U.R(volTol, 4) },
             { "tolerance_percent", tolPercent }, { "volume_agrees", volumeAgrees },
-            { "original_box_mm", ownBox == null ? null : ownBox.Select(x => U.R(x, 4)).ToArray() },
-            { "rebuilt_box_mm", ogBox == null ? null : ogBox.Select(x => U.R(x, 4)).ToArray() },
+            { "original_box_mm", originalBox == null ? null : originalBox.Select(x => U.R(x, 4)).ToArray() },
+            { "rebuilt_box_mm", rebuiltBox == null ? null : rebuiltBox.Select(x => U.R(x, 4)).ToArray() },
             { "largest_box_difference_mm", double.IsNaN(biggest) ? (object)"could not be measured" : (object)U.R(biggest, 5) },
             { "bodies", new[] { originalBodies.Count, rebuiltBodies.Count } },
           };
@@ -145,7 +145,7 @@ namespace SwAssistant.AddIn.Tools
 
         // second - form/fit/function: holes and bosses with depth and places, flat levels,
         // threads
-        List<FaceRow> ownRows = null, ogRows = null;
+        List<FaceRow> originalRows = null, rebuiltRows = null;
         // Both checks use the same face reading, so it is done once.
         if (Want("fff") || Want("faces"))
         {
@@ -153,24 +153,24 @@ namespace SwAssistant.AddIn.Tools
           if (memory != null) notes.Add("The fff and faces checks did not run: " + memory + ".");
           else
           {
-            ownRows = Read(originalBodies, watch, limit);
+            originalRows = Read(originalBodies, watch, limit);
             // The rebuilt part is read only when the original finished in time. A null means the
             // limit was reached.
-            ogRows = ownRows == null ? null : Read(rebuiltBodies, watch, limit);
-            if (ogRows == null) notes.Add(string.Format(CultureInfo.InvariantCulture,
+            rebuiltRows = originalRows == null ? null : Read(rebuiltBodies, watch, limit);
+            if (rebuiltRows == null) notes.Add(string.Format(CultureInfo.InvariantCulture,
               "The time limit ({0:0} s) was reached while reading the faces: raise time_limit_s.", limit.TotalSeconds));
           }
         }
 
-        if (Want("fff") && ogRows != null)
+        if (Want("fff") && rebuiltRows != null)
         {
-          var own = Features(ownRows, original);
-          var og = Features(ogRows, rebuilt);
-          var missing = RecreateMath.Match(own, og, gap);
+          var originalFeatures = Features(originalRows, original);
+          var rebuiltFeatures = Features(rebuiltRows, rebuilt);
+          var missing = RecreateMath.Match(originalFeatures, rebuiltFeatures, gap);
           var off = missing.Item1; var extra = missing.Item2;
           // Any missing or extra item fails the check.
           sameFff = off.Count == 0 && extra.Count == 0;
-          parts_["fff"] = new Dictionary<string, object>
+          parts["fff"] = new Dictionary<string, object>
           {
             { "missing_in_rebuilt", off.Count }, { "not_in_original", extra.Count },
             { "missing", off.Take(maxItems).Select(x => x.ToString()).ToList() },
@@ -179,7 +179,7 @@ namespace SwAssistant.AddIn.Tools
           };
         }
 
-        if (Want("faces") && ogRows != null)
+        if (Want("faces") && rebuiltRows != null)
         {
           // Only an explicit failure holds this check back. Size or fff that were not asked for
           // (null) let it run.
@@ -189,21 +189,21 @@ namespace SwAssistant.AddIn.Tools
           }
           else
           {
-            var ownOff = Off(ownRows, ogRows, gap, watch, limit);
-            var ogOff = ownOff == null ? null : Off(ogRows, ownRows, gap, watch, limit);
-            if (ogOff == null) notes.Add(string.Format(CultureInfo.InvariantCulture,
+            var originalOff = Off(originalRows, rebuiltRows, gap, watch, limit);
+            var rebuiltOff = originalOff == null ? null : Off(rebuiltRows, originalRows, gap, watch, limit);
+            if (rebuiltOff == null) notes.Add(string.Format(CultureInfo.InvariantCulture,
               "The time limit ({0:0} s) was reached during the faces check: raise time_limit_s.", limit.TotalSeconds));
             else
             {
               // The faces check passes only when no face is off in either direction.
-              sameFaces = ownOff.Count == 0 && ogOff.Count == 0;
-              parts_["faces"] = new Dictionary<string, object>
+              sameFaces = originalOff.Count == 0 && rebuiltOff.Count == 0;
+              parts["faces"] = new Dictionary<string, object>
               {
-                { "original_faces", ownRows.Count }, { "rebuilt_faces", ogRows.Count },
+                { "original_faces", originalRows.Count }, { "rebuilt_faces", rebuiltRows.Count },
                 { "gap_mm", gap },
-                { "original_faces_not_on_rebuilt", ownOff.Count }, { "rebuilt_faces_not_on_original", ogOff.Count },
-                { "original", ownOff.Take(maxItems).Select(Describe).ToList() },
-                { "rebuilt", ogOff.Take(maxItems).Select(Describe).ToList() },
+                { "original_faces_not_on_rebuilt", originalOff.Count }, { "rebuilt_faces_not_on_original", rebuiltOff.Count },
+                { "original", originalOff.Take(maxItems).Select(Describe).ToList() },
+                { "rebuilt", rebuiltOff.Take(maxItems).Select(Describe).ToList() },
               };
             }
           }
@@ -228,7 +228,7 @@ namespace SwAssistant.AddIn.Tools
               double? lr = lo.HasValue ? Left(rebuiltBodies, originalBodies, out why2) : null;
               if (!lo.HasValue || !lr.HasValue) notes.Add("The subtraction could not be calculated: " + (why ?? why2) + ".");
               else subtracts = lo <= volTol && lr <= volTol;
-              parts_["subtract"] = new Dictionary<string, object>
+              parts["subtract"] = new Dictionary<string, object>
               {
                 { "original_minus_rebuilt_mm3", lo == null ? null : (object)U.R(lo.Value, 5) },
                 { "rebuilt_minus_original_mm3", lr == null ? null : (object)U.R(lr.Value, 5) },
@@ -255,7 +255,7 @@ namespace SwAssistant.AddIn.Tools
         if (copied.Count > 0)
           outcome["not_a_rebuild"] = "The rebuilt part contains inserted or imported geometry instead of modelled features: " +
             string.Join(", ", copied.Take(10));
-        foreach (var kv in parts_) outcome[kv.Key] = kv.Value;
+        foreach (var kv in parts) outcome[kv.Key] = kv.Value;
         outcome["features"] = new Dictionary<string, object>
         {
           { "original", CountFeatures(original) }, { "rebuilt", CountFeatures(rebuilt) },
@@ -358,14 +358,14 @@ namespace SwAssistant.AddIn.Tools
         {
           // Triangle data is three vertices of three floats each, so 9 floats is one triangle. 18
           // floats give 6 points.
-          var all_ = Enumerable.Range(0, raw.Length / 3).Select(k => new[] { raw[3 * k] * 1000.0, raw[3 * k + 1] * 1000.0, raw[3 * k + 2] * 1000.0 }).ToList();
-          row.Points = RecreateMath.Sample(all_, 12);
+          var all = Enumerable.Range(0, raw.Length / 3).Select(k => new[] { raw[3 * k] * 1000.0, raw[3 * k + 1] * 1000.0, raw[3 * k + 2] * 1000.0 }).ToList();
+          row.Points = RecreateMath.Sample(all, 12);
           // Tessellation vertices of curved faces are moved onto the real surface. Planar vertices
           // already lie on it.
           if (row.Type != Plane)
             row.Points = row.Points.Select(p => { var c = U.Arr(face.GetClosestPointOn(p[0] / 1000, p[1] / 1000, p[2] / 1000));
               return c == null || c.Length < 3 ? p : new[] { c[0] * 1000, c[1] * 1000, c[2] * 1000 }; }).ToList();
-          if (row.Type == Cylinder) row.All = all_;
+          if (row.Type == Cylinder) row.All = all;
           // Planes get the centroids of up to two triangles, points inside the face and not only
           // on its edges. Triangle k starts at float 9k.
           if (row.Type == Plane) for (int k = 0; k < Math.Min(2, raw.Length / 9); k++)
@@ -411,7 +411,7 @@ namespace SwAssistant.AddIn.Tools
         foreach (var q in r.All)
         {
           var w = new[] { q[0] - onAxis[0], q[1] - onAxis[1], q[2] - onAxis[2] };
-          var at_along = Dot(w, dir); from = Math.Min(from, at_along); to = Math.Max(to, at_along);
+          var atAlong = Dot(w, dir); from = Math.Min(from, atAlong); to = Math.Max(to, atAlong);
           // Atan2 gives angles from -180 to 180 degrees. They are rounded to 3 decimals so that
           // matching tessellation vertices give equal numbers.
           angles.Add(Math.Round(Math.Atan2(Dot(w, b), Dot(w, a)) * 180 / Math.PI, 3));
