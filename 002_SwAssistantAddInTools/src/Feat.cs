@@ -89,10 +89,10 @@ namespace SwAssistant.AddIn.Tools
             r["dimensions"] = Tree.DisplayDims(f).Select(dd => dd.GetDimension2(0)).Where(x => x != null)
                 .Select(x => x.Name + "@" + f.Name).Distinct().Cast<object>().ToList();
             c.Mark("rename + read dimensions");
-            var out_ = Rebuild.Report(doc, r);
+            var result = Rebuild.Report(doc, r);
             c.Mark("rebuild + errors");
             c.Done();
-            return out_;
+            return result;
         }
 
         /// <summary>The newest feature of the document BEING EDITED - a feature tool is just as at home
