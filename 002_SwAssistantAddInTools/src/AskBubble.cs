@@ -255,7 +255,7 @@ namespace SwAssistant.AddIn.Tools
                 // the arrow has room on whichever side it is flipped to.
                 Size = new Size(326, y + 30);   // room above the panel for the flipped arrow
 
-                Layout2();
+                PlaceAtTip();
             }
 
             protected override bool ShowWithoutActivation { get { return true; } }
@@ -272,7 +272,7 @@ namespace SwAssistant.AddIn.Tools
 
             /// <summary>The arrow's NOSE is at _tip; the window and panel fan away from it.
             /// Near the screen edge the whole bubble flips to the other side of the tip.</summary>
-            void Layout2()
+            void PlaceAtTip()
             {
                 Rectangle wa = Screen.FromPoint(_tip).WorkingArea;
                 // Flips only when the unflipped window would pass the right or bottom edge of the
@@ -295,7 +295,7 @@ namespace SwAssistant.AddIn.Tools
             /// <summary>The part of the window the arrow occupies (window coordinates).</summary>
             Rectangle ArrowHit
             {
-                // Same 26 x 30 strip that Layout2 leaves free beside the panel.
+                // Same 26 x 30 strip that PlaceAtTip leaves free beside the panel.
                 get { return new Rectangle(_flipX ? Width - 26 : 0, _flipY ? Height - 30 : 0, 26, 30); }
             }
 
@@ -378,7 +378,7 @@ namespace SwAssistant.AddIn.Tools
                 // The offset is applied to where the nose was at the press, not the current nose,
                 // so errors do not build up over moves.
                 _tip = new Point(_tipAtPress.X + dx, _tipAtPress.Y + dy);
-                Layout2();
+                PlaceAtTip();
             }
 
             /// <summary>Let go: the place is wherever the nose ended up; say so.</summary>
