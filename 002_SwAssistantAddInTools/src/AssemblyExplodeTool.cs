@@ -66,7 +66,7 @@ namespace SwAssistant.AddIn.Tools {
             var config = (Configuration)doc.GetActiveConfiguration();
             // A Func rather than a value, so each call rereads the names after a view is created;
             // a null result becomes an empty list.
-            Func<string[]> names = () => ((object[])(asm.GetExplodedViewNames2(config.Name) as object[] ?? new object[0]))
+            Func<string[]> names = () => (asm.GetExplodedViewNames2(config.Name) as object[] ?? new object[0])
                 .Select(Convert.ToString).ToArray();
             switch (a.ReqStr("action")) {
                 case "list":

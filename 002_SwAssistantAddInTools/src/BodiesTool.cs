@@ -207,7 +207,7 @@ namespace SwAssistant.AddIn.Tools
                                 }
                                 // Area is the sum of face areas in m², times 1e6. For example,
                                 // 0.0001 m² → 100 mm². This is also reported for surface bodies.
-                                info["area_mm2"] = U.R(((object[])(b.GetFaces() as object[] ?? new object[0])).OfType<Face2>().Sum(x => x.GetArea()) * 1e6, 1);
+                                info["area_mm2"] = U.R((b.GetFaces() as object[] ?? new object[0]).OfType<Face2>().Sum(x => x.GetArea()) * 1e6, 1);
                                 info["centre_mm"] = new object[] { U.Mm((double)mp[0]), U.Mm((double)mp[1]), U.Mm((double)mp[2]) };
                             }
                         }

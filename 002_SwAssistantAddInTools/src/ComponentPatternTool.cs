@@ -379,10 +379,10 @@ namespace SwAssistant.AddIn.Tools
                 // Null is passed for an empty list. typed switches between Component2[] and
                 // object[] for the component arrays. One 0 entry is passed per copy.
                 return asm.MirrorComponents3(plane,
-                    copies.Count == 0 ? null : (object)(typed ? (object)copies.ToArray() : new List<object>(copies).ToArray()),
+                    copies.Count == 0 ? null : (typed ? (object)copies.ToArray() : new List<object>(copies).ToArray()),
                     copies.Count == 0 ? null : (object)copies.Select(_ => 0).ToArray(),
                     false,
-                    hand.Count == 0 ? null : (object)(typed ? (object)hand.ToArray() : new List<object>(hand).ToArray()),
+                    hand.Count == 0 ? null : (typed ? (object)hand.ToArray() : new List<object>(hand).ToArray()),
                     false, null, 1, suffix, hand.Count > 0 ? folder : "", 65693, false, false, false);
             }
 

@@ -141,7 +141,7 @@ namespace SwAssistant.AddIn.Tools
             // The cast calls the SOLIDWORKS GetType on the interface. Without it, the call binds
             // to Object.GetType. An angular result takes the angle branch.
             var angle = ((IDimension)dimension).GetType() == (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular;
-            var status = ((int)dimension.SetSystemValue3(angle ? U.Rad(number) : U.M(number), (int)swSetValueInConfiguration_e.swSetValue_InSpecificConfigurations, fallback));
+            var status = dimension.SetSystemValue3(angle ? U.Rad(number) : U.M(number), (int)swSetValueInConfiguration_e.swSetValue_InSpecificConfigurations, fallback);
             if (status != 0) throw new ToolException(string.Format("SOLIDWORKS rejected {0} = {1} ({2}) in {3}. It may be a driven or reference dimension.", key, number, (swSetValueReturnStatus_e)status, string.Join(", ", configs)));
             return string.Format("{0} = {1} {2}", key, number, angle ? "deg" : "mm");
         }
