@@ -116,7 +116,7 @@ namespace SwAssistant.AddIn.Tools
             {
                 // With no model_path the active document is used. It must already have a path, so
                 // an unsaved model is rejected before anything is created.
-                ModelDoc2 active = (ModelDoc2)ctx.Doc;
+                ModelDoc2 active = ctx.Doc;
                 path = active.GetPathName();
                 if (string.IsNullOrEmpty(path))
                 {
