@@ -55,8 +55,8 @@ namespace SwAssistant.AddIn.Tools
                         if (pid != _pid || !IsWindowVisible(h)) return true;
                         string cls = Class(h);
                         // only Win32 dialogs and Windows Forms windows of this process are looked at
-                        bool win32 = cls == "#32770", wpf = cls.StartsWith("WindowsForms10.Window", StringComparison.Ordinal);
-                        if (!win32 && !wpf) return true;
+                        bool win32 = cls == "#32770", winForms = cls.StartsWith("WindowsForms10.Window", StringComparison.Ordinal);
+                        if (!win32 && !winForms) return true;
 
                         var texts = new List<string>(); var buttons = new List<(IntPtr h, string t)>();
                         EnumChildWindows(h, (k, m) =>
