@@ -113,15 +113,15 @@ namespace SwAssistant.AddIn.Tools
             g = doc.InsertGtol() as Gtol;
             if (g == null) throw new ToolException("Could not insert the feature control frame.");
             string modifier; Modifiers.TryGetValue(a.Str("material_condition", "none"), out modifier);
-            // All values go into frame row 1. Datum modifiers come from GCell and the bare letters
-            // from GY. For example, 'B(M)' becomes the letter "B" plus "<MOD-MMC>".
+            // All values go into frame row 1. Datum modifiers come from DatumModifier and the bare letters
+            // from DatumLetter. For example, 'B(M)' becomes the letter "B" plus "<MOD-MMC>".
             g.SetFrameSymbols2(1, symbolCode, a.Bool("diameter_zone"), modifier ?? "",
-                false, "", GCell(datums, 0), GCell(datums, 1), GCell(datums, 2));
+                false, "", DatumModifier(datums, 0), DatumModifier(datums, 1), DatumModifier(datums, 2));
             double tol = a.ReqNum("tolerance_mm");
             // Invariant culture keeps a decimal point on any locale, e.g. 0.05 is written as
             // "0.05", never "0,05".
             string tolText = tol.ToString(CultureInfo.InvariantCulture);
-            g.SetFrameValues2(1, tolText, "", GY(datums, 0), GY(datums, 1), GY(datums, 2));
+            g.SetFrameValues2(1, tolText, "", DatumLetter(datums, 0), DatumLetter(datums, 1), DatumLetter(datums, 2));
             var readback = (g.GetFrameValues(1) as object[] ?? new object[0]).Select(x => x != null ? x.ToString() : "").ToArray();
             bool UnderDimension(Gtol gg)
             {
@@ -149,8 +149,8 @@ namespace SwAssistant.AddIn.Tools
                 var g2 = doc.InsertGtol() as Gtol;
                 if (g2 == null) throw new ToolException("Could not insert the feature control frame on the entity.");
                 g2.SetFrameSymbols2(1, symbolCode, a.Bool("diameter_zone"), modifier ?? "",
-                    false, "", GCell(datums, 0), GCell(datums, 1), GCell(datums, 2));
-                g2.SetFrameValues2(1, tolText, "", GY(datums, 0), GY(datums, 1), GY(datums, 2));
+                    false, "", DatumModifier(datums, 0), DatumModifier(datums, 1), DatumModifier(datums, 2));
+                g2.SetFrameValues2(1, tolText, "", DatumLetter(datums, 0), DatumLetter(datums, 1), DatumLetter(datums, 2));
                 g = g2;
                 if (UnderDimension(g))
                 {
@@ -185,8 +185,8 @@ namespace SwAssistant.AddIn.Tools
                     if (g3 != null)
                     {
                         g3.SetFrameSymbols2(1, symbolCode, a.Bool("diameter_zone"), modifier ?? "",
-                            false, "", GCell(datums, 0), GCell(datums, 1), GCell(datums, 2));
-                        g3.SetFrameValues2(1, tolText, "", GY(datums, 0), GY(datums, 1), GY(datums, 2));
+                            false, "", DatumModifier(datums, 0), DatumModifier(datums, 1), DatumModifier(datums, 2));
+                        g3.SetFrameValues2(1, tolText, "", DatumLetter(datums, 0), DatumLetter(datums, 1), DatumLetter(datums, 2));
                         if (spot != null && spot.Length >= 2)
                             ((Annotation)g3.GetAnnotation()).SetPosition2(spot[0], spot[1], 0);
                         g = g3;
@@ -256,12 +256,12 @@ namespace SwAssistant.AddIn.Tools
         /// <summary>
         /// This strips "(M)" and "(L)" from a datum, so 'B(M)' gives "B". A missing slot gives "".
         /// </summary>
-        string GY(List<string> d, int i) { return i < d.Count ? d[i].Replace("(M)", "").Replace("(L)", "") : ""; }
+        string DatumLetter(List<string> d, int i) { return i < d.Count ? d[i].Replace("(M)", "").Replace("(L)", "") : ""; }
         /// <summary>
         /// Returns the modifier symbol for a datum slot. "(M)" is checked first, and a datum with
         /// neither gives "".
         /// </summary>
-        string GCell(List<string> d, int i)
+        string DatumModifier(List<string> d, int i)
         {
             if (i >= d.Count) return "";
             if (d[i].Contains("(M)")) return "<MOD-MMC>";
