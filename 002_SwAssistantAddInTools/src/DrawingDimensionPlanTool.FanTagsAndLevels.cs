@@ -51,19 +51,19 @@ namespace SwAssistant.AddIn.Tools
                     && ((d3 > 1e-12 && d4 < -1e-12) || (d3 < -1e-12 && d4 > 1e-12));
             }
             var at = new List<double>();
-            double mct = double.MinValue;
+            double rowEnd = double.MinValue;
             foreach (var it in row)
             {
                 // Each tag is centred on its barb but starts at least 3 mm after the previous one
                 // ends. Example: 10 mm tags with barbs at 0 and 5 mm go to -5 mm and 8 mm.
-                double p = Math.Max(wide ? it.X - it.W / 2 : it.Y - it.H / 2, mct + 0.003);
+                double p = Math.Max(wide ? it.X - it.W / 2 : it.Y - it.H / 2, rowEnd + 0.003);
                 at.Add(p);
-                mct = p + (wide ? it.W : it.H);
+                rowEnd = p + (wide ? it.W : it.H);
             }
-            double mcl = wide ? o[2] + 0.010 : o[3] + 0.010;
+            double rowLimit = wide ? o[2] + 0.010 : o[3] + 0.010;
             // If the packed row overruns the outline's far edge by more than 10 mm, every tag
             // slides back by the excess, keeping the spacing.
-            if (mct > mcl) for (int k = 0; k < at.Count; k++) at[k] -= mct - mcl;
+            if (rowEnd > rowLimit) for (int k = 0; k < at.Count; k++) at[k] -= rowEnd - rowLimit;
             double[] Slot(int k) { return wide ? new[] { at[k], o[3] + 0.005 } : new[] { o[2] + 0.005, at[k] }; }
             // Swap tags whose leaders would cross until none do. The cap of 20 passes keeps a
             // cyclic case from looping forever.
