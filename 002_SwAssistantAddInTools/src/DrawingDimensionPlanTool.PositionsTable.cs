@@ -336,15 +336,15 @@ namespace SwAssistant.AddIn.Tools
                     if (tableSheet == null) tableSheet = names.Any(n => System.Text.RegularExpressions.Regex.IsMatch(n, @"^\d+\s*-\s*\S"))
                         ? (names.Length + 1) + " - TABLES" : "TABLES";
                     var sn = tableSheet;
-                    View table_view = null;   // the sheet's metric isometric, when one comes with it
+                    View tableView = null;   // the sheet's metric isometric, when one comes with it
                     // A sheet picked from the existing names always takes the else branch.
                     if (!(drw.GetSheetNames() as string[] ?? new string[0]).Contains(sn))
                     {
                         Run(tools, ctx, "drawing_view", new Dictionary<string, object> { { "action", "add_sheet" }, { "name", sn } });
-                        table_view = AddSheetMetricView();
+                        tableView = AddSheetMetricView();
                         var metric = Dwg.AllViews(drw)
                             .FirstOrDefault(x => DrawingViewTool.OrientationName(x).IndexOf("metric", StringComparison.OrdinalIgnoreCase) >= 0);
-                        var reused = table_view != null;
+                        var reused = tableView != null;
                         // a metric view already on the sheet is pointed at this view's model
                         if (!reused && metric != null)
                         {
@@ -388,7 +388,7 @@ namespace SwAssistant.AddIn.Tools
                         }
                     }
                     else
-                    { drw.ActivateSheet(sn); table_view = AddSheetMetricView(); }
+                    { drw.ActivateSheet(sn); tableView = AddSheetMetricView(); }
                     var band = Layout.Border(Layout.SheetSize(drw));
                     var table2 = AddTable(band[0] + 0.01, band[3] - 0.01);
                     if (table2 != null)
@@ -396,9 +396,9 @@ namespace SwAssistant.AddIn.Tools
                         TableInside(table2, band[0] + 0.01, band[3] - 0.01);
                         // the features are tagged again in the view that came along
                         var moved = new List<string>();
-                        if (table_view != null)
+                        if (tableView != null)
                         {
-                            try { moved = TagFeatures(table_view); } catch { }
+                            try { moved = TagFeatures(tableView); } catch { }
                         }
                         // The table beside the view sits on the view's sheet, so that sheet must
                         // be active before it is selected and deleted.
