@@ -11,7 +11,7 @@ namespace SwAssistant.AddIn.Tools
     {
         // ---------- 共用 ----------
         // 「面积|最长两维(mm,降序)」—— 面的几何指纹。失败返回 null。
-        internal static string Bid(Face2 f)
+        internal static string FaceFingerprint(Face2 f)
         {
             try
             {
