@@ -124,15 +124,15 @@ namespace SwAssistant.AddIn.Tools
                 if (box == null || pos == null) { failed.Add(name + ": not found in " + viewName); continue; }
                 w = box[2] - box[0]; h = box[3] - box[1];
                 double tx = wanted.x, ty = wanted.y;
-                Func<double, double, bool> free = (cx, cy) =>
+                Func<double, double, bool> blocked = (cx, cy) =>
                 {
                     var r = new[] { cx - w / 2, cy - h / 2, cx + w / 2, cy + h / 2 };
-                    // Despite its name, this returns true when the box centred there is blocked:
+                    // This returns true when the box centred there is blocked:
                     // it leaves the frame, comes within 2 mm of the title block, or comes within 2
                     // mm of another view's outline.
                     return !Layout.InsideRect(r, frame, -0.001) || Layout.Overlap(r, title, 0.002) || others.Any(o => Layout.Overlap(r, o, 0.002));
                 };
-                if (free(tx, ty))
+                if (blocked(tx, ty))
                 {
                     var done = false;
                     // Searches outward in rings 2 mm apart, up to about 150 mm, at 24 directions
@@ -142,7 +142,7 @@ namespace SwAssistant.AddIn.Tools
                         for (var step = 0; step < 24 && !done; step++)
                         {
                             var cx = wanted.x + ring * Math.Cos(step * Math.PI / 12); var cy = wanted.y + ring * Math.Sin(step * Math.PI / 12);
-                            if (!free(cx, cy)) { tx = cx; ty = cy; done = true; }
+                            if (!blocked(cx, cy)) { tx = cx; ty = cy; done = true; }
                         }
                     if (!done) { failed.Add(string.Format("{0}: no free place near {1:0}, {2:0}", name, U.Mm(wanted.x), U.Mm(wanted.y))); continue; }
                     // Only targets that had to be moved are listed here, with both the chosen and
