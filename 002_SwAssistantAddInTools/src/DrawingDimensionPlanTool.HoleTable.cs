@@ -176,7 +176,7 @@ namespace SwAssistant.AddIn.Tools
                     {
                         // SOLIDWORKS' recompute put the wrong size back into the table:
                         // the table goes and a SydaVik table is made in its place
-                        var tkids = new List<string>(visible ?? item.StrList("entities"));
+                        var tableEntityIds = new List<string>(visible ?? item.StrList("entities"));
                         var repair = new Dictionary<string, object>(item.Raw);
                         // The sketched corner is deleted below, so its model position is handed to
                         // the replacement table as an explicit origin.
@@ -191,7 +191,7 @@ namespace SwAssistant.AddIn.Tools
                         if (tableOriginPoint != null) { DropPoint(doc, tableOriginPoint); tableOriginPoint = null; }
                         var byName = ToolCatalog.All().ToDictionary(t => t.Name, t => t);
                         string repairErr;
-                        var tt = PositionsTable(ctx, drw, doc, byName, v, item.Str("origin"), tkids, patch, out repairErr, holes: true);
+                        var tt = PositionsTable(ctx, drw, doc, byName, v, item.Str("origin"), tableEntityIds, patch, out repairErr, holes: true);
                         if (tt != null) return new { holes, table = "SydaVik hole table (SOLIDWORKS' kept reverting a corrected size)", own = tt };
                         return new { holes, table = (string)null, note = "SOLIDWORKS' hole table misread a hole and could not be replaced: " + repairErr };
                     }
