@@ -215,13 +215,13 @@ namespace SwAssistant.AddIn.Tools
                 {
                     try
                     {
-                        var foL = Beside(ctx, v, Resolve(ctx, v, lx.Id), 12);
+                        var tagPos = Beside(ctx, v, Resolve(ctx, v, lx.Id), 12);
                         Run(tools, ctx, "drawing_add_note", new Dictionary<string, object>
                         {
                             ["text"] = tg,
                             ["view"] = v.GetName2(),
                             ["entity_id"] = lx.Id,
-                            ["position_mm"] = foL.Cast<object>().ToList()
+                            ["position_mm"] = tagPos.Cast<object>().ToList()
                         });
                         // One tag per level, on the first face whose note succeeds.
                         tags.Add(tg); break;
