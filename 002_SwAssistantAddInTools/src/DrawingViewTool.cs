@@ -567,7 +567,7 @@ namespace SwAssistant.AddIn.Tools
                                         ? $"the cut lay on a face parallel to it - moved {U.Mm(shift):+0.0;-0.0} mm off it"
                                         : $"the cut passed through a corner round (its wall would read thicker than it is) - moved {U.Mm(shift):+0.0;-0.0} mm clear of it";
                                 }
-                                else if (double.IsNaN(mt) && rounds.Any(zz => here > zz[0] && here < zz[1]))
+                                else if (double.IsNaN(mt) && rounds.Any(span => here > span[0] && here < span[1]))
                                     d["cut_on_round"] = "the cut passes through a corner round and no position within 3 mm is clear - "
                                                         + "the walls it shows may not read their nominal size; move the cut to the middle of a wall";
                                 else if (OnPlane(here))
