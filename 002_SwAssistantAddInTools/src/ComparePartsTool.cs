@@ -379,9 +379,9 @@ namespace SwAssistant.AddIn.Tools
     /// <summary>Cylindrical features - holes and bosses - with where they start and end;
     /// flat levels - with the area they cover. Coaxial faces with the same radius are one
     /// feature (a bore's cylinder and its two annular faces); a step adds its own cylinder.</summary>
-    static List<RecreateMath.Fff> Features(List<FaceRow> rows, ModelDoc2 doc)
+    static List<RecreateMath.ReferenceFeature> Features(List<FaceRow> rows, ModelDoc2 doc)
     {
-      var found = new List<RecreateMath.Fff>();
+      var found = new List<RecreateMath.ReferenceFeature>();
 
       // cylinders: the axis line in 1E-03-rounded form and where the feature starts and ends
       var cyls = new List<(string Key, double[] At, double[] Dir, double Size, bool Hole, double From, double To, List<double> Angles)>();
@@ -436,14 +436,14 @@ namespace SwAssistant.AddIn.Tools
           // 0..5 and 5.0005..9 become one feature from 0 to 9.
           int j = i + 1; for (; j < parts.Count && parts[j].From <= to + 0.001; j++) { to = Math.Max(to, parts[j].To); angles.AddRange(parts[j].Angles); }
           if (RecreateMath.AllRound(angles))
-            found.Add(new RecreateMath.Fff { Kind = parts[i].Hole ? "hole" : "boss", Size = parts[i].Size, At = parts[i].At, Dir = parts[i].Dir, From = from, To = to });
+            found.Add(new RecreateMath.ReferenceFeature { Kind = parts[i].Hole ? "hole" : "boss", Size = parts[i].Size, At = parts[i].At, Dir = parts[i].Dir, From = from, To = to });
           i = j;
         }
       }
 
       // flat levels: where the material is, on each axis, and the area it covers - so a
       // face that moved sideways (area changes at the same place) cannot pass as unchanged
-      var flats = new Dictionary<string, RecreateMath.Fff>();
+      var flats = new Dictionary<string, RecreateMath.ReferenceFeature>();
       foreach (var r in rows.Where(x => x.Type == Plane))
       {
         var n = U.Arr(r.Face.Normal);
@@ -457,8 +457,8 @@ namespace SwAssistant.AddIn.Tools
         // Opposite-facing faces at one height stay separate. Adding 0 turns a rounded negative
         // zero into positive zero so both sides of 0 share one key.
         var pos = r.Points[0][axis]; var key = string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2:0.000}", axis, dir[axis], Math.Round(pos, 3) + 0);
-        RecreateMath.Fff f;
-        if (!flats.TryGetValue(key, out f)) flats[key] = f = new RecreateMath.Fff { Kind = "level", Dir = dir, From = pos, To = pos };
+        RecreateMath.ReferenceFeature f;
+        if (!flats.TryGetValue(key, out f)) flats[key] = f = new RecreateMath.ReferenceFeature { Kind = "level", Dir = dir, From = pos, To = pos };
         // GetArea is in square metres, so 1e6 converts it to mm2. Faces with the same key add up
         // to one level.
         f.Size += r.Face.GetArea() * 1e6;
@@ -472,7 +472,7 @@ namespace SwAssistant.AddIn.Tools
         CosmeticThreadFeatureData d = null;
         try { if (f.IsSuppressed()) continue; d = f.GetDefinition() as CosmeticThreadFeatureData; } catch { }
         if (d == null) continue;
-        var item = new RecreateMath.Fff { Kind = "thread" };
+        var item = new RecreateMath.ReferenceFeature { Kind = "thread" };
         try { item.Text = d.Size ?? ""; } catch { }
         try { item.Size = U.Mm(d.Diameter); } catch { }
         try { item.To = U.Mm(d.BlindDepth); } catch { }   // the depth the thread is given

@@ -85,7 +85,7 @@ namespace SwAssistant.AddIn.Tools
         /// Two features are the same only when kind, direction, position, extent, size and thread
         /// text all agree.
         /// </summary>
-        private static bool Same(Fff a, Fff b, double tol)
+        private static bool Same(ReferenceFeature a, ReferenceFeature b, double tol)
         {
             if (a.Kind != b.Kind) return false;
             // Directions must match within 0.0001 in both sign and value, so [0,0,1] and [0,0,-1]
@@ -104,7 +104,7 @@ namespace SwAssistant.AddIn.Tools
         }
 
         /// <summary>One reference feature, in millimetres and solid space.</summary>
-        public sealed class Fff
+        public sealed class ReferenceFeature
         {
             public string Kind;
             public double Size;
@@ -138,14 +138,14 @@ namespace SwAssistant.AddIn.Tools
         /// Pairs original features off against rebuilt ones: returns the originals that
         /// found no match and the rebuilt features left over.
         /// </summary>
-        public static (List<Fff> deleteOriginal, List<Fff> deleteRebuilt) Match(
-            IEnumerable<Fff> original, IEnumerable<Fff> rebuilt, double tolMm)
+        public static (List<ReferenceFeature> deleteOriginal, List<ReferenceFeature> deleteRebuilt) Match(
+            IEnumerable<ReferenceFeature> original, IEnumerable<ReferenceFeature> rebuilt, double tolMm)
         {
             // Each rebuilt feature can absorb only one original. Duplicated originals therefore
             // need as many rebuilt copies.
-            List<Fff> pool = new List<Fff>(rebuilt);
-            List<Fff> notThere = new List<Fff>();
-            foreach (Fff o in original)
+            List<ReferenceFeature> pool = new List<ReferenceFeature>(rebuilt);
+            List<ReferenceFeature> notThere = new List<ReferenceFeature>();
+            foreach (ReferenceFeature o in original)
             {
                 // This is greedy and takes the first match, so the order of the rebuilt list
                 // decides the pairing among near equals.
