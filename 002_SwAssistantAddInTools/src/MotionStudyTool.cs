@@ -283,7 +283,7 @@ namespace SwAssistant.AddIn.Tools
             var local = new Dictionary<string, double[]>();
             var done = new List<object>();
             var didNotFollow = new List<string>();
-            double mendsAt = 0;
+            double movesEndAt = 0;
             Stopwatch watch = Stopwatch.StartNew();
             int drags = 0;
 
@@ -295,8 +295,8 @@ namespace SwAssistant.AddIn.Tools
                 // Every move lasts at least 0.05 s, so its key points never fall on the same time.
                 double length = Math.Max(0.05, move.Num("duration_s", 1));
                 string label = move.Str("label") ?? string.Format("move at {0:0.##} s", start);
-                if (start < mendsAt - 1e-9)
-                    notes.Add(string.Format("{0} starts before the previous move ends ({1:0.##} s): pieces in both follow the later key points", label, mendsAt));
+                if (start < movesEndAt - 1e-9)
+                    notes.Add(string.Format("{0} starts before the previous move ends ({1:0.##} s): pieces in both follow the later key points", label, movesEndAt));
                 study.SetTime(start);   // positions read (and selection) at the move's start
 
                 // Exclude names match without regard to case.
@@ -361,10 +361,10 @@ namespace SwAssistant.AddIn.Tools
                 // Start centres are captured before the first drag so the landing check has the
                 // unmoved positions.
                 var position0 = targets.ToDictionary(c => c.Name2, c => Centre(mu, c, local));
-                // move1 gives the move scaled by a fraction: a rotation of angle * fraction about
+                // scaledMove gives the move scaled by a fraction: a rotation of angle * fraction about
                 // the axis through point, plus shift * fraction added to the translation slots 9
                 // to 11 of the 16-value transform array.
-                Func<double, MathTransform> move1 = fraction =>
+                Func<double, MathTransform> scaledMove = fraction =>
                 {
                     double[] m = dir != null
                         ? U.Arr(((MathTransform)mu.CreateTransformRotateAxis(mu.CreatePoint(point), mu.CreateVector(dir), angle * fraction * Math.PI / 180)).ArrayData).ToArray()
@@ -382,7 +382,7 @@ namespace SwAssistant.AddIn.Tools
                 // move to its own, so the steps compose to the whole move.
                 for (int k = 1; k <= steps; k++)
                 {
-                    MathTransform step = (MathTransform)((MathTransform)move1((k - 1.0) / steps).Inverse()).Multiply(move1((double)k / steps));
+                    MathTransform step = (MathTransform)((MathTransform)scaledMove((k - 1.0) / steps).Inverse()).Multiply(scaledMove((double)k / steps));
                     // Key point k sits at start + length * k / steps, e.g. start 2 s, length 1 s,
                     // 6 steps gives 2.17, 2.33 and so on up to 3.0 s.
                     study.SetTime(start + length * k / steps);
@@ -393,14 +393,14 @@ namespace SwAssistant.AddIn.Tools
                     }
                 }
                 study.SetTime(start + length);   // where the components end the move
-                MathTransform mend = move1(1.0);
+                MathTransform wholeMove = scaledMove(1.0);
                 var landed = new List<string>();
                 foreach (Component2 c in targets)
                 {
                     double[] want = position0[c.Name2];
                     // The expected end is the centre taken before any drag, mapped through the
                     // whole move, so it does not depend on how the steps compose.
-                    double[] want2 = U.Arr(((MathPoint)((MathPoint)mu.CreatePoint(want.Select(U.M).ToArray())).MultiplyTransform(mend)).ArrayData);
+                    double[] want2 = U.Arr(((MathPoint)((MathPoint)mu.CreatePoint(want.Select(U.M).ToArray())).MultiplyTransform(wholeMove)).ArrayData);
                     want = want2.Select(U.Mm).ToArray();
                     double[] now = Centre(mu, c, local);
                     double off = Math.Sqrt(Enumerable.Range(0, 3).Sum(i => (want[i] - now[i]) * (want[i] - now[i])));
@@ -410,7 +410,7 @@ namespace SwAssistant.AddIn.Tools
                 }
                 didNotFollow.AddRange(landed);
                 // Max keeps the latest end when a shorter move overlaps a longer earlier one.
-                mendsAt = Math.Max(mendsAt, start + length);
+                movesEndAt = Math.Max(movesEndAt, start + length);
                 done.Add(new Dictionary<string, object>
                 {
                     ["move"] = label, ["from_s"] = start, ["to_s"] = start + length,
@@ -421,7 +421,7 @@ namespace SwAssistant.AddIn.Tools
 
             // The timeline is only ever lengthened, to 0.5 s past the last move, e.g. a last move
             // ending at 3 s gives 3.5 s. A failure to set it is ignored.
-            if (study.GetDuration() < mendsAt + 0.5 - 1e-9) { try { study.SetDuration(mendsAt + 0.5); } catch { } }
+            if (study.GetDuration() < movesEndAt + 0.5 - 1e-9) { try { study.SetDuration(movesEndAt + 0.5); } catch { } }
             // Time is rewound to 0 so the model is left showing the start of the animation.
             study.SetTime(0);
             doc.GraphicsRedraw2();
@@ -430,7 +430,7 @@ namespace SwAssistant.AddIn.Tools
                 ["study"] = study.Name, ["moves"] = done, ["duration_s"] = Math.Round(study.GetDuration(), 3), ["key_points"] = drags,
                 ["seconds"] = Math.Round(watch.Elapsed.TotalSeconds, 1), ["notes"] = notes,
                 ["next"] = (didNotFollow.Count == 0
-                    ? "save_video to record it (or more moves after " + mendsAt.ToString("0.##") + " s)."
+                    ? "save_video to record it (or more moves after " + movesEndAt.ToString("0.##") + " s)."
                     : "Some components did not follow the moves - usually mates hold them (an Animation study keeps "
                       + "mates): delete those mates (get_mates), delete this study and make the moves again."),
             };
