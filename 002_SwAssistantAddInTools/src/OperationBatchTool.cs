@@ -101,16 +101,16 @@ internal sealed class OperationBatchTool : SwTool
         {
             string? t = ops[i].Str("tool");
             var step = _host.Tools.First(x => x.Name == t);
-            string step_risk;
+            string stepRisk;
             // Any exception is caught so the summary still lists the step, with the message in
             // place of its risk.
-            try { step_risk = step.AssessRisk(ctx, ops[i].Obj("arguments")!).ToString().ToLowerInvariant(); }
-            catch (Exception e) { step_risk = "unknown: " + e.Message; }
+            try { stepRisk = step.AssessRisk(ctx, ops[i].Obj("arguments")!).ToString().ToLowerInvariant(); }
+            catch (Exception e) { stepRisk = "unknown: " + e.Message; }
 
             string json = Json.Serialize(ops[i].Obj("arguments")!.Raw);
             // Long arguments are cut to their first 120 characters plus an ellipsis, e.g. a
             // 300-character JSON shows 120.
-            lines.Add($"{i + 1}. {step.Name} ({step_risk}): {(json.Length <= 120 ? json : json.Substring(0, 120) + "…")}");
+            lines.Add($"{i + 1}. {step.Name} ({stepRisk}): {(json.Length <= 120 ? json : json.Substring(0, 120) + "…")}");
         }
 
         return string.Join("\n", lines);
@@ -170,7 +170,7 @@ internal sealed class OperationBatchTool : SwTool
                 // A step that reports per-feature rebuild errors.
                 (data != null && data.TryGetValue("rebuild_errors", out var rebuildErrors) && rebuildErrors is System.Collections.IEnumerable re && re.Cast<object>().Any()) ||
                 // A step whose solid did not change or has no solid body.
-                (data != null && data.TryGetValue("solid_warning", out var solidWarning) && solidWarning is string sw3 && (sw3.StartsWith("The solid did not change") || sw3.StartsWith("No solid body"))) ||
+                (data != null && data.TryGetValue("solid_warning", out var solidWarning) && solidWarning is string warningText && (warningText.StartsWith("The solid did not change") || warningText.StartsWith("No solid body"))) ||
                 // Drawing requirements that could not be verified.
                 (op.Str("tool") == "drawing_set_requirements" && !(data != null && data.TryGetValue("verified", out var okVal) && Equals(okVal, true)));
             // Same report shape as a tool error, so the caller handles both stops the same way.
