@@ -537,21 +537,21 @@ namespace SwAssistant.AddIn.Tools
         {
             FeatureManager fm = doc.FeatureManager;
             ModelView mv = doc.ActiveView as ModelView;
-            bool drv = false;
+            bool commandWasInProgress = false;
             // If a command is already in progress, the flag is neither set nor cleared, so the
             // caller's state is left as found. Each toggle sits in its own try, so one failing
             // setter does not skip the others.
-            try { drv = app.CommandInProgress; } catch { }
+            try { commandWasInProgress = app.CommandInProgress; } catch { }
             try
             {
                 try { fm.EnableFeatureTree = false; fm.EnableFeatureTreeWindow = false; } catch { }
                 try { if (mv != null) mv.EnableGraphicsUpdate = false; } catch { }
-                try { if (!drv) app.CommandInProgress = true; } catch { }
+                try { if (!commandWasInProgress) app.CommandInProgress = true; } catch { }
                 return act();
             }
             finally
             {
-                try { if (!drv) app.CommandInProgress = false; } catch { }
+                try { if (!commandWasInProgress) app.CommandInProgress = false; } catch { }
                 try { fm.EnableFeatureTree = true; fm.EnableFeatureTreeWindow = true; } catch { }
                 try { if (mv != null) mv.EnableGraphicsUpdate = true; } catch { }
             }
