@@ -295,7 +295,7 @@ namespace SwAssistant.AddIn.Tools
                 }).ToList();
             // Runs of fewer than twelve pins, at least 1 mm in diameter, are listed as bosses, the
             // 20 most frequent first.
-            var oneBosses = bossRows.Where(s => s.count < 12 && s.d >= 1.0)
+            var bosses = bossRows.Where(s => s.count < 12 && s.d >= 1.0)
                 .Take(20).Select(s => new Dictionary<string, object>
                 {
                     ["diameter_mm"] = s.d, ["direction"] = s.dir, ["count"] = s.count,
@@ -303,16 +303,16 @@ namespace SwAssistant.AddIn.Tools
                     ["arc_deg"] = s.arc < 350 ? (object)s.arc : null,
                     ["callout"] = (s.count > 1 ? s.count + "X " : "") + "Ø" + s.d.ToString("0.##", CultureInfo.InvariantCulture)
                 }).ToList();
-            foreach (var bss in oneBosses)
+            foreach (var boss in bosses)
             {
                 // The representative face is found by the same rounding as the boss key, so it
                 // always comes from its own row.
-                var m = studs.FirstOrDefault(f => Math.Round(U.Mm(f.R * 2), 1) == (double)bss["diameter_mm"]
-                    && Dir(f.A) == (string)bss["direction"] && f.Kind == (string)bss["kind"]);
+                var m = studs.FirstOrDefault(f => Math.Round(U.Mm(f.R * 2), 1) == (double)boss["diameter_mm"]
+                    && Dir(f.A) == (string)boss["direction"] && f.Kind == (string)boss["kind"]);
                 if (m == null) continue;
-                bss["face"] = ids.Face(m.Face);
-                bss["edge"] = ids.Opening(new[] { m.Face }, (double)bss["diameter_mm"] / 2);
-                bss["at_mm"] = AxisPoint(m);
+                boss["face"] = ids.Face(m.Face);
+                boss["edge"] = ids.Opening(new[] { m.Face }, (double)boss["diameter_mm"] / 2);
+                boss["at_mm"] = AxisPoint(m);
             }
             // Flat levels per direction. Outward normals are listed apart per
             // sign, so a mating face is never mistaken for a raised pad.
@@ -374,7 +374,7 @@ namespace SwAssistant.AddIn.Tools
                 hints.Add(string.Format("Machined side {0}: {1} machined flat level(s) - one view/sheet for this side's machining (heights from datum A, flatness of pads).", ms.side, ms.machined_levels));
             // Weights: each hole group and machined level counts 1, a pin field 4 and a boss 2.
             // For example, 10 + 4 + 4 + 6 = 24 gives 2–3 sheets.
-            int dimensionGroups = holes.Count + levels.Count(l => l.machined) + pinFields.Count * 4 + oneBosses.Count * 2;
+            int dimensionGroups = holes.Count + levels.Count(l => l.machined) + pinFields.Count * 4 + bosses.Count * 2;
             hints.Add(string.Format("About {0}+ feature dimension groups: plan {1}.", dimensionGroups,
                 dimensionGroups > 40 ? "3-5 sheets (general + one per machined side + sections/details)" : dimensionGroups > 15 ? "2-3 sheets" : "1 sheet"));
 
@@ -604,7 +604,7 @@ namespace SwAssistant.AddIn.Tools
             survey["colours"] = colours.Take(6).ToList();
             survey["holes"] = new Dictionary<string, object> { ["total"] = bores.Count, ["groups"] = holes.Take(25).ToList(), ["counterbores"] = counterbores, ["concave_rounds"] = concaveRounds };
             survey["pin_fields"] = pinFields;
-            survey["bosses_pins"] = oneBosses;
+            survey["bosses_pins"] = bosses;
             survey["flat_levels"] = levelObjs;
             survey["extremes"] = extremes;
             survey["extents"] = ext;
