@@ -91,10 +91,10 @@ namespace SwAssistant.AddIn.Tools
                 if (WorkBudget.Expired || capped) break;
                 foreach (SolidWorks.Interop.sldworks.DisplayDimension disp in Tree.DisplayDims(f))
                 {
-                    var sld = disp.GetDimension2(0);
-                    if (sld == null) continue;
-                    var parts = (sld.FullName ?? "").Split('@');
-                    var fullName = parts.Length >= 2 ? parts[0] + "@" + parts[1] : sld.Name + "@" + f.Name;
+                    var dim = disp.GetDimension2(0);
+                    if (dim == null) continue;
+                    var parts = (dim.FullName ?? "").Split('@');
+                    var fullName = parts.Length >= 2 ? parts[0] + "@" + parts[1] : dim.Name + "@" + f.Name;
                     // Duplicates are dropped before the limit check, so a dimension shown by
                     // several features is counted once.
                     if (!seen.Add(fullName)) continue;
@@ -102,13 +102,13 @@ namespace SwAssistant.AddIn.Tools
                     // dimensions do not flag more.
                     if (dims.Count >= limit) { capped = true; break; }
                     bool angle = disp.Type2 == (int)SolidWorks.Interop.swconst.swDimensionType_e.swAngularDimension;
-                    bool isDriven = sld.DrivenState == (int)SolidWorks.Interop.swconst.swDimensionDrivenState_e.swDimensionDriven;
+                    bool isDriven = dim.DrivenState == (int)SolidWorks.Interop.swconst.swDimensionDrivenState_e.swDimensionDriven;
                     // Equation names may use the short or the full form, so both are checked.
-                    bool byEquation = driven.Contains(fullName) || driven.Contains(sld.FullName ?? "");
+                    bool byEquation = driven.Contains(fullName) || driven.Contains(dim.FullName ?? "");
                     dims.Add(new Dictionary<string, object>
                     {
                         { "name", fullName }, { "feature", parts.Length >= 2 ? parts[1] : f.Name },
-                        { "kind", "dimension" }, { "value", angle ? U.Deg(sld.SystemValue) : U.Mm(sld.SystemValue) },
+                        { "kind", "dimension" }, { "value", angle ? U.Deg(dim.SystemValue) : U.Mm(dim.SystemValue) },
                         { "unit", angle ? "deg" : "mm" }, { "editable", !isDriven && !byEquation },
                         { "why_not", isDriven ? "driven (a reference dimension)" : byEquation ? "set by an equation - change its variable" : null }
                     });
@@ -175,15 +175,15 @@ namespace SwAssistant.AddIn.Tools
                     done.Add(new Dictionary<string, object> { { "name", name }, { "value", value }, { "unit", gunit }, { "kind", "variable" } });
                     continue;
                 }
-                var sld = doc.Parameter(name) as SolidWorks.Interop.sldworks.Dimension
+                var dim = doc.Parameter(name) as SolidWorks.Interop.sldworks.Dimension
                           ?? throw new ToolException("Parameter '" + name + "' not found. Use get_parameters.");
                 bool wasAngle = false;
                 // If the type cannot be read, the value is taken as millimetres.
-                try { wasAngle = ((SolidWorks.Interop.sldworks.IDimension)sld).GetType() == (int)SolidWorks.Interop.swconst.swDimensionParamType_e.swDimensionParamTypeDoubleAngular; } catch { }
+                try { wasAngle = ((SolidWorks.Interop.sldworks.IDimension)dim).GetType() == (int)SolidWorks.Interop.swconst.swDimensionParamType_e.swDimensionParamTypeDoubleAngular; } catch { }
                 var unit = wasAngle ? "deg" : "mm";
                 // Values are converted to radians or metres and applied to this configuration
                 // only.
-                int rc = sld.SetSystemValue3(wasAngle ? U.Rad(value) : U.M(value),
+                int rc = dim.SetSystemValue3(wasAngle ? U.Rad(value) : U.M(value),
                                              (int)SolidWorks.Interop.swconst.swSetValueInConfiguration_e.swSetValue_InThisConfiguration,
                                              null);
                 // A non-zero status stops the remaining changes. Earlier ones stay applied.
