@@ -154,7 +154,7 @@ namespace SwAssistant.AddIn.Tools
                     else
                     {
                         var c = P(e, "center");
-                        w = U.M((double)e.ReqNum("width")); h = U.M((double)e.ReqNum("height"));
+                        w = U.M(e.ReqNum("width")); h = U.M(e.ReqNum("height"));
                         // The centre rectangle is defined by its centre and one corner at half
                         // width and height; e.g. 40 x 20 at (0,0) gives corner (20,10) mm.
                         o = _sm.CreateCenterRectangle(c[0], c[1], 0, c[0] + w / 2, c[1] + h / 2, 0);
@@ -204,7 +204,7 @@ namespace SwAssistant.AddIn.Tools
                 {
                     var a = P(e, "start"); var b = P(e, "end");
                     short type_ = 1;
-                    double w = U.M((double)e.ReqNum("width"));
+                    double w = U.M(e.ReqNum("width"));
                     // The slot's own dimensioning flag replaces Dim here; the end point is passed
                     // twice as the API expects a third point.
                     var ret = _sm.CreateSketchSlot(0, 0, w, a[0], a[1], 0, b[0], b[1], 0, b[0], b[1], 0, type_, dim);
