@@ -138,7 +138,7 @@ namespace SwAssistant.AddIn.Tools
         /// Pairs original features off against rebuilt ones: returns the originals that
         /// found no match and the rebuilt features left over.
         /// </summary>
-        public static (List<ReferenceFeature> deleteOriginal, List<ReferenceFeature> deleteRebuilt) Match(
+        public static (List<ReferenceFeature> unmatchedOriginals, List<ReferenceFeature> leftoverRebuilt) Match(
             IEnumerable<ReferenceFeature> original, IEnumerable<ReferenceFeature> rebuilt, double tolMm)
         {
             // Each rebuilt feature can absorb only one original. Duplicated originals therefore
