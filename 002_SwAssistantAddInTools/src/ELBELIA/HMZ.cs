@@ -24,10 +24,13 @@ namespace ELBELIA
         }
 
         // Appends one outline vertex; b is the sweep in degrees from the previous vertex.
+        // A 360-degree entry counts as a circle only when it is the loop's second point;
+        // it becomes 48 points with no repeated closing vertex.
         private static void AddPt(List<double[]> pt, double x, double y, double b)
         {
             if (pt.Count == 1 && Math.Abs(Math.Abs(b) - 360.0) < 1e-6)
             {
+                // full-circle idiom: start point is the center
                 double cx = pt[0][0], cy = pt[0][1], rr = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
                 pt.Clear();
                 for (int j = 0; j < 48; j++) pt.Add(new[] { cx + rr * Math.Cos(2 * Math.PI * j / 48), cy + rr * Math.Sin(2 * Math.PI * j / 48) });
@@ -39,13 +42,23 @@ namespace ELBELIA
                 double chord = Math.Sqrt((x - x0) * (x - x0) + (y - y0) * (y - y0));
                 if (chord > 1e-9)
                 {
+                    // Radius from chord and sweep, e.g. chord 10 with 90 degrees gives 5 / sin
+                    // 45° ≈ 7.071.
                     double r = chord / 2 / Math.Sin(Math.Abs(ang) / 2);
+                    // Clamped at zero because a 180-degree arc leaves a tiny negative value
+                    // from rounding.
                     double mx = (x0 + x) / 2, my = (y0 + y) / 2, h = Math.Sqrt(Math.Max(r * r - chord * chord / 4, 0));
                     double nx = -(y - y0) / chord, ny = (x - x0) / chord;
+                    // Center side of the chord: a counterclockwise sweep under 180 degrees, or
+                    // a clockwise one over 180, puts the center on the left normal (nx, ny);
+                    // other sweeps put it on the right.
                     int sign = ang > 0 == Math.Abs(ang) < Math.PI ? 1 : -1;
                     double cx = mx + sign * h * nx, cy = my + sign * h * ny;
+                    // entities may be listed in either direction, so sample from the start point's own angle
                     double a0 = Math.Atan2(y0 - cy, x0 - cx);
                     int seg = 16;
+                    // Adds only the 15 interior samples; the arc end point is appended below
+                    // like any other vertex.
                     for (int s = 1; s < seg; s++) pt.Add(new[] { cx + r * Math.Cos(a0 + ang * s / seg), cy + r * Math.Sin(a0 + ang * s / seg) });
                 }
             }
@@ -71,43 +84,7 @@ namespace ELBELIA
                 int k = int.Parse(c[0]);
                 double x = double.Parse(c[1], Maths.CI) * d.Unit, y = double.Parse(c[2], Maths.CI) * d.Unit, b = double.Parse(c[3], Maths.CI);
                 if (!byLoop.TryGetValue(k, out var pt)) byLoop[k] = pt = new List<double[]>();
-                // A 360-degree entry counts as a circle only when it is the loop's second point;
-                // it becomes 48 points with no repeated closing vertex.
-                if (pt.Count == 1 && Math.Abs(Math.Abs(b) - 360.0) < 1e-6)
-                {
-                    // full-circle idiom: start point is the center
-                    double cx = pt[0][0], cy = pt[0][1], rr = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
-                    pt.Clear();
-                    for (int j = 0; j < 48; j++) pt.Add(new[] { cx + rr * Math.Cos(2 * Math.PI * j / 48), cy + rr * Math.Sin(2 * Math.PI * j / 48) });
-                    continue;
-                }
-                if (pt.Count > 0 && Math.Abs(b) > 1e-6)
-                {
-                    double x0 = pt[pt.Count - 1][0], y0 = pt[pt.Count - 1][1], ang = b * Math.PI / 180;
-                    double chord = Math.Sqrt((x - x0) * (x - x0) + (y - y0) * (y - y0));
-                    if (chord > 1e-9)
-                    {
-                        // Radius from chord and sweep, e.g. chord 10 with 90 degrees gives 5 / sin
-                        // 45° ≈ 7.071.
-                        double r = chord / 2 / Math.Sin(Math.Abs(ang) / 2);
-                        // Clamped at zero because a 180-degree arc leaves a tiny negative value
-                        // from rounding.
-                        double mx = (x0 + x) / 2, my = (y0 + y) / 2, h = Math.Sqrt(Math.Max(r * r - chord * chord / 4, 0));
-                        double nx = -(y - y0) / chord, ny = (x - x0) / chord;
-                        // Center side of the chord: a counterclockwise sweep under 180 degrees, or
-                        // a clockwise one over 180, puts the center on the left normal (nx, ny);
-                        // other sweeps put it on the right.
-                        int sign = ang > 0 == Math.Abs(ang) < Math.PI ? 1 : -1;
-                        double cx = mx + sign * h * nx, cy = my + sign * h * ny;
-                        // entities may be listed in either direction, so sample from the start point's own angle
-                        double a0 = Math.Atan2(y0 - cy, x0 - cx);
-                        int seg = 16;
-                        // Adds only the 15 interior samples; the arc end point is appended below
-                        // like any other vertex.
-                        for (int s = 1; s < seg; s++) pt.Add(new[] { cx + r * Math.Cos(a0 + ang * s / seg), cy + r * Math.Sin(a0 + ang * s / seg) });
-                    }
-                }
-                pt.Add(new[] { x, y });
+                AddPt(pt, x, y, b);
             }
             // Loops are ordered by their loop number, so OnBoard treats the lowest-numbered loop
             // as the outer edge.
