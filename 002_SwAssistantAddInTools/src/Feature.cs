@@ -8,6 +8,7 @@ using SolidWorks.Interop.swconst;
 
 namespace SwAssistant.AddIn.Tools
 {
+#if LEFT_OUT_OF_BUILD // an older copy of Feat; the built one is Feat.cs
     /// <summary>
     /// Feature creation: the one generic builder for features, and the finish that returns
     /// the new feature's name and editable dimensions.
@@ -373,6 +374,7 @@ namespace SwAssistant.AddIn.Tools
                 false, false, false, true, true, true, true, false, start, 0, false, false);
         }
     }
+#endif
 
     sealed class ExtrudeTool : SwTool
     {
