@@ -215,8 +215,9 @@ public sealed partial class AgentSession
             }
             try
             {
-                final = await client.StreamTextAsync(p, _ =>
+                final = await client.StreamTextAsync(p, text =>
                 {
+                    foreach (JsonElement op in parser.Feed(text)) Feed(op);
                     if (!HasActiveRequest()) return;
                     ui.Emit(new { type = "phase", phase = "proposing", label = model.Label });
                 }, ct, effort, shaped =>
