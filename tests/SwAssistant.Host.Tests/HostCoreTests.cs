@@ -120,6 +120,13 @@ public sealed class HostCoreTests : IDisposable
             s => s.GetProperty("rows").EnumerateArray().Select(r => r.GetString()!).ToList());
         Assert.Contains(rows["Flange bolts"], r => r.StartsWith("sigma |  | 50 |"));
         Assert.Contains(rows["Flange bolts B"], r => r.StartsWith("sigma |  | 100 |"));
+        // Defined names ignore letter case, so E and e must still get a name each.
+        var shaft = CalcWorkbook.WriteSheet(path, JsonSerializer.SerializeToElement(new
+        {
+            sheet = "Shaft", inputs = new object[] { new { symbol = "E", value = 200 }, new { symbol = "e", value = 3 } },
+            calcs = new object[] { new { symbol = "M", formula = "E*e" } },
+        }));
+        Assert.Equal(600.0, shaft.Values["M"]);
     }
 
     [Fact]

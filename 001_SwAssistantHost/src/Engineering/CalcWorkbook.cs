@@ -82,7 +82,10 @@ public static class CalcWorkbook
         var ws = (XSSFSheet)wb.CreateSheet(sheet);
         var st = new Styles(wb);
         var result = new Result { Sheet = sheet };
-        var symbols = new HashSet<string>(StringComparer.Ordinal);
+        var symbols = new Dictionary<string, string>(StringComparer.Ordinal);
+        // Defined names ignore letter case, so a symbol that differs from an earlier one only in
+        // case (E and e) gets a numbered name (CODE_e.2).
+        string Name(string sym) => code + "_" + sym + (symbols.Keys.Count(k => k != sym && k.Equals(sym, StringComparison.OrdinalIgnoreCase)) is var n and > 0 ? "." + (n + 1) : "");
         int r = 0;
 
         void Cell(int row, int col, string text, ICellStyle? style = null)
@@ -118,8 +121,8 @@ public static class CalcWorkbook
             cell.CellStyle = st.Input;
             Cell(r, 3, Str(inp, "unit") ?? "");
             Cell(r, 4, Str(inp, "source") ?? "", st.Small);
-            DefineName(wb, code, sym, sheet, r, 2);
-            symbols.Add(sym);
+            symbols[sym] = Name(sym);
+            DefineName(wb, symbols[sym], sheet, r, 2);
             r++;
         }
         r++;
@@ -133,7 +136,7 @@ public static class CalcWorkbook
             string sym = Sym(c);
             // The symbol is added before its formula is translated, so a later calc sees it, and a
             // self-reference also becomes a defined name.
-            symbols.Add(sym);
+            symbols[sym] = Name(sym);
             string f = Str(c, "formula") ?? throw new ArgumentException($"calc '{sym}' needs a formula");
             Cell(r, 0, sym, st.Bold);
             Cell(r, 1, Str(c, "name") ?? "");
@@ -150,7 +153,7 @@ public static class CalcWorkbook
             Cell(r, 3, Str(c, "unit") ?? "");
             Cell(r, 4, "=" + f.TrimStart('='), st.Small);
             Cell(r, 5, Str(c, "note") ?? "", st.Small);
-            DefineName(wb, code, sym, sheet, r, 2);
+            DefineName(wb, symbols[sym], sheet, r, 2);
             calcRows.Add((sym, r));
             r++;
         }
@@ -258,7 +261,7 @@ public static class CalcWorkbook
     }
 
     private static (List<string> Names, CellRangeAddress XRange, List<CellRangeAddress> SeriesRanges, int DataRows)
-        ChartData(XSSFSheet sh, Styles st, string code, HashSet<string> symbols, JsonElement chart, int col, Result result)
+        ChartData(XSSFSheet sh, Styles st, string code, Dictionary<string, string> symbols, JsonElement chart, int col, Result result)
     {
         var xValues = new List<double>();
         var names = new List<string>();
@@ -366,7 +369,7 @@ public static class CalcWorkbook
     }
 
     // Rewrite bare symbols to defined names (Code_sym); 'x' -> the series' x cell
-    private static string Translate(string formula, string code, HashSet<string> symbols, string? xRef)
+    private static string Translate(string formula, string code, Dictionary<string, string> symbols, string? xRef)
     {
         formula = formula.Trim().TrimStart('=');
         // The capture group keeps the quoted literals in the split result at odd indexes. Even
@@ -383,17 +386,17 @@ public static class CalcWorkbook
                 if (xRef != null && id == "x") return xRef;
                 // Symbols not yet added stay bare. In a calc, that means only earlier inputs and
                 // calcs, and the calc's own symbol, become defined names.
-                if (symbols.Contains(id)) return code + "_" + id;
+                if (symbols.TryGetValue(id, out var defined)) return defined;
                 return id;
             });
         }
         return string.Concat(parts);
     }
 
-    private static void DefineName(XSSFWorkbook wb, string code, string sym, string sheet, int row, int col)
+    private static void DefineName(XSSFWorkbook wb, string nameName, string sheet, int row, int col)
     {
         var name = wb.CreateName();
-        name.NameName = code + "_" + sym;
+        name.NameName = nameName;
         // The name points at an absolute cell, so it still refers to the same value when formulas
         // are copied.
         name.RefersToFormula = "'" + sheet.Replace("'", "''") + "'!" +
