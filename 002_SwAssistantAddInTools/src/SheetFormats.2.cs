@@ -36,9 +36,11 @@ namespace SwAssistant.AddIn.Tools
                 .Split(';').Where(f => f.Length > 0).ToList();
             foreach (var root in new[] { @"C:\ProgramData\SolidWorks" })
                 if (Directory.Exists(root)) candidates.AddRange(Directory.GetDirectories(root, "SOLIDWORKS *").OrderByDescending(x => x).Select(x => Path.Combine(x, "lang", "english", "sheetformat")));
-            // The first existing "<key> - iso.slddrt" wins, e.g. "a3 - iso.slddrt" for a 420 x 297
-            // sheet.
-            foreach (var dir in candidates.Where(Directory.Exists)) { var f = Path.Combine(dir, key + " - iso.slddrt"); if (File.Exists(f)) return f; }
+            // "<key> - iso" is portrait for A4 and landscape for the larger sizes, so a sheet of the
+            // other orientation takes "a4 - landscape" or "<key> - portrait". The first existing
+            // file wins, e.g. "a3 - iso.slddrt" for a 420 x 297 sheet.
+            var name = (key == "a4") == (w >= h) ? key + (w >= h ? " - landscape" : " - portrait") : key + " - iso";
+            foreach (var dir in candidates.Where(Directory.Exists)) { var f = Path.Combine(dir, name + ".slddrt"); if (File.Exists(f)) return f; }
             return null;
         }
 
