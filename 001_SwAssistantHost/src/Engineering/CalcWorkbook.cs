@@ -143,7 +143,7 @@ public static class CalcWorkbook
             var vcell = ws.GetRow(r).CreateCell(2);
             // A formula the parser rejects becomes a text marker and a warning; the rest of the
             // sheet is still built.
-            try { vcell.SetCellFormula(Translate(f, code, symbols, null)); }
+            try { vcell.SetCellFormula(Translate(f, symbols, null)); }
             catch (Exception e)
             {
                 result.Warnings.Add($"{sym}: formula '{f}' rejected by Excel parser ({e.Message})");
@@ -172,7 +172,7 @@ public static class CalcWorkbook
             var rcell = ws.GetRow(r).CreateCell(2);
             // Each check expression is wrapped in IF so that column C holds the literal PASS or
             // FAIL. The summary's COUNTIF depends on those exact words.
-            try { rcell.SetCellFormula("IF(" + Translate(f, code, symbols, null) + ",\"PASS\",\"FAIL\")"); }
+            try { rcell.SetCellFormula("IF(" + Translate(f, symbols, null) + ",\"PASS\",\"FAIL\")"); }
             catch (Exception e)
             {
                 result.Warnings.Add($"check '{name}': '{f}' rejected ({e.Message})");
@@ -198,7 +198,7 @@ public static class CalcWorkbook
         int anchorRow = 1;
         foreach (var ch in Arr(a, "charts"))
         {
-            var chartData = ChartData(ws, st, code, symbols, ch, dataCol, result);
+            var chartData = ChartData(ws, st, symbols, ch, dataCol, result);
             var xRange = chartData.XRange;
             var seriesRanges = chartData.SeriesRanges;
             var drawing = (XSSFDrawing)ws.CreateDrawingPatriarch();
@@ -261,7 +261,7 @@ public static class CalcWorkbook
     }
 
     private static (List<string> Names, CellRangeAddress XRange, List<CellRangeAddress> SeriesRanges, int DataRows)
-        ChartData(XSSFSheet sh, Styles st, string code, Dictionary<string, string> symbols, JsonElement chart, int col, Result result)
+        ChartData(XSSFSheet sh, Styles st, Dictionary<string, string> symbols, JsonElement chart, int col, Result result)
     {
         var xValues = new List<double>();
         var names = new List<string>();
@@ -315,7 +315,7 @@ public static class CalcWorkbook
                     // The x cell is absolute ($H$3 style). Each row's formula points at its own x
                     // value.
                     var xref = new CellReference(r0 + 1 + i, col, true, true).FormatAsString();
-                    try { cell.SetCellFormula(Translate(f, code, symbols, xref)); }
+                    try { cell.SetCellFormula(Translate(f, symbols, xref)); }
                     catch (Exception e) { if (i == 0) result.Warnings.Add($"chart series '{name}': '{f}' rejected ({e.Message})"); }
                 }
             }
@@ -369,7 +369,7 @@ public static class CalcWorkbook
     }
 
     // Rewrite bare symbols to defined names (Code_sym); 'x' -> the series' x cell
-    private static string Translate(string formula, string code, Dictionary<string, string> symbols, string? xRef)
+    private static string Translate(string formula, Dictionary<string, string> symbols, string? xRef)
     {
         formula = formula.Trim().TrimStart('=');
         // The capture group keeps the quoted literals in the split result at odd indexes. Even
