@@ -39,7 +39,8 @@ namespace SwAssistant.AddIn.Tools
             // "<key> - iso" is portrait for A4 and landscape for the larger sizes, so a sheet of the
             // other orientation takes "a4 - landscape" or "<key> - portrait". The first existing
             // file wins, e.g. "a3 - iso.slddrt" for a 420 x 297 sheet.
-            var name = (key == "a4") == (w >= h) ? key + (w >= h ? " - landscape" : " - portrait") : key + " - iso";
+            var landscape = w >= h;
+            var name = key == "a4" ? (landscape ? "a4 - landscape" : "a4 - iso") : (landscape ? key + " - iso" : key + " - portrait");
             foreach (var dir in candidates.Where(Directory.Exists)) { var f = Path.Combine(dir, name + ".slddrt"); if (File.Exists(f)) return f; }
             return null;
         }
